@@ -1,0 +1,103 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace JalvaRia.SyncDrive.Domain.DataModel
+{
+    public class DataModelUtilities
+    {
+
+        /// <summary>
+        /// Used to format a file size
+        /// 
+        /// </summary>
+        [DllImport("Shlwapi.dll", CharSet = CharSet.Auto)]
+        private static extern long StrFormatByteSize(
+            long fileSize,
+            [MarshalAs(UnmanagedType.LPTStr)]
+                System.Text.StringBuilder buffer,
+            int bufferSize);
+
+
+        /// <summary>
+        /// Format a file size (in bytes) to human readable form (kB (kilobytes), MB (megabytes), GB (Gigabytes), 
+        /// depending on the size
+        /// </summary>
+        public static string FormatSize(long size) {
+            // An empty string is returned when the Shell call fails.
+            string formattedSize = "";
+            // Alloc a buffer to get file size friendly size format.
+            System.Text.StringBuilder buff = new System.Text.StringBuilder(50);
+            // Format the file size using function StrFormatByteSize
+            if (StrFormatByteSize(size, buff, 50) > 0) { 
+                formattedSize = buff.ToString();
+            }
+            return formattedSize;
+        }
+
+        
+        /// <summary>
+        /// Notify windows explorer that an object has change (e.g. display its new icon)
+        /// </summary>
+        public static void UpdateExplorerObject(string obj)
+        {
+            // The path is passed as an unmanaged UTF-16 string because of SHCNF_PATHW; the buffer
+            // is freed only after the synchronous, flushed notify.
+            IntPtr ppidl = Marshal.StringToHGlobalUni (obj);
+            Common.Imports.SHChangeNotify((Common.Imports.HChangeNotifyEventID)Common.Imports.HChangeNotifyEventID.SHCNE_UPDATEIMAGE,
+                (Common.Imports.HChangeNotifyFlags)Common.Imports.HChangeNotifyFlags.SHCNF_PATHW|(Common.Imports.HChangeNotifyFlags)Common.Imports.HChangeNotifyFlags.SHCNF_FLUSH, ppidl, IntPtr.Zero);
+            Marshal.FreeHGlobal(ppidl);
+        }
+
+
+
+
+        /// <summary>
+        /// Generate a local path (e.g. "C:/folder/file.txt") to remote path (e.g. "/C/folder/file.txt")
+        /// </summary>
+        public static string GenerateRemotePathOptionallyWithRoot(string localPath, bool withRoot)
+        {
+
+            // At least three characters are needed, as in "C:\"; shorter input throws.
+            if (localPath.Length < 3) throw new ArgumentException("localPath");
+            System.Text.StringBuilder remotePath = new System.Text.StringBuilder();
+            remotePath.Append('/');
+            // The first character is taken as the drive letter even when the path has no colon.
+            remotePath.Append(localPath[0]);            
+
+            string rest = localPath;
+            // Example: "C:\folder\file.txt" gives rest "/folder/file.txt" and, with the root,
+            // "/C/folder/file.txt".
+            int colon=localPath.IndexOf(':');
+            if (colon > 0) {
+                rest = localPath.Substring(colon+1);
+            }
+            rest = rest.Replace(@"\", @"/");
+
+            return withRoot ? remotePath.ToString() + rest : rest;
+
+        }
+
+        /// <summary>
+        /// Get folder path from name and parent folder path.
+        /// </summary>
+        public static string GetFolderPath(string folderName, string folderPath)
+        {
+            string path;
+            // The root "/" is returned as it is, ignoring the parent path.
+            if (folderName == "/")
+            {
+                path = folderName;
+            }
+            else
+            {
+
+                // Adds a separator only if one is missing: "/a" + "b" gives "/a/b" and "/a/" + "b"
+                // also gives "/a/b".
+                path = folderPath + (folderPath.EndsWith("/") ? "" : "/") + folderName;
+            }
+            return path;
+        }
+
+    }
+}

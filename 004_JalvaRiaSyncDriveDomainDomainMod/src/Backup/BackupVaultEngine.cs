@@ -1,0 +1,68 @@
+namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
+{
+    using JalvaRia.Common;
+    using JalvaRia.SyncDrive.Domain.DataModel;
+    using JalvaRia.SyncDrive.Domain.RESTModel;
+
+    /// <summary>
+    /// Drives the backup side of the vault: pending renames first, then pending uploads, each
+    /// drained from the database one row at a time.
+    /// </summary>
+    public class BackupVaultEngine : VaultEngine
+    {
+        public BackupVaultEngine(IVaultProvider vault, IUsageCallback callback, string repository, ref UserAuth auth, IDBProvider db, ILogging logging)
+            : base(vault, callback, repository, ref auth, db, logging)
+        {
+            Logging.LogDebug0("BUVEngine", "BackupVaultEngine.BackupVaultEngine");
+            LoggingComponent = "BUVEngine";
+        }
+
+        public override void Go()
+        {
+            Logging.LogDebug0("BUVEngine", "BackupVaultEngine.Go");
+            // Renames run before uploads within a pass.
+            Rename();
+            Upload();
+        }
+
+        protected override string GetRemotePath(string parent)
+        {
+            // Drive colon becomes a path segment, e.g. "C:\Docs\A" gives "/C/Docs/A" ("C:" maps to
+            // "C\", and the doubled backslash collapses on the next step since "\\" literal is one
+            // backslash).
+            return @"/" + parent.Replace(':', '\\').Replace("\\", "/");
+        }
+
+        private FileEntity GetNextFile(long status, long operation) 
+        {
+            return Db.GetNextFile(status, operation, 2);
+        }
+
+        private FolderEntity GetNextFolder(long status, long operation)
+        {
+            return Db.GetNextFolder(status, operation, 2, 0);
+        }
+
+        internal void Rename()
+        {
+            // Each loop re-queries until the database returns null, so Rename must change the
+            // row's state or the loop never ends.
+            for(FileEntity file = GetNextFile(1, 5); file != null; file = GetNextFile(1, 5))
+                Rename(file);
+
+            for(FolderEntity folder = GetNextFolder(1, 5); folder != null; folder = GetNextFolder(1, 5))
+                Rename(folder);
+        }
+
+        internal void Upload()
+        {
+            // The storage-limit check is re-read before every item, so uploading stops as soon as
+            // the callback reports the vault full; remaining rows stay pending.
+            for(FileEntity file = GetNextFile(1, 1); file != null && !UsageCallback.IsVaultStorageLimitReached; file = GetNextFile(1, 1))
+                Upload(file);
+
+            for(FolderEntity folder = GetNextFolder(1, 1); folder != null && !UsageCallback.IsVaultStorageLimitReached; folder = GetNextFolder(1, 1))
+                Upload(folder);
+        }
+    }
+}

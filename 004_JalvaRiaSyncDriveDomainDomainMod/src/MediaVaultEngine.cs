@@ -1,0 +1,55 @@
+namespace JalvaRia.SyncDrive.Domain.DomainModel
+{
+    using JalvaRia.SyncDrive.Domain.DataModel;
+    using System.Collections.Generic;
+    using System.IO;
+    using JalvaRia.SyncDrive.Domain.RESTModel;
+    using JalvaRia.Common.Media;
+    using JalvaRia.Common;
+    /// <summary>
+    /// Uploads a batch of pending media files, stopping once the byte limit is passed.
+    /// </summary>
+    public class MediaVaultEngine : VaultBase
+    {
+        private long _maximumBytes;
+
+        public MediaVaultEngine(IDBProvider db, IVaultProvider vault, UserAuth auth, Repository repo, long maximumBytes, ILogging logging)
+            :base(vault, auth, repo, logging)
+        {
+            _db = db;
+            _maximumBytes = maximumBytes;
+            _origin = 10;
+        }
+        public override void UpdateFileExplorer(string file)
+        {
+        }
+        public void Go()
+        {
+            // Takes up to ten files with status 1 per call.
+            List<FileEntity> collection = _db.GetFiles(1, 10);
+            long bytes = 0;
+            foreach(FileEntity file in collection)
+            {
+                try
+                {
+                    FileInfo infoLocal = new FileInfo(file.Parent.LocalPath +@"\"+file.Local);
+                    file.Parent.Status = 3;
+                    Upload(file, ref infoLocal);
+                    file.Status = 3;
+                    _db.Update(file, new string[] { "status" });
+                    // The file that pushes the total over the limit is still uploaded; the batch
+                    // stops only afterwards.
+                    bytes += infoLocal.Length;
+                    if (bytes > _maximumBytes)
+                    {
+                        _logging.LogInformation("Music_M", "uploaded " + bytes.ToString() + " bytes maximum size was set to " + _maximumBytes.ToString() + " ending this batch");
+                        break;
+                    }
+                }
+                catch (System.Exception )
+                {
+                }
+            }
+        }
+    }
+}
