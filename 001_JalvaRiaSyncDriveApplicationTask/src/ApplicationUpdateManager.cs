@@ -55,7 +55,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
         public JalvaRia.SyncDrive.Infrastructure.SubstrateModel.UpdateType Type
         {
-            get { return _updateData != null ? _updateData.Type : UpdateType.Unknown; }
+            get { return _updateData != null ? _updateData.Type : UpdateType.Undef; }
         }
 
         public string UpdateVersion
@@ -150,7 +150,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                             _updateData.Type = (JalvaRia.SyncDrive.Infrastructure.SubstrateModel.UpdateType) updateTypeAsInt;
                             break;
                         default:
-                            _updateData.Type = UpdateType.Unknown;
+                            _updateData.Type = UpdateType.Undef;
                             break;
                     }
                 }
@@ -185,7 +185,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             }
             catch (Exception ex)
             {
-                if (ex is PersistenceEncryptionException && ((PersistenceEncryptionException)ex).Type == PersistenceEncryptionException.ExceptionType.PP)
+                if (ex is PersistenceEncryptionException && ((PersistenceEncryptionException)ex).Type == PersistenceEncryptionException.ExceptionType.ProxyCredentials)
                 {
                     Log.LogError("Error loading proxy settings", ex);
                     throw new ExecException(13);

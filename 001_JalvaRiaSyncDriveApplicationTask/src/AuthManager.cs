@@ -223,9 +223,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
 
                 // UNAUTHORIZED from the connection layer is reported as a proxy sign-in problem;
                 // account failures arrive as DVAuthenticationException instead.
-                if (dve.Code == DVConnectionException.ErrorCode.UNAUTHORIZED) {
+                if (dve.Code == DVConnectionException.ErrorCode.ProxyAuthRequired) {
                     return LoginStates.ProxyAuthRequired;
-                } else if (dve.Code == DVConnectionException.ErrorCode.PARTIAL_CONTENT) {
+                } else if (dve.Code == DVConnectionException.ErrorCode.PartialContent) {
                     return LoginStates.PartialContent;
                 } else {
                     return LoginStates.ConnectionProblem;
@@ -445,7 +445,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
             catch (DVConnectionException dve)
             {
 
-                if (dve.Code == DVConnectionException.ErrorCode.UNAUTHORIZED)
+                if (dve.Code == DVConnectionException.ErrorCode.ProxyAuthRequired)
                 {
                     return LoginStates.ProxyAuthRequired;
                 }
@@ -651,7 +651,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
             Log.LogDebug0("EventLogger: OnCompleted called");
         }
 
-        public void OnError() {
+        public void OnError(Exception error) {
             Log.LogDebug0("EventLogger: OnError called");
         }
 

@@ -1,7 +1,5 @@
 using JalvaRia.Common;
-using JalvaRia.Common.RESTful;
 using JalvaRia.SyncDrive.Domain.DataModel;
-using JalvaRia.SyncDrive.Domain.DomainModel.Remote;
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;

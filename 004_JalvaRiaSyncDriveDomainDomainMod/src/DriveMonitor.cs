@@ -580,7 +580,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             String oldParentPath = "";
             String newParentPath = "";
-            bool result = _db.IsParentPendingRename(folder.Parent, out oldParentPath, out newParentPath);
+            bool result = _db.IsParentPendingRename(folder.Parent, ref newParentPath, ref oldParentPath);
 
             // if the file's parent is pending at rename
             // update the allocatedPath in outer method

@@ -5,10 +5,8 @@ using System.ServiceProcess;
 
 
 using JalvaRia.Common;
-using JalvaRia.Common.RESTful;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
-using JalvaRia.SyncDrive.Domain.DomainModel.Remote;
 
 namespace JalvaRia.SyncDrive.Domain.DomainModel
 {

@@ -139,7 +139,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 catch (Exception ex)
                 {
                     Log.LogError("PipeListenerThreadProc exception: ", ex);
-                    _nestedIncomingMessageObservable.Error();
+                    _nestedIncomingMessageObservable.Error(ex);
                 }
             }
             while (!IsServerFinished);
@@ -277,7 +277,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
             }
 
-            public void Error()
+            public void Error(Exception error)
             {
                 if (!_parent.IsConnectionFinished)
                 {
@@ -285,7 +285,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         foreach (var subscription in _subscriptions)
                         {
-                            subscription.Observer.OnError();
+                            subscription.Observer.OnError(error);
                         }
                     }
                 }

@@ -28,7 +28,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             Conflict,
             FailedToConnect,
             ProxyAuthRequired,
-            PartialContent
+            PartialContent,
+            TariffSelection
         }
 
 		/// <summary>

@@ -1486,7 +1486,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// Writes the chosen folder columns by rowid. A synced folder always has operation reset to
         /// None and Additional1 cleared, and those columns are added to the write when missing.
         /// </summary>
-        public bool Update(FolderEntity folder, string[] fields)
+        public bool Update(FolderEntity folder, params string[] fields)
         {
             bool colOp = false, colAddit = false;
             if (folder.Status == (long)Folder.StatusCode.Synced)
@@ -1554,7 +1554,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// Writes fields by rowid, then refreshes the parent's status and the shell entry for this
         /// folder. This folder's own status is not recomputed.
         /// </summary>
-        public bool UpdateFromRename(FolderEntity folder, string[] fields)
+        public bool UpdateFromRename(FolderEntity folder, params string[] fields)
         {
             string parentQuery = "rowid" + " = " + (folder as DBFolder).RowId;
             if (ExecuteCommand((folder as DBFolder).Update(fields, parentQuery.ToString())) > 0)
@@ -1616,7 +1616,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// Writes by rowid, so the entity must carry a valid RowId. Status and the change event
         /// only follow when at least one row changed.
         /// </summary>
-        public bool Update(FileEntity file, string[] fields)
+        public bool Update(FileEntity file, params string[] fields)
         {
             DBFile f = file as DBFile;
             bool update = false;

@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using JalvaRia.Common;
 using System.Threading;
-using JalvaRia.SyncDrive.Domain.DomainModel.SyncFeatureClasses;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 
 namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel {
@@ -120,7 +119,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel {
                 HandleWebErrorStatus(httpWebResponse.StatusCode, ex, msg, authHandler, null);
             } else {
                 Log.LogError("Connection to server could not be established");
-                throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_CONNECTION, "Connection to server could not be established", ex);
+                throw new DVConnectionException(DVConnectionException.ErrorCode.FailedToConnect, "Connection to server could not be established", ex);
             }
         }
 
@@ -166,25 +165,25 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel {
                     }
                 case HttpStatusCode.BadRequest: {
                         Log.LogError("Web exception: bad request");
-                        throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_BAD_REQUEST, "Web Exception: bad request");
+                        throw new DVConnectionException(DVConnectionException.ErrorCode.BadRequest, "Web Exception: bad request");
                     }
                 case HttpStatusCode.BadGateway: {
                         Log.LogError("Web exception: bad gateway");
-                        throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_BAD_GATEWAY, "Web Exception: bad gateway");
+                        throw new DVConnectionException(DVConnectionException.ErrorCode.BadGateway, "Web Exception: bad gateway");
                     }
                 case HttpStatusCode.ProxyAuthenticationRequired: {
                         Log.LogError("Web exception: proxy authentication required");
-                        throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_PROXY_AUTH_REQUIRED, "Web Exception: proxy authentication required");
+                        throw new DVConnectionException(DVConnectionException.ErrorCode.ProxyAuthRequired, "Web Exception: proxy authentication required");
                     }
                 case HttpStatusCode.PartialContent: {
                         // Assumes that a non-null errorList has at least one entry; an empty
                         // errors array would throw IndexOutOfRangeException here.
                         if (errorList != null && errorList.errors[0].code == 2022L) {
                             Log.LogError("Web exception: tariff selection");
-                            throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_TARIFF_SELECTION, "Web exception: tariff selection");
+                            throw new DVConnectionException(DVConnectionException.ErrorCode.TariffSelection, "Web exception: tariff selection");
                         }
                         Log.LogError("Web exception: partial content");
-                        throw new DVConnectionException(DVConnectionException.ErrorCode.DVCONN_ERR_CONNECTION, "Web exception: partial content");
+                        throw new DVConnectionException(DVConnectionException.ErrorCode.PartialContent, "Web exception: partial content");
                     }
                 default: {
                         // This dereferences ex. A code not listed above, passed with a null ex,

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using JalvaRia.Common;
-using JalvaRia.SyncDrive.Domain.DomainModel.Contact;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Web;

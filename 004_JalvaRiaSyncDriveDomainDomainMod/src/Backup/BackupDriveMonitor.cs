@@ -1,6 +1,5 @@
 using System.IO;
 using JalvaRia.SyncDrive.Domain.DataModel;
-using JalvaRia.SyncDrive.Domain.DomainModel.Remote;
 using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup

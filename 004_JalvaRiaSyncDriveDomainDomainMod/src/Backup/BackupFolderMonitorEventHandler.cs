@@ -157,7 +157,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 				// does not insert a duplicate.
 				folder.Operation = SyncDriveConstants.OPERATION_BACKUP_UPLOAD;
 				folder.Status = SyncDriveConstants.STATUS_BACKUP_WAITING;
-				result = this.Db.Update(folder, new string[] {	FolderEntity.FIELD_OPERATION, FolderEntity.FIELD_STATUS });
+				result = this.Db.Update(folder, new string[] {	DBConstants.TABLE_FOLDER_OPERATION, DBConstants.TABLE_FOLDER_STATUS });
 			}
 
 			if (result)
@@ -179,7 +179,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 			{
 				entity.Operation = SyncDriveConstants.OPERATION_BACKUP_UPLOAD;
 				entity.Status = SyncDriveConstants.STATUS_BACKUP_WAITING;
-				result = this.Db.Update(entity, new string[] {	FileEntity.FIELD_OPERATION, FileEntity.FIELD_STATUS });
+				result = this.Db.Update(entity, new string[] {	DBConstants.TABLE_FILE_OPERATION, DBConstants.TABLE_FILE_STATUS });
 			}
 
 			if (result)
@@ -271,7 +271,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 			// upload will use the new name.
 			if ((file.Status == SyncDriveConstants.STATUS_BACKUP_WAITING) && (file.Operation == SyncDriveConstants.OPERATION_BACKUP_UPLOAD))
 			{
-                updateFields = new string[] { FileEntity.FIELD_LOCAL };
+                updateFields = new string[] { DBConstants.TABLE_FILE_LOCAL };
 			}
 			else
 			{
@@ -281,7 +281,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
                 file.Operation = SyncDriveConstants.OPERATION_BACKUP_RENAMEONLY;
                 file.Status = SyncDriveConstants.STATUS_BACKUP_WAITING;
                 file.Local = currentName.Name;
-                updateFields = new string[] { FileEntity.FIELD_LOCAL, FileEntity.FIELD_OPERATION, FileEntity.FIELD_STATUS, FileEntity.FIELD_ADDITIONAL1 };
+                updateFields = new string[] { DBConstants.TABLE_FILE_LOCAL, DBConstants.TABLE_FILE_OPERATION, DBConstants.TABLE_FILE_STATUS, DBConstants.TABLE_FIELD_ADDITIONAL1 };
 			}
 
             if (this.Db.Update(file, updateFields))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
+using Infrastructure.RESTModel.DV;
 
 namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
 {

@@ -34,7 +34,7 @@ namespace SyncDrive
         /// <summary>
         /// Notifies the observer that the provider has experienced an error condition.
         /// </summary>
-        public void OnError()
+        public void OnError(Exception error)
         {
         }
 

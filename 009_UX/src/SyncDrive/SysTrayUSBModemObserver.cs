@@ -3,9 +3,8 @@ using System.Globalization;
 using System.Threading;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
-using JalvaRia.SyncDrive.Application.TaskModel.USBModemManager;
+using static JalvaRia.SyncDrive.Application.TaskModel.USBModemManager;
 using JalvaRia.SyncDrive.Domain.DomainModel;
-using JalvaRia.SyncDrive.Domain.DataModel.Network;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
@@ -29,7 +28,7 @@ namespace SyncDrive
         {
         }
 
-        public void OnError()
+        public void OnError(Exception error)
         {
         }
 
@@ -141,10 +140,10 @@ namespace SyncDrive
         {
             switch (theError.Code)
             {
-                case USBModemHandler.ErrorCode.NoModem:
+                case USBModemHandler.ErrorCode.NoDevice:
                     Log.LogInformation("No USB modem attached to the PC.");
                     break;
-                case USBModemHandler.ErrorCode.NoSim:
+                case USBModemHandler.ErrorCode.NoSimCard:
                     Log.LogInformation("No SIM card installed in the USB modem.");
                     break;
                 case USBModemHandler.ErrorCode.Disconnecting:

@@ -1,4 +1,4 @@
-using JalvaRia.Common.Log;
+using static JalvaRia.Common.Log;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using System.ServiceModel;
 using System.ServiceModel.Channels;

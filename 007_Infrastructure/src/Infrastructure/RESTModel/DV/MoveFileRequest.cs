@@ -2,7 +2,7 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
-using JalvaRia.Common.Log;
+using static JalvaRia.Common.Log;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using System.Xml.Serialization;
 

@@ -197,7 +197,7 @@ namespace Infrastructure.RESTModel.DV
                 catch (Exception ex)
                 {
                     Logging.LogError("VaultWCF", "Vault extension server is unreachable: " + ex.Message);
-                    throw new DVConnectionException(DVConnectionException.ErrorCode.Unreachable,
+                    throw new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable,
                         "Vault server is unreachable: " + ex.Message, ex);
                 }
             }

@@ -6,6 +6,15 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
 {
     public class DataModelUtilities
     {
+        // Row codes as the drive monitors read them (DBConstants values).
+        public const long DBOperationUpload = DBConstants.SQLDB_OPERATION_UPLOAD;
+        public const long DBOperationRename = DBConstants.SQLDB_OPERATION_RENAME_REMOTE;
+        public const long DBOriginISync = DBConstants.ORIGIN_SYNC;
+        public const long DBOriginCloudcells = DBConstants.ORIGIN_BACKUP;
+        // Rows that are not uploaded again when changed locally (e.g. the installed help files).
+        public const long DBOriginRemote = DBConstants.ORIGIN_SYNC_NO_UPLOAD;
+        public const long DBStatusStandBy = DBConstants.SQLDB_STATUS_PENDING;
+        public const long DBStatusReady = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
 
         /// <summary>
         /// Used to format a file size

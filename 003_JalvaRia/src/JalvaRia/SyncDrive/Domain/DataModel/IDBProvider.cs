@@ -56,7 +56,7 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         FolderEntity AddFolderForBackup(string path);
         FolderEntity AddFolderLocal(string path, long origin);
         void AddFolderForAwaitingProcessing(string path);
-        bool Update(FolderEntity folder, string[] fields);
+        bool Update(FolderEntity folder, params string[] fields);
         bool RemoveFolder(long rowId);
         FolderEntity GetFolderByRemotePath(string path, long origin);
         bool MarkFolderForDeleteFromRemotePath(string remotePath, long origin);
@@ -82,7 +82,7 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         void UpdateFolderRemotePathCascade(FolderEntity folder, string path);
         void UpdateFolderStatus(FolderEntity folder);
         FolderEntity AddFolderRemote(string remotePath, string localPath);
-        bool UpdateFromRename(FolderEntity folder, string[] fields);
+        bool UpdateFromRename(FolderEntity folder, params string[] fields);
         bool FolderContainsKey(FolderEntity folder, string key);
         void SetCurrentFolderStatus(FolderEntity folder);
         /// <summary>
@@ -112,7 +112,7 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         bool UpdateByRemote(FileEntity file, string[] fields);
         bool UpdateStatus(FileEntity file, long status);
         bool Update(FileEntity file, string[] fields, bool forceRemote);
-        bool Update(FileEntity file, string[] fields);
+        bool Update(FileEntity file, params string[] fields);
         FileEntity GetNextFile(long status, long operation);
         FileEntity GetFileRemote(string parent, string name, long origin);
         FileEntity GetMatchingRenamedFileLocal(string parent, string originalname, string hash, long origin);

@@ -129,7 +129,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     Log.LogError("Authentication server is unreachable: " + e.Message);
                     // Any setup failure, including a malformed URI, surfaces as a connection
                     // exception with the original as inner exception.
-                    throw new DVConnectionException(DVConnectionException.ErrorCode.Unknown, "Authentication server is unreachable: " + e.Message, e);
+                    throw new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Authentication server is unreachable: " + e.Message, e);
                 }
             }
         }

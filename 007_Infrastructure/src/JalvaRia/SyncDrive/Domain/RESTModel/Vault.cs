@@ -185,7 +185,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 catch (Exception eX)
                 {
                     Logging.LogError("VaultWCF", "Vault server is unreachable: " + eX.Message);
-                    DVConnectionException dvConnectionException = new DVConnectionException(DVConnectionException.ErrorCode.CONNECTION_TIMED_OUT, "Vault server is unreachable: " + eX.Message, eX);
+                    DVConnectionException dvConnectionException = new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Vault server is unreachable: " + eX.Message, eX);
                     throw dvConnectionException;
                 }
             }

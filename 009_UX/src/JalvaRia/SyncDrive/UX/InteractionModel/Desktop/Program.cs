@@ -10,8 +10,6 @@ using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.PersistenceModel;
-using JalvaRia.SyncDrive.Domain.DomainModel.SynchronisationModel;
 using Infrastructure.SubstrateModel;
 using System.Runtime.InteropServices;
 
@@ -554,7 +552,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 string err = null;
                 switch (ApplicationDirector.AppUpdateManager.Type)
                 {
-                    case UpdateType.eMandatory:
+                    case UpdateType.Mandatory:
                         {
                             err = LocalisedStringTable.MandatoryUpdateError;
                             DomainDirector.NetworkAccessManager.TogglePause();
@@ -565,7 +563,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             }
                         }
                         break;
-                    case UpdateType.eVoluntary:
+                    case UpdateType.Voluntary:
                         {
                             err = LocalisedStringTable.VoluntaryUpdateError;
                         }
@@ -671,7 +669,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
             switch (ApplicationDirector.AppUpdateManager.Type)
             {
-                case UpdateType.eVoluntary:
+                case UpdateType.Voluntary:
                     {
                         DismissDownloadProgressDialog();
 
@@ -685,7 +683,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                         ApplicationVisible(true);
                     }
                     break;
-                case UpdateType.eMandatory:
+                case UpdateType.Mandatory:
                     {
                         OnMandatoryUpdateInterrupted(LocalisedStringTable.WarningCancelledMandatoryUpdate);
                     }
@@ -720,7 +718,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
             else
             {
-                if (UpdateType.eMandatory == ApplicationDirector.AppUpdateManager.Type)
+                if (UpdateType.Mandatory == ApplicationDirector.AppUpdateManager.Type)
                 {
                     ExitASAP = true;
                 }

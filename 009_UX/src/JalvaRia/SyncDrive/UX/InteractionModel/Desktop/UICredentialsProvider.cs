@@ -3,7 +3,6 @@ using System.Threading;
 using System.Reflection;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
-using JalvaRia.SyncDrive.Common.Framework.Utility;
 using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop

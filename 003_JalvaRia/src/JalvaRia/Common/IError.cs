@@ -1,0 +1,9 @@
+namespace JalvaRia.Common
+{
+    /// <summary>
+    /// An error row of the sync database.
+    /// </summary>
+    public interface IError
+    {
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+
+namespace JalvaRia.Common
+{
+    /// <summary>
+    /// The Explorer pipe as a byte-mode named pipe (Mono has no message mode): a message is taken
+    /// as complete when a read returns less than it asked for.
+    /// </summary>
+    public class OSPipeFactory : IPipeFactory
+    {
+        public const string PipeName = "Jalvaria.SyncDrive.ExplorerPipe";
+
+        public Stream Create()
+        {
+            return new MessagePipeStream(new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte));
+        }
+
+        public void WaitForConnection(Stream s)
+        {
+            ((MessagePipeStream)s).Pipe.WaitForConnection();
+        }
+
+        public bool IsMessageComplete(Stream s)
+        {
+            return ((MessagePipeStream)s).LastReadShort;
+        }
+
+        private class MessagePipeStream : Stream
+        {
+            public MessagePipeStream(NamedPipeServerStream pipe)
+            {
+                Pipe = pipe;
+            }
+
+            public NamedPipeServerStream Pipe { get; private set; }
+            public bool LastReadShort { get; private set; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                int read = Pipe.Read(buffer, offset, count);
+                LastReadShort = read < count;
+                return read;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Pipe.Write(buffer, offset, count);
+                Pipe.Flush();
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { Pipe.Flush(); }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    Pipe.Dispose();
+                base.Dispose(disposing);
+            }
+        }
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using System.Net.NetworkInformation;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Domain.DomainModel.Backup;
+
+namespace JalvaRia.SyncDrive.Domain.DomainModel
+{
+    /// <summary>
+    /// Whether the program may talk to the servers: the machine's network, comms switched off
+    /// (signed out, USB modem) and the user's pause. Changes of the network or of comms go out on
+    /// the event stream as CommsChangedFeatureEvent.
+    /// </summary>
+    public class NetworkAccessManager : IFeatureManager, IBackupAllowed, IDisposable
+    {
+        private readonly ILogging _logging;
+        private IObserver<IFeatureEvent> _observer;
+        private bool _commsEnabled = true;
+        private bool _paused;
+        private bool _lastConnected;
+
+        public NetworkAccessManager(ILogging logging)
+        {
+            _logging = logging;
+        }
+
+        public string Title
+        {
+            get { return "NetworkAccessManager"; }
+        }
+
+        public void Initialize(IObservable<IFeatureEvent> observable, IObserver<IFeatureEvent> observer)
+        {
+            _observer = observer;
+            _lastConnected = IsConnected;
+            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+        }
+
+        public void Dispose()
+        {
+            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+        }
+
+        /// <summary>
+        /// True when a network interface other than loopback or a tunnel is up.
+        /// </summary>
+        public bool IsConnected
+        {
+            get
+            {
+                return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+                    && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                    && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
+            }
+        }
+
+        public bool StartedOffline { get; set; }
+        public bool IsInitialized { get; set; }
+        public bool DVSessionActive { get; set; }
+
+        /// <summary>
+        /// Set by the USB modem manager while traffic goes through the modem.
+        /// </summary>
+        public bool UsingModem { get; set; }
+
+        public bool IsCommsEnabled
+        {
+            get { return _commsEnabled; }
+        }
+
+        public bool IsNotPaused
+        {
+            get { return !_paused; }
+        }
+
+        public bool AllowNetworkAccess
+        {
+            get { return _commsEnabled && IsConnected; }
+        }
+
+        /// <summary>
+        /// Backups are sent while comms are on and syncing is not paused.
+        /// </summary>
+        public bool Allowed
+        {
+            get { return _commsEnabled && !_paused; }
+        }
+
+        public void EnableComms()
+        {
+            SetCommsEnabled(true);
+        }
+
+        public void DisableComms()
+        {
+            SetCommsEnabled(false);
+        }
+
+        public void ToggleCommsEnabled()
+        {
+            SetCommsEnabled(!_commsEnabled);
+        }
+
+        public void TogglePause()
+        {
+            _paused = !_paused;
+            _logging.LogInformation("NetworkAccessManager", _paused ? "Syncing paused" : "Syncing resumed");
+            RefreshRootStatus();
+        }
+
+        private void SetCommsEnabled(bool enabled)
+        {
+            _commsEnabled = enabled;
+            _logging.LogInformation("NetworkAccessManager", "Comms " + (enabled ? "enabled" : "disabled"));
+            RefreshRootStatus();
+            Publish(enabled && IsConnected);
+        }
+
+        private void OnNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
+        {
+            bool connected = IsConnected;
+            if (connected != _lastConnected)
+            {
+                _logging.LogInformation("NetworkAccessManager", "Network " + (connected ? "available" : "lost"));
+                Publish(connected && _commsEnabled);
+            }
+        }
+
+        private void Publish(bool connected)
+        {
+            _lastConnected = IsConnected;
+            if (_observer != null)
+                _observer.OnNext(new CommsChangedFeatureEvent(this, connected));
+        }
+
+        private void RefreshRootStatus()
+        {
+            if (DomainDirector.ProviderManager.DB != null)
+                DomainDirector.MappedDriveManager._db_OnRootStatus(DomainDirector.ProviderManager.DB.GetPrevailingFileStatus());
+        }
+
+        public class CommsChangedFeatureEvent : FeatureEventBase
+        {
+            public CommsChangedFeatureEvent(IFeatureManager manager, bool connected)
+                : base(manager)
+            {
+                Connected = connected;
+                Summary = "Comms changed";
+                Detail = connected ? "connected" : "disconnected";
+            }
+
+            public bool Connected { get; private set; }
+        }
+    }
+}
