@@ -245,15 +245,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                 try
                 {
-                    // An existing root means the letter is in use. Only DirectoryNotFoundException
-                    // leads to a mapping attempt; other IO errors skip the letter.
-                    FileAttributes fa = System.IO.File.GetAttributes(userDriveLetter + @":\");
+                    // An existing root means the letter is in use. Only a missing root (reported as
+                    // FileNotFoundException under Mono) leads to a mapping attempt; other IO errors
+                    // skip the letter.
+                    FileAttributes fa = System.IO.File.GetAttributes(userDriveLetter + ":" + Path.DirectorySeparatorChar);
                     if ((fa & FileAttributes.Directory) == FileAttributes.Directory)
                     {
                         Log.LogInformation("Drive '" + userDriveLetter + @":\' exists - ignore");
                     }
                 }
-                catch (DirectoryNotFoundException) // Move On
+                catch (IOException e) when (e is DirectoryNotFoundException || e is FileNotFoundException) // Move On
                 {
                     // Directory Not Exists
                     // Check if subst drive exists and is changed

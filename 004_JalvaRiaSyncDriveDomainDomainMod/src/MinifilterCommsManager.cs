@@ -105,7 +105,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (reached != _localLimitReached)
             {
                 _localLimitReached = reached;
-                Logging.LogInformation(Title, "Local storage " + (reached ? "limit reached: " : "available: ") + localUsage + " of " + usage.allowed + " bytes");
+                Log.LogInformation("Local storage " + (reached ? "limit reached: " : "available: ") + localUsage + " of " + usage.allowed + " bytes");
                 LocalStorageHandler handler = reached ? OnLocalStorageLimitReached : OnLocalStorageNowAvailable;
                 if (handler != null)
                     handler(usage, localUsage);
@@ -125,7 +125,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             int result = FilterDetach(FilterName, driveLetter + ":", null);
             if (result != 0)
-                Logging.LogError(Title, "Detaching from " + driveLetter + ": failed, 0x" + result.ToString("x8"));
+                Log.LogError("Detaching from " + driveLetter + ": failed, 0x" + result.ToString("x8"));
         }
 
         private uint SendUsage(out string errorstring)
@@ -141,7 +141,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             errorstring = result == 0 ? "" : "Minifilter error 0x" + result.ToString("x8");
             if (result != 0)
-                Logging.LogError(Title, errorstring);
+                Log.LogError(errorstring);
             return (uint)result;
         }
     }

@@ -13,7 +13,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
     /// </summary>
     public class NetworkAccessManager : IFeatureManager, IBackupAllowed, IDisposable
     {
-        private readonly ILogging _logging;
         private IObserver<IFeatureEvent> _observer;
         private bool _commsEnabled = true;
         private bool _paused;
@@ -21,7 +20,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public NetworkAccessManager(ILogging logging)
         {
-            _logging = logging;
         }
 
         public string Title
@@ -104,14 +102,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public void TogglePause()
         {
             _paused = !_paused;
-            _logging.LogInformation("NetworkAccessManager", _paused ? "Syncing paused" : "Syncing resumed");
+            Log.LogInformation(_paused ? "Syncing paused" : "Syncing resumed");
             RefreshRootStatus();
         }
 
         private void SetCommsEnabled(bool enabled)
         {
             _commsEnabled = enabled;
-            _logging.LogInformation("NetworkAccessManager", "Comms " + (enabled ? "enabled" : "disabled"));
+            Log.LogInformation("Comms " + (enabled ? "enabled" : "disabled"));
             RefreshRootStatus();
             Publish(enabled && IsConnected);
         }
@@ -121,7 +119,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             bool connected = IsConnected;
             if (connected != _lastConnected)
             {
-                _logging.LogInformation("NetworkAccessManager", "Network " + (connected ? "available" : "lost"));
+                Log.LogInformation("Network " + (connected ? "available" : "lost"));
                 Publish(connected && _commsEnabled);
             }
         }

@@ -12,11 +12,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
     /// </summary>
     public class ProviderManager : IFeatureManager, IDisposable
     {
-        private readonly ILogging _logging;
-
         public ProviderManager(ILogging logging)
         {
-            _logging = logging;
         }
 
         public string Title
@@ -57,7 +54,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             Queue = queue;
             DB = db;
             IsInitialized = DB.Create();
-            _logging.LogInformation("ProviderManager", "Database " + DBName + (IsInitialized ? " opened" : " could not be opened"));
+            Log.LogInformation("Database " + DBName + (IsInitialized ? " opened" : " could not be opened"));
         }
 
         /// <summary>
@@ -65,7 +62,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         /// </summary>
         public void RecreateDB()
         {
-            _logging.LogInformation("ProviderManager", "Recreating the database " + DBName);
+            Log.LogInformation("Recreating the database " + DBName);
             DB.Dispose();
             File.Delete(DBName);
             IsInitialized = DB.Create();

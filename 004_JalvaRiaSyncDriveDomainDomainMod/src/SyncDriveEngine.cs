@@ -70,6 +70,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void Activate(int[] idleTimeBackoff, int processingRetryPeriodSeconds, IDBProvider db, IVaultProvider vault, IRegistryProvider registry, UserAuth auth, long mediaUploadLimit)
         {
+            _logging = Log.Logging;
             _idleTimeBackoff = idleTimeBackoff;
             _retryPeriodSeconds = processingRetryPeriodSeconds;
             _db = db;

@@ -68,9 +68,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         public bool Load()
         {
             string location = ((testlocation) == null ? Assembly.GetEntryAssembly().Location : testlocation);
-            int n = location.LastIndexOf('\\');
+            int n = location.LastIndexOf(Path.DirectorySeparatorChar);
             _appLocation = location.Substring(0, n);
-            string configSideloadFile = _appLocation + @"\config.sideload";
+            string configSideloadFile = _appLocation + Path.DirectorySeparatorChar + "config.sideload";
 
             
             if (File.Exists(configSideloadFile))
@@ -126,7 +126,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         {
             XDocument doc = null;
 
-            Uri serverFUri = new Uri(_appLocation + @"\" + path);
+            Uri serverFUri = new Uri(_appLocation + Path.DirectorySeparatorChar + path);
             WebClient webClient = new WebClient();
 
             try

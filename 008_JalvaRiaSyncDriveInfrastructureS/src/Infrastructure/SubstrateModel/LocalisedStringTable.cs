@@ -68,6 +68,12 @@ namespace Infrastructure.SubstrateModel
             {
                 _StringTable.CurrentLanguage = lang;
             }
+
+            // With no language chosen yet (a new install), the first OPCO's language is used.
+            if (_StringTable.ActualLanguage == null && _StringTable.OPCos.Count > 0)
+            {
+                _StringTable.CurrentLanguage = _StringTable.OPCos[0].Languages[0];
+            }
         }
 
         /// <summary>
