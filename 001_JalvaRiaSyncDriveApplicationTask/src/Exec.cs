@@ -586,7 +586,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             DomainDirector.BackupManager.OnWatcherRemoved += new BackupManager.WatcherRemoved(BackupManager_OnWatcherRemoved);
 
             //Kick thigns off
-            if (!DomainDirector.NetworkAccessManager.IsInitialized)
+            if (!DomainDirector.ProviderManager.IsInitialized)
             {
                 Log.LogError("Error opening persistence database");
                 Log.LogFatal("Application terminated abnormally");

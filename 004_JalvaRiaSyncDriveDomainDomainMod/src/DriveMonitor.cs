@@ -589,7 +589,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 String remotePath = folder.RemotePath.Replace(oldParentPath, newParentPath);
                 // Builds a local path on the mapped drive from the remote path: "/a/b" becomes
                 // "X:\a\b" for drive letter X.
-                String allocatedPath = DomainDirector.MappedDriveManager.DriveLetter + ":" + remotePath.Replace("/", @"\");
+                String allocatedPath = DomainDirector.MappedDriveManager.DriveLetter + ":" + remotePath.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
                 _db.ChangeLocalAndRemoteFolder(folder, allocatedPath, _folder.DBOrigin);
                 folder = _db.GetFolderByLocalPath(allocatedPath, _folder.DBOrigin);

@@ -43,7 +43,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             _logging.LogDebug0("Help", "Calling InstallFile for " + file.FullName);
             // E.g. drive 'S' and "Guide.pdf" give "S:\Guide.pdf".
-            string remote = _syncDriveLetter + ":" + @"\" + file.Name;
+            string remote = _syncDriveLetter + ":" + Path.DirectorySeparatorChar + file.Name;
             // Only files without a database entry are installed; an existing entry means skip,
             // even if the file was deleted from the drive.
             if (_db.GetFileLocal(remote, 1) == null)

@@ -356,7 +356,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             get {
                 if (DomainDirector.ProviderManager.DB != null)
                 {
-                    return  (DomainDirector.ProviderManager.DB.GetRootStatus(DomainDirector.MappedDriveManager.DriveLetter + @":\"));
+                    return  (DomainDirector.ProviderManager.DB.GetRootStatus(DomainDirector.MappedDriveManager.DriveLetter + ":" + Path.DirectorySeparatorChar));
                 }
                 return ((long)DriveStatus.Unknown);
             }

@@ -32,7 +32,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 try
                 {
-                    FileInfo infoLocal = new FileInfo(file.Parent.LocalPath +@"\"+file.Local);
+                    FileInfo infoLocal = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
                     file.Parent.Status = 3;
                     Upload(file, ref infoLocal);
                     file.Status = 3;

@@ -180,12 +180,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     }
                     var metadata = this._vault.GetFileMetadata(_auth.lcid, _workingRepository.name, file.Parent.RemotePath,
                         file.Remote, false);
-                    string filename = file.Parent.LocalPath;
-                    if (!filename.EndsWith(@"\"))
-                    {
-                        filename += @"\";
-                    }
-                    filename += file.Local;
+                    string filename = Path.Combine(file.Parent.LocalPath, file.Local);
                     // Uploads only when the server checksum differs from the local file's
                     // checksum.
                     return metadata.checksum != Utilities.CalculateChecksum(filename);
@@ -330,7 +325,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             try
             {
-                string filepathLocal = file.Parent.LocalPath + (file.Parent.LocalPath.EndsWith(@"\") ? "" : @"\") + file.Local;
+                string filepathLocal = Path.Combine(file.Parent.LocalPath, file.Local);
                 // Status 2 marks the file as uploading before any network work starts.
                 _db.UpdateStatus(file, 2);
                 UpdateFileExplorer(filepathLocal);

@@ -240,7 +240,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             try
             {
-                var filePath = file.Parent.LocalPath + (file.Parent.LocalPath.EndsWith("\\") ? "" : "\\") + file.Local;
+                var filePath = Path.Combine(file.Parent.LocalPath, file.Local);
                 Db.UpdateStatus(file, 2);
                 UpdateFileExplorer(filePath);
 
@@ -356,10 +356,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     if (Db.GetPendingUploadByParent(file.RowId) != null)
                         return false;
                     var vFile = Vault.GetFileMetadata(Auth.lcid, Repository, file.Parent.RemotePath, file.Remote, false);
-                    var path = file.Parent.LocalPath;
-                    if (!path.EndsWith("\\"))
-                        path += "\\";
-                    path += file.Local;
+                    var path = Path.Combine(file.Parent.LocalPath, file.Local);
                     var checksum = Utilities.CalculateChecksum(path);
                     return vFile.checksum != checksum;
                 }
@@ -413,7 +410,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     file.Status = 2;
                     Db.Update(file, "status");
-                    UpdateFileExplorer(file.Parent.LocalPath + "\\" + file.Local);
+                    UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                     Log.LogInformation("Renaming " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote);
 
                     var remoteFile = Vault.RenameFile(Auth.lcid, Repository, file.Parent.RemotePath, file.Additional1, file.Remote);
@@ -426,10 +423,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogError("Failed to rename " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote, exception);
                     file.Status = -1;
                     Db.Update(file, "status");
-                    UpdateFileExplorer(file.Parent.LocalPath + "\\" + file.Local);
+                    UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                 }
                 Db.Update(file, "status", "remoteupdate");
-                var filePath = file.Parent.LocalPath + "\\" + file.Local;
+                var filePath = Path.Combine(file.Parent.LocalPath, file.Local);
                 Log.LogDebug0("Rename(DBFile): About to call UpdateFileExplorer(" + filePath + ")");
                 UpdateFileExplorer(filePath);
             }

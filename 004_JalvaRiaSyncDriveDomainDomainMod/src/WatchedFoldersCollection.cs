@@ -115,7 +115,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public void AddRepositories(RepositoryCollection repos, string defaultRepo)
         {
             //retrieve a list of repositories from the produce and locate the vault repo
-            if (repos != null)
+            if (repos != null && repos.repositories != null)
             {
                 foreach (var repo in repos.repositories)
                 {
@@ -171,7 +171,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     // if the DB origin is Sync then the physical folder yet
                     if (folder.DBOrigin == (long)Origin.Sync)
                     {
-                        folder.Path = DomainDirector.MappedDriveManager.DriveLetter + @":\";
+                        folder.Path = DataModelUtilities.NormalizeLocalPath(DomainDirector.MappedDriveManager.DriveLetter + ":" + Path.DirectorySeparatorChar);
                     }
                     //if except sync then use condition folder.DBOrigin == (long)Origin.Backup 
                     //else start the folder
@@ -328,6 +328,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private void ConsumeWatcher(WatcherEntity watcher, bool start)
         {
+            // A watcher that already has its folder (added by a todo before) is not added again.
+            if (FindWatchedFolder(watcher.Path) != null)
+                return;
+
             //Confirm that  watcher not marked for remove exists
             if (!Directory.Exists(watcher.Path))
             {
@@ -415,10 +419,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             lock (_folderListLockObj)
             {
-                _folderList.Add(new WatchedFolder(DomainDirector.MappedDriveManager.DriveFolderUnderAppData, (uint)Origin.Sync, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Queue));
+                // Backup folders may already be in the list, so the sync folder is put first.
+                _folderList.Insert(SYNC_FOLDER, new WatchedFolder(DomainDirector.MappedDriveManager.DriveFolderUnderAppData, (uint)Origin.Sync, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Queue));
                 // The folder is built on the appdata directory, but it is addressed through the
-                // drive letter; this assumes the list was empty so the new item is index 0.
-                _folderList[SYNC_FOLDER].Path = DomainDirector.MappedDriveManager.DriveLetter + @":\";
+                // drive letter.
+                _folderList[SYNC_FOLDER].Path = DataModelUtilities.NormalizeLocalPath(DomainDirector.MappedDriveManager.DriveLetter + ":" + Path.DirectorySeparatorChar);
             }
         }
 

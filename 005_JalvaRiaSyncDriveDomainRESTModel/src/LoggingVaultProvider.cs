@@ -686,7 +686,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
       RepositoryCollection result = UnderlyingVaultProvider.GetRepositories(userUid);
 
       string s;
-      if (0 == result.repositories.Length)
+      if (null == result.repositories || 0 == result.repositories.Length)
         s = "result.repositories.length=0";
       else if (1 == result.repositories.Length)
         s = "1 respository found; repositories[0].name = " + (String.IsNullOrEmpty(result.repositories[0].name) ? "<null>" : result.repositories[0].name);

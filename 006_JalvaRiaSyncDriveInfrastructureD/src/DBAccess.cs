@@ -2840,7 +2840,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     while (runner != null)
                     {
                         runnerFolders.Insert(0, runner);
-                        runner = runner.Parent;
+                        runner = DataModelUtilities.IsDriveRoot(runner.FullName) ? null : runner.Parent;
                     }
 
                     long parent = 0;
@@ -2850,13 +2850,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         if (folder == null)
                         {
                             folder = new DBFolder();
-                            folder.LocalPath = fi.FullName;
+                            folder.LocalPath = DataModelUtilities.NormalizeLocalPath(fi.FullName);
                             folder.Origin = origin;
 
                             folder.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(folder.LocalPath, origin != (long)FolderOrigin.Local);
-                            // A three-character local path such as C:\ is a drive root and is
-                            // stored as synced. Deeper folders are queued for upload.
-                            if (folder.LocalPath.Length == 3)
+                            // A drive root such as C:\ is stored as synced. Deeper folders are
+                            // queued for upload.
+                            if (DataModelUtilities.IsDriveRoot(folder.LocalPath))
                                 folder.Status = (long)Folder.StatusCode.Synced;
                             else
                             {
@@ -2961,7 +2961,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
 
             SQLiteCommand command = newSQLiteCommand(sb.ToString());
-            command.Parameters.AddWithValue("@path", path);
+            command.Parameters.AddWithValue("@path", field == "localpath" ? DataModelUtilities.NormalizeLocalPath(path) : path);
             command.Prepare();
 
             SQLiteDataReader reader = command.ExecuteReader();
@@ -4031,7 +4031,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             sb.Append(origin);
 
             SQLiteCommand command = newSQLiteCommand(sb.ToString());
-            command.Parameters.AddWithValue("@pattern", localParentPath + "\\%");
+            command.Parameters.AddWithValue("@pattern", Path.Combine(localParentPath, "%"));
             command.Prepare();
 
             SQLiteDataReader reader = command.ExecuteReader();
@@ -4391,7 +4391,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 FolderEntity parent = GetFolderByRow((file.Parent as DBFolder).RowId);
                 if (parent != null)
                 {
-                    result = parent.LocalPath + '\\' + file.Local;
+                    result = Path.Combine(parent.LocalPath, file.Local);
                     if (!string.IsNullOrEmpty(result))
                     {
                         if (System.IO.File.Exists(result))

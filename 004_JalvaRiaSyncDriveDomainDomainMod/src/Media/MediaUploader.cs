@@ -26,7 +26,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
             if (track.File == null)
             {
                 // A track without file info gets one built from its parent folder and file name.
-                track.File = new FileInfo(track.ParentFile.Parent.LocalPath + @"\" + track.ParentFile.Local);
+                track.File = new FileInfo(Path.Combine(track.ParentFile.Parent.LocalPath, track.ParentFile.Local));
             }
             FileInfo infoLocal = track.File;
             Upload(track.ParentFile, ref infoLocal);

@@ -85,7 +85,7 @@ namespace UX.InteractionModel.Desktop
 			bool needToAdd = item == null;
 			if (needToAdd)
 			{
-				FileInfo _file = new FileInfo(file.Parent.LocalPath + "\\" + file.Local);
+				FileInfo _file = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
 				item = new StatusWindow.StatusItem();
 				item.Path = _file.FullName;
 				item.Dock = DockStyle.Top;

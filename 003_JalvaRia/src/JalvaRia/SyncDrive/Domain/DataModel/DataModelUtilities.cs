@@ -66,25 +66,42 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         /// </summary>
         public static string GenerateRemotePathOptionallyWithRoot(string localPath, bool withRoot)
         {
-
-            // At least three characters are needed, as in "C:\"; shorter input throws.
-            if (localPath.Length < 3) throw new ArgumentException("localPath");
+            if (localPath.Length == 0) throw new ArgumentException("localPath");
             System.Text.StringBuilder remotePath = new System.Text.StringBuilder();
-            remotePath.Append('/');
-            // The first character is taken as the drive letter even when the path has no colon.
-            remotePath.Append(localPath[0]);            
 
             string rest = localPath;
             // Example: "C:\folder\file.txt" gives rest "/folder/file.txt" and, with the root,
-            // "/C/folder/file.txt".
+            // "/C/folder/file.txt". The drive letter is the character before the colon (the drive
+            // link "<dir>/V:" under Mono); a path without a drive has no root part.
             int colon=localPath.IndexOf(':');
             if (colon > 0) {
+                remotePath.Append('/');
+                remotePath.Append(localPath[colon - 1]);
                 rest = localPath.Substring(colon+1);
             }
-            rest = rest.Replace(@"\", @"/");
+            rest = rest.Replace(System.IO.Path.DirectorySeparatorChar, '/');
+            if (rest.Length == 0) rest = "/";
 
             return withRoot ? remotePath.ToString() + rest : rest;
 
+        }
+
+        /// <summary>
+        /// The full form of a local path as the folder rows hold it: no trailing separator, except
+        /// on a drive root ("C:\", or "&lt;dir&gt;/V:/" for the drive link under Mono).
+        /// </summary>
+        public static string NormalizeLocalPath(string path)
+        {
+            string full = System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+            return (full.Length == 0 || full.EndsWith(":")) ? full + System.IO.Path.DirectorySeparatorChar : full;
+        }
+
+        /// <summary>
+        /// True for the root of a drive (see NormalizeLocalPath).
+        /// </summary>
+        public static bool IsDriveRoot(string path)
+        {
+            return NormalizeLocalPath(path).EndsWith(":" + System.IO.Path.DirectorySeparatorChar);
         }
 
         /// <summary>
