@@ -93,8 +93,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             DirectoryInfo info = new DirectoryInfo(path);
             // The parent is watched instead of the path itself, so that deleting or renaming the
-            // root folder is still reported.
-            if (info.Root.FullName != path)
+            // root folder is still reported; a drive root is watched itself.
+            if (info.Root.FullName != path && !DataModelUtilities.IsDriveRoot(path))
             {
                 // For example, Path "D:\Docs\Sync" is watched through "D:\Docs", and
                 // IsChangeForThisFolder filters out sibling folders.

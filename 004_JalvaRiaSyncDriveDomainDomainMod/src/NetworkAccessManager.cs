@@ -104,6 +104,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             _paused = !_paused;
             Log.LogInformation(_paused ? "Syncing paused" : "Syncing resumed");
             RefreshRootStatus();
+            if (!_paused)
+                DomainDirector.SyncDriveEngine.StartProcessing();
         }
 
         private void SetCommsEnabled(bool enabled)
@@ -111,6 +113,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             _commsEnabled = enabled;
             Log.LogInformation("Comms " + (enabled ? "enabled" : "disabled"));
             RefreshRootStatus();
+            if (enabled)
+                DomainDirector.SyncDriveEngine.StartProcessing();
             Publish(enabled && IsConnected);
         }
 

@@ -413,11 +413,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
 
 
-                // Runs on every path that reaches here, so a file just set to status 5 by the Job
-                // branch is set to 3 here.
-                file.Status = 3;
-                file.Error = 0;
-                _db.Update(file, new[] {"status", "error"});
+                // A file the Job branch left pending assembly (5) stays so until its job is done.
+                if (file.Status != 5)
+                {
+                    file.Status = 3;
+                    file.Error = 0;
+                    _db.Update(file, new[] {"status", "error"});
+                }
                 if (filepathLocal != null)
                 {
                     UpdateFileExplorer(filepathLocal);

@@ -313,7 +313,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 // Only the rows are created here, not the directories on disk.
                 GenerateRemoteFolders(f.parentPath, false);
 
-                file = _db.AddFileRemote(f, (long)enums.SyncOperation.Download, (long)enums.SyncStatus.Pending);
+                file = _db.AddFileRemote(f, (long)enums.SyncOperation.Download, 1);
                 if (file != null)
                 {
                     file.Hash = f.checksum;

@@ -418,8 +418,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             }
             finally
             {
-                // The finally block disposes trans, but the field itself is left non-null.
                 trans.Dispose();
+                trans = null;
                 if (command != null)
                 {
                     command.Dispose();
@@ -548,6 +548,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
 
                 trans.Dispose();
+                trans = null;
                 if (command != null)
                 {
                     command.Dispose();
@@ -4216,13 +4217,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             reader = command.ExecuteReader();
             bool folderPending = false;
-            if (reader.HasRows)
+            if (reader.HasRows && reader.Read())
             {
                 folderPending = true;
                 if (folderPending)
                 {
-                    // The reader is never advanced, so at most one folder is read and no row is
-                    // loaded yet.
+                    // Only the first pending folder is read.
                     DBFolder folder = new DBFolder(reader);
                     folders.Add(folder.LocalPath);
                 }
@@ -4249,9 +4249,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             command.Prepare();
 
             SQLiteDataReader reader = command.ExecuteReader();
-            if (reader.HasRows)
+            if (reader.HasRows && reader.Read())
             {
-                // No Read call comes before building the entity, unlike the other lookups.
                 result = new DBFile(reader);
                 result.Parent = GetFolderByRow(result.ToLong("parent"));
             }
@@ -4288,7 +4287,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             command.Prepare();
 
             SQLiteDataReader reader = command.ExecuteReader();
-            if (reader.HasRows)
+            if (reader.HasRows && reader.Read())
             {
                 result = new SqlitePendingUpload(reader);
                 reader.Close();

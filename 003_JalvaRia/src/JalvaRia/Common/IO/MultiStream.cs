@@ -5,7 +5,8 @@ namespace JalvaRia.Common.IO
 {
     /// <summary>
     /// Read-only stream that reads its parts one after the other (null parts are skipped) and
-    /// reports the progress of the reads through OnEmitRead, once per chunk.
+    /// reports the progress of the reads through OnEmitRead, once per chunk. It seeks when its
+    /// parts do, so that a request can be sent again from the start.
     /// </summary>
     public class MultiStream : Stream
     {
@@ -60,14 +61,31 @@ namespace JalvaRia.Common.IO
         public override long Position
         {
             get { return _position; }
-            set { throw new NotSupportedException(); }
+            set { Seek(value, SeekOrigin.Begin); }
         }
 
         public override bool CanRead { get { return true; } }
-        public override bool CanSeek { get { return false; } }
+        public override bool CanSeek { get { return Array.TrueForAll(_parts, p => p.CanSeek); } }
         public override bool CanWrite { get { return false; } }
         public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            long target = origin == SeekOrigin.Begin ? offset : origin == SeekOrigin.Current ? _position + offset : Length + offset;
+            long start = 0;
+            _current = _parts.Length;
+            for (int i = 0; i < _parts.Length; i++)
+            {
+                long inPart = Math.Min(Math.Max(target - start, 0), _parts[i].Length);
+                _parts[i].Position = inPart;
+                if (_current == _parts.Length && inPart < _parts[i].Length)
+                    _current = i;
+                start += _parts[i].Length;
+            }
+            _position = target;
+            _lastEmitted = target;
+            return target;
+        }
         public override void SetLength(long value) { throw new NotSupportedException(); }
         public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
 

@@ -1087,11 +1087,11 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 String mydirname = remoteFilename;
                 String multipartBoundary;
 
-                // The local path is joined with a backslash, so the file name must be given
+                // The local path is joined with a separator, so the file name must be given
                 // without a leading separator.
-                if (!localFilePath.EndsWith("\\"))
+                if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localFilePath += "\\";
+                    localFilePath += Path.DirectorySeparatorChar;
                 }
 
                 // A fresh GUID is used as the boundary so that it is very unlikely to occur inside
@@ -1409,9 +1409,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             {
                 String mydirname = remoteFilename;
 
-                if (!localFilePath.EndsWith("\\"))
+                if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localFilePath += "\\";
+                    localFilePath += Path.DirectorySeparatorChar;
                 }
 
                 FileInfo f = new FileInfo(localFilePath + mydirname);
