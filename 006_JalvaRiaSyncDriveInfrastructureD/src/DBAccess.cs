@@ -1844,86 +1844,90 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public FileEntity AddFile(string path, long length, long operation, long status, bool local,
             long fileOrigin, long folderOrigin, string additional1)
         {
-            FileEntity file = null;
-            string parentPath = string.Empty;
-            string name;
-            if (local)
+            // Finding and inserting are one step, so two threads cannot add the same row.
+            lock (DBQueueProvider._bufferLock)
             {
-                FileInfo fi = new FileInfo(path);
-                if (fi.Directory != null)
-                    parentPath = fi.Directory.FullName;
-                name = fi.Name;
-            }
-            else
-            {
-                // Remote paths split at the last '/'. A file directly under the root (offset 0)
-                // keeps "/" as its parent.
-                int offset = path.LastIndexOf('/');
-                name = path.Substring(offset + 1);
-                parentPath = path.Substring(0, (offset == 0) ? 1 : offset);
-            }
-            FolderEntity parent = local ? GetFolderByLocalPath(parentPath, folderOrigin)
-                : GetFolderByRemotePath(parentPath, folderOrigin);
-            if (parent == null)
-            {
-                parent = local ? AddFolderLocal(parentPath, folderOrigin)
-                    : AddFolderRemote(parentPath);
-            }
-
-            if (parent != null)
-            {
-                file = local ? GetFileLocal((parent as DBFolder).RowId, name)
-                    : GetFileRemote((parent as DBFolder).RowId, name);
-
-                if (file != null)
+                FileEntity file = null;
+                string parentPath = string.Empty;
+                string name;
+                if (local)
                 {
-                    file.Parent = parent;
+                    FileInfo fi = new FileInfo(path);
+                    if (fi.Directory != null)
+                        parentPath = fi.Directory.FullName;
+                    name = fi.Name;
                 }
                 else
                 {
-                    DBFile f = new DBFile();
-                    f.Add("parent", (parent as DBFolder).RowId);
+                    // Remote paths split at the last '/'. A file directly under the root (offset 0)
+                    // keeps "/" as its parent.
+                    int offset = path.LastIndexOf('/');
+                    name = path.Substring(offset + 1);
+                    parentPath = path.Substring(0, (offset == 0) ? 1 : offset);
+                }
+                FolderEntity parent = local ? GetFolderByLocalPath(parentPath, folderOrigin)
+                    : GetFolderByRemotePath(parentPath, folderOrigin);
+                if (parent == null)
+                {
+                    parent = local ? AddFolderLocal(parentPath, folderOrigin)
+                        : AddFolderRemote(parentPath);
+                }
 
-                    f.Operation = operation;
-                    f.Status = status;
-                    f.Additional1 = additional1;
-                    f.Origin = fileOrigin;
-                    f.Add(local ? "local" : "remote", name);
-                    f.Length = length;
+                if (parent != null)
+                {
+                    file = local ? GetFileLocal((parent as DBFolder).RowId, name)
+                        : GetFileRemote((parent as DBFolder).RowId, name);
 
-                    // A row with the same remote name already in this parent suppresses the
-                    // insert. The unsaved entity is used and then replaced by the reload below.
-                    if (null == GetFileRemote(((parent as DBFolder).RowId), name))
+                    if (file != null)
                     {
-                        if (ExecuteCommand(f.SqlInsert) > 0)
+                        file.Parent = parent;
+                    }
+                    else
+                    {
+                        DBFile f = new DBFile();
+                        f.Add("parent", (parent as DBFolder).RowId);
+
+                        f.Operation = operation;
+                        f.Status = status;
+                        f.Additional1 = additional1;
+                        f.Origin = fileOrigin;
+                        f.Add(local ? "local" : "remote", name);
+                        f.Length = length;
+
+                        // A row with the same remote name already in this parent suppresses the
+                        // insert. The unsaved entity is used and then replaced by the reload below.
+                        if (null == GetFileRemote(((parent as DBFolder).RowId), name))
+                        {
+                            if (ExecuteCommand(f.SqlInsert) > 0)
+                            {
+                                file = f;
+                                file.Parent = parent;
+                            }
+                        }
+                        else
                         {
                             file = f;
                             file.Parent = parent;
                         }
                     }
-                    else
+                }
+
+                if (file != null)
+                {
+                    // Reloaded so the returned entity has its rowid and stored defaults. If that
+                    // lookup finds nothing, the next line dereferences null.
+                    file = local ? GetFileLocal((parent as DBFolder).RowId, name)
+                        : GetFileRemote((parent as DBFolder).RowId, name);
+                    UpdateFolderStatus(file.Parent);
+
+                    if (file.Origin == (long)Origin.UploadTrack)
                     {
-                        file = f;
-                        file.Parent = parent;
+                        FireMusicEvent();
                     }
                 }
+
+                return file;
             }
-
-            if (file != null)
-            {
-                // Reloaded so the returned entity has its rowid and stored defaults. If that
-                // lookup finds nothing, the next line dereferences null.
-                file = local ? GetFileLocal((parent as DBFolder).RowId, name)
-                    : GetFileRemote((parent as DBFolder).RowId, name);
-                UpdateFolderStatus(file.Parent);
-
-                if (file.Origin == (long)Origin.UploadTrack)
-                {
-                    FireMusicEvent();
-                }
-            }
-
-            return file;
         }
 
         /// <summary>
@@ -2830,104 +2834,108 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// </summary>
         internal FolderEntity AddFolder(string path, string field, long origin)
         {
-            var folder = GetFolderByPath(path, field, origin) as DBFolder;
-            if (folder == null)
+            // Finding and inserting are one step, so two threads cannot add the same row.
+            lock (DBQueueProvider._bufferLock)
             {
-                bool isLocalPathField = field == "localpath";
-                if (isLocalPathField)
+                var folder = GetFolderByPath(path, field, origin) as DBFolder;
+                if (folder == null)
                 {
-                    DirectoryInfo runner = new DirectoryInfo(path);
-                    List<DirectoryInfo> runnerFolders = new List<DirectoryInfo>();
-                    while (runner != null)
+                    bool isLocalPathField = field == "localpath";
+                    if (isLocalPathField)
                     {
-                        runnerFolders.Insert(0, runner);
-                        runner = DataModelUtilities.IsDriveRoot(runner.FullName) ? null : runner.Parent;
-                    }
-
-                    long parent = 0;
-                    foreach (DirectoryInfo fi in runnerFolders)
-                    {
-                        folder = GetFolderByLocalPath(fi.FullName, origin) as DBFolder;
-                        if (folder == null)
+                        DirectoryInfo runner = new DirectoryInfo(path);
+                        List<DirectoryInfo> runnerFolders = new List<DirectoryInfo>();
+                        while (runner != null)
                         {
-                            folder = new DBFolder();
-                            folder.LocalPath = DataModelUtilities.NormalizeLocalPath(fi.FullName);
-                            folder.Origin = origin;
-
-                            folder.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(folder.LocalPath, origin != (long)FolderOrigin.Local);
-                            // A drive root such as C:\ is stored as synced. Deeper folders are
-                            // queued for upload.
-                            if (DataModelUtilities.IsDriveRoot(folder.LocalPath))
-                                folder.Status = (long)Folder.StatusCode.Synced;
-                            else
-                            {
-                                folder.Status = (long)Folder.StatusCode.Pending;
-                                folder.Operation = (long)Folder.OperationCode.Upload;
-                            }
-                            folder.Parent = parent;
-
-                            if (ExecuteCommand(folder.InsertSql) > 0)
-                            {
-                                folder = GetFolderByPath(fi.FullName, field, origin) as DBFolder;
-                            }
+                            runnerFolders.Insert(0, runner);
+                            runner = DataModelUtilities.IsDriveRoot(runner.FullName) ? null : runner.Parent;
                         }
-                        parent = folder.RowId;
-                    }
-                }
-                else
-                {
-                    // For remote paths, "/" or an empty path becomes a single root row. Otherwise
-                    // every prefix of the path is created down to the leaf.
-                    string[] res = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (res.Length == 0)
-                    {
-                        // root
-                        folder = new DBFolder();
-                        folder.Add(field, path);
-                        folder.Status = (long)Folder.StatusCode.Unknown;
-                        folder.Origin = origin;
 
-                        folder.Parent = 0;
+                        long parent = 0;
+                        foreach (DirectoryInfo fi in runnerFolders)
+                        {
+                            folder = GetFolderByLocalPath(fi.FullName, origin) as DBFolder;
+                            if (folder == null)
+                            {
+                                folder = new DBFolder();
+                                folder.LocalPath = DataModelUtilities.NormalizeLocalPath(fi.FullName);
+                                folder.Origin = origin;
 
-                        ExecuteCommand(folder.InsertSql);
+                                folder.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(folder.LocalPath, origin != (long)FolderOrigin.Local);
+                                // A drive root such as C:\ is stored as synced. Deeper folders are
+                                // queued for upload.
+                                if (DataModelUtilities.IsDriveRoot(folder.LocalPath))
+                                    folder.Status = (long)Folder.StatusCode.Synced;
+                                else
+                                {
+                                    folder.Status = (long)Folder.StatusCode.Pending;
+                                    folder.Operation = (long)Folder.OperationCode.Upload;
+                                }
+                                folder.Parent = parent;
+
+                                if (ExecuteCommand(folder.InsertSql) > 0)
+                                {
+                                    folder = GetFolderByPath(fi.FullName, field, origin) as DBFolder;
+                                }
+                            }
+                            parent = folder.RowId;
+                        }
                     }
                     else
                     {
-                        // Split without removing empties, so the leading slash produces an empty
-                        // first segment and curPath stays "/" on that step. Example: "/a/b" visits
-                        // "/", "/a", "/a/b".
-                        string[] folders = path.Split('/');
-                        string curPath = "/";
-                        long parent = 0;
-                        foreach (string partialPath in folders)
+                        // For remote paths, "/" or an empty path becomes a single root row. Otherwise
+                        // every prefix of the path is created down to the leaf.
+                        string[] res = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (res.Length == 0)
                         {
-                            curPath = curPath + (curPath.EndsWith("/") ? "" : "/") + partialPath;
+                            // root
+                            folder = new DBFolder();
+                            folder.Add(field, path);
+                            folder.Status = (long)Folder.StatusCode.Unknown;
+                            folder.Origin = origin;
 
-                            DBFolder result = GetFolderByRemotePath(curPath, origin) as DBFolder;
-                            if (result == null)
+                            folder.Parent = 0;
+
+                            ExecuteCommand(folder.InsertSql);
+                        }
+                        else
+                        {
+                            // Split without removing empties, so the leading slash produces an empty
+                            // first segment and curPath stays "/" on that step. Example: "/a/b" visits
+                            // "/", "/a", "/a/b".
+                            string[] folders = path.Split('/');
+                            string curPath = "/";
+                            long parent = 0;
+                            foreach (string partialPath in folders)
                             {
-                                result = new DBFolder();
-                                result.Add(field, curPath);
-                                result.Status = (long)Folder.StatusCode.Unknown;
-                                result.Origin = origin;
+                                curPath = curPath + (curPath.EndsWith("/") ? "" : "/") + partialPath;
 
-                                result.Parent = parent;
-
-                                if (ExecuteCommand(result.InsertSql) > 0)
+                                DBFolder result = GetFolderByRemotePath(curPath, origin) as DBFolder;
+                                if (result == null)
                                 {
-                                    result = GetFolderByRemotePath(curPath, origin) as DBFolder;
+                                    result = new DBFolder();
+                                    result.Add(field, curPath);
+                                    result.Status = (long)Folder.StatusCode.Unknown;
+                                    result.Origin = origin;
+
+                                    result.Parent = parent;
+
+                                    if (ExecuteCommand(result.InsertSql) > 0)
+                                    {
+                                        result = GetFolderByRemotePath(curPath, origin) as DBFolder;
+                                    }
                                 }
+                                parent = result.RowId;
                             }
-                            parent = result.RowId;
                         }
                     }
+                    // Re-read by the full path so the caller gets the stored row with its rowid.
+                    folder = (isLocalPathField ? GetFolderByLocalPath(path, origin)
+                        : GetFolderByRemotePath(path, origin)) as DBFolder;
                 }
-                // Re-read by the full path so the caller gets the stored row with its rowid.
-                folder = (isLocalPathField ? GetFolderByLocalPath(path, origin)
-                    : GetFolderByRemotePath(path, origin)) as DBFolder;
-            }
 
-            return folder;
+                return folder;
+            }
         }
 
         public FolderEntity GetFolderByLocalPath(string path, long origin)
