@@ -79,7 +79,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             // initiallyOwned is true, so when this process creates the named mutex it holds it
             // until ReleaseMutex. mutexCreated is false when the name already exists.
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
-            if (mutexCreated)
+            // Under Mono a named mutex is not shared between processes, so a running instance is
+            // also looked for by process name before this process takes the owner's path.
+            if (mutexCreated && Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length == 1)
             {
                 // This process is the new owner: other processes with the same name and the same
                 // executable path are killed, and false is returned so this one continues.

@@ -79,6 +79,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             SystemTray.DoubleClick += (s, e) => ApplicationUtilities.ShowVDrive();
             StatusIcon = DBConstants.SQLDB_STATUS_NONE;
             SystemTray.Visible = true;
+            // The icon leaves the tray when the process ends, also through Environment.Exit.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => SystemTray.Dispose();
 
             FormClosing += OnFormClosing;
             Result = DialogResult.Cancel;
