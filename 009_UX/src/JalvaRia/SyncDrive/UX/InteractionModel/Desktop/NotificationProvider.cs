@@ -238,6 +238,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += NotificationForOutOfSpaceDetected;
             DomainDirector.MinifilterCommsManager.OnLocalStorageLimitReached += NotificationForLocalStorageLimitReached;
             DomainDirector.MinifilterCommsManager.OnLocalStorageNowAvailable += NotificationforLocalStorageNowAvailable;
+            ApplicationDirector.AuthManager.OnUserLoggedOut += NotificationForOnUserLoggedOut;
             // Without configuration the period falls back to one minute rather than the ten-minute
             // default.
             int notificationWarningMinutes = InfrastructureDirector.PersistenceManager.Configuration == null ? 1 : InfrastructureDirector.PersistenceManager.Configuration.GetPopupWarningIntervalMinutes();

@@ -257,7 +257,18 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             menu.Items.Add(LocalisedStringTable.toolStripMenuUpgrade, null,
                 (s, e) => InteractionUtilities.InvokeStorageUpgradeWebPage(LocalisedStringTable.GetISOCode()));
             menu.Items.Add(LocalisedStringTable.updateAvailableToolStripMenuItem, null, (s, e) => ApplicationDirector.AppUpdateManager.StartManualUpdate());
-            menu.Items.Add(LocalisedStringTable.toolStripMenuLogout, null, (s, e) => ApplicationDirector.AuthManager.SessionDelete());
+            // Signs out; once signed out, the same item signs in again.
+            ToolStripMenuItem logout = new ToolStripMenuItem(LocalisedStringTable.toolStripMenuLogout);
+            logout.Click += (s, e) =>
+            {
+                if (ApplicationDirector.AuthManager.SessionActive)
+                    ApplicationDirector.AuthManager.SessionDelete();
+                else
+                    InteractionUtilities.InvokeLoginDialog();
+            };
+            menu.Opening += (s, e) => logout.Text = ApplicationDirector.AuthManager.SessionActive
+                ? LocalisedStringTable.toolStripMenuLogout : LocalisedStringTable.LoginButton;
+            menu.Items.Add(logout);
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(LocalisedStringTable.toolStripMenuExit, null, (s, e) => Program.Exit());
             return menu;
