@@ -31,12 +31,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         }
 
         /// <summary>
-        /// Every folder on the way to remotePath (the vault root left out), keyed by its vault path,
-        /// with its path on the drive.
+        /// Every folder on the way to remotePath, from the vault root (the drive), keyed by its vault
+        /// path, with its path on the drive.
         /// </summary>
         public static Dictionary<string, string> ResolveRemotePathToLocal(string drivePath, string remotePath)
         {
             Dictionary<string, string> folders = new Dictionary<string, string>();
+            folders.Add("/", DataModelUtilities.NormalizeLocalPath(drivePath));
             string remote = "";
             string local = drivePath.TrimEnd(Path.DirectorySeparatorChar);
             foreach (string name in remotePath.Split(new char[] { '/' }, System.StringSplitOptions.RemoveEmptyEntries))

@@ -1,5 +1,6 @@
 using System.IO;
 using JalvaRia.Common;
+using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using Microsoft.Win32;
@@ -17,7 +18,7 @@ namespace SyncDrive.Tests
         [Fact]
         public void LogWritesThroughDefaultLoggingAtTheRegistryLevel()
         {
-            RegistryProvider.SyncDriveRootKey = @"Software\JalvaRia\LoggingTest";
+            RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
             Registry.SetValue(@"HKEY_CURRENT_USER\" + RegistryProvider.SyncDriveRootKey, "LogLevel", 3);
             string path = Path.Combine(TestEnvironment.Root, "logging-test.log");
             RegistryProvider registry = new RegistryProvider();

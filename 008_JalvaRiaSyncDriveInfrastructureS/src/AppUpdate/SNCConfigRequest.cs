@@ -62,7 +62,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
             string UserAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) {4}",
                                                     _client,
-                                                    (versionTest == null) ? Assembly.GetEntryAssembly().GetName().Version.ToString() : versionTest, 
+                                                    (versionTest == null) ? typeof(SNCConfigRequest).Assembly.GetName().Version.ToString() : versionTest, 
                                                         _opco.ToLower(),
                                                         _opco.ToUpper(),
                                                         OS);

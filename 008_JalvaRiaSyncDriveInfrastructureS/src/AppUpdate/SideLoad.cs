@@ -67,7 +67,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
         public bool Load()
         {
-            string location = ((testlocation) == null ? Assembly.GetEntryAssembly().Location : testlocation);
+            string location = ((testlocation) == null ? typeof(SideLoad).Assembly.Location : testlocation);
             int n = location.LastIndexOf(Path.DirectorySeparatorChar);
             _appLocation = location.Substring(0, n);
             string configSideloadFile = _appLocation + Path.DirectorySeparatorChar + "config.sideload";

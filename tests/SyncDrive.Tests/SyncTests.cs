@@ -1,0 +1,68 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    [Collection("Program")]
+    public class SyncTests
+    {
+        private readonly ProgramFixture _program;
+
+        public SyncTests(ProgramFixture program)
+        {
+            _program = program;
+        }
+
+        private bool InVault(string path, byte[] bytes)
+        {
+            byte[] stored = _program.Remote.Download(path);
+            return stored != null && stored.SequenceEqual(bytes);
+        }
+
+        [Fact]
+        public void FilesAndFoldersPutInTheDriveReachTheVault()
+        {
+            byte[] small = Encoding.UTF8.GetBytes("hello");
+            byte[] large = new byte[3 * 1024 * 1024];
+            new System.Random(1).NextBytes(large);
+            Directory.CreateDirectory(Path.Combine(_program.Drive, "up"));
+            File.WriteAllBytes(Path.Combine(_program.Drive, "up", "small.txt"), small);
+            File.WriteAllBytes(Path.Combine(_program.Drive, "up", "large.bin"), large);
+
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/up/small.txt", small)));
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/up/large.bin", large)));
+        }
+
+        [Fact]
+        public void ChangedRenamedAndDeletedFilesFollowInTheVault()
+        {
+            string file = Path.Combine(_program.Drive, "edit.txt");
+            File.WriteAllText(file, "one");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/edit.txt", Encoding.UTF8.GetBytes("one"))));
+
+            File.WriteAllText(file, "two, longer");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/edit.txt", Encoding.UTF8.GetBytes("two, longer"))));
+
+            File.Move(file, Path.Combine(_program.Drive, "renamed.txt"));
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/renamed.txt", Encoding.UTF8.GetBytes("two, longer"))
+                && _program.Remote.Download("/edit.txt") == null));
+
+            File.Delete(Path.Combine(_program.Drive, "renamed.txt"));
+            Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
+        }
+
+        [Fact]
+        public void FilesChangedInTheVaultComeDownAndDeletedOnesGo()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes("from another client");
+            _program.Remote.Upload("/", "remote.txt", bytes);
+            string local = Path.Combine(_program.Drive, "remote.txt");
+            Assert.True(ProgramFixture.WaitFor(() => File.Exists(local) && File.ReadAllBytes(local).SequenceEqual(bytes)));
+
+            _program.Remote.Delete("/remote.txt");
+            Assert.True(ProgramFixture.WaitFor(() => !File.Exists(local)));
+        }
+    }
+}
