@@ -15,4 +15,5 @@ until grep -q listening cloud-service.log; do sleep 0.2; done
 
 # The Debug build keeps its settings under SyncDriveDebug (PathManager).
 csharp -e 'Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\JalvaRia\SyncDriveDebug", "SNCConfigHost", "http://127.0.0.1:'"$port"'/");'
-xvfb-run -a mono bin/Debug/net48/SyncDrive.exe
+# trayer is the desktop's tray the icon sits in.
+xvfb-run -a -s "-screen 0 1024x768x24" sh -c 'trayer --edge bottom --align right --widthtype pixel --width 120 --height 32 & exec mono bin/Debug/net48/SyncDrive.exe'

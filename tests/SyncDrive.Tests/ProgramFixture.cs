@@ -19,6 +19,7 @@ namespace SyncDrive.Tests
         public const string RegistryKey = @"HKEY_CURRENT_USER\Software\JalvaRia\SyncDriveDebug";
 
         public CloudServer Server { get; private set; }
+        public CloudServerOptions ServerOptions { get; private set; }
         public RemoteClient Remote { get; private set; }
         public bool Activated { get; private set; }
 
@@ -34,6 +35,7 @@ namespace SyncDrive.Tests
             options.StoreDirectory = Path.Combine(TestEnvironment.Root, "store");
             options.Users.Add(new System.Collections.Generic.KeyValuePair<string, string>("alice", "secret"));
             options.Log = TextWriter.Null;
+            ServerOptions = options;
             Server = new CloudServer(options);
             Server.Start();
 

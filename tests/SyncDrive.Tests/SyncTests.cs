@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -51,6 +54,28 @@ namespace SyncDrive.Tests
 
             File.Delete(Path.Combine(_program.Drive, "renamed.txt"));
             Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
+        }
+
+        [Fact]
+        public void AFileLargerThanTheFreeSpaceIsRefusedAsOutOfSpace()
+        {
+            string refused = null;
+            DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += name => refused = name;
+            long quota = _program.ServerOptions.Quota;
+            _program.ServerOptions.Quota = DomainDirector.ProviderManager.Vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false).total + 100;
+            try
+            {
+                // The engine reads the usage again at most every 10 seconds.
+                Thread.Sleep(11000);
+                File.WriteAllBytes(Path.Combine(_program.Drive, "toolarge.bin"), new byte[5000]);
+                Assert.True(ProgramFixture.WaitFor(() => refused == "toolarge.bin"));
+                Assert.Null(_program.Remote.Download("/toolarge.bin"));
+            }
+            finally
+            {
+                _program.ServerOptions.Quota = quota;
+                DomainDirector.SyncDriveEngine.CurrentUsage = null;
+            }
         }
 
         [Fact]
