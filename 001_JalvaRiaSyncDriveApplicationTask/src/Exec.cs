@@ -643,6 +643,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             }
 
             Activated = true;
+            // From now on the start may go offline and the local help is installed.
+            InfrastructureDirector.PersistenceManager.Registry.FirstRun = false;
             return Activated;
         }
 

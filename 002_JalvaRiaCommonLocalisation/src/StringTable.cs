@@ -168,8 +168,8 @@ namespace JalvaRia.Common.Localisation
 
         /// <summary>
         /// Resets OPCOs and Languages but leaves Publishers, the reference language and the stored
-        /// document unchanged. ApplicationVersion and XMLSchema are also not set, so a later
-        /// Load(fileName) fails on the version comparison.
+        /// document unchanged. ApplicationVersion and XMLSchema are read, so that a later
+        /// Load(fileName) can check a language file against them.
         /// </summary>
         public void LoadXML(string xml, string company)
         {
@@ -178,6 +178,11 @@ namespace JalvaRia.Common.Localisation
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(xml);
+            string ver = null;
+            string sch = null;
+            RetrieveVersionAndSchema(ref doc, ref ver, ref sch);
+            ApplicationVersion = ver;
+            XMLSchema = sch;
             Load(ref doc, company);
         }
 
@@ -549,8 +554,8 @@ namespace JalvaRia.Common.Localisation
             }
         }
         /// <summary>
-        /// LoadXML(xml, bool) must run first so that ApplicationVersion and XMLSchema are set;
-        /// otherwise CompareTo is called on null. Because Languages is cleared first, every
+        /// A LoadXML must run first so that ApplicationVersion and XMLSchema are set; otherwise
+        /// CompareTo is called on null. Because Languages is cleared first, every
         /// language here is parsed from the file and labelled with an empty OpCo.
         /// </summary>
         public void Load(string fileName)
