@@ -25,7 +25,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         }
         public void Go()
         {
-            // Takes up to ten files with status 1 per call.
+            // Takes the pending (status 1) files of the music origin (10).
             List<FileEntity> collection = _db.GetFiles(1, 10);
             long bytes = 0;
             foreach(FileEntity file in collection)
@@ -35,8 +35,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     FileInfo infoLocal = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
                     file.Parent.Status = 3;
                     Upload(file, ref infoLocal);
-                    file.Status = 3;
-                    _db.Update(file, new string[] { "status" });
                     // The file that pushes the total over the limit is still uploaded; the batch
                     // stops only afterwards.
                     bytes += infoLocal.Length;

@@ -45,6 +45,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private long _mediaUploadLimit;
         private SyncVaultEngine _folderEngine;
 
+        /// <summary>
+        /// Held while music is uploaded, so that the iTunes wizard and the processing pass never
+        /// send the same track at once.
+        /// </summary>
+        public static readonly object MediaUploadLock = new object();
+
         public SyncDriveEngine(ILogging logging)
             : base(null, null, null, logging)
         {
@@ -230,6 +236,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             foreach (FolderEntity folder in Folders(DBConstants.SQLDB_OPERATION_DELETE_LOCAL))
                 DeleteLocal(folder);
             ProcessPendingUploads();
+            // Music (origin 10) goes to the machine's repository, about the media upload limit per pass.
+            if (_mediaUploadLimit > 0)
+                lock (MediaUploadLock)
+                    new MediaVaultEngine(_db, _vault, _auth, BackupRespository, _mediaUploadLimit, _logging).Go();
         }
 
         private List<FileEntity> Files(long operation)

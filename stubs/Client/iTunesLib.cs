@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 
 namespace iTunesLib
 {
@@ -51,7 +50,6 @@ namespace iTunesLib
     public class iTunesAppClass : iTunesApp, IITLibraryPlaylist
     {
         private static readonly string[] AudioExtensions = { ".mp3", ".m4a", ".aac", ".wav", ".aiff", ".flac" };
-        private event _IiTunesEvents_OnCOMCallsEnabledEventEventHandler _comCallsEnabled;
 
         public static string MusicFolder
         {
@@ -63,17 +61,10 @@ namespace iTunesLib
         }
 
         /// <summary>
-        /// iTunes raises this once it accepts calls; here the library is ready at once.
+        /// iTunes raises this when it accepts calls again after refusing them (a modal dialog is
+        /// open); the stand-in never refuses a call, so it never raises it.
         /// </summary>
-        public event _IiTunesEvents_OnCOMCallsEnabledEventEventHandler OnCOMCallsEnabledEvent
-        {
-            add
-            {
-                _comCallsEnabled += value;
-                ThreadPool.QueueUserWorkItem(state => value());
-            }
-            remove { _comCallsEnabled -= value; }
-        }
+        public event _IiTunesEvents_OnCOMCallsEnabledEventEventHandler OnCOMCallsEnabledEvent;
 
         public IITLibraryPlaylist LibraryPlaylist
         {

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// The tests share static state (Log.Logging, the registry root key), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SyncDrive.Tests
 {

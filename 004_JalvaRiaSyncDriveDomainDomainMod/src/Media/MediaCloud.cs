@@ -56,10 +56,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
 
         internal bool Continue
         {
-            // A limit of -1 means unlimited. Because the check is "<=", and _trackCount is never
-            // increased here, a non-negative limit does not end the loop by itself; only Cancel
-            // does.
-            get { return (_progress.TrackLimit == -1 || _trackCount <= _progress.TrackLimit) && !_progress.Cancel; }
+            // A limit of -1 means unlimited; otherwise the loop ends once TrackLimit tracks were
+            // uploaded.
+            get { return (_progress.TrackLimit == -1 || _trackCount < _progress.TrackLimit) && !_progress.Cancel; }
         }
 
         internal void GetVaultPlaylists()
@@ -124,6 +123,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
                     _repository, 
                     _logging);
                 uploader.Upload(track);
+                ++_trackCount;
                 track = _db.GetTrack(track.Id);
             }
             return true;

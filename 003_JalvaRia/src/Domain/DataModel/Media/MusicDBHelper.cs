@@ -86,8 +86,6 @@ namespace Domain.DataModel.Media
             int trackIndex = playlist.Tracks.FindIndex(t => t.SourceId == track.SourceId);
             if (trackIndex < 0)
             {
-                // Both branches insert the link; whether a repeat insert duplicates the row
-                // depends on the provider.
                 _db.AddTrackToPlaylist(playlist.Id, track.Id);
                 // Reloads the track from the database so the list holds the stored state, not the
                 // caller's object.
@@ -95,7 +93,6 @@ namespace Domain.DataModel.Media
             }
             else
             {
-                _db.AddTrackToPlaylist(playlist.Id, track.Id);
                 playlist.Tracks[trackIndex] = _db.GetTrack(track.Source, track.SourceId);
             }
             return playlist;

@@ -28,12 +28,20 @@ namespace UX.InteractionModel.Desktop
         /// </summary>
         private void InitializeComponent()
         {
+            this.lblStats = new System.Windows.Forms.Label();
             this.SuspendLayout();
+            // 
+            // lblStats
+            // 
+            this.lblStats.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.lblStats.Name = "lblStats";
+            this.lblStats.TabIndex = 0;
             // 
             // Music
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.Controls.Add(this.lblStats);
             this.Name = "Music";
             this.Size = new System.Drawing.Size(183, 182);
             this.ResumeLayout(false);
@@ -41,5 +49,7 @@ namespace UX.InteractionModel.Desktop
         }
 
         #endregion
+
+        private System.Windows.Forms.Label lblStats;
     }
 }

@@ -12,6 +12,8 @@ namespace UX.InteractionModel.Desktop
         public Music()
         {
             InitializeComponent();
+            // The figures are read again each time the panel is shown, as uploads go on meanwhile.
+            VisibleChanged += (s, e) => { if (Visible && _db != null) SetStats(); };
         }
 
         public void Activate(IDBProvider db)
@@ -27,7 +29,7 @@ namespace UX.InteractionModel.Desktop
         {
             try
             {
-                var stats = new MusicStatistics(_db).Stats;
+                lblStats.Text = new MusicStatistics(_db).Stats;
             }
 
             catch (Exception)
