@@ -4,86 +4,53 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using CloudService;
 using Domain.DataModel.Media;
 using Infrastructure.RESTModel.DV;
 using JalvaRia.Common;
 using JalvaRia.Common.Media;
+using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.DomainModel.Media;
-using JalvaRia.SyncDrive.Domain.RESTModel;
-using JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using UX.InteractionModel.Desktop;
 using Xunit;
 
 namespace SyncDrive.Tests
 {
     /// <summary>
-    /// Music upload: the iTunes library (the stand-in reads a music folder) chosen in the wizard's
-    /// model, discovered into the database and uploaded to the stand-in service in this process.
+    /// Music upload in the signed-in program: the iTunes library (the stand-in reads a music
+    /// folder) chosen in the wizard's model, discovered into the program's database and uploaded
+    /// to the machine's repository, as iTunesManager and the engine's music pass do it.
     /// </summary>
-    public class MusicTests : IDisposable, IMediaDiscoveryProgress, IMediaCloudProgress
+    [Collection("Program")]
+    public class MusicTests : IMediaDiscoveryProgress, IMediaCloudProgress
     {
-        private readonly string _root = Path.Combine(TestEnvironment.Root, "music-" + Guid.NewGuid().ToString("N"));
-        private readonly CloudServer _server;
-        private readonly DBAccess _db;
-        private readonly UserAuth _user;
-        private readonly Vault _vault;
-        private readonly VaultExtensions _extensions;
-        private readonly Repository _repository;
+        private readonly ProgramFixture _program;
+        private readonly IDBProvider _db = DomainDirector.ProviderManager.DB;
+        private readonly MusicDBHelper _helper = new MusicDBHelper(DomainDirector.ProviderManager.DB, Log.Logging);
 
-        public MusicTests()
+        public MusicTests(ProgramFixture program)
         {
-            TestEnvironment.Init();
-            Directory.CreateDirectory(_root);
-            Log.Logging = new DefaultLogging(Path.Combine(_root, "music.log"));
-            RegistryProvider.SyncDriveRootKey = @"Software\JalvaRia\MusicTest";
-            CloudServerOptions options = new CloudServerOptions { StoreDirectory = Path.Combine(_root, "store"), Log = TextWriter.Null };
-            options.Users.Add(new KeyValuePair<string, string>("alice", "secret"));
-            _server = new CloudServer(options);
-            _server.Start();
-
-            SNCConfig config = new SNCConfig("SyncDrive");
-            XDocument carriers = XDocument.Load(_server.BaseUrl + "snc-conf/carriers.xml");
-            XDocument details = XDocument.Load(_server.BaseUrl + "snc-conf/config.xml");
-            config.LoadCarrierDetails(ref carriers, "ie");
-            config.LoadConfigDetails(ref details);
-            InfrastructureDirector.PersistenceManager.LoadConfig(config);
-            IConfiguration configuration = InfrastructureDirector.PersistenceManager.Configuration;
-            Auth auth = new Auth(configuration, WireStatistics.Instance);
-            _user = auth.AuthenticateUser("alice", "secret");
-            _vault = new Vault(configuration, _root, auth.Cookie, null, Log.Logging, WireStatistics.Instance);
-            _vault.GetUserProfile(_user.lcid);
-            _extensions = new VaultExtensions(configuration, auth.Cookie, null, Log.Logging, WireStatistics.Instance);
-            _repository = _vault.CreateRepository(_user.lcid, "machine");
-            _db = new DBAccess(Path.Combine(_root, "music.db"), Log.Logging);
-            _db.Create();
+            _program = program;
+            TrackLimit = -1;
+            // The playlist client keeps the cookie of the first sign-in; only the vault's follows a
+            // new session (Exec.AuthManager_OnUserReauthenticated).
+            ((VaultExtensions)DomainDirector.ProviderManager.VaultExtensions).Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
         }
 
         public bool Cancel { get; set; }
 
-        public int TrackLimit { get; set; } = -1;
+        public int TrackLimit { get; set; }
 
         public void PlaylistCreated(IPlaylist playlist)
         {
         }
 
-        public void Dispose()
-        {
-            _db.Dispose();
-            _server.Dispose();
-        }
-
         [Fact]
         public void ChosenAlbumReachesTheDatabaseAndTheCloudWithItsPlaylist()
         {
-            string folder = MusicFolder();
+            string folder = MusicFolder("wizard");
             Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
             iTunesWizard wizard = new iTunesWizard { Artists = new Dictionary<string, iTunesWizard.Artist>() };
             ManualResetEvent ready = new ManualResetEvent(false);
@@ -95,65 +62,72 @@ namespace SyncDrive.Tests
             Assert.Equal(2, wizard.TrackCount);
             Assert.Equal(3000UL, wizard.RequiredSize);
 
-            MusicDBHelper helper = new MusicDBHelper(_db, Log.Logging);
             IMediaDiscoveryProgress progress = this;
             for (int run = 0; run < 2; run++)
             {
-                MediaDiscoveryEngine discovery = new MediaDiscoveryEngine(helper, Log.Logging, new IMediaDiscovery[] { new iTunesMediaDiscovery(wizard.Artists) });
+                MediaDiscoveryEngine discovery = new MediaDiscoveryEngine(_helper, Log.Logging, new IMediaDiscovery[] { new iTunesMediaDiscovery(wizard.Artists) });
                 discovery.Discover(ref progress);
                 discovery.WriteContent();
             }
-            Assert.Equal(new[] { "one", "two" }, _db.GetTracks().Select(t => t.Name).OrderBy(n => n));
-            Assert.Equal(2, helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library).Tracks.Count);
+            IPlaylist library = _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library);
+            Assert.Equal(new[] { "one", "two" }, library.Tracks.Where(t => t.SourceId.StartsWith(folder)).Select(t => t.Name).OrderBy(n => n));
 
-            new MediaCloud(_vault, _extensions, _user, helper, _repository.name, Log.Logging).Go(this);
+            Cloud().Go(this);
 
-            long uploaded, total, uploadedBytes, totalBytes;
-            _db.GetMusicFiles(out uploaded, out total, out uploadedBytes, out totalBytes);
-            Assert.Equal(2, uploaded);
-            Assert.Equal(3000, uploadedBytes);
-            Assert.Equal(3, Cloud(folder + "/Artist A/Album 1").Count(f => f != null));
-            Assert.Equal("Library", _server.Store.FindAccountByName("alice").Playlists.Single().Name);
-            Assert.NotEqual("", helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library).uid);
+            Assert.Equal(new long[] { 3, 3, -1 }, Statuses(folder));
+            Assert.NotNull(Stored(folder + "/Artist A/Album 1/one.mp3"));
+            Assert.Null(Stored(folder + "/Artist B/Album 2/three.mp3"));
+            Assert.Equal("Library", _program.Server.Store.FindAccountByName("alice").Playlists.Single().Name);
+            Assert.NotEqual("", _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library).uid);
         }
 
         [Fact]
         public void MediaCloudUploadsNoMoreTracksThanTheLimit()
         {
-            MusicDBHelper helper = new MusicDBHelper(_db, Log.Logging);
-            foreach (string file in Directory.GetFiles(MusicFolder(), "*.mp3", SearchOption.AllDirectories))
-                helper.AddTrack("test", file, Path.GetFileName(file), "", "", new FileInfo(file), true);
+            string folder = MusicFolder("tracklimit");
+            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
+                _helper.AddTrack("test", file, Path.GetFileName(file), "", "", new FileInfo(file), true);
+
             TrackLimit = 1;
+            Cloud().Go(this);
+            Assert.Equal(1, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
 
-            new MediaCloud(_vault, _extensions, _user, helper, _repository.name, Log.Logging).Go(this);
-
-            Assert.Equal(1, _db.GetFileCount(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_MEDIA_MUSIC));
+            TrackLimit = -1;
+            Cloud().Go(this);
+            Assert.Equal(3, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
         }
 
         [Fact]
-        public void MediaVaultEngineEndsTheBatchOnceTheLimitIsPassed()
+        public void MediaVaultEngineEndsTheBatchOnceTheLimitIsPassedAndKeepsFailuresPending()
         {
-            string folder = MusicFolder();
-            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories))
+            string folder = MusicFolder("batch");
+            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
                 _db.AddFileLocal(file, new FileInfo(file).Length, DBConstants.SQLDB_OPERATION_UPLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
             File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
-            MediaVaultEngine engine = new MediaVaultEngine(_db, _vault, _user, _repository, 2500, Log.Logging);
+            MediaVaultEngine engine = new MediaVaultEngine(_db, DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.UserAuth,
+                DomainDirector.WatchedFoldersCollection.BackupRepository, 500, Log.Logging);
 
             engine.Go();
-            Assert.Equal(2, _db.GetFileCount(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_MEDIA_MUSIC));
+            Assert.Equal(new long[] { 3, 1, 1 }, Statuses(folder));
 
             engine.Go();
-            Assert.Equal(2, _db.GetFileCount(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_MEDIA_MUSIC));
-            Assert.Equal(1, _db.GetFileCount(DBConstants.SQLDB_STATUS_PENDING, DBConstants.ORIGIN_MEDIA_MUSIC));
+            engine.Go();
+            Assert.Equal(new long[] { 3, 3, 1 }, Statuses(folder));
+        }
+
+        private MediaCloud Cloud()
+        {
+            return new MediaCloud(DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.VaultExtensions,
+                DomainDirector.ProviderManager.UserAuth, _helper, DomainDirector.WatchedFoldersCollection.BackupRepository.name, Log.Logging);
         }
 
         /// <summary>
-        /// Artist A/Album 1 holds one.mp3 (1000 bytes) and two.mp3 (2000), Artist B/Album 2
-        /// three.mp3 (4000).
+        /// A music folder of its own: Artist A/Album 1 holds one.mp3 (1000 bytes) and two.mp3
+        /// (2000), Artist B/Album 2 three.mp3 (4000).
         /// </summary>
-        private string MusicFolder()
+        private static string MusicFolder(string name)
         {
-            string folder = Path.Combine(_root, "Music");
+            string folder = Path.Combine(TestEnvironment.Root, "music-" + name);
             Write(Path.Combine(folder, "Artist A", "Album 1", "one.mp3"), 1000);
             Write(Path.Combine(folder, "Artist A", "Album 1", "two.mp3"), 2000);
             Write(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"), 4000);
@@ -167,16 +141,24 @@ namespace SyncDrive.Tests
         }
 
         /// <summary>
-        /// The folder of the machine's repository and its files one.mp3, two.mp3, three.mp3 (null
-        /// where missing).
+        /// The status of one.mp3, two.mp3 and three.mp3 in the database (-1 for no row).
         /// </summary>
-        private Node[] Cloud(string path)
+        private long[] Statuses(string folder)
         {
-            lock (_server.Store)
+            return new[] { "Artist A/Album 1/one.mp3", "Artist A/Album 1/two.mp3", "Artist B/Album 2/three.mp3" }
+                .Select(f => _db.GetFileLocal(Path.Combine(folder, f), DBConstants.ORIGIN_MEDIA_MUSIC))
+                .Select(f => f == null ? -1 : f.Status).ToArray();
+        }
+
+        /// <summary>
+        /// The file in the machine's repository, null when it is not there.
+        /// </summary>
+        private Node Stored(string path)
+        {
+            lock (_program.Server.Store)
             {
-                Repo repo = _server.Store.FindRepo(_server.Store.FindAccountByName("alice"), _repository.name);
-                return new[] { _server.Store.Find(repo, path), _server.Store.Find(repo, path + "/one.mp3"),
-                    _server.Store.Find(repo, path + "/two.mp3"), _server.Store.Find(repo, path + "/three.mp3") };
+                CloudStore store = _program.Server.Store;
+                return store.Find(store.FindRepo(store.FindAccountByName("alice"), DomainDirector.WatchedFoldersCollection.BackupRepository.name), path);
             }
         }
     }
