@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using CloudService;
+using Domain.DataModel.Media;
+using Infrastructure.RESTModel.DV;
+using JalvaRia.Common;
+using JalvaRia.Common.Media;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.DomainModel.Media;
+using UX.InteractionModel.Desktop;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    /// <summary>
+    /// Music upload in the signed-in program: the iTunes library (the stand-in reads a music
+    /// folder) chosen in the wizard's model, discovered into the program's database and uploaded
+    /// to the machine's repository, as iTunesManager and the engine's music pass do it.
+    /// </summary>
+    [Collection("Program")]
+    public class MusicTests : IMediaDiscoveryProgress, IMediaCloudProgress
+    {
+        private readonly ProgramFixture _program;
+        private readonly IDBProvider _db = DomainDirector.ProviderManager.DB;
+        private readonly MusicDBHelper _helper = new MusicDBHelper(DomainDirector.ProviderManager.DB, Log.Logging);
+
+        public MusicTests(ProgramFixture program)
+        {
+            _program = program;
+            TrackLimit = -1;
+            // The playlist client keeps the cookie of the first sign-in; only the vault's follows a
+            // new session (Exec.AuthManager_OnUserReauthenticated).
+            ((VaultExtensions)DomainDirector.ProviderManager.VaultExtensions).Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
+        }
+
+        public bool Cancel { get; set; }
+
+        public int TrackLimit { get; set; }
+
+        public void PlaylistCreated(IPlaylist playlist)
+        {
+        }
+
+        [Fact]
+        public void ChosenAlbumReachesTheDatabaseAndTheCloudWithItsPlaylist()
+        {
+            string folder = MusicFolder("wizard");
+            Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
+            iTunesWizard wizard = new iTunesWizard { Artists = new Dictionary<string, iTunesWizard.Artist>() };
+            ManualResetEvent ready = new ManualResetEvent(false);
+            wizard.OnStage += (stage, data) => { if (stage == iTunesWizard.Stage.Ready) ready.Set(); };
+            wizard.LoadITunes();
+            Assert.True(ready.WaitOne(10000));
+            wizard.Artists["Artist A"].Albums.Single(a => a.Name == "Album 1").SelectionState = CheckState.Checked;
+            wizard.Tally();
+            Assert.Equal(2, wizard.TrackCount);
+            Assert.Equal(3000UL, wizard.RequiredSize);
+
+            IMediaDiscoveryProgress progress = this;
+            for (int run = 0; run < 2; run++)
+            {
+                MediaDiscoveryEngine discovery = new MediaDiscoveryEngine(_helper, Log.Logging, new IMediaDiscovery[] { new iTunesMediaDiscovery(wizard.Artists) });
+                discovery.Discover(ref progress);
+                discovery.WriteContent();
+            }
+            IPlaylist library = _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library);
+            Assert.Equal(new[] { "one", "two" }, library.Tracks.Where(t => t.SourceId.StartsWith(folder)).Select(t => t.Name).OrderBy(n => n));
+
+            Cloud().Go(this);
+
+            Assert.Equal(new long[] { 3, 3, -1 }, Statuses(folder));
+            Assert.NotNull(Stored(folder + "/Artist A/Album 1/one.mp3"));
+            Assert.Null(Stored(folder + "/Artist B/Album 2/three.mp3"));
+            Assert.Equal("Library", _program.Server.Store.FindAccountByName("alice").Playlists.Single().Name);
+            Assert.NotEqual("", _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library).uid);
+        }
+
+        [Fact]
+        public void MediaCloudUploadsNoMoreTracksThanTheLimit()
+        {
+            string folder = MusicFolder("tracklimit");
+            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
+                _helper.AddTrack("test", file, Path.GetFileName(file), "", "", new FileInfo(file), true);
+
+            TrackLimit = 1;
+            Cloud().Go(this);
+            Assert.Equal(1, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
+
+            TrackLimit = -1;
+            Cloud().Go(this);
+            Assert.Equal(3, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
+        }
+
+        [Fact]
+        public void MediaVaultEngineEndsTheBatchOnceTheLimitIsPassedAndKeepsFailuresPending()
+        {
+            string folder = MusicFolder("batch");
+            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
+                _db.AddFileLocal(file, new FileInfo(file).Length, DBConstants.SQLDB_OPERATION_UPLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
+            File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
+            MediaVaultEngine engine = new MediaVaultEngine(_db, DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.UserAuth,
+                DomainDirector.WatchedFoldersCollection.BackupRepository, 500, Log.Logging);
+
+            engine.Go();
+            Assert.Equal(new long[] { 3, 1, 1 }, Statuses(folder));
+
+            engine.Go();
+            engine.Go();
+            Assert.Equal(new long[] { 3, 3, 1 }, Statuses(folder));
+        }
+
+        private MediaCloud Cloud()
+        {
+            return new MediaCloud(DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.VaultExtensions,
+                DomainDirector.ProviderManager.UserAuth, _helper, DomainDirector.WatchedFoldersCollection.BackupRepository.name, Log.Logging);
+        }
+
+        /// <summary>
+        /// A music folder of its own: Artist A/Album 1 holds one.mp3 (1000 bytes) and two.mp3
+        /// (2000), Artist B/Album 2 three.mp3 (4000).
+        /// </summary>
+        private static string MusicFolder(string name)
+        {
+            string folder = Path.Combine(TestEnvironment.Root, "music-" + name);
+            Write(Path.Combine(folder, "Artist A", "Album 1", "one.mp3"), 1000);
+            Write(Path.Combine(folder, "Artist A", "Album 1", "two.mp3"), 2000);
+            Write(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"), 4000);
+            return folder;
+        }
+
+        private static void Write(string path, int length)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, Enumerable.Repeat((byte)length, length).ToArray());
+        }
+
+        /// <summary>
+        /// The status of one.mp3, two.mp3 and three.mp3 in the database (-1 for no row).
+        /// </summary>
+        private long[] Statuses(string folder)
+        {
+            return new[] { "Artist A/Album 1/one.mp3", "Artist A/Album 1/two.mp3", "Artist B/Album 2/three.mp3" }
+                .Select(f => _db.GetFileLocal(Path.Combine(folder, f), DBConstants.ORIGIN_MEDIA_MUSIC))
+                .Select(f => f == null ? -1 : f.Status).ToArray();
+        }
+
+        /// <summary>
+        /// The file in the machine's repository, null when it is not there.
+        /// </summary>
+        private Node Stored(string path)
+        {
+            lock (_program.Server.Store)
+            {
+                CloudStore store = _program.Server.Store;
+                return store.Find(store.FindRepo(store.FindAccountByName("alice"), DomainDirector.WatchedFoldersCollection.BackupRepository.name), path);
+            }
+        }
+    }
+}
