@@ -314,11 +314,10 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 // call goes through it.
                 IVaultProvider loggingVault = new LoggingVaultProvider(vault);
                 DomainDirector.ProviderManager.Vault = loggingVault;
-                // The same handler is added to the same event twice here, so each auth change runs
-                // it twice.
+                // An auth failure on either the vault or the extensions re-authenticates.
                 loggingVault.OnAuthChange += new AuthChangeHandler(ApplicationDirector.AuthManager.OnAuthChange);
                 DomainDirector.ProviderManager.VaultExtensions = vaultExt;
-                loggingVault.OnAuthChange += new AuthChangeHandler(ApplicationDirector.AuthManager.OnAuthChange);
+                vaultExt.OnAuthChange += new AuthChangeHandler(ApplicationDirector.AuthManager.OnAuthChange);
 			}
 			catch (DVConnectionException dvEx)
 			{
@@ -726,6 +725,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         private static void AuthManager_OnUserReauthenticated()
         {
             DomainDirector.ProviderManager.Vault.Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
+            VaultExtensions extensions = DomainDirector.ProviderManager.VaultExtensions as VaultExtensions;
+            if (extensions != null) extensions.Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
             DomainDirector.SyncDriveEngine.Auth = ApplicationDirector.AuthManager.UserAuth;
         }
 

@@ -369,7 +369,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 FolderEntity rootfolder = DomainDirector.ProviderManager.DB.GetFolderByRemotePath(@"/", (long)Origin.Sync);
                 if (rootfolder != null)
                 {
-                    if (!rootfolder.LocalPath.StartsWith(DriveLetter.ToString()))
+                    if (!rootfolder.LocalPath.StartsWith(DataModelUtilities.NormalizeLocalPath(DriveLetter + ":" + Path.DirectorySeparatorChar)))
                     {
                         UpdateFolderForCurrentDriveLetter(rootfolder);
                     }
@@ -394,8 +394,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 return;
             }
 
-            // Swaps only the first character, e.g. "E:\docs" becomes "F:\docs" for drive F.
-            folder.LocalPath = DriveLetter + localpath.Substring(1, localpath.Length - 1);
+            // Swaps only the drive letter, e.g. "E:\docs" becomes "F:\docs" for drive F.
+            int letter = localpath.IndexOf(':') - 1;
+            folder.LocalPath = localpath.Substring(0, letter) + DriveLetter + localpath.Substring(letter + 1);
 
             // If a row already exists at the new path, this duplicate row is deleted instead of
             // updated. Children are still walked recursively under the new path.

@@ -17,6 +17,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private bool _commsEnabled = true;
         private bool _paused;
         private bool _lastConnected;
+        private bool? _published;
 
         public NetworkAccessManager(ILogging logging)
         {
@@ -131,6 +132,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void Publish(bool connected)
         {
             _lastConnected = IsConnected;
+            // Only a change is published, so enabling comms while coming back online does not
+            // start the online activation a second time.
+            if (_published == connected)
+                return;
+            _published = connected;
             if (_observer != null)
                 _observer.OnNext(new CommsChangedFeatureEvent(this, connected));
         }
