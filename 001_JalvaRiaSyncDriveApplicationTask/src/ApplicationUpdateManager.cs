@@ -170,6 +170,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             {
                 if (null != _configurationUpdate)
                 {
+                    // The command line is parsed after Initialize, so its OpCo is only known here.
+                    _configurationUpdate._opco = ApplicationDirector.CommandLineManager.OpCo ?? _configurationUpdate._opco;
                     if (!StartedOffline)
                     {
                         _configurationUpdate.DoUpdate();
@@ -210,7 +212,12 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 {
                     _initialUpdate = true;
                     _applicationUpdate.DoApplicationUpdate(_configurationUpdate.SNCConfig);
-                    UpdateCompleteOrCancelled.WaitOne();
+                    // The update's dialogs are shown on this (the UI) thread, so it keeps handling
+                    // its messages while it waits.
+                    while (!UpdateCompleteOrCancelled.WaitOne(50))
+                    {
+                        System.Windows.Forms.Application.DoEvents();
+                    }
                 }
             }
             catch (Exception ex)

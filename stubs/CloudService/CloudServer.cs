@@ -166,7 +166,14 @@ namespace CloudService
                     else
                     {
                         response.ContentLength64 = f.Length;
-                        f.CopyTo(response.OutputStream);
+                        if (reply.Paced)
+                        {
+                            CopyPaced(f, response.OutputStream);
+                        }
+                        else
+                        {
+                            f.CopyTo(response.OutputStream);
+                        }
                     }
                 }
             }
@@ -177,6 +184,18 @@ namespace CloudService
                 response.OutputStream.Write(body, 0, body.Length);
             }
             response.Close();
+        }
+
+        private static void CopyPaced(Stream from, Stream to)
+        {
+            byte[] part = new byte[Math.Max(1, (from.Length + 19) / 20)];
+            int n;
+            while ((n = from.Read(part, 0, part.Length)) > 0)
+            {
+                to.Write(part, 0, n);
+                to.Flush();
+                Thread.Sleep(200);
+            }
         }
 
         #region Routing
@@ -200,7 +219,7 @@ namespace CloudService
             }
             if (s.Length == 2 && s[0] == "update" && method == "GET" && _options.InstallerPath != null && s[1] == Path.GetFileName(_options.InstallerPath))
             {
-                return new Reply(200) { ContentType = OctetStream, FilePath = _options.InstallerPath };
+                return new Reply(200) { ContentType = OctetStream, FilePath = _options.InstallerPath, Paced = true };
             }
             lock (_store)
             {

@@ -30,6 +30,8 @@ namespace CloudService
         /// <summary>A file sent as the body, gzipped when Gzip is set.</summary>
         public string FilePath { get; set; }
         public bool Gzip { get; set; }
+        /// <summary>FilePath is sent in 20 parts 200 ms apart, so a download can be watched and cancelled.</summary>
+        public bool Paced { get; set; }
         public Dictionary<string, string> Headers { get; private set; }
 
         public static Reply Xml(int status, XElement root)

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// The program keeps its settings root, log and managers in statics, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SyncDrive.Tests
 {

@@ -42,9 +42,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
             wbinding.MaxReceivedMessageSize = 104857600;
 
-            wbinding.OpenTimeout = new TimeSpan(0, 0, 0, serverTimeout);
-            wbinding.SendTimeout = new TimeSpan(0, 0, 0, serverTimeout);
-            wbinding.ReceiveTimeout = new TimeSpan(0, 0, 0, serverTimeout);
+            // serverTimeout (the registry's defaultServerTimeout) is in milliseconds.
+            wbinding.OpenTimeout = TimeSpan.FromMilliseconds(serverTimeout);
+            wbinding.SendTimeout = TimeSpan.FromMilliseconds(serverTimeout);
+            wbinding.ReceiveTimeout = TimeSpan.FromMilliseconds(serverTimeout);
 
             wbinding.AllowCookies = true;
 

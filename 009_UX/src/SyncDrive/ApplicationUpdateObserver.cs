@@ -39,10 +39,26 @@ namespace SyncDrive
         }
 
         /// <summary>
-        /// Provides the observer with new data.
+        /// Provides the observer with new data. The update manager raises its events on the
+        /// update, timer and download threads; their dialogs and the tray icon belong to the UI
+        /// thread (under Mono, hiding the tray icon from another thread hangs), so those events
+        /// are handled there.
         /// </summary>
         /// <param name="t">The current notification information.</param>
         public void OnNext(IFeatureEvent t)
+        {
+            FeatureEventBase e = t as FeatureEventBase;
+            if (e != null && e.Manager is ApplicationUpdateManager)
+            {
+                Program.UIContext.Send(state => Dispatch(t), null);
+            }
+            else
+            {
+                Dispatch(t);
+            }
+        }
+
+        private void Dispatch(IFeatureEvent t)
         {
             // A null event is ignored. Event types not listed below also fall through and are
             // ignored.
@@ -155,8 +171,10 @@ namespace SyncDrive
                         else
                         {
                             // Cancelling a mandatory update is not stored as a skip, unlike a
-                            // voluntary one. The interruption is reported through Program instead.
+                            // voluntary one. The interruption is reported through Program, which
+                            // then ends the program.
                             Program.OnMandatoryUpdateInterrupted(LocalisedStringTable.WarningCancelledMandatoryUpdate);
+                            Program.ExitForDeclinedMandatoryUpdate();
                             ApplicationDirector.AppUpdateManager.UpdateCompleteOrCancelled.Set();
                         }
                         break;

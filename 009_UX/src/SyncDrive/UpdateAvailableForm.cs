@@ -6,8 +6,8 @@ using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 namespace SyncDrive
 {
     /// <summary>
-    /// Offers an application update: OK downloads and installs it; a voluntary update can be
-    /// skipped, a mandatory one only declined.
+    /// Offers an application update: OK downloads and installs it; Cancel skips a voluntary
+    /// update and declines (and so exits on) a mandatory one.
     /// </summary>
     public class UpdateAvailableForm : Form
     {
@@ -19,17 +19,25 @@ namespace SyncDrive
             MaximizeBox = false;
             MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(380, 150);
+            ClientSize = new Size(400, 150);
 
-            Label message = new Label { Text = (mandatory ? LocalisedStringTable.MandatoryUpdate : LocalisedStringTable.VoluntaryUpdate) + " " + updateData.Version };
-            message.SetBounds(10, 10, 360, 90);
+            Label message = new Label
+            {
+                Text = (mandatory ? LocalisedStringTable.MandatoryUpdate : LocalisedStringTable.VoluntaryUpdate)
+                    + "\n\n" + LocalisedStringTable.label1 + " " + updateData.Version
+            };
+            message.SetBounds(10, 10, 380, 90);
             Button install = new Button { Text = LocalisedStringTable.UpdateAvailableButton1, DialogResult = DialogResult.OK };
-            install.SetBounds(180, 110, 90, 28);
-            Button later = new Button { Text = LocalisedStringTable.UpdateAvailableButton2, DialogResult = DialogResult.Cancel };
-            later.SetBounds(280, 110, 90, 28);
-            Controls.AddRange(new Control[] { message, install, later });
+            install.SetBounds(140, 110, 120, 28);
+            Button decline = new Button
+            {
+                Text = mandatory ? LocalisedStringTable.toolStripMenuExit : LocalisedStringTable.UpdateAvailableButton2,
+                DialogResult = DialogResult.Cancel
+            };
+            decline.SetBounds(270, 110, 120, 28);
+            Controls.AddRange(new Control[] { message, install, decline });
             AcceptButton = install;
-            CancelButton = later;
+            CancelButton = decline;
         }
     }
 }

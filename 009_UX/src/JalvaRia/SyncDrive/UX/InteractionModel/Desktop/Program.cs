@@ -61,6 +61,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         public static SettingsForm SettingsFormInstance { get; set; }
         public static LoginForm LoginFormInstance { get; set; }
 
+        /// <summary>The UI thread's context, where the update events are handled.</summary>
+        internal static System.Threading.SynchronizationContext UIContext { get; private set; }
+
         private static void SwitchToRunningInstance(IntPtr hWnd)
         {
             if (hWnd != IntPtr.Zero)
@@ -427,6 +430,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
            
             // The event stream is locked before the tray UI is made active and before any update
             // or activation step below runs.
+            UIContext = System.Threading.SynchronizationContext.Current;
             Exec.LockEventStream();
 
             SettingsFormInstance.Visible = false;
@@ -443,9 +447,10 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 ApplicationDirector.AppUpdateManager.StartPeriodicUpdateChecks();
             }
 
-            // ExitASAP is set when a mandatory update installer was launched before Exec was
-            // activated. In that case, or when activation fails or the user closes the credentials
-            // prompt, the process ends here instead of showing the tray UI.
+            // ExitASAP is set when a mandatory update installer was launched, or a mandatory
+            // update declined, before Exec was activated. In that case, or when activation fails
+            // or the user closes the credentials prompt, the process ends here instead of showing
+            // the tray UI.
             if (ExitASAP || !Exec.Activate(new UICredentialsProvider()))
             {
                 //If the user closed the app, exit immediately
@@ -662,6 +667,22 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             ApplicationVisible(true);
         }
 
+        /// <summary>
+        /// A declined mandatory update ends the program: at once when signed in, otherwise
+        /// through ExitASAP before sign-in.
+        /// </summary>
+        public static void ExitForDeclinedMandatoryUpdate()
+        {
+            if (Exec.Activated)
+            {
+                Exit();
+            }
+            else
+            {
+                ExitASAP = true;
+            }
+        }
+
         public static void OnApplicationUpdateDownloadCancelled()
         {
             Log.LogDebug0("OnAppUpdateDownloadCancelled");
@@ -686,6 +707,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 case UpdateType.Mandatory:
                     {
                         OnMandatoryUpdateInterrupted(LocalisedStringTable.WarningCancelledMandatoryUpdate);
+                        ExitForDeclinedMandatoryUpdate();
                     }
                     break;
             }
