@@ -93,8 +93,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             DirectoryInfo info = new DirectoryInfo(path);
             // The parent is watched instead of the path itself, so that deleting or renaming the
-            // root folder is still reported.
-            if (info.Root.FullName != path)
+            // root folder is still reported; a drive root is watched itself.
+            if (info.Root.FullName != path && !DataModelUtilities.IsDriveRoot(path))
             {
                 // For example, Path "D:\Docs\Sync" is watched through "D:\Docs", and
                 // IsChangeForThisFolder filters out sibling folders.
@@ -589,7 +589,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 String remotePath = folder.RemotePath.Replace(oldParentPath, newParentPath);
                 // Builds a local path on the mapped drive from the remote path: "/a/b" becomes
                 // "X:\a\b" for drive letter X.
-                String allocatedPath = DomainDirector.MappedDriveManager.DriveLetter + ":" + remotePath.Replace("/", @"\");
+                String allocatedPath = DomainDirector.MappedDriveManager.DriveLetter + ":" + remotePath.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
                 _db.ChangeLocalAndRemoteFolder(folder, allocatedPath, _folder.DBOrigin);
                 folder = _db.GetFolderByLocalPath(allocatedPath, _folder.DBOrigin);
