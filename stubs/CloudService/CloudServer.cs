@@ -246,7 +246,7 @@ namespace CloudService
             }
             if (s.Length == 2 && s[1] == "config.xml")
             {
-                return Reply.Xml(200, Documents.Config(_options), "text/xml");
+                return Reply.Xml(200, Documents.Config(_options, serviceUrl), "text/xml");
             }
             if (s.Length == 2 && s[1] == "appupdate.xml" && _options.UpdateVersion != null)
             {

@@ -264,12 +264,13 @@ namespace CloudService
                 new XAttribute("tandcURL", serviceUrl + "/terms"))));
         }
 
-        public static XElement Config(CloudServerOptions o)
+        public static XElement Config(CloudServerOptions o, string serviceUrl)
         {
             XElement e = new XElement("config",
                 new XElement("urlEndpoints",
                     new XElement("dvendpoint", CloudServer.VaultEndpoint),
                     new XElement("atpendpoint", CloudServer.AuthEndpoint)),
+                new XElement("url", new XElement("upgrade", serviceUrl + "/upgrade?lcid={0}&opco={1}&user={2}&lang={3}&token={4}")),
                 new XElement("defaultrepositoryname", "SyncDrive"),
                 new XElement("fallbacksettings", "3000,5000,10000"),
                 new XElement("deployLocalHelp", Bool(o.DeployLocalHelp)));

@@ -143,11 +143,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         public static String ApplicationPath()
         {
 
-            // Takes the text before the last backslash of the entry assembly path, which is its
-            // directory.
-            String path = Assembly.GetEntryAssembly().Location;
-            //chop off the name of the entry assembly 
-            int l_index = path.LastIndexOf('\\');
+            // Takes the text before the last separator of the program assembly's path (the one
+            // holding this class; a host such as a test runner may have no entry assembly), which
+            // is its directory.
+            String path = typeof(USBModemHandler).Assembly.Location;
+            //chop off the name of the program assembly 
+            int l_index = path.LastIndexOf(Path.DirectorySeparatorChar);
             String subPath = path.Substring(0, l_index);
             return subPath;
         }
@@ -158,7 +159,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         /// <returns></returns>
         public static Boolean IsUSBModemDLLPresent()
         {
-            String appPath = ApplicationPath() + "\\" + USBModemDLL;
+            String appPath = Path.Combine(ApplicationPath(), USBModemDLL);
             return File.Exists(appPath);
         }
    

@@ -170,6 +170,10 @@ namespace SyncDrive
             {
                 DomainDirector.NetworkAccessManager.ToggleCommsEnabled();
                 Log.LogDebug0("COMMS re-enabled...");
+                if (Program.SettingsFormInstance != null)
+                {
+                    Program.SettingsFormInstance.TogglePauseSyncingMenuItem(DomainDirector.NetworkAccessManager.IsNotPaused);
+                }
             }
         }
 

@@ -8,10 +8,12 @@ namespace UX.InteractionModel.Desktop
     public partial class Music : UserControl
     {
         private IDBProvider _db;
+        private readonly Label _stats = new Label { Dock = DockStyle.Fill };
 
         public Music()
         {
             InitializeComponent();
+            Controls.Add(_stats);
         }
 
         public void Activate(IDBProvider db)
@@ -27,7 +29,7 @@ namespace UX.InteractionModel.Desktop
         {
             try
             {
-                var stats = new MusicStatistics(_db).Stats;
+                _stats.Text = new MusicStatistics(_db).Stats;
             }
 
             catch (Exception)

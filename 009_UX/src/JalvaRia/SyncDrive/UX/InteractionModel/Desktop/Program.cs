@@ -236,6 +236,13 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 MessageBox.Show(LocalisedStringTable.msgErrorDetected + e.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ApplicationDirector.CrashReportManager.CreateCrashReport(e);
             }
+            finally
+            {
+                // The tray icon goes here, on this thread: left to the finalizer at exit, Mono's
+                // NotifyIcon waits for the ended message loop and the process never ends.
+                if (SettingsFormInstance != null)
+                    SettingsFormInstance.Dispose();
+            }
         }
 
         /// <summary>
@@ -453,6 +460,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 // Environment.Exit is needed as well as Application.Exit because this runs inside
                 // the ApplicationContext constructor, before the message loop has started, so
                 // Application.Exit alone would not stop Application.Run from starting.
+                SettingsFormInstance.Dispose();
                 Environment.Exit(0);
             }
 

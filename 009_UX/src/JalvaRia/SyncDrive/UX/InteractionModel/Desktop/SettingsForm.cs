@@ -6,6 +6,7 @@ using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem;
 using UX.InteractionModel.Desktop;
 using LocalisedStringTable = global::Infrastructure.SubstrateModel.LocalisedStringTable;
 
@@ -44,7 +45,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private readonly TabPage _mobileTabPage = new TabPage();
         private readonly TabPage _musicTabPage = new TabPage();
         private readonly Music _music = new Music();
+        private readonly RegistryProvider _registry = new RegistryProvider();
 
+        private readonly CheckBox _startSync = new CheckBox();
+        private readonly CheckBox _enablePopups = new CheckBox();
+        private readonly Label _capacity = new Label();
+        private readonly ListBox _backupFolders = new ListBox();
+        private readonly Label _modemStatus = new Label();
+        private readonly CheckBox _pauseAll = new CheckBox();
+        private readonly CheckBox _pauseWhileRoaming = new CheckBox();
         private readonly RadioButton _noProxy = new RadioButton();
         private readonly RadioButton _autoProxy = new RadioButton();
         private readonly RadioButton _manualProxy = new RadioButton();
@@ -52,6 +61,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private readonly TextBox _proxyPort = new TextBox();
 
         private readonly ToolStripMenuItem _pauseMenuItem = new ToolStripMenuItem();
+        private RecentActivity _recentActivity;
 
         public SettingsForm()
         {
@@ -63,6 +73,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             ShowInTaskbar = false;
 
             mainTabControl.Dock = DockStyle.Fill;
+            // A disabled tab (all but the proxy tab during the start-up proxy prompt) cannot be chosen.
+            mainTabControl.Selecting += (s, e) => e.Cancel = e.TabPage != null && !e.TabPage.Enabled;
             AddTab(_generalTabPage, LocalisedStringTable.generalTabPage);
             AddTab(_backupTabPage, LocalisedStringTable.backupTabPage);
             AddTab(_mobileTabPage, LocalisedStringTable.mobileTabPage);
@@ -70,11 +82,14 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             AddTab(_musicTabPage, "Music");
             _music.Dock = DockStyle.Fill;
             _musicTabPage.Controls.Add(_music);
+            BuildGeneralTab();
+            BuildBackupTab();
+            BuildMobileTab();
             BuildProxyTab();
             Controls.Add(mainTabControl);
+            VisibleChanged += (s, e) => { if (Visible) LoadSettings(); };
 
             SystemTray = new NotifyIcon();
-            SystemTray.Text = Application.ProductName;
             SystemTray.ContextMenuStrip = BuildTrayMenu();
             SystemTray.DoubleClick += (s, e) => ApplicationUtilities.ShowVDrive();
             StatusIcon = DBConstants.SQLDB_STATUS_NONE;
@@ -82,6 +97,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
             FormClosing += OnFormClosing;
             Result = DialogResult.Cancel;
+            // The handle lets calls from the engine's and the modem poller's threads reach this thread.
+            CreateHandle();
         }
 
         public NotifyIcon SystemTray { get; private set; }
@@ -89,20 +106,23 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         public DialogResult Result { get; private set; }
 
         /// <summary>
-        /// Shows the drive's status (a DBConstants SQLDB_STATUS_* value) as the tray icon.
+        /// Shows the drive's status (a DBConstants SQLDB_STATUS_* value) as the tray icon and its
+        /// tooltip.
         /// </summary>
         public long StatusIcon
         {
             set
             {
+                if (OnOtherThread(() => StatusIcon = value))
+                    return;
                 switch (value)
                 {
-                    case DBConstants.SQLDB_STATUS_ERROR: SystemTray.Icon = ProductSpecificResources.systray_error; break;
-                    case DBConstants.SQLDB_STATUS_PENDING: SystemTray.Icon = ProductSpecificResources.systray_pending; break;
-                    case DBConstants.SQLDB_STATUS_PROGRESS: SystemTray.Icon = ProductSpecificResources.systray_progress; break;
-                    case DBConstants.SQLDB_STATUS_SYNCED: SystemTray.Icon = ProductSpecificResources.systray_synched; break;
-                    case DBConstants.SQLDB_STATUS_PAUSED: SystemTray.Icon = ProductSpecificResources.systray_paused; break;
-                    default: SystemTray.Icon = ProductSpecificResources.systray_none; break;
+                    case DBConstants.SQLDB_STATUS_ERROR: SetTray(ProductSpecificResources.systray_error, LocalisedStringTable.SyncErrors); break;
+                    case DBConstants.SQLDB_STATUS_PENDING: SetTray(ProductSpecificResources.systray_pending, LocalisedStringTable.SyncPending); break;
+                    case DBConstants.SQLDB_STATUS_PROGRESS: SetTray(ProductSpecificResources.systray_progress, LocalisedStringTable.SyncProgress); break;
+                    case DBConstants.SQLDB_STATUS_SYNCED: SetTray(ProductSpecificResources.systray_synched, LocalisedStringTable.SyncComplete); break;
+                    case DBConstants.SQLDB_STATUS_PAUSED: SetTray(ProductSpecificResources.systray_paused, LocalisedStringTable.SyncPaused); break;
+                    default: SetTray(ProductSpecificResources.systray_none, null); break;
                 }
             }
         }
@@ -114,6 +134,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
         public void ShowSystemTrayBalloon(balloonType t, string extraText)
         {
+            if (OnOtherThread(() => ShowSystemTrayBalloon(t, extraText)))
+                return;
             if (!InfrastructureDirector.PersistenceManager.Registry.EnablePopupNotifications)
                 return;
             string text;
@@ -134,7 +156,10 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
             if (!string.IsNullOrEmpty(extraText))
                 text += " " + extraText;
-            SystemTray.ShowBalloonTip(5000, Application.ProductName, text, icon);
+            SystemTray.BalloonTipTitle = Application.ProductName;
+            SystemTray.BalloonTipText = text;
+            SystemTray.BalloonTipIcon = icon;
+            SystemTray.ShowBalloonTip(5000);
         }
 
         /// <summary>
@@ -142,6 +167,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         /// </summary>
         public void TogglePauseSyncingMenuItem(bool b)
         {
+            if (OnOtherThread(() => TogglePauseSyncingMenuItem(b)))
+                return;
             _pauseMenuItem.Text = b ? LocalisedStringTable.msgPauseSyncing : LocalisedStringTable.msgResumeSyncing;
         }
 
@@ -161,6 +188,23 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             ShowTab(_musicTabPage);
         }
 
+        /// <summary>
+        /// True when called off the form's thread: the action is then posted to it.
+        /// </summary>
+        private bool OnOtherThread(Action action)
+        {
+            if (!InvokeRequired)
+                return false;
+            BeginInvoke(action);
+            return true;
+        }
+
+        private void SetTray(Icon icon, string status)
+        {
+            SystemTray.Icon = icon;
+            SystemTray.Text = status == null ? Application.ProductName : Application.ProductName + ": " + status;
+        }
+
         private void ShowTab(TabPage page)
         {
             mainTabControl.SelectTab(page);
@@ -174,34 +218,136 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             mainTabControl.TabPages.Add(page);
         }
 
+        private static GroupBox AddGroup(TabPage page, string text, int y, int height)
+        {
+            GroupBox group = new GroupBox { Text = text };
+            group.SetBounds(10, y, 390, height);
+            page.Controls.Add(group);
+            return group;
+        }
+
+        private static void Place(Control parent, Control control, string text, int x, int y, int width)
+        {
+            control.Text = text;
+            control.SetBounds(x, y, width, 22);
+            parent.Controls.Add(control);
+        }
+
+        /// <summary>
+        /// The page's apply and cancel buttons; cancel hides the window without saving.
+        /// </summary>
+        private void AddButtons(TabPage page, string apply, string cancel, EventHandler onApply)
+        {
+            if (apply != null)
+            {
+                Button applyButton = new Button();
+                Place(page, applyButton, apply, 220, 205, 85);
+                applyButton.Click += onApply;
+            }
+            Button cancelButton = new Button();
+            Place(page, cancelButton, cancel, 310, 205, 85);
+            cancelButton.Click += (s, e) => { Result = DialogResult.Cancel; Hide(); };
+        }
+
+        private void BuildGeneralTab()
+        {
+            Place(AddGroup(_generalTabPage, LocalisedStringTable.startupSettingsGroupBox, 5, 50), _startSync, LocalisedStringTable.startSyncCheckBox, 10, 20, 370);
+            Place(AddGroup(_generalTabPage, LocalisedStringTable.NotificationSettingsGroup, 60, 50), _enablePopups, LocalisedStringTable.enablePopupNotificationsCheckBox, 10, 20, 370);
+            GroupBox storage = AddGroup(_generalTabPage, LocalisedStringTable.StorageSettingsGroupBox, 115, 80);
+            Place(storage, new Label(), LocalisedStringTable.capacityLbl, 10, 20, 100);
+            Place(storage, _capacity, "", 110, 20, 270);
+            Button upgrade = new Button();
+            Place(storage, upgrade, LocalisedStringTable.upgradeBtn, 10, 48, 100);
+            upgrade.Click += (s, e) => InteractionUtilities.InvokeStorageUpgradeWebPage(LocalisedStringTable.GetISOCode());
+            AddButtons(_generalTabPage, LocalisedStringTable.generalApplyBtn, LocalisedStringTable.generalCancelBtn, (s, e) =>
+            {
+                // Start with the system: the per-user Run entry holds the command that starts the program.
+                _registry.StartWithWindows = _startSync.Checked ? "\"" + Application.ExecutablePath + "\"" : "";
+                _registry.EnablePopupNotifications = _enablePopups.Checked;
+                Applied();
+            });
+        }
+
+        private void BuildBackupTab()
+        {
+            Place(_backupTabPage, new Label(), LocalisedStringTable.backupLbl, 10, 10, 390);
+            _backupFolders.SetBounds(10, 35, 390, 160);
+            _backupTabPage.Controls.Add(_backupFolders);
+            AddButtons(_backupTabPage, null, LocalisedStringTable.backupCancelBtn, null);
+        }
+
+        private void BuildMobileTab()
+        {
+            GroupBox modem = AddGroup(_mobileTabPage, LocalisedStringTable.modemStatusGroupBox, 5, 70);
+            Place(modem, _modemStatus, "", 10, 18, 370);
+            _modemStatus.Height = 44;
+            Place(_mobileTabPage, _pauseAll, LocalisedStringTable.pauseAllCheckBox, 10, 85, 390);
+            Place(_mobileTabPage, _pauseWhileRoaming, LocalisedStringTable.pauseAllWhileRoamingCheckBox, 10, 110, 390);
+            AddButtons(_mobileTabPage, LocalisedStringTable.mobileApplyBtn, LocalisedStringTable.mobileCancelBtn, (s, e) =>
+            {
+                // The modem observer reads these on the modem's next report.
+                _registry.PauseSyncOnUsingUSBModem = _pauseAll.Checked;
+                _registry.PauseSyncWhenRoaming = _pauseWhileRoaming.Checked;
+                Applied();
+            });
+        }
+
         private void BuildProxyTab()
         {
-            RegistryProvider registry = new RegistryProvider();
-            _noProxy.Text = LocalisedStringTable.noProxyRadioButton;
-            _noProxy.SetBounds(10, 10, 380, 22);
-            _autoProxy.Text = LocalisedStringTable.automaticallyDetectRadioButton;
-            _autoProxy.SetBounds(10, 35, 380, 22);
-            _manualProxy.Text = LocalisedStringTable.manuallyEnterRadioButton;
-            _manualProxy.SetBounds(10, 60, 380, 22);
-            Label host = new Label { Text = LocalisedStringTable.hostLbl };
-            host.SetBounds(30, 92, 80, 20);
-            _proxyHost.SetBounds(115, 90, 200, 20);
-            Label port = new Label { Text = LocalisedStringTable.portLbl };
-            port.SetBounds(30, 122, 80, 20);
-            _proxyPort.SetBounds(115, 120, 60, 20);
-            Button apply = new Button { Text = LocalisedStringTable.proxyApplyBtn };
-            apply.SetBounds(220, 200, 85, 25);
-            apply.Click += OnProxyApply;
-            Button cancel = new Button { Text = LocalisedStringTable.proxyCancelBtn };
-            cancel.SetBounds(310, 200, 85, 25);
-            cancel.Click += (s, e) => { Result = DialogResult.Cancel; Hide(); };
+            Place(proxySettingsTabPage, _noProxy, LocalisedStringTable.noProxyRadioButton, 10, 10, 380);
+            Place(proxySettingsTabPage, _autoProxy, LocalisedStringTable.automaticallyDetectRadioButton, 10, 35, 380);
+            Place(proxySettingsTabPage, _manualProxy, LocalisedStringTable.manuallyEnterRadioButton, 10, 60, 380);
+            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.hostLbl, 30, 92, 80);
+            Place(proxySettingsTabPage, _proxyHost, "", 115, 90, 200);
+            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.portLbl, 30, 122, 80);
+            Place(proxySettingsTabPage, _proxyPort, "", 115, 120, 60);
+            AddButtons(proxySettingsTabPage, LocalisedStringTable.proxyApplyBtn, LocalisedStringTable.proxyCancelBtn, OnProxyApply);
+        }
 
-            _noProxy.Checked = registry.ProxyType == ProxyConfigType.NoProxy;
-            _autoProxy.Checked = registry.ProxyType == ProxyConfigType.AutoDetectProxy;
-            _manualProxy.Checked = registry.ProxyType == ProxyConfigType.ManualUnAuthenticatedProxy;
-            _proxyHost.Text = registry.ProxyHost;
-            _proxyPort.Text = registry.ProxyPort.ToString();
-            proxySettingsTabPage.Controls.AddRange(new Control[] { _noProxy, _autoProxy, _manualProxy, host, _proxyHost, port, _proxyPort, apply, cancel });
+        /// <summary>
+        /// Fills every tab from the registry and the running program each time the window shows.
+        /// </summary>
+        private void LoadSettings()
+        {
+            _startSync.Checked = _registry.StartWithWindows.Length > 0;
+            _enablePopups.Checked = _registry.EnablePopupNotifications;
+            _capacity.Text = DomainDirector.MinifilterCommsManager.Usage == null ? LocalisedStringTable.UsageNotLoggedIn
+                : string.Format(LocalisedStringTable.msgYouAreUsingXpercentageOfYourStorage, (int)DomainDirector.MappedDriveManager.StoragePercentage);
+            _backupFolders.Items.Clear();
+            foreach (WatcherEntity watcher in DomainDirector.WatchedFoldersCollection.GetWatchers() ?? new System.Collections.Generic.List<WatcherEntity>())
+                _backupFolders.Items.Add(watcher.Path);
+            _modemStatus.Text = ModemStatusText();
+            _pauseAll.Checked = _registry.PauseSyncOnUsingUSBModem;
+            _pauseWhileRoaming.Checked = _registry.PauseSyncWhenRoaming;
+            _noProxy.Checked = _registry.ProxyType == ProxyConfigType.NoProxy;
+            _autoProxy.Checked = _registry.ProxyType == ProxyConfigType.AutoDetectProxy;
+            _manualProxy.Checked = _registry.ProxyType == ProxyConfigType.ManualUnAuthenticatedProxy;
+            _proxyHost.Text = _registry.ProxyHost;
+            _proxyPort.Text = _registry.ProxyPort.ToString();
+        }
+
+        private static string ModemStatusText()
+        {
+            USBModemManager modem = ApplicationDirector.USBModemManager;
+            string status = LocalisedStringTable.msgNoUSBModemNotAttached;
+            if (modem.DeviceConnected)
+                status = LocalisedStringTable.msgYesNetwork;
+            else if (modem.LastError.HasValue)
+            {
+                switch (modem.LastError.Value)
+                {
+                    case USBModemHandler.ErrorCode.Searching: status = LocalisedStringTable.msgNoSearchingDevice; break;
+                    case USBModemHandler.ErrorCode.Detected: status = LocalisedStringTable.msgYes; break;
+                    case USBModemHandler.ErrorCode.SearchingForNetwork: status = LocalisedStringTable.msgYesSearchingNetwork; break;
+                    case USBModemHandler.ErrorCode.Connecting: status = LocalisedStringTable.msgYesConnecting; break;
+                    case USBModemHandler.ErrorCode.Disconnecting:
+                    case USBModemHandler.ErrorCode.NotConnected: status = LocalisedStringTable.msgYesNotConnectedToService; break;
+                    case USBModemHandler.ErrorCode.NoSimCard: status = LocalisedStringTable.msgYesNoSimCard; break;
+                    case USBModemHandler.ErrorCode.NoService: status = LocalisedStringTable.msgServiceNotRunning; break;
+                }
+            }
+            return LocalisedStringTable.label5 + " " + status + Environment.NewLine + LocalisedStringTable.roamingStatus + " "
+                + (modem.DeviceConnected && modem.Roaming ? LocalisedStringTable.msgYes : LocalisedStringTable.msgNo);
         }
 
         private void OnProxyApply(object sender, EventArgs e)
@@ -220,18 +366,22 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     return;
                 }
             }
-            RegistryProvider registry = new RegistryProvider();
-            registry.ProxyType = _manualProxy.Checked ? ProxyConfigType.ManualUnAuthenticatedProxy
+            _registry.ProxyType = _manualProxy.Checked ? ProxyConfigType.ManualUnAuthenticatedProxy
                 : _autoProxy.Checked ? ProxyConfigType.AutoDetectProxy : ProxyConfigType.NoProxy;
             if (_manualProxy.Checked)
             {
-                registry.ProxyHost = _proxyHost.Text.Trim();
-                registry.ProxyPort = port;
+                _registry.ProxyHost = _proxyHost.Text.Trim();
+                _registry.ProxyPort = port;
             }
             if (WarnRestart)
                 MessageBox.Show(LocalisedStringTable.ProxyChangeWarning, Application.ProductName);
             if (OnSettingsChangedAtLogIn != null)
                 OnSettingsChangedAtLogIn();
+            Applied();
+        }
+
+        private void Applied()
+        {
             Result = DialogResult.OK;
             Hide();
         }
@@ -240,6 +390,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         {
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add(LocalisedStringTable.toolStripMenuOpenSyncDrive, null, (s, e) => ApplicationUtilities.ShowVDrive());
+            menu.Items.Add("Recent activity", null, (s, e) => ShowRecentActivity());
             _pauseMenuItem.Click += (s, e) =>
             {
                 DomainDirector.NetworkAccessManager.TogglePause();
@@ -255,10 +406,37 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             menu.Items.Add(LocalisedStringTable.toolStripMenuUpgrade, null,
                 (s, e) => InteractionUtilities.InvokeStorageUpgradeWebPage(LocalisedStringTable.GetISOCode()));
             menu.Items.Add(LocalisedStringTable.updateAvailableToolStripMenuItem, null, (s, e) => ApplicationDirector.AppUpdateManager.StartManualUpdate());
+            menu.Items.Add(LocalisedStringTable.toolStripMenuAbout, null, (s, e) => MessageBox.Show(ApplicationUtilities.AssemblyProduct + " "
+                + LocalisedStringTable.label1 + " " + Application.ProductVersion + "\n\n" + LocalisedStringTable.labelCopyright + "\n" + LocalisedStringTable.Trademark,
+                LocalisedStringTable.msgAbout));
             menu.Items.Add(LocalisedStringTable.toolStripMenuLogout, null, (s, e) => ApplicationDirector.AuthManager.SessionDelete());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(LocalisedStringTable.toolStripMenuExit, null, (s, e) => Program.Exit());
             return menu;
+        }
+
+        /// <summary>
+        /// The last files synced and the live changes; it lists the signed-in user's database, so
+        /// it opens only after sign-in. Closing it only hides it.
+        /// </summary>
+        private void ShowRecentActivity()
+        {
+            if (DomainDirector.ProviderManager.DB == null)
+                return;
+            if (_recentActivity == null)
+            {
+                _recentActivity = new RecentActivity();
+                _recentActivity.Text = string.Format(_recentActivity.Text, Application.ProductName);
+            }
+            _recentActivity.Show();
+            _recentActivity.BringToFront();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                SystemTray.Dispose();
+            base.Dispose(disposing);
         }
 
         private void OnFormClosing(object sender, FormClosingEventArgs e)

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
+using Xunit;
+using LocalisedStringTable = global::Infrastructure.SubstrateModel.LocalisedStringTable;
+
+namespace SyncDrive.Tests
+{
+    /// <summary>
+    /// The USB modem job through USBModemManager with the stand-in vendor assembly (beside the
+    /// test host): the modem's state is written to the stand-in's file, the manager raises its
+    /// events and SysTrayUSBModemObserver turns comms off and on and shows the balloons.
+    /// </summary>
+    public class USBModemTests : IDisposable
+    {
+        private readonly string _modemFile = Path.Combine(TestEnvironment.Root, "modem");
+        private readonly MySubject _events = new MySubject();
+        private readonly USBModemManager _modem = new USBModemManager();
+        private readonly RegistryProvider _registry = new RegistryProvider();
+
+        public USBModemTests()
+        {
+            Tray.Init();
+            Tray.TakeBalloon();
+            Environment.SetEnvironmentVariable("SYNCDRIVE_MODEM", _modemFile);
+            _registry.PauseSyncOnUsingUSBModem = true;
+            _registry.PauseSyncWhenRoaming = true;
+            DomainDirector.NetworkAccessManager.EnableComms();
+            ApplicationDirector.GetCurrent().USBModemManagerInstance = _modem;
+            _events.Subscribe(new global::SyncDrive.SysTrayUSBModemObserver());
+            _modem.Initialize(_events, _events);
+        }
+
+        public void Dispose()
+        {
+            _modem.Dispose();
+        }
+
+        private static bool SyncAllowed
+        {
+            get { return DomainDirector.NetworkAccessManager.IsCommsEnabled; }
+        }
+
+        /// <summary>
+        /// Starts the modem as the program does (Exec activates it, the tray then locks the event
+        /// stream and asks for the notification) with the modem in the given state.
+        /// </summary>
+        private void Start(string modem)
+        {
+            Switch(modem);
+            _modem.Activate();
+            _events.Initialized = true;
+            _modem.ShowUSBModemNotificationIfNeeded();
+        }
+
+        private void Switch(string modem)
+        {
+            File.WriteAllText(_modemFile, modem);
+        }
+
+        [Fact]
+        public void SyncPausesOnMobileBroadbandAndWhileRoaming()
+        {
+            Start("none");
+            Assert.True(SyncAllowed);
+            Assert.False(_modem.DeviceConnected);
+
+            Switch("connected");
+            Assert.True(Tray.WaitFor(() => !SyncAllowed));
+            Assert.True(DomainDirector.NetworkAccessManager.UsingModem);
+            Assert.Equal(LocalisedStringTable.SyncingBackupsPausedOnMobileBroadband, Tray.WaitForBalloon());
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal("", Tray.TakeBalloon());
+            Assert.False(SyncAllowed);
+
+            Switch("none");
+            Assert.True(Tray.WaitFor(() => SyncAllowed));
+
+            _registry.PauseSyncOnUsingUSBModem = false;
+            Switch("roaming");
+            Assert.True(Tray.WaitFor(() => !SyncAllowed));
+            Assert.Equal(LocalisedStringTable.SyncingBackupsPausedWhileRoaming, Tray.WaitForBalloon());
+        }
+
+        [Fact]
+        public void AModemConnectedAtStartPausesAndWarnsOnceTheTrayIsUp()
+        {
+            Switch("connected");
+            _modem.Activate();
+            Assert.True(_modem.DeviceConnected);
+            Assert.True(SyncAllowed);
+
+            _events.Initialized = true;
+            Assert.True(Tray.WaitFor(() => !SyncAllowed));
+            Assert.Equal("", Tray.TakeBalloon());
+
+            _modem.ShowUSBModemNotificationIfNeeded();
+            Assert.Equal(LocalisedStringTable.SyncingBackupsPausedOnMobileBroadband, Tray.WaitForBalloon());
+        }
+
+        [Fact]
+        public void BroadbandPauseComesBeforeTheRoamingOne()
+        {
+            Start("roaming");
+            Assert.True(Tray.WaitFor(() => !SyncAllowed));
+            Assert.Equal(LocalisedStringTable.SyncingBackupsPausedOnMobileBroadband, Tray.WaitForBalloon());
+        }
+
+        [Fact]
+        public void WithoutThePauseSettingsTheModemLeavesSyncOn()
+        {
+            _registry.PauseSyncOnUsingUSBModem = false;
+            _registry.PauseSyncWhenRoaming = false;
+            Start("roaming");
+            Assert.True(_modem.DeviceConnected);
+            System.Threading.Thread.Sleep(300);
+            Assert.True(SyncAllowed);
+            Assert.Equal("", Tray.TakeBalloon());
+        }
+
+        [Fact]
+        public void AModemThatGoesAwayWarnsAgainWhenItComesBack()
+        {
+            Start("connected");
+            Tray.WaitForBalloon();
+            Switch("none");
+            Assert.True(Tray.WaitFor(() => SyncAllowed));
+            Switch("connected");
+            Assert.Equal(LocalisedStringTable.SyncingBackupsPausedOnMobileBroadband, Tray.WaitForBalloon());
+            Assert.False(SyncAllowed);
+        }
+    }
+}
