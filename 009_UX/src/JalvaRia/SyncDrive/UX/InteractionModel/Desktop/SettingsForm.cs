@@ -88,6 +88,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             BuildProxyTab();
             Controls.Add(mainTabControl);
             VisibleChanged += (s, e) => { if (Visible) LoadSettings(); };
+            mainTabControl.SelectedIndexChanged += (s, e) => _modemStatus.Text = ModemStatusText();
 
             SystemTray = new NotifyIcon();
             SystemTray.ContextMenuStrip = BuildTrayMenu();
@@ -121,6 +122,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 {
                     case DBConstants.SQLDB_STATUS_ERROR: SetTray(ProductSpecificResources.systray_error, LocalisedStringTable.SyncErrors); break;
                     case DBConstants.SQLDB_STATUS_PENDING: SetTray(ProductSpecificResources.systray_pending, LocalisedStringTable.SyncPending); break;
+                    case DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY:
                     case DBConstants.SQLDB_STATUS_PROGRESS: SetTray(ProductSpecificResources.systray_progress, LocalisedStringTable.SyncProgress); break;
                     case DBConstants.SQLDB_STATUS_SYNCED: SetTray(ProductSpecificResources.systray_synched, LocalisedStringTable.SyncComplete); break;
                     case DBConstants.SQLDB_STATUS_PAUSED: SetTray(ProductSpecificResources.systray_paused, LocalisedStringTable.SyncPaused); break;
