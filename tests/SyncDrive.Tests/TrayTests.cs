@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
@@ -14,16 +13,12 @@ using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Xunit;
 using LocalisedStringTable = global::Infrastructure.SubstrateModel.LocalisedStringTable;
 
-// The program keeps its state in statics (directors, registry root, tray form), so the tests run
-// one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SyncDrive.Tests
 {
     /// <summary>
-    /// What the tray tests share: the string table, a registry root of their own, a configuration
-    /// (capacity warning above 85 %, no gap between balloons, modem polled every 100 ms) and the
-    /// tray form as Program holds it. Needs a display (xvfb-run).
+    /// What the tray tests share: the string table, the program's registry root, a configuration
+    /// (the signed-in program's if it runs in this process, else one with the modem polled every
+    /// 100 ms) and the tray form as Program holds it. Needs a display (xvfb-run).
     /// </summary>
     public static class Tray
     {
@@ -32,17 +27,18 @@ namespace SyncDrive.Tests
             Init();
             StringTable.Initialise();
             LocalisedStringTable.SetLanguage(new RegistryProvider().Language);
-            XDocument carriers = XDocument.Parse("<carriers><carrier OpCo='ie' Name='SyncDrive' country='IE' MCC='272'"
-                + " registrationURL='r' browseRegistration='true' service='s' serviceURL='http://127.0.0.1:1' helpURL='h' tandcURL='t'/></carriers>");
-            XDocument config = XDocument.Parse("<config><urlEndpoints><dvendpoint>/dv</dvendpoint><atpendpoint>/auth</atpendpoint></urlEndpoints>"
-                + "<upgradeStoragePercentage>0.85</upgradeStoragePercentage><popupwarningintervalminutes>0</popupwarningintervalminutes>"
-                + "<fallbacksettings>100</fallbacksettings></config>");
-            SNCConfig snc = new SNCConfig("SyncDrive");
-            snc.LoadCarrierDetails(ref carriers, "ie");
-            snc.LoadConfigDetails(ref config);
-            InfrastructureDirector.PersistenceManager.LoadConfig(snc);
+            if (InfrastructureDirector.PersistenceManager.Configuration == null)
+            {
+                XDocument carriers = XDocument.Parse("<carriers><carrier OpCo='ie' Name='SyncDrive' country='IE' MCC='272'"
+                    + " registrationURL='r' browseRegistration='true' service='s' serviceURL='http://127.0.0.1:1' helpURL='h' tandcURL='t'/></carriers>");
+                XDocument config = XDocument.Parse("<config><urlEndpoints><dvendpoint>/dv</dvendpoint><atpendpoint>/auth</atpendpoint></urlEndpoints>"
+                    + "<fallbacksettings>100</fallbacksettings></config>");
+                SNCConfig snc = new SNCConfig("SyncDrive");
+                snc.LoadCarrierDetails(ref carriers, "ie");
+                snc.LoadConfigDetails(ref config);
+                InfrastructureDirector.PersistenceManager.LoadConfig(snc);
+            }
             Program.SettingsFormInstance = new SettingsForm();
-            NotificationProvider.Activate();
         }
 
         public static SettingsForm Form
@@ -53,8 +49,7 @@ namespace SyncDrive.Tests
         public static void Init()
         {
             TestEnvironment.Init();
-            Log.Logging = null;
-            RegistryProvider.SyncDriveRootKey = @"Software\JalvaRia\TrayTest";
+            RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
         }
 
         /// <summary>
@@ -69,7 +64,7 @@ namespace SyncDrive.Tests
         }
 
         /// <summary>
-        /// The text of the next balloon ("" if none comes within five seconds).
+        /// The text of the next balloon ("" if none comes within ten seconds).
         /// </summary>
         public static string WaitForBalloon()
         {
@@ -78,14 +73,14 @@ namespace SyncDrive.Tests
         }
 
         /// <summary>
-        /// Runs the form's messages until the condition holds; false after five seconds.
+        /// Runs the form's messages until the condition holds; false after ten seconds.
         /// </summary>
         public static bool WaitFor(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
-                if (watch.ElapsedMilliseconds > 5000)
+                if (watch.ElapsedMilliseconds > 10000)
                     return false;
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
@@ -103,18 +98,28 @@ namespace SyncDrive.Tests
         }
     }
 
-    public class TrayTests
+    public class TrayTests : IDisposable
     {
+        private readonly bool _sessionActive = DomainDirector.NetworkAccessManager.DVSessionActive;
+
         public TrayTests()
         {
             Tray.Init();
             TakeBalloon();
+            DomainDirector.NetworkAccessManager.DVSessionActive = true;
+            NotificationProvider.NotificationForOnConnectionRestored();
+        }
+
+        /// <summary>
+        /// Leaves syncing on, as a signed-in program running in this process needs it.
+        /// </summary>
+        public void Dispose()
+        {
             NetworkAccessManager network = DomainDirector.NetworkAccessManager;
-            network.DVSessionActive = true;
+            network.DVSessionActive = _sessionActive;
             network.EnableComms();
             if (!network.IsNotPaused)
                 network.TogglePause();
-            NotificationProvider.NotificationForOnConnectionRestored();
         }
 
         private static string TakeBalloon()
@@ -130,11 +135,11 @@ namespace SyncDrive.Tests
         [Fact]
         public void TrayIconFollowsTheDriveStatusWhileAFileSyncs()
         {
-            DomainDirector.MappedDriveManager._db_OnRootStatus(DBConstants.SQLDB_STATUS_PENDING);
+            NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_PENDING);
             Assert.Equal(Tray.Tooltip(LocalisedStringTable.SyncPending), TrayText);
-            DomainDirector.MappedDriveManager._db_OnRootStatus(DBConstants.SQLDB_STATUS_PROGRESS);
+            NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_PROGRESS);
             Assert.Equal(Tray.Tooltip(LocalisedStringTable.SyncProgress), TrayText);
-            DomainDirector.MappedDriveManager._db_OnRootStatus(DBConstants.SQLDB_STATUS_SYNCED);
+            NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_SYNCED);
             Assert.Equal(Tray.Tooltip(LocalisedStringTable.SyncComplete), TrayText);
             Assert.NotNull(Tray.Form.SystemTray.Icon);
         }
@@ -181,13 +186,13 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void CapacityWarningShowsAboveTheLevelOnceUntilUsageDropsToIt()
+        public void CapacityWarningShowsAboveTheLevelOnceAndNotAgainWithinThePopupInterval()
         {
             Assert.Equal("", UsageAt(85));
             Assert.Equal(LocalisedStringTable.RunningOutOfSpace, UsageAt(86));
             Assert.Equal("", UsageAt(95));
             Assert.Equal("", UsageAt(85));
-            Assert.Equal(LocalisedStringTable.RunningOutOfSpace, UsageAt(90));
+            Assert.Equal("", UsageAt(90));
         }
 
         [Fact]

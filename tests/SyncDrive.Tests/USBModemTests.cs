@@ -3,6 +3,7 @@ using System.IO;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using Xunit;
 using LocalisedStringTable = global::Infrastructure.SubstrateModel.LocalisedStringTable;
@@ -17,6 +18,7 @@ namespace SyncDrive.Tests
     public class USBModemTests : IDisposable
     {
         private readonly string _modemFile = Path.Combine(TestEnvironment.Root, "modem");
+        private readonly USBModemManager _programModem = ApplicationDirector.USBModemManager;
         private readonly MySubject _events = new MySubject();
         private readonly USBModemManager _modem = new USBModemManager();
         private readonly RegistryProvider _registry = new RegistryProvider();
@@ -34,9 +36,16 @@ namespace SyncDrive.Tests
             _modem.Initialize(_events, _events);
         }
 
+        /// <summary>
+        /// Puts back the program's modem manager, with no modem and syncing on.
+        /// </summary>
         public void Dispose()
         {
             _modem.Dispose();
+            Environment.SetEnvironmentVariable("SYNCDRIVE_MODEM", null);
+            ApplicationDirector.GetCurrent().USBModemManagerInstance = _programModem;
+            DomainDirector.NetworkAccessManager.UsingModem = false;
+            DomainDirector.NetworkAccessManager.EnableComms();
         }
 
         private static bool SyncAllowed
@@ -56,6 +65,15 @@ namespace SyncDrive.Tests
             _modem.ShowUSBModemNotificationIfNeeded();
         }
 
+        /// <summary>
+        /// Lets the modem be polled twice more (the first of the config's fallback periods).
+        /// </summary>
+        private static void WaitForPolls()
+        {
+            string periods = InfrastructureDirector.PersistenceManager.Configuration.GetFallbackSettings();
+            System.Threading.Thread.Sleep(2 * int.Parse(periods.Split(',')[0]) + 100);
+        }
+
         private void Switch(string modem)
         {
             File.WriteAllText(_modemFile, modem);
@@ -72,7 +90,7 @@ namespace SyncDrive.Tests
             Assert.True(Tray.WaitFor(() => !SyncAllowed));
             Assert.True(DomainDirector.NetworkAccessManager.UsingModem);
             Assert.Equal(LocalisedStringTable.SyncingBackupsPausedOnMobileBroadband, Tray.WaitForBalloon());
-            System.Threading.Thread.Sleep(300);
+            WaitForPolls();
             Assert.Equal("", Tray.TakeBalloon());
             Assert.False(SyncAllowed);
 
@@ -116,7 +134,7 @@ namespace SyncDrive.Tests
             _registry.PauseSyncWhenRoaming = false;
             Start("roaming");
             Assert.True(_modem.DeviceConnected);
-            System.Threading.Thread.Sleep(300);
+            WaitForPolls();
             Assert.True(SyncAllowed);
             Assert.Equal("", Tray.TakeBalloon());
         }

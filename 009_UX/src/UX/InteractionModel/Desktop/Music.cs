@@ -8,12 +8,12 @@ namespace UX.InteractionModel.Desktop
     public partial class Music : UserControl
     {
         private IDBProvider _db;
-        private readonly Label _stats = new Label { Dock = DockStyle.Fill };
 
         public Music()
         {
             InitializeComponent();
-            Controls.Add(_stats);
+            // The figures are read again each time the panel is shown, as uploads go on meanwhile.
+            VisibleChanged += (s, e) => { if (Visible && _db != null) SetStats(); };
         }
 
         public void Activate(IDBProvider db)
@@ -29,7 +29,7 @@ namespace UX.InteractionModel.Desktop
         {
             try
             {
-                _stats.Text = new MusicStatistics(_db).Stats;
+                lblStats.Text = new MusicStatistics(_db).Stats;
             }
 
             catch (Exception)

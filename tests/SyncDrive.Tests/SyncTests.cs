@@ -1,0 +1,93 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    [Collection("Program")]
+    public class SyncTests
+    {
+        private readonly ProgramFixture _program;
+
+        public SyncTests(ProgramFixture program)
+        {
+            _program = program;
+        }
+
+        private bool InVault(string path, byte[] bytes)
+        {
+            byte[] stored = _program.Remote.Download(path);
+            return stored != null && stored.SequenceEqual(bytes);
+        }
+
+        [Fact]
+        public void FilesAndFoldersPutInTheDriveReachTheVault()
+        {
+            byte[] small = Encoding.UTF8.GetBytes("hello");
+            byte[] large = new byte[3 * 1024 * 1024];
+            new System.Random(1).NextBytes(large);
+            Directory.CreateDirectory(Path.Combine(_program.Drive, "up"));
+            File.WriteAllBytes(Path.Combine(_program.Drive, "up", "small.txt"), small);
+            File.WriteAllBytes(Path.Combine(_program.Drive, "up", "large.bin"), large);
+
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/up/small.txt", small)));
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/up/large.bin", large)));
+        }
+
+        [Fact]
+        public void ChangedRenamedAndDeletedFilesFollowInTheVault()
+        {
+            string file = Path.Combine(_program.Drive, "edit.txt");
+            File.WriteAllText(file, "one");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/edit.txt", Encoding.UTF8.GetBytes("one"))));
+
+            File.WriteAllText(file, "two, longer");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/edit.txt", Encoding.UTF8.GetBytes("two, longer"))));
+
+            File.Move(file, Path.Combine(_program.Drive, "renamed.txt"));
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/renamed.txt", Encoding.UTF8.GetBytes("two, longer"))
+                && _program.Remote.Download("/edit.txt") == null));
+
+            File.Delete(Path.Combine(_program.Drive, "renamed.txt"));
+            Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
+        }
+
+        [Fact]
+        public void AFileLargerThanTheFreeSpaceIsRefusedAsOutOfSpace()
+        {
+            string refused = null;
+            DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += name => refused = name;
+            long quota = _program.ServerOptions.Quota;
+            _program.ServerOptions.Quota = DomainDirector.ProviderManager.Vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false).total + 100;
+            try
+            {
+                // The engine reads the usage again at most every 10 seconds.
+                Thread.Sleep(11000);
+                File.WriteAllBytes(Path.Combine(_program.Drive, "toolarge.bin"), new byte[5000]);
+                Assert.True(ProgramFixture.WaitFor(() => refused == "toolarge.bin"));
+                Assert.Null(_program.Remote.Download("/toolarge.bin"));
+            }
+            finally
+            {
+                _program.ServerOptions.Quota = quota;
+                DomainDirector.SyncDriveEngine.CurrentUsage = null;
+            }
+        }
+
+        [Fact]
+        public void FilesChangedInTheVaultComeDownAndDeletedOnesGo()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes("from another client");
+            _program.Remote.Upload("/", "remote.txt", bytes);
+            string local = Path.Combine(_program.Drive, "remote.txt");
+            Assert.True(ProgramFixture.WaitFor(() => File.Exists(local) && File.ReadAllBytes(local).SequenceEqual(bytes)));
+
+            _program.Remote.Delete("/remote.txt");
+            Assert.True(ProgramFixture.WaitFor(() => !File.Exists(local)));
+        }
+    }
+}
