@@ -21,13 +21,18 @@ namespace SyncDrive.Tests
         private readonly USBModemManager _programModem = ApplicationDirector.USBModemManager;
         private readonly MySubject _events = new MySubject();
         private readonly USBModemManager _modem = new USBModemManager();
-        private readonly RegistryProvider _registry = new RegistryProvider();
+        private readonly RegistryProvider _registry;
+        private readonly bool _pauseOnModem;
+        private readonly bool _pauseWhileRoaming;
 
         public USBModemTests()
         {
             Tray.Init();
             Tray.TakeBalloon();
+            _registry = new RegistryProvider();
             Environment.SetEnvironmentVariable("SYNCDRIVE_MODEM", _modemFile);
+            _pauseOnModem = _registry.PauseSyncOnUsingUSBModem;
+            _pauseWhileRoaming = _registry.PauseSyncWhenRoaming;
             _registry.PauseSyncOnUsingUSBModem = true;
             _registry.PauseSyncWhenRoaming = true;
             DomainDirector.NetworkAccessManager.EnableComms();
@@ -37,11 +42,13 @@ namespace SyncDrive.Tests
         }
 
         /// <summary>
-        /// Puts back the program's modem manager, with no modem and syncing on.
+        /// Puts back the program's modem manager and pause settings, with no modem and syncing on.
         /// </summary>
         public void Dispose()
         {
             _modem.Dispose();
+            _registry.PauseSyncOnUsingUSBModem = _pauseOnModem;
+            _registry.PauseSyncWhenRoaming = _pauseWhileRoaming;
             Environment.SetEnvironmentVariable("SYNCDRIVE_MODEM", null);
             ApplicationDirector.GetCurrent().USBModemManagerInstance = _programModem;
             DomainDirector.NetworkAccessManager.UsingModem = false;
