@@ -92,7 +92,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
         private static Assembly ProgramAssembly
         {
-            get { return Assembly.GetEntryAssembly() ?? typeof(ApplicationUtilities).Assembly; }
+            get { return typeof(ApplicationUtilities).Assembly; }
         }
     }
 }

@@ -94,7 +94,7 @@ namespace SyncDrive.Tests
         /// </summary>
         public static string Tooltip(string status)
         {
-            return ApplicationUtilities.AssemblyProduct + ": " + status;
+            return Application.ProductName + ": " + status;
         }
     }
 
@@ -166,7 +166,7 @@ namespace SyncDrive.Tests
             NotificationProvider.NotificationForOnConnectionLost();
             Assert.Equal(LocalisedStringTable.OfflineNotification, TakeBalloon());
             NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_SYNCED);
-            Assert.Equal(ApplicationUtilities.AssemblyProduct + LocalisedStringTable.ConnectionError, TrayText);
+            Assert.Equal(Application.ProductName + LocalisedStringTable.ConnectionError, TrayText);
             NotificationProvider.NotificationForOnConnectionLost();
             Assert.Equal("", TakeBalloon());
 
