@@ -409,7 +409,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 (s, e) => InteractionUtilities.OpenBrowser(InfrastructureDirector.PersistenceManager.Configuration.GetHelpURL()));
             menu.Items.Add(LocalisedStringTable.toolStripMenuUpgrade, null,
                 (s, e) => InteractionUtilities.InvokeStorageUpgradeWebPage(LocalisedStringTable.GetISOCode()));
-            menu.Items.Add(LocalisedStringTable.updateAvailableToolStripMenuItem, null, (s, e) => ApplicationDirector.AppUpdateManager.StartManualUpdate());
+            ToolStripItem update = menu.Items.Add(LocalisedStringTable.updateAvailableToolStripMenuItem, null, (s, e) => ApplicationDirector.AppUpdateManager.StartManualUpdate());
             menu.Items.Add(LocalisedStringTable.toolStripMenuAbout, null, (s, e) => MessageBox.Show(ApplicationUtilities.AssemblyProduct + " "
                 + LocalisedStringTable.label1 + " " + Application.ProductVersion + "\n\n" + LocalisedStringTable.labelCopyright + "\n" + LocalisedStringTable.Trademark,
                 LocalisedStringTable.msgAbout));
@@ -422,8 +422,14 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 else
                     InteractionUtilities.InvokeLoginDialog();
             };
-            menu.Opening += (s, e) => logout.Text = ApplicationDirector.AuthManager.SessionActive
-                ? LocalisedStringTable.toolStripMenuLogout : LocalisedStringTable.LoginButton;
+            menu.Opening += (s, e) =>
+            {
+                logout.Text = ApplicationDirector.AuthManager.SessionActive
+                    ? LocalisedStringTable.toolStripMenuLogout : LocalisedStringTable.LoginButton;
+                // Offered only while the cloud config advertises an update.
+                update.Visible = InfrastructureDirector.PersistenceManager.Configuration != null
+                    && InfrastructureDirector.PersistenceManager.Configuration.UpdateAvailable();
+            };
             menu.Items.Add(logout);
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(LocalisedStringTable.toolStripMenuExit, null, (s, e) => Program.Exit());
