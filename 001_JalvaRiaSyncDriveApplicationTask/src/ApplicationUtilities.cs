@@ -5,6 +5,7 @@ using System.Reflection;
 using JalvaRia.Common;
 using JalvaRia.Common.Localisation;
 using JalvaRia.SyncDrive.Domain.DataModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
 
 namespace JalvaRia.SyncDrive.Application.TaskModel
 {
@@ -44,7 +45,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         {
             try
             {
-                Process.Start(ApplicationDirector.PathManager.GetDrivePath());
+                OpenWithShell(ApplicationDirector.PathManager.GetDrivePath());
             }
             catch (Exception e)
             {
@@ -53,12 +54,24 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         }
 
         /// <summary>
+        /// Opens a folder or URL with the desktop's opener. Mono's shell execute gives up on these
+        /// before it tries xdg-open, so on Unix the opener is started by name (the quotes keep a
+        /// '#' in a URL).
+        /// </summary>
+        public static void OpenWithShell(string target)
+        {
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            Process.Start(unix ? "xdg-open" : target, unix ? "\"" + target + "\"" : "");
+        }
+
+        /// <summary>
         /// Copies the files and folders given as arguments (dropped on the program) into the drive;
         /// other arguments are left to the command line.
         /// </summary>
         public static void DragAndDropFiles(string[] args)
         {
-            if (args == null)
+            // Before sign-in the running instance leaves them to ProcessCommandLinePostLogin.
+            if (args == null || (ApplicationDirector.CommandLineManager.PostLogInProcessing && !DomainDirector.ProviderManager.IsInitialized))
                 return;
             string drive = ApplicationDirector.PathManager.GetDrivePath();
             foreach (string arg in args)

@@ -59,6 +59,10 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
             bool checkForConfig = false;    // The next command line parameter is the config file
             bool checkForOpco = false;      // The next command line parameter is the opco
 
+            // File paths among them are copied to the drive once signed in.
+            this.Args = Args;
+            PostLogInProcessing = true;
+
             foreach (String arg in Args) {
                 Log.LogDebug2("Command line parameter: " + arg);
                 // Values go through the same cleanup, so every / and - is removed and the text is

@@ -24,7 +24,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public override bool Go()
         {
             _walkedFilesToUpdate = 0;
-            return Go(_parentFolder);
+            bool completed = Go(_parentFolder);
+            // What the walk queued is sent now rather than at the engine's next retry.
+            DomainDirector.SyncDriveEngine.StartProcessing();
+            return completed;
         }
 
         protected override bool Go(string parentFolder)

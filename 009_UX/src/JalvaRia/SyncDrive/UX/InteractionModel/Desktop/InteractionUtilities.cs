@@ -38,10 +38,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 (String.IsNullOrEmpty(url) ? " with URL = <NULL>" : ""));
             try
             {
-                // Mono's shell execute gives up on a URL before it tries xdg-open, so on Unix the
-                // opener is started by name (the quotes keep a '#' in the URL).
-                bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
-                System.Diagnostics.Process.Start(unix ? "xdg-open" : url, unix ? "\"" + url + "\"" : "");
+                ApplicationUtilities.OpenWithShell(url);
             }
             catch (System.ComponentModel.Win32Exception e)
             {
