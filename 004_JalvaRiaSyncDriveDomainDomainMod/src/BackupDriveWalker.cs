@@ -15,7 +15,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
     {
         private const long FolderTypeBackup = 2;
         private const long OperationNone = 0;
-        private const long OperationDelete = 5;
+        private const long OperationDelete = DBConstants.SQLDB_OPERATION_DELETE_REMOTE;
         private const long StatusPending = 1;
         private const long StatusSynced = 3;
 

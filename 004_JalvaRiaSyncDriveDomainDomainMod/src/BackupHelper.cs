@@ -65,6 +65,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         internal void Add(string path)
         {
+            if (!DomainDirector.BackupManager.FitsInCloud(path))
+                return;
             List<WatcherEntity> watchers = _db.GetWatchers();
             WatcherEntity newWatcher = null;
             if (watchers.Count == 0)
@@ -170,7 +172,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     // The parent watcher is removed first. Its subfolders other than path are then
                     // watched one by one, so path is no longer covered while its siblings still
                     // are.
+                    WatcherEntity parentWatcher = _db.GetWatcher(dparent.FullName);
                     _db.RemoveWatcher(dparent.FullName);
+                    if (parentWatcher != null && _eventWatcherRemoved != null)
+                        _eventWatcherRemoved(parentWatcher);
                     List<WatcherEntity> watchers = _db.GetWatchers();
                     DirectoryInfo[] subDirectories = dparent.GetDirectories();
                     foreach (DirectoryInfo dcurr in subDirectories)
@@ -178,10 +183,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         if (dcurr.FullName != path)
                         {
                             // Siblings that already have a watcher are skipped to avoid
-                            // duplicates. No added-watcher event is raised for these.
+                            // duplicates.
                             if (_db.GetWatcher(dcurr.FullName) == null) //not found, must add
                             {
-                                _db.AddWatcher(dcurr.FullName);
+                                WatcherEntity added = _db.AddWatcher(dcurr.FullName);
+                                if (_eventWatcherAdded != null)
+                                    _eventWatcherAdded(added);
                             }
                         }
                     }

@@ -17,7 +17,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private Thread _backupThread;
         public bool IsBackupManagerFinished { get; private set; }
-        private AutoResetEvent _backupEvent;
+        private EventWaitHandle _backupEvent;
+        private BackupEngine _backupEngine;
 
         private IDBProvider _db;
         private IDBQueueProvider _queue;
@@ -35,7 +36,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public BackupManager(ILogging logging)
         {
             Logging = logging;
-            _backupEvent = new AutoResetEvent(false);
+            _backupEvent = new EventWaitHandle(false, EventResetMode.AutoReset, DomainConstants.BackupEvent);
         }
 
         public void Initialize(IObservable<IFeatureEvent> observable, IObserver<IFeatureEvent> observer)
@@ -55,6 +56,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             Log.LogDebug0("Entering BackupManager.Dispose();");
             IsBackupManagerFinished = true;
             if (_backupEvent != null) _backupEvent.Set();
+            if (_backupEngine != null) _backupEngine.Dispose();
             Log.LogDebug0("Leaving BackupManager.Dispose();");
         }
 
@@ -81,6 +83,34 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             OnWatcherListChanged += watchListChanged;
 
             ConsumeTodoAction(null);
+
+            // The backup pipe, through which folders are added, removed or queried.
+            _backupEngine = new BackupEngine(DomainDirector.NetworkAccessManager, db, DomainDirector.MappedDriveManager.DriveLetter, Log.Logging, DomainConstants.BackupPipe, this);
+            _backupEngine.Initialise();
+        }
+
+        /// <summary>
+        /// Records a todo for the folder (TodoOperation) and wakes the backup thread to consume it.
+        /// </summary>
+        public void AddTodo(string path, long operation)
+        {
+            _db.AddTodo(DataModelUtilities.NormalizeLocalPath(path), operation);
+            SetBackupEvent();
+        }
+
+        /// <summary>
+        /// False, with BackupOfTooLargeFolderDisallowedFeatureEvent raised, when the folder's files
+        /// are larger than the cloud's free space.
+        /// </summary>
+        internal bool FitsInCloud(string path)
+        {
+            long size = Directory.Exists(path) ? new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
+            long free = DomainDirector.WatchedFoldersCollection.GetFreeCapacity();
+            if (size <= free)
+                return true;
+            Log.LogInformation("Backup of " + path + " disallowed: " + size + " bytes, " + free + " bytes free in the cloud");
+            Observer.OnNext(new BackupOfTooLargeFolderDisallowedFeatureEvent(this, path, size, free));
+            return false;
         }
 
         public void SetBackupEvent()

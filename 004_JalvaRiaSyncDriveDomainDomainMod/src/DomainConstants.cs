@@ -18,6 +18,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public const string CrashReport = "CrashReport.txt";
 
         public const string BackupEvent = "Jalvaria.SyncDrive.BackupEvent";
+        public const string BackupPipe = "Jalvaria.SyncDrive.BackupPipe";
         public const uint MaxPendingFiles = 65536;
 
         public static int UsageUpdateInterval = 20;

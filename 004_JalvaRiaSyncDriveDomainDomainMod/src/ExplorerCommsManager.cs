@@ -200,9 +200,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                     string message = sb.ToString();
 
-                    //must replace "\" with "\\" to de-serialize JSON request as .NET interprets "\" as escape sequence
-                    message = message.Replace("\\", "\\\\");
-
                     JavaScriptSerializer jss = new JavaScriptSerializer();
                     PipeMessage pipeMessage;
                     pipeMessage = jss.Deserialize<PipeMessage>(message);
@@ -331,13 +328,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             public void OnNext(PipeMessage t)
             {
-                // Same UTF-16 little-endian byte order the reader decodes. GetBytes writes no
-                // byte-order mark.
-                UnicodeEncoding encoding = new UnicodeEncoding();
-                JavaScriptSerializer jss = new JavaScriptSerializer();
-                string messageString = jss.Serialize(t);
-                byte[] messageBytes = encoding.GetBytes(messageString);
-                _parent.SendMessage(messageBytes);
+                // Same UTF-16 little-endian byte order the reader decodes.
+                _parent.SendMessage(t.ToPipeBytes());
             }
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using System.Web.Script.Serialization;
 
 namespace JalvaRia.SyncDrive.Domain.DomainModel
 {
@@ -17,6 +19,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public UInt32 CommandId { get; set; }
 
         public String Payload { get; set; }
+
+        /// <summary>
+        /// The message as the pipe carries it: JSON in UTF-16 little-endian, without a byte-order
+        /// mark.
+        /// </summary>
+        public byte[] ToPipeBytes()
+        {
+            return new UnicodeEncoding().GetBytes(new JavaScriptSerializer().Serialize(this));
+        }
 
     }
 }

@@ -230,6 +230,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             foreach (FolderEntity folder in Folders(DBConstants.SQLDB_OPERATION_DELETE_LOCAL))
                 DeleteLocal(folder);
             ProcessPendingUploads();
+            // The backup folders' pending renames and uploads, into the machine's repository.
+            if (BackupRespository != null)
+                new Backup.BackupVaultEngine(_vault, new MiniFilterUsageCallback(), BackupRespository.name, ref _auth, _db, _logging).Go();
         }
 
         private List<FileEntity> Files(long operation)
@@ -377,7 +380,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 DomainDirector.WatchedFoldersCollection.SyncFolder.Path);
             walker.LastModified = Registry.LastVaultModified;
             walker.Go();
-            if (walker.LastModified != Registry.LastVaultModified)
+            // Backups deleted online are queued again, as are the drive's changes found by the walk.
+            bool backupDelta = BackupRespository != null && new BackupDelta(_db, _vault, _auth, _logging).Go();
+            if (walker.LastModified != Registry.LastVaultModified || backupDelta)
             {
                 Registry.LastVaultModified = walker.LastModified;
                 _lastActivity = DateTime.Now;

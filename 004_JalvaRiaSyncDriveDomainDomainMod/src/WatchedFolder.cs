@@ -208,8 +208,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         /// </summary>
         public void RunDriveWalker()
 		{
-			// reset walker run status to false
+			// reset walker run status to false; a removed folder is not walked
 			_completed = false;
+			if (_removed)
+				return;
 
 			//create appropriate walker
 			DriveWalkerFactory.WalkerType type = DriveWalkerFactory.WalkerType.Unknown;

@@ -408,10 +408,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (wf != null)
             {
                 _folderList.Remove(wf);
-                // Mark the entity as removed
+                // Mark the entity as removed; reconciliation then deletes the backups it hosted.
                 wf.Removed = true;
                 wf.Stop();
                 wf.Dispose();
+                _queueReconcilliation.Enqueue(wf);
             }
         }
 

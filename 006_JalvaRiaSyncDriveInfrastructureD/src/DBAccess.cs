@@ -2760,7 +2760,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         // Remote path comes from the local path: drive colon removed, slashes
                         // flipped, a leading slash added. Example: C:\Music\x becomes /C/Music/x,
                         // and C:\ becomes /C/ which is then trimmed to /C.
-                        string rem = ("\\" + fi.FullName.Replace(":", "")).Replace(@"\", "/");
+                        string rem = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(fi.FullName, true);
                         if (rem.Length > 1 && rem.EndsWith("/"))
                         {
                             rem = rem.Substring(0, rem.Length - 1);
@@ -2784,7 +2784,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 {
                     var result = new DBFolder();
                     result.LocalPath = path;
-                    result.RemotePath = ("\\" + path.Replace(":", "")).Replace(@"\", "/");
+                    result.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(path, true);
                     result.Status = (long)Folder.StatusCode.Pending;
                     result.Operation = (long)Folder.OperationCode.Upload;
                     result.Origin = (long)FolderOrigin.UploadBackup;

@@ -21,13 +21,17 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         private IBackupAllowed _Allowed;
 
+        private BackupManager _backupManager;
+
         public BackupEngine(IBackupAllowed allowed, 
             IDBProvider db, 
             Char syncDriveLetter, 
             ILogging logging, 
-            string pipeName)
+            string pipeName,
+            BackupManager backupManager)
         {
             _Allowed = allowed;
+            _backupManager = backupManager;
             Db = db;
             _syncDriveLetter = syncDriveLetter;
             Logging = logging;
@@ -56,7 +60,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
             // A new processor is made per message, so there is no per-message state shared between
             // threads here; the database provider and logging are shared.
-            new PipeMessageProcessor(_Allowed, Db, this._syncDriveLetter, Logging,message, (NamedPipeServerStream) ((Object[])stateInfo)[1]).Process();
+            new PipeMessageProcessor(_Allowed, Db, this._syncDriveLetter, Logging, message, Engine, _backupManager).Process();
         }
 
         #endregion

@@ -8,7 +8,10 @@ using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 {
-    public class BackupPipeEngine : IDisposable
+    /// <summary>
+    /// The backup pipe's server: reads PipeMessage requests and, as an observer, writes replies.
+    /// </summary>
+    public class BackupPipeEngine : IDisposable, IObserver<PipeMessage>
     {
         private const int MaxCharBufferLen = 200;
         internal string Name;
@@ -44,9 +47,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         {
             if (ServerStream == null)
             {
+                // Byte mode: Mono has neither message mode nor pipe security (nor WindowsIdentity).
                 ServerStream = new NamedPipeServerStream(Name,
-                    PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.Asynchronous,
-                    1024, 1024, Security);
+                    PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+                    1024, 1024, Environment.OSVersion.Platform == PlatformID.Win32NT ? Security : null);
                 ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
             }
         }
@@ -76,16 +80,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
                     // Append the contents of the buffer into our message stringbuilder
                     sb.Append(charBuffer, 0, charsRead);
-                } while (!ServerStream.IsMessageComplete && ServerStream.IsConnected);
+                    // A message is complete when a read returns less than it asked for.
+                } while (bytesRead == MaxCharBufferLen * 2 && ServerStream.IsConnected);
 
-                if (ServerStream.IsConnected)
+                if (bytesRead != 0 && ServerStream.IsConnected)
                 {
                     decoder.Reset();
                     if (sb.Length < 4) // The minimum a message must be is 4 chars e.g. {}, 
                         throw new Exception(@"Unexpected message length: " + sb.Length);
 
                     string str = sb.ToString();
-                    str = str.Replace("\\", "\\\\");
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     msg = ser.Deserialize<PipeMessage>(str);
 
@@ -105,11 +109,28 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
                 ServerStream.EndWaitForConnection(result);
                 ReadMessage();
+                // The session is over: wait for the next client.
+                ServerStream.Disconnect();
+                ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
             }
             catch (Exception exception)
             {
                 Logging.LogError(@"BackupPipeEngine.AsyncPipeCallback", exception);
             }
+        }
+
+        public void OnNext(PipeMessage reply)
+        {
+            byte[] data = reply.ToPipeBytes();
+            ServerStream.Write(data, 0, data.Length);
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void OnCompleted()
+        {
         }
 
         public void Dispose()

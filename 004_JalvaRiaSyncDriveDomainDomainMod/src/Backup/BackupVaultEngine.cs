@@ -1,5 +1,6 @@
 namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 {
+    using System.Collections.Generic;
     using JalvaRia.Common;
     using JalvaRia.SyncDrive.Domain.DataModel;
     using JalvaRia.SyncDrive.Domain.RESTModel;
@@ -27,10 +28,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         protected override string GetRemotePath(string parent)
         {
-            // Drive colon becomes a path segment, e.g. "C:\Docs\A" gives "/C/Docs/A" ("C:" maps to
-            // "C\", and the doubled backslash collapses on the next step since "\\" literal is one
-            // backslash).
-            return @"/" + parent.Replace(':', '\\').Replace("\\", "/");
+            // The folder rows already hold the remote path, e.g. "/C/Docs/A" for "C:\Docs\A".
+            return parent;
         }
 
         private FileEntity GetNextFile(long status, long operation) 
@@ -57,9 +56,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         internal void Upload()
         {
             // The storage-limit check is re-read before every item, so uploading stops as soon as
-            // the callback reports the vault full; remaining rows stay pending.
-            for(FileEntity file = GetNextFile(1, 1); file != null && !UsageCallback.IsVaultStorageLimitReached; file = GetNextFile(1, 1))
-                Upload(file);
+            // the callback reports the vault full; remaining rows stay pending. Each file is tried
+            // once per pass, since a failed upload leaves its row pending.
+            List<FileEntity> files = new List<FileEntity>();
+            Db.GetFilesForProcessing(ref files, 1, 1, 2);
+            for (int i = 0; i < files.Count && !UsageCallback.IsVaultStorageLimitReached; i++)
+                Upload(files[i]);
 
             for(FolderEntity folder = GetNextFolder(1, 1); folder != null && !UsageCallback.IsVaultStorageLimitReached; folder = GetNextFolder(1, 1))
                 Upload(folder);

@@ -15,8 +15,8 @@ using JalvaRia.SyncDrive.Domain.DataModel;
 namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 {
     /// <summary>
-    /// Handles one pipe message: looks up the handler for its command id and writes any reply to
-    /// the same pipe.
+    /// Handles one pipe message: looks up the handler for its command id and hands any reply to
+    /// the replies observer (the pipe it came from).
     /// </summary>
     public class PipeMessageProcessor
     {
@@ -28,10 +28,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         internal IDBProvider Db;
         internal ILogging Logging;
         internal PipeMessage Message;
-        internal NamedPipeServerStream Stream;
+        internal IObserver<PipeMessage> Replies;
         internal char _syncDriveLetter;
 
         private IBackupAllowed _Allowed;
+        private BackupManager _backupManager;
 
         private readonly Dictionary<UInt32, CommandHandlerDelegate> _commandDictionary = new Dictionary<UInt32, CommandHandlerDelegate>();
         private delegate void CommandHandlerDelegate();
@@ -41,21 +42,23 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             char syncDriveLetter,
             ILogging logging,
             PipeMessage message,
-            NamedPipeServerStream stream)
+            IObserver<PipeMessage> replies,
+            BackupManager backupManager)
         {
             _Allowed = allowed;
             Db = db;
             _syncDriveLetter = syncDriveLetter;
             Logging = logging;
             Message = message;
-            Stream = stream;
+            Replies = replies;
+            _backupManager = backupManager;
 
             SetupCommandHandlers();
         }
 
         /// <summary>
-        /// Ids 1, 2, 3, 5, 6 and 8 are requests and 0 reports an error; replies use 4 for backup
-        /// status, 7 for alive and 9 for the drive letter.
+        /// Ids 1, 2, 3, 5, 6, 8 and 10 are requests and 0 reports an error; replies use 4 for backup
+        /// status, 7 for alive, 9 for the drive letter, 11 for a file's status and 0 for an error.
         /// </summary>
         internal void SetupCommandHandlers()
         {
@@ -66,12 +69,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             _commandDictionary.Add(5, LogMessage);
             _commandDictionary.Add(2, UnbackupFolder);
             _commandDictionary.Add(8, VDriveLetterRequest);                      
+            _commandDictionary.Add(10, FileStatusRequest);
         }
 
+        /// <summary>
+        /// Queued as a todo, so that the folder is watched as well as recorded.
+        /// </summary>
         private void BackupFolder()
         {
-            BackupDBHelper helper = new BackupDBHelper(Db, Logging);
-            helper.AddFolder(new DirectoryInfo(Message.Payload), 0);
+            _backupManager.AddTodo(Message.Payload, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
         }
 
         internal void BackupStatusRequest()
@@ -85,7 +91,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
                 return;
             }
             BackupDBHelper helper = new BackupDBHelper(Db, Logging);
-            bool isBackedUp = helper.IsFolderBackedUp(Message.Payload);
+            bool isBackedUp = helper.IsFolderBackedUp(DataModelUtilities.NormalizeLocalPath(Message.Payload));
 
             
             SendPipeResponse(4, isBackedUp ? PipeMessageProcessor.TRUE : PipeMessageProcessor.FALSE);
@@ -108,8 +114,19 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         internal void UnbackupFolder()
         {
-            BackupDBHelper helper = new BackupDBHelper(Db, Logging);
-            helper.RemoveFolder(new DirectoryInfo(Message.Payload));
+            _backupManager.AddTodo(Message.Payload, TodoOperation.REMOVE_DELETED_FLAG_ON_WATCHER);
+        }
+
+        /// <summary>
+        /// The status the database holds for a file (or folder) of the drive; none without a row.
+        /// </summary>
+        internal void FileStatusRequest()
+        {
+            string path = DataModelUtilities.NormalizeLocalPath(Message.Payload);
+            FileEntity file = Db.GetFileLocal(path, DBConstants.ORIGIN_SYNC);
+            FolderEntity folder = file == null ? Db.GetFolderByLocalPath(path, DBConstants.ORIGIN_SYNC) : null;
+            long status = file != null ? file.Status : folder != null ? folder.Status : DBConstants.SQLDB_STATUS_NONE;
+            SendPipeResponse(11, status.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void VDriveLetterRequest()
@@ -119,19 +136,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         internal void SendPipeResponse(UInt32 id, String payload)
         {
-            // The reply is JSON encoded as UTF-16 little-endian bytes, which the pipe client must
-            // decode the same way.
-            UnicodeEncoding encoding = new UnicodeEncoding();
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            String jsonPayload = serializer.Serialize(new PipeMessage(id, payload));
-            Byte[] data = encoding.GetBytes(jsonPayload);
-            Stream.Write(data, 0, data.Length);
-
+            Replies.OnNext(new PipeMessage(id, payload));
         }
         public void Process()
         {
             CommandHandlerDelegate handler = null;
-            // Unknown command ids are logged and get no reply.
+            // Unknown command ids are logged and get an error reply (id 0).
             if (_commandDictionary.TryGetValue(Message.CommandId, out handler))
             {
                 Logging.LogDebug0("Executing :" + handler);
@@ -139,7 +149,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             }
             else
             {
-                Logging.LogError("No command handler available for message Id :" + Message.CommandId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                string error = "No command handler available for message Id :" + Message.CommandId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                Logging.LogError(error);
+                SendPipeResponse(0, error);
             }
         }
 

@@ -6,15 +6,21 @@ namespace JalvaRia.Common
 {
     /// <summary>
     /// The Explorer pipe as a byte-mode named pipe (Mono has no message mode): a message is taken
-    /// as complete when a read returns less than it asked for.
+    /// as complete when a read returns less than it asked for. One server instance serves every
+    /// session and closing a session's stream disconnects it: under Mono, closing the last instance
+    /// drops a client that connects before the next one is made.
     /// </summary>
     public class OSPipeFactory : IPipeFactory
     {
         public const string PipeName = "Jalvaria.SyncDrive.ExplorerPipe";
 
+        private NamedPipeServerStream _pipe;
+
         public Stream Create()
         {
-            return new MessagePipeStream(new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte));
+            if (_pipe == null)
+                _pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+            return new MessagePipeStream(_pipe);
         }
 
         public void WaitForConnection(Stream s)
@@ -61,8 +67,8 @@ namespace JalvaRia.Common
 
             protected override void Dispose(bool disposing)
             {
-                if (disposing)
-                    Pipe.Dispose();
+                if (disposing && Pipe.IsConnected)
+                    Pipe.Disconnect();
                 base.Dispose(disposing);
             }
         }
