@@ -64,6 +64,8 @@ namespace SyncDrive.Tests
 
             DomainDirector.BackupManager.AddTodo(folder, TodoOperation.REMOVE_DELETED_FLAG_ON_WATCHER);
             Assert.True(ProgramFixture.WaitFor(() => Db.GetWatcher(folder) == null && Db.GetFolderByLocalPath(folder, DBConstants.ORIGIN_BACKUP) == null));
+            // The folder's monitor stops just after its rows go.
+            Thread.Sleep(1000);
             File.WriteAllText(Path.Combine(folder, "c.txt"), "not watched");
             Thread.Sleep(2000);
             Assert.Null(Db.GetFileLocal(Path.Combine(folder, "c.txt"), DBConstants.ORIGIN_BACKUP));
