@@ -30,6 +30,8 @@ namespace CloudService
         /// <summary>A file sent as the body, gzipped when Gzip is set.</summary>
         public string FilePath { get; set; }
         public bool Gzip { get; set; }
+        /// <summary>FilePath is sent in 20 parts 200 ms apart, so a download can be watched and cancelled.</summary>
+        public bool Paced { get; set; }
         public Dictionary<string, string> Headers { get; private set; }
 
         public static Reply Xml(int status, XElement root)
@@ -264,12 +266,13 @@ namespace CloudService
                 new XAttribute("tandcURL", serviceUrl + "/terms"))));
         }
 
-        public static XElement Config(CloudServerOptions o)
+        public static XElement Config(CloudServerOptions o, string serviceUrl)
         {
             XElement e = new XElement("config",
                 new XElement("urlEndpoints",
                     new XElement("dvendpoint", CloudServer.VaultEndpoint),
                     new XElement("atpendpoint", CloudServer.AuthEndpoint)),
+                new XElement("url", new XElement("upgrade", serviceUrl + "/upgrade?lcid={0}&opco={1}&user={2}&lang={3}&token={4}")),
                 new XElement("defaultrepositoryname", "SyncDrive"),
                 new XElement("fallbacksettings", "3000,5000,10000"),
                 new XElement("deployLocalHelp", Bool(o.DeployLocalHelp)));
