@@ -8,10 +8,11 @@ namespace SyncDrive.Tests
 {
     /// <summary>
     /// Another client of the cloud service (as curl would be): signs in and changes or reads the
-    /// sync repository over HTTP.
+    /// sync repository (or reads another repository) over HTTP.
     /// </summary>
     public class RemoteClient
     {
+        private readonly string _repositories;
         private readonly string _api;
         private readonly string _cookie;
         private readonly string _user;
@@ -24,14 +25,15 @@ namespace SyncDrive.Tests
             _cookie = client.ResponseHeaders["Set-Cookie"].Split(';')[0];
             int start = reply.IndexOf("\"lcid\":\"") + 8;
             _user = reply.Substring(start, reply.IndexOf('"', start) - start);
-            _api = baseUrl + "dv/api/user/" + _user + "/repository/SyncDrive/";
+            _repositories = baseUrl + "dv/api/user/" + _user + "/repository/";
+            _api = _repositories + "SyncDrive/";
         }
 
-        public byte[] Download(string path)
+        public byte[] Download(string path, string repository = "SyncDrive")
         {
             try
             {
-                return Client().DownloadData(_api + "file/content?path=" + Uri.EscapeDataString(path));
+                return Client().DownloadData(_repositories + repository + "/file/content?path=" + Uri.EscapeDataString(path));
             }
             catch (WebException)
             {

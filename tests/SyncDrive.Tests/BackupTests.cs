@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    [Collection("Program")]
+    public class BackupTests : IObserver<IFeatureEvent>
+    {
+        private readonly ProgramFixture _program;
+        private readonly RemoteClient _remote;
+        private readonly List<IFeatureEvent> _events = new List<IFeatureEvent>();
+
+        public BackupTests(ProgramFixture program)
+        {
+            _program = program;
+            // A session of its own (an earlier test may have signed out), and the cloud's usage as
+            // the service reports it now (an earlier test may have left a lowered quota in it).
+            _remote = new RemoteClient(program.Server.BaseUrl, "alice", "secret");
+            DomainDirector.MinifilterCommsManager.Usage = DomainDirector.ProviderManager.Vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false);
+        }
+
+        private static IDBProvider Db
+        {
+            get { return DomainDirector.ProviderManager.DB; }
+        }
+
+        /// <summary>
+        /// A new folder outside the drive holding the given files (name, text).
+        /// </summary>
+        private static string Folder(string name, params string[] files)
+        {
+            string path = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "backup", name)).FullName;
+            for (int i = 0; i + 1 < files.Length; i += 2)
+                File.WriteAllText(Path.Combine(path, files[i]), files[i + 1]);
+            return path;
+        }
+
+        /// <summary>
+        /// The file's text in the machine's backup repository, or null while it is not there.
+        /// </summary>
+        private string Backup(string folder, string name)
+        {
+            byte[] bytes = _remote.Download(folder + "/" + name, Environment.MachineName);
+            return bytes == null ? null : Encoding.UTF8.GetString(bytes);
+        }
+
+        [Fact]
+        public void FolderAddedThroughBackupManagerIsUploadedUntilRemoved()
+        {
+            string folder = Folder("Docs", "a.txt", "first file");
+
+            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "a.txt") == "first file"));
+            File.WriteAllText(Path.Combine(folder, "b.txt"), "added later");
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "b.txt") == "added later"));
+
+            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.REMOVE_DELETED_FLAG_ON_WATCHER);
+            Assert.True(ProgramFixture.WaitFor(() => Db.GetWatcher(folder) == null && Db.GetFolderByLocalPath(folder, DBConstants.ORIGIN_BACKUP) == null));
+            // The folder's monitor stops just after its rows go.
+            Thread.Sleep(1000);
+            File.WriteAllText(Path.Combine(folder, "c.txt"), "not watched");
+            Thread.Sleep(2000);
+            Assert.Null(Db.GetFileLocal(Path.Combine(folder, "c.txt"), DBConstants.ORIGIN_BACKUP));
+            Assert.Null(Backup(folder, "c.txt"));
+        }
+
+        [Fact]
+        public void BackupPipeAddsQueriesAndRemovesAFolder()
+        {
+            string folder = Folder("Pictures", "p.txt", "picture");
+
+            Assert.Null(PipeClient.Program.Send(DomainConstants.BackupPipe, 1, folder, 1000));
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "p.txt") == "picture"));
+            Assert.Equal("{\"CommandId\":4,\"Payload\":\"TRUE\"}", PipeClient.Program.Send(DomainConstants.BackupPipe, 3, folder, 3000));
+
+            PipeClient.Program.Send(DomainConstants.BackupPipe, 2, folder, 1000);
+            Assert.True(ProgramFixture.WaitFor(() => Db.GetWatcher(folder) == null));
+            Assert.Equal("{\"CommandId\":4,\"Payload\":\"FALSE\"}", PipeClient.Program.Send(DomainConstants.BackupPipe, 3, folder, 3000));
+        }
+
+        [Fact]
+        public void ExplorerPipeAnswersStatusBacksUpAndRejectsUnknownCommands()
+        {
+            string synced = Path.Combine(_program.Drive, "status.txt");
+            File.WriteAllText(synced, "synced");
+            Assert.True(ProgramFixture.WaitFor(() =>
+            {
+                FileEntity row = Db.GetFileLocal(synced, DBConstants.ORIGIN_SYNC);
+                return row != null && row.Status == DBConstants.SQLDB_STATUS_SYNCED;
+            }));
+            Assert.Equal("{\"CommandId\":11,\"Payload\":\"3\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 10, synced, 3000));
+
+            string folder = Folder("Music", "m.txt", "music");
+            PipeClient.Program.Send(OSPipeFactory.PipeName, 1, folder, 1000);
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "m.txt") == "music"));
+
+            Assert.Equal("{\"CommandId\":0,\"Payload\":\"No command handler available for message Id :99\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 3000));
+        }
+
+        [Fact]
+        public void FolderLargerThanTheCloudsFreeSpaceIsNotBackedUp()
+        {
+            string folder = Folder("Videos");
+            string sparse = Path.Combine(folder, "v.bin");
+            using (FileStream file = File.Create(sparse))
+                file.SetLength(_program.ServerOptions.Quota + 1);
+
+            using (Exec.Subscribe(this))
+            {
+                DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+                Assert.True(ProgramFixture.WaitFor(() => { lock (_events) return _events.Exists(e => e is BackupOfTooLargeFolderDisallowedFeatureEvent); }));
+            }
+            Assert.Null(Db.GetWatcher(folder));
+            File.Delete(sparse);
+        }
+
+        public void OnNext(IFeatureEvent value)
+        {
+            lock (_events)
+                _events.Add(value);
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void OnCompleted()
+        {
+        }
+    }
+}
