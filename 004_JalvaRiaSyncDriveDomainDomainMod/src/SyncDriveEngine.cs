@@ -32,6 +32,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private readonly AutoResetEvent _processingEvent = new AutoResetEvent(false);
         private readonly AutoResetEvent _pollEvent = new AutoResetEvent(false);
+        private readonly object _passLock = new object();
         private Thread _processingThread;
         private Thread _pollingThread;
         private volatile bool _processing;
@@ -433,7 +434,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             try
             {
-                pass();
+                // The polling and processing threads take turns, so no file is sent twice.
+                lock (_passLock)
+                    pass();
                 if (_connectionLost)
                 {
                     _connectionLost = false;

@@ -80,12 +80,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         Logging.LogError(LoggingComponent, @"No / found in folder.RemotePath - " + folder.RemotePath);
                         Db.RemoveFolder(folder.RowId);
+                        return;
                     }
 
                     if (lastindex == (folder.RemotePath.Length - 1))
                     {
                         Logging.LogError(LoggingComponent, @"Unexpected - Last character is / - " + folder.RemotePath);
                         Db.RemoveFolder(folder.RowId);
+                        return;
                     }
 
                     folder.Status = 2;
