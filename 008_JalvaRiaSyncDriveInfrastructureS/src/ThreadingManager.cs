@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -80,13 +81,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             // until ReleaseMutex. mutexCreated is false when the name already exists.
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
             // Under Mono a named mutex is not shared between processes, so a running instance is
-            // also looked for by process name before this process takes the owner's path.
-            if (mutexCreated && Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length == 1)
+            // also looked for among the processes before this process takes the owner's path.
+            if (mutexCreated && ProcessesOfThisProgram().Length == 1)
             {
                 // This process is the new owner: other processes with the same name and the same
                 // executable path are killed, and false is returned so this one continues.
                 Process current = Process.GetCurrentProcess();
-                Process[] processes = Process.GetProcessesByName(current.ProcessName);
+                Process[] processes = ProcessesOfThisProgram();
                 foreach (Process process in processes)
                 {
                     if ((process.Id != current.Id) && (process.MainModule.FileName == current.MainModule.FileName))
@@ -101,7 +102,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 // The mutex already exists: the result is true if another process runs the same
                 // executable. Any failure reading a process is treated as one running.
                 Process current = Process.GetCurrentProcess();
-                Process[] processes = Process.GetProcessesByName(current.ProcessName);
+                Process[] processes = ProcessesOfThisProgram();
                 foreach (Process process in processes)
                 {
                     try
@@ -137,6 +138,34 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 return false;
             }
 
+        }
+
+        /// <summary>
+        /// The processes running this program, this one included. Under Mono every managed
+        /// program's process is named after the runtime, so there the program is found as the
+        /// first argument of the runtime's command line.
+        /// </summary>
+        private static Process[] ProcessesOfThisProgram()
+        {
+            Process current = Process.GetCurrentProcess();
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+                return Process.GetProcessesByName(current.ProcessName);
+            string program = Path.GetFileName(typeof(ThreadingManager).Assembly.Location);
+            List<Process> found = new List<Process>();
+            foreach (Process process in Process.GetProcesses())
+            {
+                try
+                {
+                    string[] args = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
+                    if (process.Id == current.Id || (args.Length > 1 && Path.GetFileName(args[1]) == program))
+                        found.Add(process);
+                }
+                catch (IOException)
+                {
+                    // The process ended meanwhile.
+                }
+            }
+            return found.ToArray();
         }
 
         /// <summary>
