@@ -28,8 +28,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
         /// <summary>
         ///     Opens the given URL in a new browser window or tab.
-        ///     The method simply calls Process.Start() with the
-        ///     given URL.
+        ///     The method hands the given URL to the shell
+        ///     (ApplicationUtilities.OpenWithShell).
         /// </summary>
         /// <param name="url"></param>
         public static void OpenBrowser(string url)
