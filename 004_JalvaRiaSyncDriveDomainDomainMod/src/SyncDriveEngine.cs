@@ -264,7 +264,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             try
             {
-                _vault.DeleteFile(_auth.lcid, _workingRepository.name, file.Parent.RemotePath, file.Remote, false);
+                // A file the vault refused has no remote name: only its row goes.
+                if (!String.IsNullOrEmpty(file.Remote))
+                    _vault.DeleteFile(_auth.lcid, _workingRepository.name, file.Parent.RemotePath, file.Remote, false);
             }
             catch (DVResourceNotFoundException)
             {

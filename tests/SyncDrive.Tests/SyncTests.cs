@@ -56,26 +56,46 @@ namespace SyncDrive.Tests
             Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
         }
 
-        [Fact]
-        public void AFileLargerThanTheFreeSpaceIsRefusedAsOutOfSpace()
+        /// <summary>
+        /// Writes a file of 5000 bytes into the drive while the vault has room for 100 more, and
+        /// waits until the engine refuses it as out of space.
+        /// </summary>
+        private bool Refused(string name)
         {
             string refused = null;
-            DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += name => refused = name;
+            DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += n => refused = n;
             long quota = _program.ServerOptions.Quota;
             _program.ServerOptions.Quota = DomainDirector.ProviderManager.Vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false).total + 100;
             try
             {
                 // The engine reads the usage again at most every 10 seconds.
                 Thread.Sleep(11000);
-                File.WriteAllBytes(Path.Combine(_program.Drive, "toolarge.bin"), new byte[5000]);
-                Assert.True(ProgramFixture.WaitFor(() => refused == "toolarge.bin"));
-                Assert.Null(_program.Remote.Download("/toolarge.bin"));
+                File.WriteAllBytes(Path.Combine(_program.Drive, name), new byte[5000]);
+                return ProgramFixture.WaitFor(() => refused == name);
             }
             finally
             {
                 _program.ServerOptions.Quota = quota;
                 DomainDirector.SyncDriveEngine.CurrentUsage = null;
             }
+        }
+
+        [Fact]
+        public void AFileLargerThanTheFreeSpaceIsRefusedAsOutOfSpace()
+        {
+            Assert.True(Refused("toolarge.bin"));
+            Assert.Null(_program.Remote.Download("/toolarge.bin"));
+        }
+
+        [Fact]
+        public void SyncGoesOnAfterARefusedFileIsDeleted()
+        {
+            Assert.True(Refused("refused.bin"));
+            File.Delete(Path.Combine(_program.Drive, "refused.bin"));
+            byte[] bytes = Encoding.UTF8.GetBytes("added after the refusal");
+            _program.Remote.Upload("/", "after-refusal.txt", bytes);
+            string local = Path.Combine(_program.Drive, "after-refusal.txt");
+            Assert.True(ProgramFixture.WaitFor(() => File.Exists(local) && File.ReadAllBytes(local).SequenceEqual(bytes)));
         }
 
         [Fact]
