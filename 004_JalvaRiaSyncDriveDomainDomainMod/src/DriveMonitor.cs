@@ -306,6 +306,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 Log.LogDebug0("DriveMonitor.WatcherRenamed(OldPath=" + e.OldFullPath + "; NewPath" + e.FullPath + ") called");
 
+                // A move into another folder (one event under Mono) is the delete of the old path
+                // and the creation of the new one, as Windows reports it.
+                string oldFolder = System.IO.Path.GetDirectoryName(e.OldFullPath), newFolder = System.IO.Path.GetDirectoryName(e.FullPath);
+                if (oldFolder != newFolder)
+                {
+                    WatcherDeleted(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldFolder, System.IO.Path.GetFileName(e.OldFullPath)));
+                    WatcherCreated(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, newFolder, System.IO.Path.GetFileName(e.FullPath)));
+                    return;
+                }
                 _queue.AddToBuffer(e, new ExecuteMessage(MarkForRename));
 
                 // The allocated path is deleted, and added again

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -96,6 +97,22 @@ namespace SyncDrive.Tests
             _program.Remote.Upload("/", "after-refusal.txt", bytes);
             string local = Path.Combine(_program.Drive, "after-refusal.txt");
             Assert.True(ProgramFixture.WaitFor(() => File.Exists(local) && File.ReadAllBytes(local).SequenceEqual(bytes)));
+        }
+
+        [Fact]
+        public void AFileMovedIntoASubFolderMovesInTheVault()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes("moved");
+            string file = Path.Combine(_program.Drive, "moved.txt");
+            Directory.CreateDirectory(Path.Combine(_program.Drive, "into"));
+            File.WriteAllBytes(file, bytes);
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/moved.txt", bytes)));
+
+            // mv renames (one Renamed event); File.Move under Mono arrives as Created and Deleted.
+            Process.Start("mv", "\"" + file + "\" \"" + Path.Combine(_program.Drive, "into") + "\"").WaitForExit();
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/into/moved.txt", bytes) && _program.Remote.Download("/moved.txt") == null));
+            Thread.Sleep(3000);
+            Assert.False(File.Exists(file));
         }
 
         [Fact]
