@@ -681,7 +681,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         if (_db.MarkFileForDeleteFromRemote(fileEntity.Parent.RemotePath, fileEntity.Remote, _folder.DBOrigin))
                         {
-                            if (_folder != null)
+                            // An uploaded file (one with a remote name) already left the total.
+                            if (_folder != null && String.IsNullOrEmpty(fileEntity.Remote))
                             {
                                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, -this.FileSize(ref e));
                             }

@@ -222,7 +222,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 FileInfo info = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
                 if (info.Exists)
+                {
                     Upload(file, ref info);
+                    // Once in the vault the file no longer waits on the drive (its change in size
+                    // when the monitor recorded one), as in the backup path.
+                    long delta;
+                    if (file.Status == DBConstants.SQLDB_STATUS_SYNCED || file.Status == DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY)
+                        ModifyTotalSizeOfFilesOnDisk(file.Local, long.TryParse(file.Additional1, out delta) ? -delta : -file.Length);
+                }
                 else
                     _db.Remove(file);
             }
