@@ -314,9 +314,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 FileInfo info = new FileInfo(localPath);
                 file.Length = info.Length;
                 file.LastUpdate = info.LastWriteTimeUtc;
+                file.Hash = Utilities.CalculateChecksum(localPath);
                 file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                 file.Error = 0;
-                _db.Update(file, "length", "lastupdate", "status", "error");
+                _db.Update(file, "length", "lastupdate", "hash", "status", "error");
                 UpdateFileExplorer(localPath);
                 _logging.LogInformation(Title, "Downloaded " + file.Parent.RemotePath + "/" + file.Remote);
                 if (OnFileDownloaded != null)
