@@ -14,7 +14,7 @@ namespace CloudService
     {
         public const string Usage =
             "usage: CloudService.exe --port N --store DIR --user NAME:PASSWORD [--user ...] [--quota BYTES]\n" +
-            "       [--token-lifetime SECONDS] [--poll SECONDS] [--media-limit N] [--deploy-help]\n" +
+            "       [--token-lifetime SECONDS] [--media-limit N] [--deploy-help]\n" +
             "       [--update VERSION [--mandatory] --installer FILE]\n" +
             "  --port 0 picks a free port.";
 
@@ -40,9 +40,6 @@ namespace CloudService
 
         /// <summary>Seconds an access token stays valid.</summary>
         public int TokenLifetimeSeconds { get; set; }
-
-        /// <summary>Config key vaultpollingperiodseconds; null leaves it out.</summary>
-        public int? PollSeconds { get; set; }
 
         /// <summary>Config key mediaUploadLimit; null leaves it out.</summary>
         public long? MediaUploadLimit { get; set; }
@@ -97,9 +94,6 @@ namespace CloudService
                             break;
                         case "--token-lifetime":
                             o.TokenLifetimeSeconds = int.Parse(args[++i], CultureInfo.InvariantCulture);
-                            break;
-                        case "--poll":
-                            o.PollSeconds = int.Parse(args[++i], CultureInfo.InvariantCulture);
                             break;
                         case "--media-limit":
                             o.MediaUploadLimit = long.Parse(args[++i], CultureInfo.InvariantCulture);

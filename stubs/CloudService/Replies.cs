@@ -276,10 +276,6 @@ namespace CloudService
                 new XElement("defaultrepositoryname", "SyncDrive"),
                 new XElement("fallbacksettings", "3000,5000,10000"),
                 new XElement("deployLocalHelp", Bool(o.DeployLocalHelp)));
-            if (o.PollSeconds.HasValue)
-            {
-                e.Add(new XElement("vaultpollingperiodseconds", o.PollSeconds.Value));
-            }
             if (o.MediaUploadLimit.HasValue)
             {
                 e.Add(new XElement("mediaUploadLimit", o.MediaUploadLimit.Value));

@@ -1,13 +1,11 @@
 /* Stand-in for the Windows DLLs the code calls by P/Invoke (kernel32, shell32, shlwapi, user32,
- * fltlib)
- * and for librsync.dll, built as libsyncdrivenative.so and mapped by <dllmap> in
- * SyncDrive.exe.config.
+ * fltlib), built as libsyncdrivenative.so and mapped by <dllmap> in SyncDrive.exe.config.
  *
  * Strings: under Mono on Linux a string or StringBuilder declared with no CharSet, CharSet.Ansi,
  * CharSet.Auto or UnmanagedType.LPTStr arrives as UTF-8 (char *), so every function here takes
  * UTF-8. CharSet.Unicode would pass UTF-16, which is refused (see is_utf16).
  *
- * Build: gcc -shared -fPIC -O2 -o libsyncdrivenative.so winapi.c -lrsync
+ * Build: gcc -shared -fPIC -O2 -o libsyncdrivenative.so winapi.c
  */
 #include <errno.h>
 #include <limits.h>
@@ -18,7 +16,6 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
-#include <librsync.h>
 
 #define DDD_REMOVE_DEFINITION 0x00000002
 
@@ -248,70 +245,4 @@ int IsIconic(void *hWnd)
 {
     (void)hWnd;
     return 0;
-}
-
-/* ---- librsync.dll ---- */
-
-/* Hands the message back through the caller's ref string; Mono frees it after the call. */
-static int rs_fail(char **lastError, const char *message)
-{
-    if (lastError != NULL)
-    {
-        *lastError = strdup(message);
-    }
-    return -1;
-}
-
-/*
- * rsGetDeltaFile: writes to deltaFile the librsync delta that turns the file the signature was
- * made from into originalFile (the current local file). Returns 1 on success, -1 on error with
- * the message in lastError.
- */
-int rsGetDeltaFile(const char *signatureFile, const char *originalFile, const char *deltaFile,
-                   char **lastError)
-{
-    FILE *sig = NULL, *current = NULL, *delta = NULL;
-    rs_signature_t *sumset = NULL;
-    rs_result result;
-    int status = -1;
-
-    if (signatureFile == NULL || originalFile == NULL || deltaFile == NULL)
-    {
-        return rs_fail(lastError, "missing file name");
-    }
-    // rs_file_open exits the process on failure, so plain fopen is used.
-    if ((sig = fopen(signatureFile, "rb")) == NULL
-        || (current = fopen(originalFile, "rb")) == NULL
-        || (delta = fopen(deltaFile, "wb")) == NULL)
-    {
-        status = rs_fail(lastError, strerror(errno));
-        goto done;
-    }
-    if ((result = rs_loadsig_file(sig, &sumset, NULL)) != RS_DONE
-        || (result = rs_build_hash_table(sumset)) != RS_DONE
-        || (result = rs_delta_file(sumset, current, delta, NULL)) != RS_DONE)
-    {
-        status = rs_fail(lastError, rs_strerror(result));
-        goto done;
-    }
-    status = 1;
-
-done:
-    if (sumset != NULL)
-    {
-        rs_free_sumset(sumset);
-    }
-    if (sig != NULL)
-    {
-        fclose(sig);
-    }
-    if (current != NULL)
-    {
-        fclose(current);
-    }
-    if (delta != NULL && fclose(delta) != 0 && status == 1)
-    {
-        status = rs_fail(lastError, strerror(errno));
-    }
-    return status;
 }
