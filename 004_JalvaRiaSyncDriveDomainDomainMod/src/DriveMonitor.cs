@@ -644,11 +644,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                     //if this file is marked to be updated, while at 
                     //the moment, it considered to be deleted, just delete it to be simple
-                    else if (fileEntity.Operation == DataModelUtilities.DBOperationUpload &&
-                        fileEntity.Status == DataModelUtilities.DBStatusStandBy)
+                    else if (String.IsNullOrEmpty(fileEntity.Remote) || (fileEntity.Operation == DataModelUtilities.DBOperationUpload &&
+                        fileEntity.Status == DataModelUtilities.DBStatusStandBy))
                     {
-                        // An upload that had not started yet is simply cancelled, and its size is
-                        // taken off the total.
+                        // An upload that had not started yet, or a file that never reached the
+                        // vault (no remote name, e.g. refused), is simply cancelled, and its size
+                        // is taken off the total.
                         DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, -this.FileSize(ref e));
                         _db.Remove(fileEntity);
                     }
