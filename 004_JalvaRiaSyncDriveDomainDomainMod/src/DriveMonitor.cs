@@ -682,11 +682,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         if (_db.MarkFileForDeleteFromRemote(fileEntity.Parent.RemotePath, fileEntity.Remote, _folder.DBOrigin))
                         {
-                            // An uploaded file (one with a remote name) already left the total.
-                            if (_folder != null && String.IsNullOrEmpty(fileEntity.Remote))
-                            {
-                                DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, -this.FileSize(ref e));
-                            }
+                            // The file left the pending total when it was uploaded.
                             toUpdate = true;
                         }
                     }
