@@ -2970,7 +2970,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
 
             SQLiteCommand command = newSQLiteCommand(sb.ToString());
-            command.Parameters.AddWithValue("@path", field == "localpath" ? DataModelUtilities.NormalizeLocalPath(path) : path);
+            command.Parameters.AddWithValue("@path", field == "localpath" && !String.IsNullOrWhiteSpace(path) ? DataModelUtilities.NormalizeLocalPath(path) : path);
             command.Prepare();
 
             SQLiteDataReader reader = command.ExecuteReader();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 using JalvaRia.Common;
@@ -87,6 +88,18 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void BackupPipeAnswersAfterAMalformedMessage()
+        {
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", DomainConstants.BackupPipe, PipeDirection.InOut))
+            {
+                client.Connect(1000);
+                byte[] malformed = Encoding.Unicode.GetBytes("not json");
+                client.Write(malformed, 0, malformed.Length);
+            }
+            Assert.Equal("{\"CommandId\":4,\"Payload\":\"FALSE\"}", PipeClient.Program.Send(DomainConstants.BackupPipe, 3, "", 3000));
+        }
+
+        [Fact]
         public void ExplorerPipeAnswersStatusBacksUpAndRejectsUnknownCommands()
         {
             string synced = Path.Combine(_program.Drive, "status.txt");
@@ -103,6 +116,13 @@ namespace SyncDrive.Tests
             Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "m.txt") == "music"));
 
             Assert.Equal("{\"CommandId\":0,\"Payload\":\"No command handler available for message Id :99\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 3000));
+        }
+
+        [Fact]
+        public void ExplorerPipeAnswersAfterAFailedRequest()
+        {
+            Assert.Null(PipeClient.Program.Send(OSPipeFactory.PipeName, 1, "", 1000));
+            Assert.Equal("{\"CommandId\":7,\"Payload\":\"NONE\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 6, "", 3000));
         }
 
         [Fact]

@@ -108,10 +108,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
                 Logging.LogDebug0(@"BackupPipeEngine.AsyncPipeCallback");
 
                 ServerStream.EndWaitForConnection(result);
-                ReadMessage();
-                // The session is over: wait for the next client.
-                ServerStream.Disconnect();
-                ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
+                try
+                {
+                    ReadMessage();
+                }
+                finally
+                {
+                    // The session is over, even when its message failed: wait for the next client.
+                    ServerStream.Disconnect();
+                    ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
+                }
             }
             catch (Exception exception)
             {

@@ -91,7 +91,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
                 return;
             }
             BackupDBHelper helper = new BackupDBHelper(Db, Logging);
-            bool isBackedUp = helper.IsFolderBackedUp(DataModelUtilities.NormalizeLocalPath(Message.Payload));
+            bool isBackedUp = helper.IsFolderBackedUp(Message.Payload);
 
             
             SendPipeResponse(4, isBackedUp ? PipeMessageProcessor.TRUE : PipeMessageProcessor.FALSE);

@@ -7,8 +7,9 @@ namespace JalvaRia.Common
     /// <summary>
     /// The Explorer pipe as a byte-mode named pipe (Mono has no message mode): a message is taken
     /// as complete when a read returns less than it asked for. One server instance serves every
-    /// session and closing a session's stream disconnects it: under Mono, closing the last instance
-    /// drops a client that connects before the next one is made.
+    /// session and closing a session's stream disconnects it (Create disconnects a session that
+    /// ended in an exception): under Mono, closing the last instance drops a client that connects
+    /// before the next one is made.
     /// </summary>
     public class OSPipeFactory : IPipeFactory
     {
@@ -20,6 +21,8 @@ namespace JalvaRia.Common
         {
             if (_pipe == null)
                 _pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+            else if (_pipe.IsConnected)
+                _pipe.Disconnect();
             return new MessagePipeStream(_pipe);
         }
 
