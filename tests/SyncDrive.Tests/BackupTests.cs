@@ -100,22 +100,13 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void ExplorerPipeAnswersStatusBacksUpAndRejectsUnknownCommands()
+        public void ExplorerPipeBacksUpAndIgnoresUnknownCommands()
         {
-            string synced = Path.Combine(_program.Drive, "status.txt");
-            File.WriteAllText(synced, "synced");
-            Assert.True(ProgramFixture.WaitFor(() =>
-            {
-                FileEntity row = Db.GetFileLocal(synced, DBConstants.ORIGIN_SYNC);
-                return row != null && row.Status == DBConstants.SQLDB_STATUS_SYNCED;
-            }));
-            Assert.Equal("{\"CommandId\":11,\"Payload\":\"3\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 10, synced, 3000));
-
             string folder = Folder("Music", "m.txt", "music");
             PipeClient.Program.Send(OSPipeFactory.PipeName, 1, folder, 1000);
             Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "m.txt") == "music"));
 
-            Assert.Equal("{\"CommandId\":0,\"Payload\":\"No command handler available for message Id :99\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 3000));
+            Assert.Null(PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 1000));
         }
 
         [Fact]

@@ -57,8 +57,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         }
 
         /// <summary>
-        /// Ids 1, 2, 3, 5, 6, 8 and 10 are requests and 0 reports an error; replies use 4 for backup
-        /// status, 7 for alive, 9 for the drive letter, 11 for a file's status and 0 for an error.
+        /// Ids 1, 2, 3, 5, 6 and 8 are requests and 0 reports an error; replies use 4 for backup
+        /// status, 7 for alive and 9 for the drive letter.
         /// </summary>
         internal void SetupCommandHandlers()
         {
@@ -69,7 +69,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             _commandDictionary.Add(5, LogMessage);
             _commandDictionary.Add(2, UnbackupFolder);
             _commandDictionary.Add(8, VDriveLetterRequest);                      
-            _commandDictionary.Add(10, FileStatusRequest);
         }
 
         /// <summary>
@@ -117,18 +116,6 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             _backupManager.AddTodo(Message.Payload, TodoOperation.REMOVE_DELETED_FLAG_ON_WATCHER);
         }
 
-        /// <summary>
-        /// The status the database holds for a file (or folder) of the drive; none without a row.
-        /// </summary>
-        internal void FileStatusRequest()
-        {
-            string path = DataModelUtilities.NormalizeLocalPath(Message.Payload);
-            FileEntity file = Db.GetFileLocal(path, DBConstants.ORIGIN_SYNC);
-            FolderEntity folder = file == null ? Db.GetFolderByLocalPath(path, DBConstants.ORIGIN_SYNC) : null;
-            long status = file != null ? file.Status : folder != null ? folder.Status : DBConstants.SQLDB_STATUS_NONE;
-            SendPipeResponse(11, status.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        }
-
         private void VDriveLetterRequest()
         {
             SendPipeResponse(9, _syncDriveLetter.ToString());
@@ -141,7 +128,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         public void Process()
         {
             CommandHandlerDelegate handler = null;
-            // Unknown command ids are logged and get an error reply (id 0).
+            // Unknown command ids are logged and get no reply.
             if (_commandDictionary.TryGetValue(Message.CommandId, out handler))
             {
                 Logging.LogDebug0("Executing :" + handler);
@@ -149,9 +136,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             }
             else
             {
-                string error = "No command handler available for message Id :" + Message.CommandId.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                Logging.LogError(error);
-                SendPipeResponse(0, error);
+                Logging.LogError("No command handler available for message Id :" + Message.CommandId.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
