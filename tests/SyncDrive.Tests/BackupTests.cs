@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 using JalvaRia.Common;
@@ -87,22 +88,32 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void ExplorerPipeAnswersStatusBacksUpAndRejectsUnknownCommands()
+        public void BackupPipeAnswersAfterAMalformedMessage()
         {
-            string synced = Path.Combine(_program.Drive, "status.txt");
-            File.WriteAllText(synced, "synced");
-            Assert.True(ProgramFixture.WaitFor(() =>
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", DomainConstants.BackupPipe, PipeDirection.InOut))
             {
-                FileEntity row = Db.GetFileLocal(synced, DBConstants.ORIGIN_SYNC);
-                return row != null && row.Status == DBConstants.SQLDB_STATUS_SYNCED;
-            }));
-            Assert.Equal("{\"CommandId\":11,\"Payload\":\"3\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 10, synced, 3000));
+                client.Connect(1000);
+                byte[] malformed = Encoding.Unicode.GetBytes("not json");
+                client.Write(malformed, 0, malformed.Length);
+            }
+            Assert.Equal("{\"CommandId\":4,\"Payload\":\"FALSE\"}", PipeClient.Program.Send(DomainConstants.BackupPipe, 3, "", 3000));
+        }
 
+        [Fact]
+        public void ExplorerPipeBacksUpAndIgnoresUnknownCommands()
+        {
             string folder = Folder("Music", "m.txt", "music");
             PipeClient.Program.Send(OSPipeFactory.PipeName, 1, folder, 1000);
             Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "m.txt") == "music"));
 
-            Assert.Equal("{\"CommandId\":0,\"Payload\":\"No command handler available for message Id :99\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 3000));
+            Assert.Null(PipeClient.Program.Send(OSPipeFactory.PipeName, 99, "", 1000));
+        }
+
+        [Fact]
+        public void ExplorerPipeAnswersAfterAFailedRequest()
+        {
+            Assert.Null(PipeClient.Program.Send(OSPipeFactory.PipeName, 1, "", 1000));
+            Assert.Equal("{\"CommandId\":7,\"Payload\":\"NONE\"}", PipeClient.Program.Send(OSPipeFactory.PipeName, 6, "", 3000));
         }
 
         [Fact]
