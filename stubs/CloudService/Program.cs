@@ -23,6 +23,7 @@ namespace CloudService
             Users = new List<KeyValuePair<string, string>>();
             Quota = 5L * 1024 * 1024 * 1024;
             TokenLifetimeSeconds = 3600;
+            MediaUploadLimit = 1024L * 1024 * 1024;
             Log = Console.Out;
         }
 
@@ -44,7 +45,7 @@ namespace CloudService
         /// <summary>Config key vaultpollingperiodseconds; null leaves it out.</summary>
         public int? PollSeconds { get; set; }
 
-        /// <summary>Config key mediaUploadLimit; null leaves it out.</summary>
+        /// <summary>Config key mediaUploadLimit (bytes, 1 GB unless given); null leaves it out.</summary>
         public long? MediaUploadLimit { get; set; }
 
         /// <summary>Config key deployLocalHelp.</summary>
