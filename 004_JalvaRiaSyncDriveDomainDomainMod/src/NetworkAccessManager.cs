@@ -132,9 +132,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void Publish(bool connected)
         {
             _lastConnected = IsConnected;
-            // Only a change is published, so enabling comms while coming back online does not
-            // start the online activation a second time.
-            if (_published == connected)
+            // Nothing is published before activation has connected the vault (IsInitialized); the
+            // sign-in at start turns comms on before that. Then only a change is published, so
+            // enabling comms while coming back online does not start the online activation a
+            // second time.
+            if (!IsInitialized || _published == connected)
                 return;
             _published = connected;
             if (_observer != null)

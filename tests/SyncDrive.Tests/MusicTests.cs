@@ -13,6 +13,8 @@ using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.DomainModel.Media;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using Microsoft.Win32;
 using UX.InteractionModel.Desktop;
 using Xunit;
 
@@ -45,6 +47,23 @@ namespace SyncDrive.Tests
 
         public void PlaylistCreated(IPlaylist playlist)
         {
+        }
+
+        [Fact]
+        public void TheWizardIsOfferedOnceTheSignInAtStartHasConnectedTheVault()
+        {
+            Assert.True(_program.VaultAtConnected[0]);
+            Registry.ClassesRoot.CreateSubKey("iTunes.Application").Close();
+            try
+            {
+                JalvaRia.SyncDrive.UX.InteractionModel.Desktop.Program.OnConnectionRestored();
+                Application.OpenForms.OfType<iTunesManager>().Single().Close();
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKey("iTunes.Application");
+                InfrastructureDirector.PersistenceManager.Registry.iTunesRan = false;
+            }
         }
 
         [Fact]

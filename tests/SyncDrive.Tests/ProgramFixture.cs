@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using CloudService;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using Microsoft.Win32;
 using Xunit;
@@ -14,7 +16,7 @@ namespace SyncDrive.Tests
     /// The program as a user starts it: the stand-in cloud service, then Exec.Initialize and
     /// Exec.Activate signed in as alice. Started once for the tests of the "Program" collection.
     /// </summary>
-    public class ProgramFixture : IDisposable
+    public class ProgramFixture : IDisposable, IObserver<IFeatureEvent>
     {
         public const string RegistryKey = @"HKEY_CURRENT_USER\Software\JalvaRia\SyncDriveDebug";
 
@@ -22,6 +24,13 @@ namespace SyncDrive.Tests
         public CloudServerOptions ServerOptions { get; private set; }
         public RemoteClient Remote { get; private set; }
         public bool Activated { get; private set; }
+
+        /// <summary>
+        /// Whether the vault was connected at each "connected" the program announced since its
+        /// start (the event Program.OnConnectionRestored answers; the fixture observes the event
+        /// stream from where Program subscribes its observers).
+        /// </summary>
+        public readonly List<bool> VaultAtConnected = new List<bool>();
 
         /// <summary>
         /// The drive as the program addresses it (the drive link in the working folder).
@@ -49,6 +58,7 @@ namespace SyncDrive.Tests
             Directory.SetCurrentDirectory(workingFolder);
 
             Exec.Initialize(new string[0], new DefaultLogging(PathManager.GetLogPath()), "SyncDrive", "1.0.0.0");
+            Exec.Subscribe(this);
             Exec.LockEventStream();
             Activated = Exec.Activate(new Credentials("alice", "secret"));
             Drive = Path.Combine(workingFolder, DomainDriveLetter() + ":");
@@ -78,6 +88,21 @@ namespace SyncDrive.Tests
         public void Dispose()
         {
             Server.Stop();
+        }
+
+        public void OnNext(IFeatureEvent value)
+        {
+            NetworkAccessManager.CommsChangedFeatureEvent comms = value as NetworkAccessManager.CommsChangedFeatureEvent;
+            if (comms != null && comms.Connected)
+                VaultAtConnected.Add(DomainDirector.ProviderManager.Vault != null);
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void OnCompleted()
+        {
         }
 
         /// <summary>

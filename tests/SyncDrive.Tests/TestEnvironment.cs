@@ -15,6 +15,9 @@ namespace SyncDrive.Tests
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            // HKEY_CLASSES_ROOT (iTunes counts as installed by a key there) is machine-wide unless
+            // this is set before the registry is first used.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         }
 
         public static void Init()

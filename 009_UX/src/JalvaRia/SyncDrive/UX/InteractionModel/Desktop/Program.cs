@@ -632,9 +632,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             Log.Logging.LogDebug0("Music_M", "Program.RuniTunesWizard");
             Log.Logging.LogDebug0("Music_M", "media upload limit (bytes) is :" + JalvaRia.SyncDrive.Infrastructure.SubstrateModel.InfrastructureDirector.PersistenceManager.Configuration.MediaUploadLimit);
             // A media upload limit of zero or less means no upload allowance, so the wizard is
-            // skipped. Sign-in turns comms on before the vault is connected; the wizard waits for
-            // the vault.
-            if (DomainDirector.ProviderManager.Vault != null && Utilities.iTunesInstalled
+            // skipped.
+            if (Utilities.iTunesInstalled
                 && (JalvaRia.SyncDrive.Infrastructure.SubstrateModel.InfrastructureDirector.PersistenceManager.Configuration.MediaUploadLimit > 0)
                 && (JalvaRia.SyncDrive.Infrastructure.SubstrateModel.InfrastructureDirector.PersistenceManager.Registry.iTunesRan == false))
             {
