@@ -6,10 +6,8 @@ using System.Threading;
 using System.Windows.Forms;
 using CloudService;
 using Domain.DataModel.Media;
-using Infrastructure.RESTModel.DV;
 using JalvaRia.Common;
 using JalvaRia.Common.Media;
-using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.DomainModel.Media;
@@ -36,9 +34,6 @@ namespace SyncDrive.Tests
         {
             _program = program;
             TrackLimit = -1;
-            // The playlist client keeps the cookie of the first sign-in; only the vault's follows a
-            // new session (Exec.AuthManager_OnUserReauthenticated).
-            ((VaultExtensions)DomainDirector.ProviderManager.VaultExtensions).Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
         }
 
         public bool Cancel { get; set; }
