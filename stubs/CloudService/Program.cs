@@ -23,6 +23,7 @@ namespace CloudService
             Users = new List<KeyValuePair<string, string>>();
             Quota = 5L * 1024 * 1024 * 1024;
             TokenLifetimeSeconds = 3600;
+            MediaUploadLimit = 1024L * 1024 * 1024;
             Log = Console.Out;
         }
 
@@ -41,7 +42,7 @@ namespace CloudService
         /// <summary>Seconds an access token stays valid.</summary>
         public int TokenLifetimeSeconds { get; set; }
 
-        /// <summary>Config key mediaUploadLimit; null leaves it out.</summary>
+        /// <summary>Config key mediaUploadLimit (bytes, 1 GB unless given); null leaves it out.</summary>
         public long? MediaUploadLimit { get; set; }
 
         /// <summary>Config key deployLocalHelp.</summary>

@@ -6,13 +6,13 @@ using System.Threading;
 using System.Windows.Forms;
 using CloudService;
 using Domain.DataModel.Media;
-using Infrastructure.RESTModel.DV;
 using JalvaRia.Common;
 using JalvaRia.Common.Media;
-using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.DomainModel.Media;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using Microsoft.Win32;
 using UX.InteractionModel.Desktop;
 using Xunit;
 
@@ -34,9 +34,6 @@ namespace SyncDrive.Tests
         {
             _program = program;
             TrackLimit = -1;
-            // The playlist client keeps the cookie of the first sign-in; only the vault's follows a
-            // new session (Exec.AuthManager_OnUserReauthenticated).
-            ((VaultExtensions)DomainDirector.ProviderManager.VaultExtensions).Cookie = ApplicationDirector.AuthManager.Auth.Cookie;
         }
 
         public bool Cancel { get; set; }
@@ -45,6 +42,23 @@ namespace SyncDrive.Tests
 
         public void PlaylistCreated(IPlaylist playlist)
         {
+        }
+
+        [Fact]
+        public void TheWizardIsOfferedOnceTheSignInAtStartHasConnectedTheVault()
+        {
+            Assert.True(_program.VaultAtConnected[0]);
+            Registry.ClassesRoot.CreateSubKey("iTunes.Application").Close();
+            try
+            {
+                JalvaRia.SyncDrive.UX.InteractionModel.Desktop.Program.OnConnectionRestored();
+                Application.OpenForms.OfType<iTunesManager>().Single().Close();
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKey("iTunes.Application");
+                InfrastructureDirector.PersistenceManager.Registry.iTunesRan = false;
+            }
         }
 
         [Fact]
