@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
@@ -144,6 +146,21 @@ namespace SyncDrive.Tests
             WaitForPolls();
             Assert.True(SyncAllowed);
             Assert.Equal("", Tray.TakeBalloon());
+        }
+
+        [Fact]
+        public void ResumeDuringAModemPauseOpensTheMobileTabAndSyncResumesWhenTheModemGoes()
+        {
+            Start("connected");
+            Assert.True(Tray.WaitFor(() => !SyncAllowed));
+            Tray.Form.SystemTray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == LocalisedStringTable.msgResumeSyncing).PerformClick();
+            Assert.True(Tray.Form.Visible);
+            Assert.Equal(LocalisedStringTable.mobileTabPage, Tray.Form.mainTabControl.SelectedTab.Text);
+            Tray.Form.Hide();
+
+            Switch("none");
+            Assert.True(Tray.WaitFor(() => SyncAllowed));
+            Assert.True(DomainDirector.NetworkAccessManager.IsNotPaused);
         }
 
         [Fact]

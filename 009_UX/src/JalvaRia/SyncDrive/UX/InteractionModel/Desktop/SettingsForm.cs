@@ -397,6 +397,14 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             menu.Items.Add("Recent activity", null, (s, e) => ShowRecentActivity());
             _pauseMenuItem.Click += (s, e) =>
             {
+                // While the modem's pause holds sync and the user's does not, resuming is unticking
+                // the modem's pause on the Mobile tab.
+                if (DomainDirector.NetworkAccessManager.UsingModem && !DomainDirector.NetworkAccessManager.IsCommsEnabled
+                    && DomainDirector.NetworkAccessManager.IsNotPaused)
+                {
+                    InteractionUtilities.InvokeMobileSettings();
+                    return;
+                }
                 DomainDirector.NetworkAccessManager.TogglePause();
                 TogglePauseSyncingMenuItem(DomainDirector.NetworkAccessManager.IsNotPaused);
             };
