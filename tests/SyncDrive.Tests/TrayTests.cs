@@ -145,7 +145,7 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void PausedCommsOffOrNoSessionShowPausedWhateverTheStatus()
+        public void PausedOrCommsOffShowPausedAndNoSessionLoggedOutWhateverTheStatus()
         {
             DomainDirector.NetworkAccessManager.TogglePause();
             NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_PROGRESS);
@@ -157,7 +157,7 @@ namespace SyncDrive.Tests
             DomainDirector.NetworkAccessManager.EnableComms();
             DomainDirector.NetworkAccessManager.DVSessionActive = false;
             NotificationProvider.NotificationForOnRootStatus(DBConstants.SQLDB_STATUS_SYNCED);
-            Assert.Equal(Tray.Tooltip(LocalisedStringTable.SyncPaused), TrayText);
+            Assert.Equal(Tray.Tooltip("Logged out"), TrayText);
         }
 
         [Fact]

@@ -206,7 +206,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private void SetTray(Icon icon, string status)
         {
             SystemTray.Icon = icon;
-            SystemTray.Text = status == null ? Application.ProductName : Application.ProductName + ": " + status;
+            // While no session is active (signed out) the status is the logged-out text.
+            SystemTray.Text = status == null ? Application.ProductName
+                : Application.ProductName + ": " + (DomainDirector.NetworkAccessManager.DVSessionActive ? status : "Logged out");
         }
 
         private void ShowTab(TabPage page)
