@@ -59,6 +59,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private readonly RadioButton _manualProxy = new RadioButton();
         private readonly TextBox _proxyHost = new TextBox();
         private readonly TextBox _proxyPort = new TextBox();
+        private readonly TextBox _proxyUser = new TextBox();
+        private readonly TextBox _proxyPassword = new TextBox { UseSystemPasswordChar = true };
 
         private readonly ToolStripMenuItem _pauseMenuItem = new ToolStripMenuItem();
         private RecentActivity _recentActivity;
@@ -303,10 +305,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             Place(proxySettingsTabPage, _noProxy, LocalisedStringTable.noProxyRadioButton, 10, 10, 380);
             Place(proxySettingsTabPage, _autoProxy, LocalisedStringTable.automaticallyDetectRadioButton, 10, 35, 380);
             Place(proxySettingsTabPage, _manualProxy, LocalisedStringTable.manuallyEnterRadioButton, 10, 60, 380);
-            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.hostLbl, 30, 92, 80);
-            Place(proxySettingsTabPage, _proxyHost, "", 115, 90, 200);
-            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.portLbl, 30, 122, 80);
-            Place(proxySettingsTabPage, _proxyPort, "", 115, 120, 60);
+            GroupBox manual = AddGroup(proxySettingsTabPage, LocalisedStringTable.manualProxySettingsGroupBox, 82, 120);
+            Place(manual, new Label(), LocalisedStringTable.hostLbl, 10, 20, 90);
+            Place(manual, _proxyHost, "", 105, 18, 200);
+            Place(manual, new Label(), LocalisedStringTable.portLbl, 10, 45, 90);
+            Place(manual, _proxyPort, "", 105, 43, 60);
+            Place(manual, new Label(), LocalisedStringTable.proxyUserNameLabel, 10, 70, 90);
+            Place(manual, _proxyUser, "", 105, 68, 200);
+            Place(manual, new Label(), LocalisedStringTable.passwordLbl, 10, 95, 90);
+            Place(manual, _proxyPassword, "", 105, 93, 200);
             AddButtons(proxySettingsTabPage, LocalisedStringTable.proxyApplyBtn, LocalisedStringTable.proxyCancelBtn, OnProxyApply);
         }
 
@@ -330,6 +337,10 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             _manualProxy.Checked = _registry.ProxyType == ProxyConfigType.ManualUnAuthenticatedProxy;
             _proxyHost.Text = _registry.ProxyHost;
             _proxyPort.Text = _registry.ProxyPort.ToString();
+            string user = "", password = "";
+            InfrastructureDirector.PersistenceManager.GetProxyCredentials(ref user, ref password);
+            _proxyUser.Text = user;
+            _proxyPassword.Text = password;
         }
 
         private static string ModemStatusText()
@@ -378,6 +389,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 _registry.ProxyHost = _proxyHost.Text.Trim();
                 _registry.ProxyPort = port;
+                // A user name makes the next connection authenticate at the proxy (IOHelper.ConfigureProxy).
+                InfrastructureDirector.PersistenceManager.StoreProxyCredentials(_proxyUser.Text.Trim(), _proxyPassword.Text);
             }
             if (WarnRestart)
                 MessageBox.Show(LocalisedStringTable.ProxyChangeWarning, Application.ProductName);
