@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using CloudServer = CloudService.CloudServer;
 using CloudServerOptions = CloudService.CloudServerOptions;
 using JalvaRia.Common;
@@ -13,6 +15,7 @@ using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Microsoft.Win32;
 using Xunit;
+using LocalisedStringTable = global::Infrastructure.SubstrateModel.LocalisedStringTable;
 
 namespace SyncDrive.Tests
 {
@@ -91,6 +94,22 @@ namespace SyncDrive.Tests
 
             Assert.Single(handed);
             Assert.Equal(offered, handed[0] != null);
+        }
+
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(0, false)]
+        public void TheTrayOffersTheUpdateOnlyForAVersionNewerThanTheRunningOne(int offset, bool offered)
+        {
+            using (CloudServer server = StartServer(Offset(offset), false))
+            {
+                CheckAtStart(new Recorder());
+                ContextMenuStrip menu = Tray.Form.SystemTray.ContextMenuStrip;
+                menu.Show(0, 0);
+                bool shown = menu.Items.Cast<ToolStripItem>().Single(i => i.Text == LocalisedStringTable.updateAvailableToolStripMenuItem).Available;
+                menu.Close();
+                Assert.Equal(offered, shown);
+            }
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
+using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
@@ -449,9 +451,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 logout.Text = ApplicationDirector.AuthManager.SessionActive
                     ? LocalisedStringTable.toolStripMenuLogout : LocalisedStringTable.LoginButton;
-                // Offered only while the cloud config advertises an update.
-                update.Visible = InfrastructureDirector.PersistenceManager.Configuration != null
-                    && InfrastructureDirector.PersistenceManager.Configuration.UpdateAvailable();
+                // Offered only while the cloud config advertises a version newer than the running
+                // one, as the start-up check rules (a malformed version is not offered).
+                var config = InfrastructureDirector.PersistenceManager.Configuration;
+                update.Visible = config != null && config.UpdateAvailable() && Version.TryParse(config.GetUpdateVersion(), out _)
+                    && Utilities.isNewVersion(Assembly.GetEntryAssembly().GetName().Version.ToString(), config.GetUpdateVersion());
             };
             menu.Items.Add(logout);
             menu.Items.Add(new ToolStripSeparator());
