@@ -77,6 +77,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             catch (Exception ex)
             {
                 Log.LogDebug0("SNCConfigWorker.getUpdatedApplication exception -" + ex.ToString());
+                if (null != _handler)
+                {
+                    _handler(null);
+                }
             }
         }
 
