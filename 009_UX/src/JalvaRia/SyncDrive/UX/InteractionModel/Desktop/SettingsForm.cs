@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
+using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
@@ -59,6 +61,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private readonly RadioButton _manualProxy = new RadioButton();
         private readonly TextBox _proxyHost = new TextBox();
         private readonly TextBox _proxyPort = new TextBox();
+        private readonly TextBox _proxyUser = new TextBox();
+        private readonly TextBox _proxyPassword = new TextBox { UseSystemPasswordChar = true };
 
         private readonly ToolStripMenuItem _pauseMenuItem = new ToolStripMenuItem();
         private RecentActivity _recentActivity;
@@ -206,7 +210,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         private void SetTray(Icon icon, string status)
         {
             SystemTray.Icon = icon;
-            SystemTray.Text = status == null ? Application.ProductName : Application.ProductName + ": " + status;
+            // While no session is active (signed out) the status is the logged-out text.
+            SystemTray.Text = status == null ? Application.ProductName
+                : Application.ProductName + ": " + (DomainDirector.NetworkAccessManager.DVSessionActive ? status : "Logged out");
         }
 
         private void ShowTab(TabPage page)
@@ -301,10 +307,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             Place(proxySettingsTabPage, _noProxy, LocalisedStringTable.noProxyRadioButton, 10, 10, 380);
             Place(proxySettingsTabPage, _autoProxy, LocalisedStringTable.automaticallyDetectRadioButton, 10, 35, 380);
             Place(proxySettingsTabPage, _manualProxy, LocalisedStringTable.manuallyEnterRadioButton, 10, 60, 380);
-            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.hostLbl, 30, 92, 80);
-            Place(proxySettingsTabPage, _proxyHost, "", 115, 90, 200);
-            Place(proxySettingsTabPage, new Label(), LocalisedStringTable.portLbl, 30, 122, 80);
-            Place(proxySettingsTabPage, _proxyPort, "", 115, 120, 60);
+            GroupBox manual = AddGroup(proxySettingsTabPage, LocalisedStringTable.manualProxySettingsGroupBox, 82, 120);
+            Place(manual, new Label(), LocalisedStringTable.hostLbl, 10, 20, 90);
+            Place(manual, _proxyHost, "", 105, 18, 200);
+            Place(manual, new Label(), LocalisedStringTable.portLbl, 10, 45, 90);
+            Place(manual, _proxyPort, "", 105, 43, 60);
+            Place(manual, new Label(), LocalisedStringTable.proxyUserNameLabel, 10, 70, 90);
+            Place(manual, _proxyUser, "", 105, 68, 200);
+            Place(manual, new Label(), LocalisedStringTable.passwordLbl, 10, 95, 90);
+            Place(manual, _proxyPassword, "", 105, 93, 200);
             AddButtons(proxySettingsTabPage, LocalisedStringTable.proxyApplyBtn, LocalisedStringTable.proxyCancelBtn, OnProxyApply);
         }
 
@@ -328,6 +339,10 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             _manualProxy.Checked = _registry.ProxyType == ProxyConfigType.ManualUnAuthenticatedProxy;
             _proxyHost.Text = _registry.ProxyHost;
             _proxyPort.Text = _registry.ProxyPort.ToString();
+            string user = "", password = "";
+            InfrastructureDirector.PersistenceManager.GetProxyCredentials(ref user, ref password);
+            _proxyUser.Text = user;
+            _proxyPassword.Text = password;
         }
 
         private static string ModemStatusText()
@@ -376,6 +391,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 _registry.ProxyHost = _proxyHost.Text.Trim();
                 _registry.ProxyPort = port;
+                // A user name makes the next connection authenticate at the proxy (IOHelper.ConfigureProxy).
+                InfrastructureDirector.PersistenceManager.StoreProxyCredentials(_proxyUser.Text.Trim(), _proxyPassword.Text);
             }
             if (WarnRestart)
                 MessageBox.Show(LocalisedStringTable.ProxyChangeWarning, Application.ProductName);
@@ -397,6 +414,14 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             menu.Items.Add("Recent activity", null, (s, e) => ShowRecentActivity());
             _pauseMenuItem.Click += (s, e) =>
             {
+                // While the modem's pause holds sync and the user's does not, resuming is unticking
+                // the modem's pause on the Mobile tab.
+                if (DomainDirector.NetworkAccessManager.UsingModem && !DomainDirector.NetworkAccessManager.IsCommsEnabled
+                    && DomainDirector.NetworkAccessManager.IsNotPaused)
+                {
+                    InteractionUtilities.InvokeMobileSettings();
+                    return;
+                }
                 DomainDirector.NetworkAccessManager.TogglePause();
                 TogglePauseSyncingMenuItem(DomainDirector.NetworkAccessManager.IsNotPaused);
             };
@@ -426,9 +451,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 logout.Text = ApplicationDirector.AuthManager.SessionActive
                     ? LocalisedStringTable.toolStripMenuLogout : LocalisedStringTable.LoginButton;
-                // Offered only while the cloud config advertises an update.
-                update.Visible = InfrastructureDirector.PersistenceManager.Configuration != null
-                    && InfrastructureDirector.PersistenceManager.Configuration.UpdateAvailable();
+                // Offered only while the cloud config advertises a version newer than the running
+                // one, as the start-up check rules (a malformed version is not offered).
+                var config = InfrastructureDirector.PersistenceManager.Configuration;
+                update.Visible = config != null && config.UpdateAvailable() && Version.TryParse(config.GetUpdateVersion(), out _)
+                    && Utilities.isNewVersion(Assembly.GetEntryAssembly().GetName().Version.ToString(), config.GetUpdateVersion());
             };
             menu.Items.Add(logout);
             menu.Items.Add(new ToolStripSeparator());
