@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using JalvaRia.Common;
 using System.Globalization;
@@ -80,9 +81,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             // initiallyOwned is true, so when this process creates the named mutex it holds it
             // until ReleaseMutex. mutexCreated is false when the name already exists.
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
-            // Under Mono a named mutex is not shared between processes, so a running instance is
-            // also looked for among the processes before this process takes the owner's path.
-            if (mutexCreated && ProcessesOfThisProgram().Length == 1)
+            // Under Mono a named mutex is not shared between processes, so there a running instance
+            // is also looked for among the processes before this process takes the owner's path.
+            if (mutexCreated && (Environment.OSVersion.Platform != PlatformID.Unix || ProcessesOfThisProgram().Length == 1))
             {
                 // This process is the new owner: other processes with the same name and the same
                 // executable path are killed, and false is returned so this one continues.
@@ -143,21 +144,25 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         /// <summary>
         /// The processes running this program, this one included. Under Mono every managed
         /// program's process is named after the runtime, so there the program is found as the
-        /// first argument of the runtime's command line.
+        /// first argument of the runtime's command line, resolved against that process's working
+        /// folder, in the processes of this user.
         /// </summary>
         private static Process[] ProcessesOfThisProgram()
         {
             Process current = Process.GetCurrentProcess();
             if (Environment.OSVersion.Platform != PlatformID.Unix)
                 return Process.GetProcessesByName(current.ProcessName);
-            string program = Path.GetFileName(typeof(ThreadingManager).Assembly.Location);
+            string program = typeof(ThreadingManager).Assembly.Location;
+            string user = UserOf("/proc/" + current.Id + "/");
             List<Process> found = new List<Process>();
             foreach (Process process in Process.GetProcesses())
             {
                 try
                 {
-                    string[] args = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
-                    if (process.Id == current.Id || (args.Length > 1 && Path.GetFileName(args[1]) == program))
+                    string proc = "/proc/" + process.Id + "/";
+                    string[] args = File.ReadAllText(proc + "cmdline").Split('\0');
+                    if (process.Id == current.Id || (args.Length > 1 && UserOf(proc) == user
+                        && Path.GetFullPath(Path.Combine(WorkingFolderOf(proc), args[1])) == program))
                         found.Add(process);
                 }
                 catch (IOException)
@@ -167,6 +172,25 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             }
             return found.ToArray();
         }
+
+        /// <summary>The real user id of a process, from its /proc folder.</summary>
+        private static string UserOf(string proc)
+        {
+            return Array.Find(File.ReadAllLines(proc + "status"), line => line.StartsWith("Uid:")).Split('\t')[1];
+        }
+
+        /// <summary>The working folder of a process, the target of its /proc cwd link.</summary>
+        private static string WorkingFolderOf(string proc)
+        {
+            byte[] buffer = new byte[4096];
+            int length = readlink(proc + "cwd", buffer, buffer.Length);
+            if (length < 0)
+                throw new IOException("cannot read " + proc + "cwd");
+            return System.Text.Encoding.UTF8.GetString(buffer, 0, length);
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
 
         /// <summary>
         /// Sets the name of the thread.
