@@ -1,6 +1,10 @@
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -44,6 +48,62 @@ namespace SyncDrive.Tests
             }
             Assert.NotEqual("NWB=expired; Path=/", vault.Cookie);
             Assert.NotNull(vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false));
+        }
+
+        [Fact]
+        public void CancellingReauthenticationEndsTheProgram()
+        {
+            // The program's UI thread with its tray form and message loop (the form as the loop's
+            // main form, which lets Mono end a loop on a thread other than its first UI thread),
+            // and Program's subscriptions (strings loaded as Program.Main loads them).
+            SettingsForm tray = Tray.Form;
+            SettingsForm form = null;
+            Thread ui = new Thread(() => { form = Program.SettingsFormInstance = new SettingsForm(); Application.Run(new ApplicationContext(form)); });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ProgramFixture.WaitFor(() => form != null));
+            PropertyInfo uiContext = typeof(Program).GetProperty("UIContext", BindingFlags.NonPublic | BindingFlags.Static);
+            uiContext.SetValue(null, new FormContext(form));
+            typeof(Program).GetMethod("SubscribeToExec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            AuthManager auth = ApplicationDirector.AuthManager;
+            try
+            {
+                // The refresh is refused and the login dialog is cancelled.
+                auth.UserLogin(new ProgramFixture.Credentials("", ""), true);
+                auth.UserAuth.refresh_token = "refused";
+                Assert.False(auth.Reauthenticate());
+                Assert.True(ui.Join(10000), "the program did not end");
+            }
+            finally
+            {
+                if (ui.IsAlive)
+                    form.Invoke(new MethodInvoker(Application.ExitThread));
+                typeof(Program).GetMethod("UnsubscribeFromExec", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                uiContext.SetValue(null, null);
+                Program.SettingsFormInstance = tray;
+                DomainDirector.WatchedFoldersCollection.IsExiting = false;
+                Assert.Equal(LoginStates.Authenticated, auth.UserLogin(new ProgramFixture.Credentials("alice", "secret"), true));
+                DomainDirector.ProviderManager.Vault.Cookie = auth.Auth.Cookie;
+            }
+        }
+
+        /// <summary>
+        /// The UI thread's context. Mono's WinForms context sends to the first thread of the
+        /// process that made a control, so here the form's own Invoke stands for it.
+        /// </summary>
+        private class FormContext : SynchronizationContext
+        {
+            private readonly Control _form;
+
+            public FormContext(Control form)
+            {
+                _form = form;
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                _form.Invoke(d, state);
+            }
         }
 
         [Fact]

@@ -402,6 +402,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
 
             NotificationSubscription = JalvaRia.SyncDrive.Application.TaskModel.Exec.Subscribe(new NotificationObserver());
+
+            // Raised on the engine thread that re-authenticated; the program ends on the UI thread.
+            ApplicationDirector.AuthManager.OnUserCancelledReauthentication += () => UIContext.Send(state => AuthManager_OnUserCancelledReauthentication(), null);
         }
 
         private static void UnsubscribeFromExec()
