@@ -74,7 +74,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             if (args == null || (ApplicationDirector.CommandLineManager.PostLogInProcessing && !DomainDirector.ProviderManager.IsInitialized))
                 return;
             string drive = ApplicationDirector.PathManager.GetDrivePath();
-            foreach (string arg in args)
+            CommandLineManager commandLine = new CommandLineManager();
+            commandLine.ParseCommandLine(args);
+            foreach (string arg in commandLine.Files)
             {
                 try
                 {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using JalvaRia.Common;
+using JalvaRia.Common.Localisation;
 using System.IO;
 
 namespace JalvaRia.SyncDrive.Application.TaskModel {
@@ -18,6 +20,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
         public string OpCo { get; private set; }
         public string Config { get; private set; }
         public string[] Args { get; set; }
+        /// <summary>The arguments that are neither options nor option values: files to copy.</summary>
+        public string[] Files { get; private set; }
         public bool PostLogInProcessing { get; set; }
         #endregion
 
@@ -62,6 +66,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
             // File paths among them are copied to the drive once signed in.
             this.Args = Args;
             PostLogInProcessing = true;
+            List<string> files = new List<string>();
 
             foreach (String arg in Args) {
                 Log.LogDebug2("Command line parameter: " + arg);
@@ -74,7 +79,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
                     case "opco": checkForConfig = false; checkForOpco = true; break;
                     default:
                         // An argument after config or opco is used as its value; any other
-                        // argument is ignored.
+                        // argument is a file.
                         if (checkForConfig) {
                             checkForConfig = false;
                             Config = canonicalizedFlag;
@@ -82,12 +87,16 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
                             if (checkForOpco) {
                                 checkForOpco = false;
                                 OpCo = canonicalizedFlag;
+                            } else {
+                                files.Add(arg);
                             }
                         }
 
                         break;
                 }
             }
+            // The translator option (its identifier, a language and the language file) comes first.
+            Files = files.Skip(Args.Length >= 3 && Args[0] == StringTable._LanguageIdentifier ? 3 : 0).ToArray();
         }
 
         /// <summary>

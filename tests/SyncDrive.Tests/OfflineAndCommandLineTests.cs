@@ -82,7 +82,7 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void CommandLineFlagsAreParsedAndFilesGivenAreCopiedToTheDriveOnceSignedIn()
+        public void CommandLineFlagsAreParsedAndOnlyTheFilesGivenAreCopiedToTheDriveOnceSignedIn()
         {
             CommandLineManager flags = new CommandLineManager();
             flags.ParseCommandLine(new[] { "-Development", "/OPCO", "UK", "-config", "settings.cfg" });
@@ -92,11 +92,18 @@ namespace SyncDrive.Tests
 
             string given = Path.Combine(TestEnvironment.Root, "given.txt");
             File.WriteAllText(given, "given on the command line");
+            // Option values that name files: the translator's language file and a config file.
+            string language = Path.Combine(TestEnvironment.Root, "lang.xml");
+            string config = Path.Combine(TestEnvironment.Root, "option.cfg");
+            File.WriteAllText(language, "<SyncDrive/>");
+            File.WriteAllText(config, "");
             CommandLineManager program = ApplicationDirector.CommandLineManager;
-            program.ParseCommandLine(new[] { given });
-            string onDrive = Path.Combine(ApplicationDirector.PathManager.GetDrivePath(), "given.txt");
+            program.ParseCommandLine(new[] { "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}", "9_XX", language, "-config", config, given });
+            string drive = ApplicationDirector.PathManager.GetDrivePath();
             program.ProcessCommandLinePostLogin();
-            Assert.Equal("given on the command line", File.ReadAllText(onDrive));
+            Assert.Equal("given on the command line", File.ReadAllText(Path.Combine(drive, "given.txt")));
+            Assert.False(File.Exists(Path.Combine(drive, "lang.xml")));
+            Assert.False(File.Exists(Path.Combine(drive, "option.cfg")));
             Assert.True(ProgramFixture.WaitFor(() => _remote.Download("/given.txt") != null));
         }
 
