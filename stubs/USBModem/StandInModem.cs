@@ -45,10 +45,13 @@ namespace USBModem
         }
 
         /// <summary>
-        /// Returns true while initialised, so the poller keeps polling.
+        /// Returns true while initialised, so the poller keeps polling; a released modem reports
+        /// nothing.
         /// </summary>
         protected override bool CheckState()
         {
+            if (!Initialized)
+                return false;
             string file = Environment.GetEnvironmentVariable(SettingVariable);
             string mode = file != null && File.Exists(file) ? File.ReadAllText(file).Trim().ToLowerInvariant() : "";
             _state.Connected = mode == "connected" || mode == "roaming";
