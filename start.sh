@@ -11,7 +11,8 @@ user="${SYNCDRIVE_USER:-alice:secret}"
 mono stubs/CloudService/bin/Debug/net48/CloudService.exe --port "$port" --store "$store" --user "$user" "$@" > cloud-service.log 2>&1 &
 service=$!
 trap 'kill $service 2>/dev/null' EXIT
-until grep -q listening cloud-service.log; do sleep 0.2; done
+# A service that ends at once (a wrong option) has printed its usage: show it and stop.
+until grep -q listening cloud-service.log; do kill -0 $service 2>/dev/null || { cat cloud-service.log; exit 1; }; sleep 0.2; done
 
 # The Debug build keeps its settings under SyncDriveDebug (PathManager).
 csharp -e 'Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\JalvaRia\SyncDriveDebug", "SNCConfigHost", "http://127.0.0.1:'"$port"'/");'
