@@ -555,12 +555,12 @@ namespace JalvaRia.Common.Localisation
         }
         /// <summary>
         /// A LoadXML must run first so that ApplicationVersion and XMLSchema are set; otherwise
-        /// CompareTo is called on null. Because Languages is cleared first, every
-        /// language here is parsed from the file and labelled with an empty OpCo.
+        /// CompareTo is called on null. Languages is cleared once the file has parsed and passed
+        /// those checks, so every language here is parsed from the file and labelled with an
+        /// empty OpCo.
         /// </summary>
         public void Load(string fileName)
         {
-            Languages = new Dictionary<string, Language>();
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(fileName);
@@ -583,6 +583,7 @@ namespace JalvaRia.Common.Localisation
             }
 
             //read the languages section
+            Languages = new Dictionary<string, Language>();
             XmlNodeList langnodes = doc.SelectNodes("/SyncDrive/Languages/Language");
             foreach (XmlNode n in langnodes)
             {

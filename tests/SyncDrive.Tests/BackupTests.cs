@@ -88,8 +88,16 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void BackupPipeAnswersAfterAMalformedMessage()
+        public void BackupPipeAnswersAfterAMalformedMessageAndAFailedRequest()
         {
+            // An exception left unhandled on a pool thread ends the program, but not the test host:
+            // the failed request must be caught and logged.
+            Assert.Null(PipeClient.Program.Send(DomainConstants.BackupPipe, 1, "", 1000));
+            Assert.True(ProgramFixture.WaitFor(() =>
+            {
+                using (StreamReader log = new StreamReader(new FileStream(PathManager.GetLogPath(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return log.ReadToEnd().Contains("BackupEngine.ProcessMessage");
+            }));
             using (NamedPipeClientStream client = new NamedPipeClientStream(".", DomainConstants.BackupPipe, PipeDirection.InOut))
             {
                 client.Connect(1000);

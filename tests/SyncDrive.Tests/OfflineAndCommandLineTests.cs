@@ -116,8 +116,17 @@ namespace SyncDrive.Tests
                 .Replace("<String name=\"LoginTitle\" trans=\"true\">Sign in</String>", "<String name=\"LoginTitle\" trans=\"true\">Anmelden</String>");
             string file = Path.Combine(TestEnvironment.Root, "language.xml");
             File.WriteAllText(file, "<SyncDrive version=\"1.0\" schema=\"1.0\">" + language + "</SyncDrive>");
+            string malformed = Path.Combine(TestEnvironment.Root, "malformed.xml");
+            File.WriteAllText(malformed, "<SyncDrive");
             try
             {
+                // As at start: the program's own table, then the language. A malformed file leaves
+                // the program's own languages, so the default one is used.
+                JalvaRia.SyncDrive.UX.InteractionModel.Desktop.StringTable.Initialise();
+                LocalisedStringTable.CommandLineArgs = new[] { "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}", "9_XX", malformed };
+                LocalisedStringTable.SetLanguage("1_IE_EN");
+                Assert.True(LocalisedStringTable._StringTable.Languages.ContainsKey("1_IE_EN"));
+
                 LocalisedStringTable.CommandLineArgs = new[] { "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}", "9_XX", file };
                 LocalisedStringTable.SetLanguage("1_IE_EN");
                 Assert.Equal("Anmelden", LocalisedStringTable.LoginTitle);

@@ -59,8 +59,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             var message = (PipeMessage)((Object[])stateInfo)[0];
 
             // A new processor is made per message, so there is no per-message state shared between
-            // threads here; the database provider and logging are shared.
-            new PipeMessageProcessor(_Allowed, Db, this._syncDriveLetter, Logging, message, Engine, _backupManager).Process();
+            // threads here; the database provider and logging are shared. A message that fails
+            // (an empty path) is logged, as on the pipe's reading thread.
+            try
+            {
+                new PipeMessageProcessor(_Allowed, Db, this._syncDriveLetter, Logging, message, Engine, _backupManager).Process();
+            }
+            catch (Exception exception)
+            {
+                Logging.LogError(@"BackupEngine.ProcessMessage", exception);
+            }
         }
 
         #endregion
