@@ -29,15 +29,15 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
     }
 
     /// <summary>
-    /// This passes straight through to the wrapped provider. The value is written to the debug log
-    /// in full on both get and set.
+    /// This passes straight through to the wrapped provider. The value is the session credential,
+    /// so the debug log shows "***" in its place on both get and set.
     /// </summary>
     public override string Cookie
     {
       get
       {
         string result = UnderlyingVaultProvider.Cookie;
-        Log.LogDebug0("LoggingVaultProvider.Cookie.get returning " + result);
+        Log.LogDebug0("LoggingVaultProvider.Cookie.get returning ***");
         return result;
       }
 
@@ -46,7 +46,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         // The value is set on the wrapped provider before it is logged. If the setter throws, no
         // log line is written.
         UnderlyingVaultProvider.Cookie = value;
-        Log.LogDebug0("LoggingVaultProvider.Cookie.set sets value to " + value);
+        Log.LogDebug0("LoggingVaultProvider.Cookie.set sets value to ***");
       }
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -48,6 +49,18 @@ namespace SyncDrive.Tests
             }
             Assert.NotEqual("NWB=expired; Path=/", vault.Cookie);
             Assert.NotNull(vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false));
+        }
+
+        [Fact]
+        public void TheSessionCookieIsNotWrittenToTheLog()
+        {
+            var vault = DomainDirector.ProviderManager.Vault;
+            string cookie = vault.Cookie;
+            vault.Cookie = "NWB=c0ffee; Path=/";
+            Assert.Equal("NWB=c0ffee; Path=/", vault.Cookie);
+            vault.Cookie = cookie;
+            using (StreamReader log = new StreamReader(new FileStream(PathManager.GetLogPath(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.DoesNotContain("c0ffee", log.ReadToEnd());
         }
 
         [Fact]
