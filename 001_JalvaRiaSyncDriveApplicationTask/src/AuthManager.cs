@@ -396,9 +396,14 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
             else
             {
                 Log.Logging.LogInformation("Auth", "Reauthentication already in progress; waiting for completion...");
-                // The local copy of the event is not taken under the lock, so if the running
-                // thread clears it at this moment this call can fail.
-                _eventReauthenticating.WaitOne();
+                // The running thread sets, closes and clears the event when it is done, so an
+                // event already cleared or closed here means the result is there.
+                ManualResetEvent reauthenticating = _eventReauthenticating;
+                try
+                {
+                    if (null != reauthenticating) reauthenticating.WaitOne();
+                }
+                catch (ObjectDisposedException) { }
                 Log.Logging.LogInformation("Auth", "Reauthentication done waiting for completion...");
             }
             

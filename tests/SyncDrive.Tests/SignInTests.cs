@@ -1,9 +1,12 @@
+using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Xunit;
 
@@ -48,6 +51,57 @@ namespace SyncDrive.Tests
             }
             Assert.NotEqual("NWB=expired; Path=/", vault.Cookie);
             Assert.NotNull(vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false));
+        }
+
+        [Fact]
+        public void ACallerThatFindsAReauthenticationRunningGetsItsResult()
+        {
+            AuthManager auth = ApplicationDirector.AuthManager;
+            ILogging log = Log.Logging;
+            ManualResetEvent waiting = new ManualResetEvent(false);
+            ManualResetEvent done = new ManualResetEvent(false);
+            bool result = false;
+            Exception failed = null;
+            Thread second = new Thread(() => { try { result = auth.Reauthenticate(); } catch (Exception e) { failed = e; } });
+            // The second caller comes while the first runs, and goes on to wait once it has ended.
+            HookedLogging hooked = new HookedLogging(Path.Combine(TestEnvironment.Root, "reauthentication.log"));
+            hooked.Hook = text =>
+            {
+                if (text.StartsWith("Starting re-authentication")) { second.Start(); waiting.WaitOne(); }
+                if (text.StartsWith("Reauthentication already in progress")) { waiting.Set(); done.WaitOne(); }
+            };
+            Log.Logging = hooked;
+            try
+            {
+                Assert.True(auth.Reauthenticate());
+            }
+            finally
+            {
+                done.Set();
+                second.Join();
+                Log.Logging = log;
+                hooked.Dispose();
+            }
+            Assert.Null(failed);
+            Assert.True(result);
+        }
+
+        /// <summary>
+        /// The program's logging with a hook that runs before each information line.
+        /// </summary>
+        private class HookedLogging : DefaultLogging, ILogging
+        {
+            public Action<string> Hook;
+
+            public HookedLogging(string path) : base(path)
+            {
+            }
+
+            public new void LogInformation(string component, string sText)
+            {
+                Hook(sText);
+                base.LogInformation(component, sText);
+            }
         }
 
         [Fact]
