@@ -272,6 +272,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             catch (Exception ex)
             {
                 Log.LogDebug0("Error retrieving application update: " + ex.Message);
+                // The timer was disposed above; the next check is scheduled again.
+                StartPeriodicUpdateChecks();
             } /* catch*/
             Log.LogInformation("exit here");
         } /* CheckForUpdates */

@@ -78,6 +78,21 @@ namespace SyncDrive.Tests
             }
         }
 
+        [Fact]
+        public void APeriodicCheckThatCannotReachTheServiceIsScheduledAgain()
+        {
+            ApplicationUpdateManager manager;
+            using (CloudServer server = StartServer(null, false))
+            {
+                manager = CheckAtStart(new Recorder());
+            }
+            // The timer's check, run now that the service is gone.
+            FieldInfo timer = typeof(ApplicationUpdateManager).GetField("_updateTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.NotNull(timer.GetValue(manager));
+            typeof(ApplicationUpdateManager).GetMethod("CheckForUpdates", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { null });
+            Assert.NotNull(timer.GetValue(manager));
+        }
+
         [Theory]
         [InlineData(UpdateType.Voluntary, 1, true)]
         [InlineData(UpdateType.Voluntary, 0, false)]
