@@ -56,7 +56,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
 
         /// <summary>
         /// Flags may start with / or - and are case-insensitive. The next argument is the value:
-        /// "-config X" sets Config to "x".
+        /// "-config X" sets Config to "X" and "-opco X" sets OpCo to "x".
         /// </summary>
         public void ParseCommandLine(string[] Args) {
 
@@ -70,8 +70,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
 
             foreach (String arg in Args) {
                 Log.LogDebug2("Command line parameter: " + arg);
-                // Values go through the same cleanup, so every / and - is removed and the text is
-                // lowercased. For example "C:/a-b.cfg" becomes "c:ab.cfg".
+                // Every / and - is removed and the text is lowercased, so "/OPCO" and "-opco" are
+                // one flag and an OpCo value gets the same cleanup; a config path is kept as given.
                 string canonicalizedFlag = arg.Replace("/", "").Replace("-", "").Trim().ToLower();
                 switch (canonicalizedFlag) {
                     case "development": DevelopmentMode = true; break;
@@ -82,7 +82,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
                         // argument is a file.
                         if (checkForConfig) {
                             checkForConfig = false;
-                            Config = canonicalizedFlag;
+                            Config = arg;
                         } else {
                             if (checkForOpco) {
                                 checkForOpco = false;

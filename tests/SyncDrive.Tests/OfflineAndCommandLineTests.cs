@@ -99,6 +99,7 @@ namespace SyncDrive.Tests
             File.WriteAllText(config, "");
             CommandLineManager program = ApplicationDirector.CommandLineManager;
             program.ParseCommandLine(new[] { "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}", "9_XX", language, "-config", config, given });
+            Assert.Equal(config, program.Config);
             string drive = ApplicationDirector.PathManager.GetDrivePath();
             program.ProcessCommandLinePostLogin();
             Assert.Equal("given on the command line", File.ReadAllText(Path.Combine(drive, "given.txt")));
