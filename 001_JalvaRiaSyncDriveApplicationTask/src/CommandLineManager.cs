@@ -46,7 +46,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
         public void StatusQuery(TextWriter writer) {
             writer.WriteLine(Title);
             writer.WriteLine("List of Arguments:");
-            foreach (String s in Args)
+            foreach (String s in Args ?? new string[0])
                 writer.WriteLine(s);
 
             writer.WriteLine("DevelopmentMode = " + DevelopmentMode.ToString());
@@ -100,8 +100,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
         }
 
         /// <summary>
-        /// Runs the dropped-file arguments only once after sign-in; Args is then null, so
-        /// StatusQuery would throw when it loops over them.
+        /// Runs the dropped-file arguments only once after sign-in; Args is then null, and
+        /// StatusQuery lists no arguments.
         /// </summary>
         public void ProcessCommandLinePostLogin() {
             if (PostLogInProcessing) {

@@ -102,6 +102,8 @@ namespace SyncDrive.Tests
             Assert.Equal(config, program.Config);
             string drive = ApplicationDirector.PathManager.GetDrivePath();
             program.ProcessCommandLinePostLogin();
+            // The status is still written once the arguments are gone.
+            program.StatusQuery(TextWriter.Null);
             Assert.Equal("given on the command line", File.ReadAllText(Path.Combine(drive, "given.txt")));
             Assert.False(File.Exists(Path.Combine(drive, "lang.xml")));
             Assert.False(File.Exists(Path.Combine(drive, "option.cfg")));
