@@ -71,6 +71,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
         public void Dispose() {
             if (null != Auth){
                 Auth.Close();
+                Auth = null;
             }
             if (null != _eventReauthenticating)
             {
