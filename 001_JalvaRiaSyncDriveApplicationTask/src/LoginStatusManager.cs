@@ -47,6 +47,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
         public void Dispose()
         {
+            ReleaseLoggedInPipe();
         }
 
         #endregion
