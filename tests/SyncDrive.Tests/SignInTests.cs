@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -5,6 +6,7 @@ using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Xunit;
 
@@ -61,6 +63,57 @@ namespace SyncDrive.Tests
             vault.Cookie = cookie;
             using (StreamReader log = new StreamReader(new FileStream(PathManager.GetLogPath(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 Assert.DoesNotContain("c0ffee", log.ReadToEnd());
+        }
+
+        [Fact]
+        public void ACallerThatFindsAReauthenticationRunningGetsItsResult()
+        {
+            AuthManager auth = ApplicationDirector.AuthManager;
+            ILogging log = Log.Logging;
+            ManualResetEvent waiting = new ManualResetEvent(false);
+            ManualResetEvent done = new ManualResetEvent(false);
+            bool result = false;
+            Exception failed = null;
+            Thread second = new Thread(() => { try { result = auth.Reauthenticate(); } catch (Exception e) { failed = e; } });
+            // The second caller comes while the first runs, and goes on to wait once it has ended.
+            HookedLogging hooked = new HookedLogging(Path.Combine(TestEnvironment.Root, "reauthentication.log"));
+            hooked.Hook = text =>
+            {
+                if (text.StartsWith("Starting re-authentication")) { second.Start(); waiting.WaitOne(); }
+                if (text.StartsWith("Reauthentication already in progress")) { waiting.Set(); done.WaitOne(); }
+            };
+            Log.Logging = hooked;
+            try
+            {
+                Assert.True(auth.Reauthenticate());
+            }
+            finally
+            {
+                done.Set();
+                second.Join();
+                Log.Logging = log;
+                hooked.Dispose();
+            }
+            Assert.Null(failed);
+            Assert.True(result);
+        }
+
+        /// <summary>
+        /// The program's logging with a hook that runs before each information line.
+        /// </summary>
+        private class HookedLogging : DefaultLogging, ILogging
+        {
+            public Action<string> Hook;
+
+            public HookedLogging(string path) : base(path)
+            {
+            }
+
+            public new void LogInformation(string component, string sText)
+            {
+                Hook(sText);
+                base.LogInformation(component, sText);
+            }
         }
 
         [Fact]
