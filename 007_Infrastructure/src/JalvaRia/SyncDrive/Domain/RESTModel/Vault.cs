@@ -1196,11 +1196,14 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     using (new OperationContextScope(_vaultChannel as IContextChannel))
                     {
                         WebOperationContext context = WebOperationContext.Current;
-                        // The read fills the shared chunk buffer and its return value is not
-                        // checked, so the checksum and body always cover nextChunk bytes; a short
-                        // read leaves stale bytes from the previous chunk in the tail of the
-                        // buffer.
-                        fileStream.Read(_chunkBytes, 0, (int)nextChunk);
+                        // Reads until the shared chunk buffer holds nextChunk bytes (or the file
+                        // ends), since one read may return fewer bytes than asked for.
+                        int read = 0;
+                        int count;
+                        while (read < nextChunk && (count = fileStream.Read(_chunkBytes, read, (int)nextChunk - read)) > 0)
+                        {
+                            read += count;
+                        }
                         String sum = CalculateChecksum(_chunkBytes, (int)nextChunk);
                         MemoryStream tempStream = new MemoryStream(_chunkBytes, 0, (int)nextChunk);
 
