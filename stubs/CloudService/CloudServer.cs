@@ -519,7 +519,13 @@ namespace CloudService
             {
                 Require(method, "GET");
                 Node n = LiveFile(r, path, false);
-                Blob b = _store.FindBlobByChecksum(n.Checksum);
+                // versionUid names an earlier content by its checksum; without it the newest is sent.
+                string version = Get(q, "versionUid");
+                if (version != null && !n.Versions.Contains(version))
+                {
+                    throw new ServiceException(404, "no such version: " + version);
+                }
+                Blob b = _store.FindBlobByChecksum(version ?? n.Checksum);
                 bool gzip = (request.Headers["Accept-Encoding"] ?? "").IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0;
                 return new Reply(200) { ContentType = OctetStream, FilePath = _store.BlobPath(b), Gzip = gzip };
             }

@@ -47,6 +47,8 @@ namespace CloudService
         public bool Deleted;
         public DateTime VersionCreated;
         public string Checksum;
+        /// <summary>The checksums of the file's earlier contents, its versionUids.</summary>
+        public List<string> Versions = new List<string>();
         public long Size;
         public string ContentType;
         public List<CustomAttr> Custom = new List<CustomAttr>();
@@ -436,6 +438,10 @@ namespace CloudService
                 parent.Children.Add(n);
             }
             n.Deleted = false;
+            if (n.Checksum != null)
+            {
+                n.Versions.Add(n.Checksum);
+            }
             n.Checksum = blob.Checksum;
             n.Size = blob.Size;
             n.ContentType = contentType ?? "";

@@ -43,7 +43,7 @@ namespace SyncDrive.Tests
 
         public void Upload(string folder, string name, byte[] bytes)
         {
-            string checksum = BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+            string checksum = Checksum(bytes);
             string boundary = Guid.NewGuid().ToString();
             string xml = "<files xmlns=\"http://dv.jalvaria.com/ns/1.0\"><file><name>" + name + "</name><parentPath>" + folder
                 + "</parentPath><checksum>" + checksum + "</checksum><size>" + bytes.Length + "</size></file></files>";
@@ -60,6 +60,14 @@ namespace SyncDrive.Tests
         public void Delete(string path)
         {
             Client().UploadString(_api + "file?path=" + Uri.EscapeDataString(path) + "&purge=false", "DELETE", "");
+        }
+
+        /// <summary>
+        /// The service's checksum of the bytes (also the versionUid of a file that held them).
+        /// </summary>
+        public static string Checksum(byte[] bytes)
+        {
+            return BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
         }
 
         private WebClient Client()

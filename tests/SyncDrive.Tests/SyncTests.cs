@@ -126,5 +126,19 @@ namespace SyncDrive.Tests
             _program.Remote.Delete("/remote.txt");
             Assert.True(ProgramFixture.WaitFor(() => !File.Exists(local)));
         }
+
+        [Fact]
+        public void AnEarlierVersionOfAFileDownloadsAsItWas()
+        {
+            byte[] first = Encoding.UTF8.GetBytes("first version");
+            _program.Remote.Upload("/", "versions.txt", first);
+            _program.Remote.Upload("/", "versions.txt", Encoding.UTF8.GetBytes("second version"));
+            MemoryStream downloaded = new MemoryStream();
+            using (Stream content = DomainDirector.ProviderManager.Vault.DownloadFile(ApplicationDirector.AuthManager.UserAuth.lcid, "SyncDrive", "/", "versions.txt", RemoteClient.Checksum(first), false))
+            {
+                content.CopyTo(downloaded);
+            }
+            Assert.Equal(first, downloaded.ToArray());
+        }
     }
 }

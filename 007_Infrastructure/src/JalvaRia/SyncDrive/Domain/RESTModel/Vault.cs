@@ -1579,9 +1579,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         context.OutgoingRequest.Accept = "application/vnd.jalvaria.dv-1.3+xml";
                     }
 
-                    // The version argument is not forwarded; null is always passed, so the most
-                    // recent content is fetched.
-                    BaseRequest request = new GetFileContentRequest(ref _vaultChannel, userUid, repositoryname, filepath, null);
+                    // A null version fetches the most recent content.
+                    BaseRequest request = new GetFileContentRequest(ref _vaultChannel, userUid, repositoryname, filepath, version);
 
                     RequestFallbackHandler.Execute(ref request);
                     if (null != request.Cookie)
