@@ -51,6 +51,24 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void ASessionCookieWithoutAttributesSignsVaultCalls()
+        {
+            var vault = DomainDirector.ProviderManager.Vault;
+            string cookie = vault.Cookie;
+            string bare = cookie.Split(';')[0];
+            vault.Cookie = bare;
+            try
+            {
+                Assert.NotNull(vault.GetUsage(ApplicationDirector.AuthManager.UserAuth.lcid, false));
+                Assert.Equal(bare, vault.Cookie);
+            }
+            finally
+            {
+                vault.Cookie = cookie;
+            }
+        }
+
+        [Fact]
         public void CancellingReauthenticationEndsTheProgram()
         {
             // The program's UI thread with its tray form and message loop (the form as the loop's

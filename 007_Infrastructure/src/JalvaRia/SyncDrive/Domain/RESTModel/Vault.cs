@@ -1706,9 +1706,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             {
                 String cookie = _cookie;
                 // The session cookie is used only when it starts with "NWB=". The token is the
-                // text between "NWB=" and the first ';', so "NWB=abc; path=/" gives Authorization:
-                // NWB token="abc"; authVersion="1.0". Without a ';', IndexOf returns -1 and
-                // Substring throws.
+                // text between "NWB=" and the first ';' (or the end), so "NWB=abc; path=/" gives
+                // Authorization: NWB token="abc"; authVersion="1.0".
                 int offset = cookie.IndexOf("NWB=");
                 if (0 == offset)
                 {
@@ -1716,6 +1715,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     // The search runs on _cookie rather than the local copy; the two hold the same
                     // value.
                     int offsetend = _cookie.IndexOf(";");
+                    if (offsetend < 0)
+                    {
+                        offsetend = cookie.Length;
+                    }
                     sb.Append("NWB token=\"");
                     sb.Append(cookie.Substring(4, offsetend - 4));
                     sb.Append("\"; authVersion=\"1.0\"");
@@ -1742,6 +1745,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 {
                     StringBuilder sb = new StringBuilder();
                     int offsetend = _cookie.IndexOf(";");
+                    if (offsetend < 0)
+                    {
+                        offsetend = cookie.Length;
+                    }
                     sb.Append("NWB token=\"");
                     sb.Append(cookie.Substring(4, offsetend - 4));
                     sb.Append("\"; authVersion=\"1.0\"");
