@@ -454,8 +454,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         HttpWebResponse httpResp = (HttpWebResponse)resp;
                         // A 412 Precondition Failed is taken to mean a fragment check is needed.
                         // The checksums of the failed request are fed into the recalculation; any
-                        // other failure falls through to HandleException.
-                        if (httpResp.StatusCode == HttpStatusCode.PreconditionFailed)
+                        // other failure, or one without a response, falls through to
+                        // HandleException.
+                        if (httpResp != null && httpResp.StatusCode == HttpStatusCode.PreconditionFailed)
                         {
                             using (Stream stream = resp.GetResponseStream())
                             {
