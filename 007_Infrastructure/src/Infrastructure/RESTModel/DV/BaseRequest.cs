@@ -72,8 +72,7 @@ namespace Infrastructure.RESTModel.DV
 
         protected BaseRequest(string operation)
         {
-            // StatusCode starts at OK and is not set again in the subclasses shown, so Succeeded
-            // depends on the Success value chosen in the constructor.
+            // StatusCode starts at OK; SetErrors records the status of a reply that failed.
             StatusCode = HttpStatusCode.OK;
             Success = HttpStatusCode.OK;
             Errors = null;
@@ -107,10 +106,12 @@ namespace Infrastructure.RESTModel.DV
         }
 
         /// <summary>
-        /// Error bodies are only logged as UTF-8 text; Errors is not filled from them here.
+        /// Records the failed status; error bodies are only logged as UTF-8 text, Errors is not
+        /// filled from them here.
         /// </summary>
         protected void SetErrors(ref Stream result, HttpStatusCode status)
         {
+            StatusCode = status;
             try
             {
                 Log.Logging.LogDebug0("BaseRequest.SetErrors", "Response status code from " + OperationDetail + " call: " + status.ToString());
