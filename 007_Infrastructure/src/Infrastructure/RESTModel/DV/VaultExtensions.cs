@@ -270,9 +270,10 @@ namespace Infrastructure.RESTModel.DV
                     XmlSerializer ser = new XmlSerializer(typeof(VaultExtensionPlaylist));
 
                     // Send the body
-                    Stream responseStream = _vaultChannel.CreatePlaylist(userUid, playlistBody);
-
-                    return (VaultExtensionPlaylist)ser.Deserialize(responseStream);
+                    using (Stream responseStream = _vaultChannel.CreatePlaylist(userUid, playlistBody))
+                    {
+                        return (VaultExtensionPlaylist)ser.Deserialize(responseStream);
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -298,7 +299,10 @@ namespace Infrastructure.RESTModel.DV
                     // Deserialize
                     XmlSerializer ser = new XmlSerializer(typeof(VaultExtensionPlaylists));
 
-                    return (VaultExtensionPlaylists)ser.Deserialize(response);
+                    using (response)
+                    {
+                        return (VaultExtensionPlaylists)ser.Deserialize(response);
+                    }
                 }
             }
             catch (System.Exception ex)
