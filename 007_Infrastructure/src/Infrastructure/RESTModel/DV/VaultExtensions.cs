@@ -158,7 +158,7 @@ namespace Infrastructure.RESTModel.DV
                     // binding.
                     binding = null;
                     // Create a WCF REST channel factory
-                    if (_configuration.GetVaultUri().ToLower().StartsWith("https:"))
+                    if (_configuration.GetVaultExtensionUri().ToLower().StartsWith("https:"))
                     {
                         binding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                     }
@@ -177,8 +177,6 @@ namespace Infrastructure.RESTModel.DV
                     // from SetCookie.
                     binding.AllowCookies = false;
                     IOHelper.ConfigureProxy(ref binding);
-                    // The scheme check reads GetVaultUri, but the channel is bound to
-                    // GetVaultExtensionUri.
                     _uri = new Uri(_configuration.GetVaultExtensionUri());
 
                     _factory = new WebChannelFactory<IVaultExtensions>(binding, _uri);
