@@ -56,17 +56,20 @@ namespace Infrastructure.RESTModel.DV
             // before any other call changes that context.
             HttpResponseMessageProperty outOfBandResponse = (HttpResponseMessageProperty)OperationContext.Current.IncomingMessageProperties[HttpResponseMessageProperty.Name];
 
-            if (outOfBandResponse.StatusCode == Success)
+            using (response)
             {
-                // This reply is JSON, unlike the XML replies of the vault requests.
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(UserAuth));
-                Auth = (UserAuth)serializer.ReadObject(response);
-                SetCookie(ref outOfBandResponse);
-            }
-            else
-            {
-                // Errors are handed _stream, which here is the request body, not the reply stream.
-                SetErrors(ref _stream, outOfBandResponse.StatusCode);
+                if (outOfBandResponse.StatusCode == Success)
+                {
+                    // This reply is JSON, unlike the XML replies of the vault requests.
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(UserAuth));
+                    Auth = (UserAuth)serializer.ReadObject(response);
+                    SetCookie(ref outOfBandResponse);
+                }
+                else
+                {
+                    // Errors are read from the reply stream.
+                    SetErrors(ref response, outOfBandResponse.StatusCode);
+                }
             }
         }
     }
