@@ -158,7 +158,7 @@ namespace Infrastructure.RESTModel.DV
                     // binding.
                     binding = null;
                     // Create a WCF REST channel factory
-                    if (_configuration.GetVaultUri().ToLower().StartsWith("https:"))
+                    if (_configuration.GetVaultExtensionUri().ToLower().StartsWith("https:"))
                     {
                         binding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                     }
@@ -177,8 +177,6 @@ namespace Infrastructure.RESTModel.DV
                     // from SetCookie.
                     binding.AllowCookies = false;
                     IOHelper.ConfigureProxy(ref binding);
-                    // The scheme check reads GetVaultUri, but the channel is bound to
-                    // GetVaultExtensionUri.
                     _uri = new Uri(_configuration.GetVaultExtensionUri());
 
                     _factory = new WebChannelFactory<IVaultExtensions>(binding, _uri);
@@ -270,9 +268,10 @@ namespace Infrastructure.RESTModel.DV
                     XmlSerializer ser = new XmlSerializer(typeof(VaultExtensionPlaylist));
 
                     // Send the body
-                    Stream responseStream = _vaultChannel.CreatePlaylist(userUid, playlistBody);
-
-                    return (VaultExtensionPlaylist)ser.Deserialize(responseStream);
+                    using (Stream responseStream = _vaultChannel.CreatePlaylist(userUid, playlistBody))
+                    {
+                        return (VaultExtensionPlaylist)ser.Deserialize(responseStream);
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -298,7 +297,10 @@ namespace Infrastructure.RESTModel.DV
                     // Deserialize
                     XmlSerializer ser = new XmlSerializer(typeof(VaultExtensionPlaylists));
 
-                    return (VaultExtensionPlaylists)ser.Deserialize(response);
+                    using (response)
+                    {
+                        return (VaultExtensionPlaylists)ser.Deserialize(response);
+                    }
                 }
             }
             catch (System.Exception ex)

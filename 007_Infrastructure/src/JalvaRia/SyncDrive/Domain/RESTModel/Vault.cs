@@ -454,8 +454,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         HttpWebResponse httpResp = (HttpWebResponse)resp;
                         // A 412 Precondition Failed is taken to mean a fragment check is needed.
                         // The checksums of the failed request are fed into the recalculation; any
-                        // other failure falls through to HandleException.
-                        if (httpResp.StatusCode == HttpStatusCode.PreconditionFailed)
+                        // other failure, or one without a response, falls through to
+                        // HandleException.
+                        if (httpResp != null && httpResp.StatusCode == HttpStatusCode.PreconditionFailed)
                         {
                             using (Stream stream = resp.GetResponseStream())
                             {
@@ -1196,11 +1197,14 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     using (new OperationContextScope(_vaultChannel as IContextChannel))
                     {
                         WebOperationContext context = WebOperationContext.Current;
-                        // The read fills the shared chunk buffer and its return value is not
-                        // checked, so the checksum and body always cover nextChunk bytes; a short
-                        // read leaves stale bytes from the previous chunk in the tail of the
-                        // buffer.
-                        fileStream.Read(_chunkBytes, 0, (int)nextChunk);
+                        // Reads until the shared chunk buffer holds nextChunk bytes (or the file
+                        // ends), since one read may return fewer bytes than asked for.
+                        int read = 0;
+                        int count;
+                        while (read < nextChunk && (count = fileStream.Read(_chunkBytes, read, (int)nextChunk - read)) > 0)
+                        {
+                            read += count;
+                        }
                         String sum = CalculateChecksum(_chunkBytes, (int)nextChunk);
                         MemoryStream tempStream = new MemoryStream(_chunkBytes, 0, (int)nextChunk);
 
@@ -1576,9 +1580,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         context.OutgoingRequest.Accept = "application/vnd.jalvaria.dv-1.3+xml";
                     }
 
-                    // The version argument is not forwarded; null is always passed, so the most
-                    // recent content is fetched.
-                    BaseRequest request = new GetFileContentRequest(ref _vaultChannel, userUid, repositoryname, filepath, null);
+                    // A null version fetches the most recent content.
+                    BaseRequest request = new GetFileContentRequest(ref _vaultChannel, userUid, repositoryname, filepath, version);
 
                     RequestFallbackHandler.Execute(ref request);
                     if (null != request.Cookie)
@@ -1704,9 +1707,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             {
                 String cookie = _cookie;
                 // The session cookie is used only when it starts with "NWB=". The token is the
-                // text between "NWB=" and the first ';', so "NWB=abc; path=/" gives Authorization:
-                // NWB token="abc"; authVersion="1.0". Without a ';', IndexOf returns -1 and
-                // Substring throws.
+                // text between "NWB=" and the first ';' (or the end), so "NWB=abc; path=/" gives
+                // Authorization: NWB token="abc"; authVersion="1.0".
                 int offset = cookie.IndexOf("NWB=");
                 if (0 == offset)
                 {
@@ -1714,6 +1716,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     // The search runs on _cookie rather than the local copy; the two hold the same
                     // value.
                     int offsetend = _cookie.IndexOf(";");
+                    if (offsetend < 0)
+                    {
+                        offsetend = cookie.Length;
+                    }
                     sb.Append("NWB token=\"");
                     sb.Append(cookie.Substring(4, offsetend - 4));
                     sb.Append("\"; authVersion=\"1.0\"");
@@ -1740,6 +1746,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 {
                     StringBuilder sb = new StringBuilder();
                     int offsetend = _cookie.IndexOf(";");
+                    if (offsetend < 0)
+                    {
+                        offsetend = cookie.Length;
+                    }
                     sb.Append("NWB token=\"");
                     sb.Append(cookie.Substring(4, offsetend - 4));
                     sb.Append("\"; authVersion=\"1.0\"");
