@@ -33,8 +33,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             get
             {
                 PipeSecurity ps = new PipeSecurity();
-                // allow everyone RW access to the pipe; only the owning account may create new instances
-                ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                // only the owning account may use the pipe or create new instances
                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
                 {
                     ps.AddAccessRule(new PipeAccessRule(identity.User, PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -47,9 +46,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         {
             if (ServerStream == null)
             {
-                // Byte mode: Mono has neither message mode nor pipe security (nor WindowsIdentity).
+                // Byte mode: Mono has neither message mode nor pipe security (nor WindowsIdentity);
+                // there the options keep the pipe to the current user.
                 ServerStream = new NamedPipeServerStream(Name,
-                    PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+                    PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | OSPipeFactory.CurrentUserOnly,
                     1024, 1024, Environment.OSVersion.Platform == PlatformID.Win32NT ? Security : null);
                 ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
             }
@@ -107,15 +107,18 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             {
                 Logging.LogDebug0(@"BackupPipeEngine.AsyncPipeCallback");
 
-                ServerStream.EndWaitForConnection(result);
                 try
                 {
+                    // A client of another account is refused here.
+                    ServerStream.EndWaitForConnection(result);
                     ReadMessage();
                 }
                 finally
                 {
-                    // The session is over, even when its message failed: wait for the next client.
-                    ServerStream.Disconnect();
+                    // The session is over, even when its message failed or its client was refused:
+                    // wait for the next client.
+                    if (ServerStream.IsConnected)
+                        ServerStream.Disconnect();
                     ServerStream.BeginWaitForConnection(AsyncPipeCallback, null);
                 }
             }

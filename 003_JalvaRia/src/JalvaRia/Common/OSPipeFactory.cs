@@ -15,12 +15,18 @@ namespace JalvaRia.Common
     {
         public const string PipeName = "Jalvaria.SyncDrive.ExplorerPipe";
 
+        /// <summary>
+        /// Keeps a pipe to the current user: Mono's PipeOptions.CurrentUserOnly (net48 has no name
+        /// for it) refuses a client of another account; on Windows the pipe's access list does.
+        /// </summary>
+        public static readonly PipeOptions CurrentUserOnly = Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeOptions.None : (PipeOptions)0x20000000;
+
         private NamedPipeServerStream _pipe;
 
         public Stream Create()
         {
             if (_pipe == null)
-                _pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+                _pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, CurrentUserOnly);
             else if (_pipe.IsConnected)
                 _pipe.Disconnect();
             return new MessagePipeStream(_pipe);
