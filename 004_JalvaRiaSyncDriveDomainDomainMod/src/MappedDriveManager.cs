@@ -204,8 +204,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public bool MapDrive(string initialDriveLetter, string driveFolderUnderAppData, string iconDll, int iconIndex, string label)
         {
             // Letters are scanned downward from the first character of initialDriveLetter,
-            // stopping before G, so G and lower letters are never used. A starting letter at or
-            // below G never reaches G and keeps decrementing past 'A'.
+            // stopping before G, so from a letter above G the letters G and lower are never used.
+            // A starting letter below G is scanned down to 'A'.
             char targetDriveLetter = initialDriveLetter[0];
             if (string.IsNullOrEmpty(driveFolderUnderAppData))
             {
@@ -220,7 +220,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
 
             Log.LogInformation("Requested map to drive " + targetDriveLetter);
-            for (char userDriveLetter = targetDriveLetter; userDriveLetter != 'G'; userDriveLetter--)
+            for (char userDriveLetter = targetDriveLetter; userDriveLetter != 'G' && userDriveLetter >= 'A'; userDriveLetter--)
             {
 
                 bool createIt = false;

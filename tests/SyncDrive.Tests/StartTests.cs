@@ -1,3 +1,7 @@
+using System.IO;
+using System.Linq;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using Microsoft.Win32;
 using Xunit;
@@ -20,6 +24,23 @@ namespace SyncDrive.Tests
             Assert.True(_program.Activated);
             Assert.StartsWith(_program.Server.BaseUrl, InfrastructureDirector.PersistenceManager.Configuration.GetVaultUri());
             Assert.NotNull(Registry.GetValue(ProgramFixture.RegistryKey, "backupSchema", null));
+        }
+
+        [Fact]
+        public void MappingFromALetterBelowGStopsAtA()
+        {
+            // Drives F down to A in use: entries of those names in the working folder, where the
+            // drive links are.
+            string[] taken = "ABCDEF".Select(letter => Directory.CreateDirectory(letter + ":").FullName).ToArray();
+            try
+            {
+                Assert.False(new MappedDriveManager(Log.Logging).MapDrive("F", InfrastructureDirector.DiskManager.DriveFolderUnderAppData, "", 0, "SyncDrive"));
+            }
+            finally
+            {
+                foreach (string folder in taken)
+                    Directory.Delete(folder);
+            }
         }
     }
 }
