@@ -398,9 +398,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             int letter = localpath.IndexOf(':') - 1;
             folder.LocalPath = localpath.Substring(0, letter) + DriveLetter + localpath.Substring(letter + 1);
 
-            // If a row already exists at the new path, this duplicate row is deleted instead of
-            // updated. Children are still walked recursively under the new path.
-            if (DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, (long)Origin.Sync) == null)
+            // If another row already exists at the new path, this duplicate row is deleted instead
+            // of updated; a row already under the new letter finds itself and stays. Children are
+            // still walked recursively under the new path.
+            FolderEntity existing = DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, (long)Origin.Sync);
+            if (existing == null || existing.RowId == folder.RowId)
             {
                 DomainDirector.ProviderManager.DB.Update(folder, new string[1] { "localpath" });
             }

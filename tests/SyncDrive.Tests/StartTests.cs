@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using JalvaRia.Common;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using Microsoft.Win32;
@@ -41,6 +42,24 @@ namespace SyncDrive.Tests
                 foreach (string folder in taken)
                     Directory.Delete(folder);
             }
+        }
+
+        [Fact]
+        public void AfterADriveLetterChangeAFolderAlreadyUnderTheNewLetterStays()
+        {
+            IDBProvider db = DomainDirector.ProviderManager.DB;
+            string folder = Directory.CreateDirectory(Path.Combine(_program.Drive, "letter")).FullName;
+            Assert.True(ProgramFixture.WaitFor(() => db.GetFolderByLocalPath(folder, (long)Origin.Sync) != null));
+
+            // The root as a start under the letter U left it.
+            FolderEntity root = db.GetFolderByRemotePath("/", (long)Origin.Sync);
+            string path = root.LocalPath;
+            root.LocalPath = DataModelUtilities.NormalizeLocalPath("U:" + Path.DirectorySeparatorChar);
+            db.Update(root, new string[] { "localpath" });
+            DomainDirector.MappedDriveManager.UpdateAllFoldersForCurrentDriveLetter();
+
+            Assert.Equal(path, db.GetFolderByRemotePath("/", (long)Origin.Sync).LocalPath);
+            Assert.NotNull(db.GetFolderByLocalPath(folder, (long)Origin.Sync));
         }
     }
 }
