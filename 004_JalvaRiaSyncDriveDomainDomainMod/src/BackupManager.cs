@@ -137,7 +137,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogDebug0(@"BackupManagerThreadProc: Backup Event detected");
                     if (_db != null && !IsBackupManagerFinished)
                     {
-                        ConsumeTodoAction(null);
+                        try
+                        {
+                            ConsumeTodoAction(null);
+                        }
+                        catch (Exception exception)
+                        {
+                            // A failed pass is logged; the thread waits for the next event.
+                            Log.LogDebug0(@"BackupManagerThreadProc exception detected - " + exception);
+                        }
                     }
                 } while (!IsBackupManagerFinished);
             }
