@@ -190,7 +190,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void ReconcileFolder(WatchedFolder folder)
         {
-            _queueReconcilliation.Enqueue(folder);
+            // The queue is shared with the worker thread, so it is used under its own lock.
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(folder);
+            }
             ReconcileWatchedFolders();
         }
         public void ReconcileWatchedFolders()
@@ -227,7 +231,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 if (_queueReconcilliation.Count != 0)
                 {
-                    WatchedFolder _folder = _queueReconcilliation.Dequeue();
+                    WatchedFolder _folder;
+                    lock (_queueReconcilliation)
+                    {
+                        _folder = _queueReconcilliation.Dequeue();
+                    }
                     if (_folder != null)
                     {
                         _folder.RunDriveWalker();
@@ -346,7 +354,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             // Every consumed watcher is queued, but the worker runs only once
             // ReconcileWatchedFolders signals it.
-            _queueReconcilliation.Enqueue(_folder);
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(_folder);
+            }
 
             // ConsumeWatchers passes false, so folders loaded in bulk wait for
             // StartWatchingFolders.
@@ -412,7 +423,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 wf.Removed = true;
                 wf.Stop();
                 wf.Dispose();
-                _queueReconcilliation.Enqueue(wf);
+                lock (_queueReconcilliation)
+                {
+                    _queueReconcilliation.Enqueue(wf);
+                }
             }
         }
 
