@@ -261,7 +261,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 } 
                 else
                 {
-                    _startProcessingReconcilliationQueue.Reset();
+                    // Checked again under the lock, so a folder queued and signalled meanwhile is
+                    // not left waiting for a later signal.
+                    lock (_queueReconcilliation)
+                    {
+                        if (_queueReconcilliation.Count == 0)
+                            _startProcessingReconcilliationQueue.Reset();
+                    }
                 }
             }
         }
