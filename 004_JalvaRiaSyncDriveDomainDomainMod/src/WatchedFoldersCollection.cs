@@ -383,19 +383,22 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             // Stop Watching the folder
             // Delete All Entries associated with that folder
 
-            // Find the WatchedFolder
-            WatchedFolder _folder = _folderList.Find(
-                delegate(WatchedFolder folder) {
-                    return (folder.Path == path);
-                });
-
-            if (_folder != null)
+            lock (_folderListLockObj)
             {
-                Log.LogDebug0("Stopping WatchedFolder and removing from DB :" + path);
-                _folder.Stop();
-                _folderList.Remove(_folder);
-                DomainDirector.ProviderManager.DB.RemoveWatcher(path);
-                Log.LogDebug0("WatchedFolderhas been stopped and removed DB :" + path);
+                // Find the WatchedFolder
+                WatchedFolder _folder = _folderList.Find(
+                    delegate(WatchedFolder folder) {
+                        return (folder.Path == path);
+                    });
+
+                if (_folder != null)
+                {
+                    Log.LogDebug0("Stopping WatchedFolder and removing from DB :" + path);
+                    _folder.Stop();
+                    _folderList.Remove(_folder);
+                    DomainDirector.ProviderManager.DB.RemoveWatcher(path);
+                    Log.LogDebug0("WatchedFolderhas been stopped and removed DB :" + path);
+                }
             }
         }
 
