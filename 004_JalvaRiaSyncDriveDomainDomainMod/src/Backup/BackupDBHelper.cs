@@ -67,7 +67,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         #region Public Methods
         /// <summary>
-        /// Always returns 0, since added only sums recursive results and nothing adds to it.
+        /// Returns how many folders were newly added: this one and those below it.
         /// </summary>
         public int AddFolder(DirectoryInfo folder, long parent)
         {
@@ -81,6 +81,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             if (bAdded)
             {
                 InsertNewFiles(parentId, folder.GetFiles());
+                added++;
             }
             // Subfolders are walked even when the folder already existed, so new subfolders under
             // a known folder are still picked up.
