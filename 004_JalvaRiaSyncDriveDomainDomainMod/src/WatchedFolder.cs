@@ -151,6 +151,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 		/// </summary>
 		public void Dispose()
 		{
+			Stop();
 		}
 
 		#endregion IDisposable Methods
