@@ -44,8 +44,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         break;
                     }
                 }
-                catch (System.Exception )
+                catch (System.Exception ex)
                 {
+                    // The file stays pending for the next batch.
+                    _logging.LogError("Music_M", "MediaVaultEngine.Go " + file.Local, ex);
                 }
             }
         }
