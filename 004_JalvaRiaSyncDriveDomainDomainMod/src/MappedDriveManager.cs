@@ -125,6 +125,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser;
                 regKey = regKey.OpenSubKey("Network");
                 string[] networkDriveSubkeyNames = regKey.GetSubKeyNames();
+                regKey.Close();
 
                 foreach (string subKeyName in networkDriveSubkeyNames)
                 {
@@ -161,6 +162,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
 
                 string[] explorerDriveSubkeyNames = regKey.GetSubKeyNames();
+                regKey.Close();
 
                 foreach (string subkeyName in explorerDriveSubkeyNames)
                 {
@@ -179,6 +181,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             continue;
                         }
                         string regLabel = (string)driveLabelKey.GetValue(@"", "");
+                        driveLabelKey.Close();
 
                         if (string.Compare(regLabel, label, true) == 0)
                         {
