@@ -125,6 +125,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser;
                 regKey = regKey.OpenSubKey("Network");
                 string[] networkDriveSubkeyNames = regKey.GetSubKeyNames();
+                regKey.Close();
 
                 foreach (string subKeyName in networkDriveSubkeyNames)
                 {
@@ -161,6 +162,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
 
                 string[] explorerDriveSubkeyNames = regKey.GetSubKeyNames();
+                regKey.Close();
 
                 foreach (string subkeyName in explorerDriveSubkeyNames)
                 {
@@ -179,6 +181,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             continue;
                         }
                         string regLabel = (string)driveLabelKey.GetValue(@"", "");
+                        driveLabelKey.Close();
 
                         if (string.Compare(regLabel, label, true) == 0)
                         {
@@ -204,8 +207,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public bool MapDrive(string initialDriveLetter, string driveFolderUnderAppData, string iconDll, int iconIndex, string label)
         {
             // Letters are scanned downward from the first character of initialDriveLetter,
-            // stopping before G, so G and lower letters are never used. A starting letter at or
-            // below G never reaches G and keeps decrementing past 'A'.
+            // stopping before G, so from a letter above G the letters G and lower are never used.
+            // A starting letter below G is scanned down to 'A'.
             char targetDriveLetter = initialDriveLetter[0];
             if (string.IsNullOrEmpty(driveFolderUnderAppData))
             {
@@ -220,7 +223,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
 
             Log.LogInformation("Requested map to drive " + targetDriveLetter);
-            for (char userDriveLetter = targetDriveLetter; userDriveLetter != 'G'; userDriveLetter--)
+            for (char userDriveLetter = targetDriveLetter; userDriveLetter != 'G' && userDriveLetter >= 'A'; userDriveLetter--)
             {
 
                 bool createIt = false;
@@ -398,9 +401,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             int letter = localpath.IndexOf(':') - 1;
             folder.LocalPath = localpath.Substring(0, letter) + DriveLetter + localpath.Substring(letter + 1);
 
-            // If a row already exists at the new path, this duplicate row is deleted instead of
-            // updated. Children are still walked recursively under the new path.
-            if (DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, (long)Origin.Sync) == null)
+            // If another row already exists at the new path, this duplicate row is deleted instead
+            // of updated; a row already under the new letter finds itself and stays. Children are
+            // still walked recursively under the new path.
+            FolderEntity existing = DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, (long)Origin.Sync);
+            if (existing == null || existing.RowId == folder.RowId)
             {
                 DomainDirector.ProviderManager.DB.Update(folder, new string[1] { "localpath" });
             }

@@ -190,7 +190,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void ReconcileFolder(WatchedFolder folder)
         {
-            _queueReconcilliation.Enqueue(folder);
+            // The queue is shared with the worker thread, so it is used under its own lock.
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(folder);
+            }
             ReconcileWatchedFolders();
         }
         public void ReconcileWatchedFolders()
@@ -227,7 +231,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 if (_queueReconcilliation.Count != 0)
                 {
-                    WatchedFolder _folder = _queueReconcilliation.Dequeue();
+                    WatchedFolder _folder;
+                    lock (_queueReconcilliation)
+                    {
+                        _folder = _queueReconcilliation.Dequeue();
+                    }
                     if (_folder != null)
                     {
                         _folder.RunDriveWalker();
@@ -253,7 +261,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 } 
                 else
                 {
-                    _startProcessingReconcilliationQueue.Reset();
+                    // Checked again under the lock, so a folder queued and signalled meanwhile is
+                    // not left waiting for a later signal.
+                    lock (_queueReconcilliation)
+                    {
+                        if (_queueReconcilliation.Count == 0)
+                            _startProcessingReconcilliationQueue.Reset();
+                    }
                 }
             }
         }
@@ -346,7 +360,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             // Every consumed watcher is queued, but the worker runs only once
             // ReconcileWatchedFolders signals it.
-            _queueReconcilliation.Enqueue(_folder);
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(_folder);
+            }
 
             // ConsumeWatchers passes false, so folders loaded in bulk wait for
             // StartWatchingFolders.
@@ -366,19 +383,22 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             // Stop Watching the folder
             // Delete All Entries associated with that folder
 
-            // Find the WatchedFolder
-            WatchedFolder _folder = _folderList.Find(
-                delegate(WatchedFolder folder) {
-                    return (folder.Path == path);
-                });
-
-            if (_folder != null)
+            lock (_folderListLockObj)
             {
-                Log.LogDebug0("Stopping WatchedFolder and removing from DB :" + path);
-                _folder.Stop();
-                _folderList.Remove(_folder);
-                DomainDirector.ProviderManager.DB.RemoveWatcher(path);
-                Log.LogDebug0("WatchedFolderhas been stopped and removed DB :" + path);
+                // Find the WatchedFolder
+                WatchedFolder _folder = _folderList.Find(
+                    delegate(WatchedFolder folder) {
+                        return (folder.Path == path);
+                    });
+
+                if (_folder != null)
+                {
+                    Log.LogDebug0("Stopping WatchedFolder and removing from DB :" + path);
+                    _folder.Stop();
+                    _folderList.Remove(_folder);
+                    DomainDirector.ProviderManager.DB.RemoveWatcher(path);
+                    Log.LogDebug0("WatchedFolderhas been stopped and removed DB :" + path);
+                }
             }
         }
 
@@ -412,7 +432,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 wf.Removed = true;
                 wf.Stop();
                 wf.Dispose();
-                _queueReconcilliation.Enqueue(wf);
+                lock (_queueReconcilliation)
+                {
+                    _queueReconcilliation.Enqueue(wf);
+                }
             }
         }
 
