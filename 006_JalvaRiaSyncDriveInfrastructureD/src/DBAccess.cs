@@ -4424,7 +4424,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// <summary>
         /// Removes the pending upload row and marks the file synced in one transaction. Other
         /// outcomes return false; when the delete does not remove exactly one row, the transaction
-        /// is left open.
+        /// is rolled back.
         /// </summary>
         public bool ApplyPendingUpload(long parent)
         {
@@ -4459,6 +4459,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                             return retVal;
                         }
+
+                        trans.Rollback();
+                        trans.Dispose();
+                        trans = null;
                     }
                 }
             }

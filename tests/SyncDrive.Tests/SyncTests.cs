@@ -1,9 +1,11 @@
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using Xunit;
 
@@ -113,6 +115,27 @@ namespace SyncDrive.Tests
             Assert.True(ProgramFixture.WaitFor(() => InVault("/into/moved.txt", bytes) && _program.Remote.Download("/moved.txt") == null));
             Thread.Sleep(3000);
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void ChangesAfterAJobAppliedTwiceAreCommitted()
+        {
+            IDBProvider db = DomainDirector.ProviderManager.DB;
+            byte[] bytes = Encoding.UTF8.GetBytes("applied");
+            string file = Path.Combine(_program.Drive, "applied.txt");
+            File.WriteAllBytes(file, bytes);
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/applied.txt", bytes)));
+            // The file is synced and has no pending upload left, so there is nothing to apply.
+            Assert.False(db.ApplyPendingUpload(db.GetFileLocal(file, DBConstants.ORIGIN_SYNC).RowId));
+
+            File.WriteAllBytes(Path.Combine(_program.Drive, "after-apply.txt"), bytes);
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/after-apply.txt", bytes)));
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + DomainDirector.ProviderManager.DBName))
+            {
+                connection.Open();
+                SQLiteCommand count = new SQLiteCommand("SELECT COUNT(*) FROM file WHERE local = 'after-apply.txt'", connection);
+                Assert.Equal(1L, count.ExecuteScalar());
+            }
         }
 
         [Fact]
