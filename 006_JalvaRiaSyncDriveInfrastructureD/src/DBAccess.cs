@@ -1914,10 +1914,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                 if (file != null)
                 {
-                    // Reloaded so the returned entity has its rowid and stored defaults. If that
-                    // lookup finds nothing, the next line dereferences null.
-                    file = local ? GetFileLocal((parent as DBFolder).RowId, name)
-                        : GetFileRemote((parent as DBFolder).RowId, name);
+                    // Reloaded so the returned entity has its rowid and stored defaults. A local
+                    // file whose insert a remote row suppressed is that row.
+                    file = (local ? GetFileLocal((parent as DBFolder).RowId, name) : null)
+                        ?? GetFileRemote((parent as DBFolder).RowId, name);
                     UpdateFolderStatus(file.Parent);
 
                     if (file.Origin == (long)Origin.UploadTrack)

@@ -11,6 +11,7 @@ using JalvaRia.Common.Media;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.DomainModel.Media;
+using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using Microsoft.Win32;
 using UX.InteractionModel.Desktop;
@@ -127,6 +128,18 @@ namespace SyncDrive.Tests
             engine.Go();
             engine.Go();
             Assert.Equal(new long[] { 3, 3, 1 }, Statuses(folder));
+        }
+
+        [Fact]
+        public void ATrackFileTheDatabaseHoldsByItsRemoteNameIsThatRow()
+        {
+            string album = Path.Combine(MusicFolder("remote"), "Artist A", "Album 1");
+            _db.AddFolderLocal(album, DBConstants.ORIGIN_MEDIA_MUSIC);
+            FileEntity remote = _db.AddFileRemote(new VaultFile { parentPath = album, name = "one.mp3", size = 1000 },
+                DBConstants.SQLDB_OPERATION_DOWNLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
+
+            FileEntity local = _db.AddFileLocal(Path.Combine(album, "one.mp3"), 1000, DBConstants.SQLDB_OPERATION_UPLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
+            Assert.Equal(remote.RowId, local.RowId);
         }
 
         private MediaCloud Cloud()
