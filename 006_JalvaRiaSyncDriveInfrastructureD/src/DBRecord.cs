@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Text;
 
 namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
@@ -60,8 +61,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             foreach (string key in fields)
             {
-                // Only string, long and DateTime values are written; any other type, including
-                // DBNull, leaves "key=" with no value after it.
+                // Strings, longs and DateTimes are written here; any other value, such as DBNull,
+                // a real number or a blob read from the database, goes through Literal.
                 object o = _data[key];
 
                 builder.Append(key);
@@ -81,6 +82,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     // Written to the second, so any sub-second part is dropped.
                     builder.Append(string.Format("'{0:yyyy-MM-dd HH:mm:ss}'", (DateTime)o));
 				}
+                else
+                {
+                    builder.Append(Literal(o));
+                }
                 count++;
 
                 // A comma goes between items only, so three fields give "a=1,b=2,c=3".
@@ -133,7 +138,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             while (enumerator.MoveNext())
             {
-                // As in Update, a value of any other type gives an empty slot, such as "(1,,'x')".
+                // As in Update, a value of any other type goes through Literal.
                 if (enumerator.Current.Value is string)
                 {
                     builder.Append("'");
@@ -147,6 +152,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 else if (enumerator.Current.Value is DateTime)
                 {
                     builder.Append(string.Format("'{0:yyyy-MM-dd HH:mm:ss}'", (DateTime)enumerator.Current.Value));
+                }
+                else
+                {
+                    builder.Append(Literal(enumerator.Current.Value));
                 }
                 count++;
 
@@ -169,6 +178,21 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (nul >= 0)
                 value = value.Substring(0, nul);
             return value.Replace("'", "''");
+        }
+
+        /// <summary>
+        /// NULL for a null or DBNull value, a blob as X'0A1B', and any other number as written in
+        /// the invariant culture, a real number so that it reads back the same.
+        /// </summary>
+        static string Literal(object value)
+        {
+            if (value == null || value is DBNull)
+                return "NULL";
+            byte[] blob = value as byte[];
+            if (blob != null)
+                return "X'" + BitConverter.ToString(blob).Replace("-", "") + "'";
+            return value is double ? ((double)value).ToString("R", CultureInfo.InvariantCulture)
+                : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         string GenerateFields()
