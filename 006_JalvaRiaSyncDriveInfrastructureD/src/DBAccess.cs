@@ -1335,19 +1335,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append(" = ");
                 sb.Append(origin);
 
-                // t.Seconds is only the seconds part of the TimeSpan, 0 to 59. A whole minute,
-                // such as 60 s, has Seconds == 0 and adds no age filter at all.
-                if (t.Seconds > 0)
+                // The whole time span counts, so 60 s filters as well as 30 s.
+                if (t.TotalSeconds > 0)
                 {
                     sb.Append(" AND ");
                     sb.Append("lastupdate");
-                    sb.Append(" <= \"");
-                    // The cutoff uses local time in yyyy-MM-dd HH:mm:ss text and is compared as a
-                    // string. It only works if lastupdate is stored in the same format. Example:
-                    // now 12:00:30 with t = 30 s gives "… 12:00:00".
+                    sb.Append(" <= ");
+                    // The cutoff is a UTC file time, as LastUpdate stores it. Example: now 12:00:30
+                    // with t = 30 s gives the file time of 12:00:00.
                     DateTime thresholdDate = DateTime.Now - t;
-                    sb.Append(string.Format("{0:yyyy-MM-dd HH:mm:ss}", thresholdDate));
-                    sb.Append('\"');
+                    sb.Append(thresholdDate.ToFileTimeUtc());
                 }
 
                 SQLiteCommand command = newSQLiteCommand(sb.ToString());
@@ -1744,16 +1741,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     sb.Append(origin);
                 }
 
-                // Only the seconds part of the TimeSpan is tested, so the age filter applies only
-                // for 1 to 59 seconds past the whole minute.
-                if (t.Seconds > 0)
+                if (t.TotalSeconds > 0)
                 {
                     sb.Append(" AND ");
                     sb.Append("lastupdate");
-                    sb.Append(" <= \"");
+                    sb.Append(" <= ");
                     DateTime thresholdDate = DateTime.Now - t;
-                    sb.Append(string.Format("{0:yyyy-MM-dd HH:mm:ss}", thresholdDate));
-                    sb.Append('\"');
+                    sb.Append(thresholdDate.ToFileTimeUtc());
                 }
 
                 // always order by parent and size
