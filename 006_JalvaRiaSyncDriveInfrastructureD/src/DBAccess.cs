@@ -752,7 +752,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             // The old local path is kept so that descendants can swap this prefix for newPath.
             string localStart = parent.LocalPath;
             parent.LocalPath = newPath;
-            parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, false);
+            parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, origin == (long)FolderOrigin.Vault);
             bool result = false;
             if (_connection != null)
             {
