@@ -822,7 +822,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     else
                         preserveAdditionalFields = false;
                 }
-                else
+                else if (string.IsNullOrEmpty((parent as DBFolder).Additional1))
                 {
                     (parent as DBFolder).Additional1 = parent.RemotePath;
                 }
