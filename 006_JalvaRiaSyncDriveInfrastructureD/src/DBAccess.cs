@@ -4133,9 +4133,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         }
 
         /// <summary>
-        /// Gathers the local paths of folders holding pending files, excluding tracks, and reports
-        /// whether every such file has an error. OnlyFilesInError stays true when nothing is
-        /// pending.
+        /// Gathers the local paths of folders holding pending files and of pending folders,
+        /// excluding tracks, and reports whether every such file has an error. OnlyFilesInError
+        /// stays true when nothing is pending.
         /// </summary>
         public bool AreTherePendingOperations(ref HashSet<string> folders, out bool OnlyFilesInError, bool excludeUploads)
         {
@@ -4219,12 +4219,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             reader = command.ExecuteReader();
             bool folderPending = false;
-            if (reader.HasRows && reader.Read())
+            if (reader.HasRows)
             {
                 folderPending = true;
-                if (folderPending)
+                while (reader.Read())
                 {
-                    // Only the first pending folder is read.
                     DBFolder folder = new DBFolder(reader);
                     folders.Add(folder.LocalPath);
                 }
