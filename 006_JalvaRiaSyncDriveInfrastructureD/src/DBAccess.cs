@@ -2092,10 +2092,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         normalizedName = normalizedName.Replace(")", "");
 
                         string ext = Path.GetExtension(normalizedName);
-                        normalizedName = normalizedName.Replace(ext, "");
-                        // A leftover that is not purely digits makes Convert.ToInt32 throw.
-                        int index = Convert.ToInt32(normalizedName);
-                        if (index > max)
+                        normalizedName = normalizedName.Substring(0, normalizedName.Length - ext.Length);
+                        // A leftover that is not a number is no numbered copy and is skipped.
+                        int index;
+                        if (int.TryParse(normalizedName, out index) && index > max)
                         {
                             max = index;
                         }
