@@ -32,9 +32,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
 		internal void ExtractHRef(Link vaultLink)
 		{
-			// Href stays "" when vaultLink.href is set; only content is copied, and only when href
-			// is empty.
-			Href = "";
+			// Href is vaultLink.href, or content when href is empty.
+			Href = vaultLink.href ?? "";
 
 			if (string.IsNullOrEmpty(vaultLink.href))
 			{
