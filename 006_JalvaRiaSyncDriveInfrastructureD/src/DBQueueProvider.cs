@@ -101,10 +101,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 try
                 {
-                    // Items are dropped only once the count already exceeds the limit, so the
-                    // queue can hold limit + 1 items. With a limit of 3, a fourth item is still
-                    // accepted and the fifth is dropped.
-                    if (_bufferQueue.Count > _queueLimit)
+                    // Items are dropped once the count reaches the limit. With a limit of 3, the
+                    // fourth item is dropped.
+                    if (_bufferQueue.Count >= _queueLimit)
                     {
                         // Only send internal queue error if we haven't already
                         if (Interlocked.CompareExchange(ref this._dropMessages, 1, 0) == 0)
