@@ -752,7 +752,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             // The old local path is kept so that descendants can swap this prefix for newPath.
             string localStart = parent.LocalPath;
             parent.LocalPath = newPath;
-            parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, false);
+            parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, origin == (long)FolderOrigin.Vault);
             bool result = false;
             if (_connection != null)
             {
@@ -822,7 +822,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     else
                         preserveAdditionalFields = false;
                 }
-                else
+                else if (string.IsNullOrEmpty((parent as DBFolder).Additional1))
                 {
                     (parent as DBFolder).Additional1 = parent.RemotePath;
                 }
@@ -1335,19 +1335,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append(" = ");
                 sb.Append(origin);
 
-                // t.Seconds is only the seconds part of the TimeSpan, 0 to 59. A whole minute,
-                // such as 60 s, has Seconds == 0 and adds no age filter at all.
-                if (t.Seconds > 0)
+                // The whole time span counts, so 60 s filters as well as 30 s.
+                if (t.TotalSeconds > 0)
                 {
                     sb.Append(" AND ");
                     sb.Append("lastupdate");
-                    sb.Append(" <= \"");
-                    // The cutoff uses local time in yyyy-MM-dd HH:mm:ss text and is compared as a
-                    // string. It only works if lastupdate is stored in the same format. Example:
-                    // now 12:00:30 with t = 30 s gives "… 12:00:00".
+                    sb.Append(" <= ");
+                    // The cutoff is a UTC file time, as LastUpdate stores it. Example: now 12:00:30
+                    // with t = 30 s gives the file time of 12:00:00.
                     DateTime thresholdDate = DateTime.Now - t;
-                    sb.Append(string.Format("{0:yyyy-MM-dd HH:mm:ss}", thresholdDate));
-                    sb.Append('\"');
+                    sb.Append(thresholdDate.ToFileTimeUtc());
                 }
 
                 SQLiteCommand command = newSQLiteCommand(sb.ToString());
@@ -1744,16 +1741,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     sb.Append(origin);
                 }
 
-                // Only the seconds part of the TimeSpan is tested, so the age filter applies only
-                // for 1 to 59 seconds past the whole minute.
-                if (t.Seconds > 0)
+                if (t.TotalSeconds > 0)
                 {
                     sb.Append(" AND ");
                     sb.Append("lastupdate");
-                    sb.Append(" <= \"");
+                    sb.Append(" <= ");
                     DateTime thresholdDate = DateTime.Now - t;
-                    sb.Append(string.Format("{0:yyyy-MM-dd HH:mm:ss}", thresholdDate));
-                    sb.Append('\"');
+                    sb.Append(thresholdDate.ToFileTimeUtc());
                 }
 
                 // always order by parent and size
@@ -1914,10 +1908,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                 if (file != null)
                 {
-                    // Reloaded so the returned entity has its rowid and stored defaults. If that
-                    // lookup finds nothing, the next line dereferences null.
-                    file = local ? GetFileLocal((parent as DBFolder).RowId, name)
-                        : GetFileRemote((parent as DBFolder).RowId, name);
+                    // Reloaded so the returned entity has its rowid and stored defaults. A local
+                    // file whose insert a remote row suppressed is that row.
+                    file = (local ? GetFileLocal((parent as DBFolder).RowId, name) : null)
+                        ?? GetFileRemote((parent as DBFolder).RowId, name);
                     UpdateFolderStatus(file.Parent);
 
                     if (file.Origin == (long)Origin.UploadTrack)
@@ -2098,10 +2092,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         normalizedName = normalizedName.Replace(")", "");
 
                         string ext = Path.GetExtension(normalizedName);
-                        normalizedName = normalizedName.Replace(ext, "");
-                        // A leftover that is not purely digits makes Convert.ToInt32 throw.
-                        int index = Convert.ToInt32(normalizedName);
-                        if (index > max)
+                        normalizedName = normalizedName.Substring(0, normalizedName.Length - ext.Length);
+                        // A leftover that is not a number is no numbered copy and is skipped.
+                        int index;
+                        if (int.TryParse(normalizedName, out index) && index > max)
                         {
                             max = index;
                         }
@@ -4139,9 +4133,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         }
 
         /// <summary>
-        /// Gathers the local paths of folders holding pending files, excluding tracks, and reports
-        /// whether every such file has an error. OnlyFilesInError stays true when nothing is
-        /// pending.
+        /// Gathers the local paths of folders holding pending files and of pending folders,
+        /// excluding tracks, and reports whether every such file has an error. OnlyFilesInError
+        /// stays true when nothing is pending.
         /// </summary>
         public bool AreTherePendingOperations(ref HashSet<string> folders, out bool OnlyFilesInError, bool excludeUploads)
         {
@@ -4225,12 +4219,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             reader = command.ExecuteReader();
             bool folderPending = false;
-            if (reader.HasRows && reader.Read())
+            if (reader.HasRows)
             {
                 folderPending = true;
-                if (folderPending)
+                while (reader.Read())
                 {
-                    // Only the first pending folder is read.
                     DBFolder folder = new DBFolder(reader);
                     folders.Add(folder.LocalPath);
                 }
@@ -4424,7 +4417,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         /// <summary>
         /// Removes the pending upload row and marks the file synced in one transaction. Other
         /// outcomes return false; when the delete does not remove exactly one row, the transaction
-        /// is left open.
+        /// is rolled back.
         /// </summary>
         public bool ApplyPendingUpload(long parent)
         {
@@ -4459,6 +4452,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                             return retVal;
                         }
+
+                        trans.Rollback();
+                        trans.Dispose();
+                        trans = null;
                     }
                 }
             }
