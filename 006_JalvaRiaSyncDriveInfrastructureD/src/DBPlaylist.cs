@@ -96,8 +96,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             get
             {
-                // Selected is written as a boxed int, which ToLong cannot cast, so it reads back
-                // only after the record is loaded from a row.
+                // The setter's int goes to Add(string, long), so ToLong reads a long.
                 return ToLong("selected") == 1 ? true : false;
             }
 

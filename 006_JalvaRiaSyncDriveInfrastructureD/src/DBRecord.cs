@@ -244,8 +244,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         }
 
         /// <summary>
-        /// DBNull reads as 0. The value must be boxed as a long, so a boxed int, such as the one
-        /// Selected stores, makes the cast throw.
+        /// DBNull reads as 0. The value must be boxed as a long: a boxed int makes the cast throw.
         /// </summary>
         public long ToLong(string key)
         {

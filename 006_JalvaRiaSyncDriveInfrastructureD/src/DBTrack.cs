@@ -92,7 +92,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
             set
             {
-                // Same int boxing as the Selected setter in DBPlaylist.
+                // The int goes to Add(string, long), so a long is stored, as in DBPlaylist.
                 Add("selected", value ? 1 : 0);
             }
         }
