@@ -767,6 +767,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             {
                                 FileEntity fileEntity = _db.GetFileLocal(e.OldFullPath, _folder.DBOrigin);
 
+                                // A file not yet in the database (e.g. renamed right after it was
+                                // created) is added for upload under its new name.
+                                if (fileEntity == null)
+                                {
+                                    MarkForUpload(new FileSystemEventArgs(WatcherChangeTypes.Created, fileInfo.DirectoryName, fileInfo.Name));
+                                    return;
+                                }
+
                                 // rename a file which is about to be added or renamed
                                 if (fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                                 {

@@ -57,6 +57,17 @@ namespace SyncDrive.Tests
             Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
         }
 
+        [Fact]
+        public void AFileRenamedAsSoonAsItIsCreatedReachesTheVaultUnderItsNewName()
+        {
+            // The walk of the drive after the first sync would find the file anyway.
+            Assert.True(ProgramFixture.WaitFor(() => DomainDirector.WatchedFoldersCollection.SyncFolder.Completed));
+            string file = Path.Combine(_program.Drive, "new.txt"), named = Path.Combine(_program.Drive, "named.txt");
+            // The shell's mv renames the file (one Renamed event) before the monitor has recorded it.
+            Process.Start("sh", "-c \"echo new > '" + file + "' && mv '" + file + "' '" + named + "'\"").WaitForExit();
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/named.txt", Encoding.UTF8.GetBytes("new\n"))));
+        }
+
         /// <summary>
         /// Writes a file of 5000 bytes into the drive while the vault has room for 100 more, and
         /// waits until the engine refuses it as out of space.
