@@ -330,9 +330,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private Boolean IsChangeForThisFolder(String fullPath)
         {
-            // A plain prefix test with the current culture and case sensitivity: "C:\Sync2\a" also
-            // matches Path "C:\Sync".
-            return (fullPath.StartsWith(this.Path));
+            // The root itself or a path under it: "C:\Sync2\a" does not match Path "C:\Sync".
+            return ((fullPath + System.IO.Path.DirectorySeparatorChar).StartsWith(this.Path.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
         }
 
         /// <summary>

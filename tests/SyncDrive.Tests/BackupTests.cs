@@ -74,6 +74,25 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void AFolderBesideABackedUpOneIsLeftOutThoughItsNameBeginsTheSame()
+        {
+            string folder = Folder("Reports", "r.txt", "report"), sibling = Folder("Reports2");
+            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "r.txt") == "report"));
+
+            // A folder holding a file is moved into the folder beside the backed-up one.
+            string made = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "made")).FullName, beside = Path.Combine(sibling, "sub");
+            File.WriteAllText(Path.Combine(made, "s.txt"), "not backed up");
+            Directory.Move(made, beside);
+            // Time for a walk of the moved folder, were it taken for part of the backup.
+            Thread.Sleep(1000);
+            File.WriteAllText(Path.Combine(folder, "later.txt"), "backed up");
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "later.txt") == "backed up"));
+            Thread.Sleep(2000);
+            Assert.Null(Backup(beside, "s.txt"));
+        }
+
+        [Fact]
         public void BackupPipeAddsQueriesAndRemovesAFolder()
         {
             string folder = Folder("Pictures", "p.txt", "picture");
