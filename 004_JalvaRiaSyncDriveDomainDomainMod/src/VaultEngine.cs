@@ -390,9 +390,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 catch (Exception)
                 {
                     Log.LogDebug0("Failed to rename " + folder.Additional1 + " to " + folder.RemotePath);
-                    folder.Additional1 = "";
-                    folder.Operation = 0;
-                    folder.Status = 3;
+                    // The rename stays recorded, and the folder is shown in error as a file is.
+                    folder.Status = -1;
                 }
                 if (!Db.UpdateFromRename(folder, "status", "additional1", "operation", "remoteupdate"))
                 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using Xunit;
 
@@ -66,6 +67,29 @@ namespace SyncDrive.Tests
             // The shell's mv renames the file (one Renamed event) before the monitor has recorded it.
             Process.Start("sh", "-c \"echo new > '" + file + "' && mv '" + file + "' '" + named + "'\"").WaitForExit();
             Assert.True(ProgramFixture.WaitFor(() => InVault("/named.txt", Encoding.UTF8.GetBytes("new\n"))));
+        }
+
+        [Fact]
+        public void AFolderRenameTheVaultRefusesIsShownInError()
+        {
+            string folder = Path.Combine(_program.Drive, "before"), renamed = Path.Combine(_program.Drive, "after");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "f.txt"), "in the folder");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/before/f.txt", Encoding.UTF8.GetBytes("in the folder"))));
+
+            // While syncing is paused, another client makes a folder of the new name.
+            DomainDirector.NetworkAccessManager.TogglePause();
+            try
+            {
+                _program.Remote.Upload("/after", "other.txt", Encoding.UTF8.GetBytes("from another client"));
+                Process.Start("mv", "\"" + folder + "\" \"" + renamed + "\"").WaitForExit();
+                Thread.Sleep(1000);
+            }
+            finally
+            {
+                DomainDirector.NetworkAccessManager.TogglePause();
+            }
+            Assert.True(ProgramFixture.WaitFor(() => DomainDirector.ProviderManager.DB.GetFolderByLocalPath(renamed, DBConstants.ORIGIN_SYNC).Status == DBConstants.SQLDB_STATUS_ERROR));
         }
 
         /// <summary>
