@@ -316,7 +316,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 long delta = 0;
                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(file.Local, (GetDelta(file, ref delta) ? -delta : -file.Length));
 
-                Db.UpdateStatus(file, 3);
+                // A file the Job branch left pending assembly (5) stays so until its job is done.
+                if (file.Status != 5)
+                    Db.UpdateStatus(file, 3);
 
                 if (filePath != null)
                     UpdateFileExplorer(filePath);

@@ -93,6 +93,23 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void AFileTheCloudStillAssemblesStaysPendingUntilItsJobIsDone()
+        {
+            string folder = Folder("Large"), large = Path.Combine(folder, "large.bin");
+            // Over 10 MB, so it goes up in two chunks, which the cloud assembles as a job.
+            File.WriteAllBytes(large, new byte[11 * 1024 * 1024]);
+            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+            Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY));
+            Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_SYNCED));
+        }
+
+        private static long Status(string file)
+        {
+            FileEntity entity = Db.GetFileLocal(file, DBConstants.ORIGIN_BACKUP);
+            return entity == null ? DBConstants.SQLDB_STATUS_NONE : entity.Status;
+        }
+
+        [Fact]
         public void BackupPipeAddsQueriesAndRemovesAFolder()
         {
             string folder = Folder("Pictures", "p.txt", "picture");
