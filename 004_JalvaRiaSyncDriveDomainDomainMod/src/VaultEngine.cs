@@ -212,16 +212,17 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (!String.IsNullOrEmpty(file.Additional1))
             {
-                gotDelta = true;
                 try
                 {
                     delta = long.Parse(file.Additional1);
-                    file.Additional1 = "";
-                    Db.Update(file, "additional1");
+                    gotDelta = true;
                 }
                 catch (Exception)
                 {
                 }
+                // Cleared even when it holds no delta (e.g. the out-of-space marker).
+                file.Additional1 = "";
+                Db.Update(file, "additional1");
             }
             return gotDelta;
         }
