@@ -798,7 +798,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                 {
                                     // For remote-origin files only the local name is updated;
                                     // success stays false, so the error log runs.
-                                    fileEntity.Local = e.Name;
+                                    fileEntity.Local = fileInfo.Name;
                                     _db.Update(fileEntity, new string[] { "local" });
                                 }
                                 else
