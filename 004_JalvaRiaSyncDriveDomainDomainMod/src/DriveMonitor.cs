@@ -507,7 +507,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 NetFileAttributes attr = System.IO.File.GetAttributes(e.FullPath);
 
                 if ((attr & NetFileAttributes.Directory) != NetFileAttributes.Directory
-                    && (attr & NetFileAttributes.Directory) != NetFileAttributes.ReadOnly)
+                    && (attr & NetFileAttributes.ReadOnly) != NetFileAttributes.ReadOnly)
                 {
                     FileEntity fileEntity = _db.GetFileLocal(e.FullPath, _folder.DBOrigin);
                     if (fileEntity != null)
