@@ -8,6 +8,7 @@ using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.DomainModel.Backup;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -98,8 +99,20 @@ namespace SyncDrive.Tests
             string folder = Folder("Large"), large = Path.Combine(folder, "large.bin");
             // Over 10 MB, so it goes up in two chunks, which the cloud assembles as a job.
             File.WriteAllBytes(large, new byte[11 * 1024 * 1024]);
-            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
-            Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY));
+            // Syncing paused, the backup pass runs here alone, and no later pass follows the job up.
+            DomainDirector.NetworkAccessManager.TogglePause();
+            try
+            {
+                DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+                Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_PENDING));
+                UserAuth auth = DomainDirector.ProviderManager.UserAuth;
+                new BackupVaultEngine(DomainDirector.ProviderManager.Vault, new MiniFilterUsageCallback(), DomainDirector.WatchedFoldersCollection.BackupRepository.name, ref auth, Db, Log.Logging).Go();
+                Assert.Equal(DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY, Status(large));
+            }
+            finally
+            {
+                DomainDirector.NetworkAccessManager.TogglePause();
+            }
             Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_SYNCED));
         }
 

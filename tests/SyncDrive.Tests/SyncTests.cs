@@ -70,7 +70,7 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void AFolderRenameTheVaultRefusesIsShownInError()
+        public void AFolderRenameTheVaultRefusesStaysQueued()
         {
             string folder = Path.Combine(_program.Drive, "before"), renamed = Path.Combine(_program.Drive, "after");
             Directory.CreateDirectory(folder);
@@ -89,7 +89,9 @@ namespace SyncDrive.Tests
             {
                 DomainDirector.NetworkAccessManager.TogglePause();
             }
-            Assert.True(ProgramFixture.WaitFor(() => DomainDirector.ProviderManager.DB.GetFolderByLocalPath(renamed, DBConstants.ORIGIN_SYNC).Status == DBConstants.SQLDB_STATUS_ERROR));
+            // The other client's file comes down in the pass that tried the rename, or a later one.
+            Assert.True(ProgramFixture.WaitFor(() => File.Exists(Path.Combine(renamed, "other.txt"))));
+            Assert.Equal(DBConstants.SQLDB_OPERATION_RENAME_REMOTE, DomainDirector.ProviderManager.DB.GetFolderByLocalPath(renamed, DBConstants.ORIGIN_SYNC).Operation);
         }
 
         /// <summary>
