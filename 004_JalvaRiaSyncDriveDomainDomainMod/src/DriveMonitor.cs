@@ -330,9 +330,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private Boolean IsChangeForThisFolder(String fullPath)
         {
-            // A plain prefix test with the current culture and case sensitivity: "C:\Sync2\a" also
-            // matches Path "C:\Sync".
-            return (fullPath.StartsWith(this.Path));
+            // The root itself or a path under it: "C:\Sync2\a" does not match Path "C:\Sync".
+            return ((fullPath + System.IO.Path.DirectorySeparatorChar).StartsWith(this.Path.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
         }
 
         /// <summary>
@@ -508,7 +507,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 NetFileAttributes attr = System.IO.File.GetAttributes(e.FullPath);
 
                 if ((attr & NetFileAttributes.Directory) != NetFileAttributes.Directory
-                    && (attr & NetFileAttributes.Directory) != NetFileAttributes.ReadOnly)
+                    && (attr & NetFileAttributes.ReadOnly) != NetFileAttributes.ReadOnly)
                 {
                     FileEntity fileEntity = _db.GetFileLocal(e.FullPath, _folder.DBOrigin);
                     if (fileEntity != null)
@@ -767,6 +766,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             {
                                 FileEntity fileEntity = _db.GetFileLocal(e.OldFullPath, _folder.DBOrigin);
 
+                                // A file not yet in the database (e.g. renamed right after it was
+                                // created) is added for upload under its new name.
+                                if (fileEntity == null)
+                                {
+                                    MarkForUpload(new FileSystemEventArgs(WatcherChangeTypes.Created, fileInfo.DirectoryName, fileInfo.Name));
+                                    return;
+                                }
+
                                 // rename a file which is about to be added or renamed
                                 if (fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                                 {
@@ -791,7 +798,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                 {
                                     // For remote-origin files only the local name is updated;
                                     // success stays false, so the error log runs.
-                                    fileEntity.Local = e.Name;
+                                    fileEntity.Local = fileInfo.Name;
                                     _db.Update(fileEntity, new string[] { "local" });
                                 }
                                 else

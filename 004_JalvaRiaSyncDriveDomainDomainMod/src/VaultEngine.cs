@@ -212,16 +212,17 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (!String.IsNullOrEmpty(file.Additional1))
             {
-                gotDelta = true;
                 try
                 {
                     delta = long.Parse(file.Additional1);
-                    file.Additional1 = "";
-                    Db.Update(file, "additional1");
+                    gotDelta = true;
                 }
                 catch (Exception)
                 {
                 }
+                // Cleared even when it holds no delta (e.g. the out-of-space marker).
+                file.Additional1 = "";
+                Db.Update(file, "additional1");
             }
             return gotDelta;
         }
@@ -316,7 +317,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 long delta = 0;
                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(file.Local, (GetDelta(file, ref delta) ? -delta : -file.Length));
 
-                Db.UpdateStatus(file, 3);
+                // A file the Job branch left pending assembly (5) stays so until its job is done.
+                if (file.Status != 5)
+                    Db.UpdateStatus(file, 3);
 
                 if (filePath != null)
                     UpdateFileExplorer(filePath);
@@ -390,9 +393,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 catch (Exception)
                 {
                     Log.LogDebug0("Failed to rename " + folder.Additional1 + " to " + folder.RemotePath);
-                    folder.Additional1 = "";
-                    folder.Operation = 0;
-                    folder.Status = 3;
+                    // The rename stays recorded, and the folder is shown in error as a file is.
+                    folder.Status = -1;
                 }
                 if (!Db.UpdateFromRename(folder, "status", "additional1", "operation", "remoteupdate"))
                 {

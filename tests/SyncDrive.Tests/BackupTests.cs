@@ -8,6 +8,7 @@ using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.DomainModel.Backup;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -71,6 +72,54 @@ namespace SyncDrive.Tests
             Thread.Sleep(2000);
             Assert.Null(Db.GetFileLocal(Path.Combine(folder, "c.txt"), DBConstants.ORIGIN_BACKUP));
             Assert.Null(Backup(folder, "c.txt"));
+        }
+
+        [Fact]
+        public void AFolderBesideABackedUpOneIsLeftOutThoughItsNameBeginsTheSame()
+        {
+            string folder = Folder("Reports", "r.txt", "report"), sibling = Folder("Reports2");
+            DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "r.txt") == "report"));
+
+            // A folder holding a file is moved into the folder beside the backed-up one.
+            string made = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "made")).FullName, beside = Path.Combine(sibling, "sub");
+            File.WriteAllText(Path.Combine(made, "s.txt"), "not backed up");
+            Directory.Move(made, beside);
+            // Time for a walk of the moved folder, were it taken for part of the backup.
+            Thread.Sleep(1000);
+            File.WriteAllText(Path.Combine(folder, "later.txt"), "backed up");
+            Assert.True(ProgramFixture.WaitFor(() => Backup(folder, "later.txt") == "backed up"));
+            Thread.Sleep(2000);
+            Assert.Null(Backup(beside, "s.txt"));
+        }
+
+        [Fact]
+        public void AFileTheCloudStillAssemblesStaysPendingUntilItsJobIsDone()
+        {
+            string folder = Folder("Large"), large = Path.Combine(folder, "large.bin");
+            // Over 10 MB, so it goes up in two chunks, which the cloud assembles as a job.
+            File.WriteAllBytes(large, new byte[11 * 1024 * 1024]);
+            // Syncing paused, the backup pass runs here alone, and no later pass follows the job up.
+            DomainDirector.NetworkAccessManager.TogglePause();
+            try
+            {
+                DomainDirector.BackupManager.AddTodo(folder, TodoOperation.ADD_DELETED_FLAG_ON_WATCHER);
+                Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_PENDING));
+                UserAuth auth = DomainDirector.ProviderManager.UserAuth;
+                new BackupVaultEngine(DomainDirector.ProviderManager.Vault, new MiniFilterUsageCallback(), DomainDirector.WatchedFoldersCollection.BackupRepository.name, ref auth, Db, Log.Logging).Go();
+                Assert.Equal(DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY, Status(large));
+            }
+            finally
+            {
+                DomainDirector.NetworkAccessManager.TogglePause();
+            }
+            Assert.True(ProgramFixture.WaitFor(() => Status(large) == DBConstants.SQLDB_STATUS_SYNCED));
+        }
+
+        private static long Status(string file)
+        {
+            FileEntity entity = Db.GetFileLocal(file, DBConstants.ORIGIN_BACKUP);
+            return entity == null ? DBConstants.SQLDB_STATUS_NONE : entity.Status;
         }
 
         [Fact]

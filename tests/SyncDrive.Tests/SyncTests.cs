@@ -59,6 +59,42 @@ namespace SyncDrive.Tests
             Assert.True(ProgramFixture.WaitFor(() => _program.Remote.Download("/renamed.txt") == null));
         }
 
+        [Fact]
+        public void AFileRenamedAsSoonAsItIsCreatedReachesTheVaultUnderItsNewName()
+        {
+            // The walk of the drive after the first sync would find the file anyway.
+            Assert.True(ProgramFixture.WaitFor(() => DomainDirector.WatchedFoldersCollection.SyncFolder.Completed));
+            string file = Path.Combine(_program.Drive, "new.txt"), named = Path.Combine(_program.Drive, "named.txt");
+            // The shell's mv renames the file (one Renamed event) before the monitor has recorded it.
+            Process.Start("sh", "-c \"echo new > '" + file + "' && mv '" + file + "' '" + named + "'\"").WaitForExit();
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/named.txt", Encoding.UTF8.GetBytes("new\n"))));
+        }
+
+        [Fact]
+        public void AFolderRenameTheVaultRefusesStaysQueued()
+        {
+            string folder = Path.Combine(_program.Drive, "before"), renamed = Path.Combine(_program.Drive, "after");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "f.txt"), "in the folder");
+            Assert.True(ProgramFixture.WaitFor(() => InVault("/before/f.txt", Encoding.UTF8.GetBytes("in the folder"))));
+
+            // While syncing is paused, another client makes a folder of the new name.
+            DomainDirector.NetworkAccessManager.TogglePause();
+            try
+            {
+                _program.Remote.Upload("/after", "other.txt", Encoding.UTF8.GetBytes("from another client"));
+                Process.Start("mv", "\"" + folder + "\" \"" + renamed + "\"").WaitForExit();
+                Thread.Sleep(1000);
+            }
+            finally
+            {
+                DomainDirector.NetworkAccessManager.TogglePause();
+            }
+            // The other client's file comes down in the pass that tried the rename, or a later one.
+            Assert.True(ProgramFixture.WaitFor(() => File.Exists(Path.Combine(renamed, "other.txt"))));
+            Assert.Equal(DBConstants.SQLDB_OPERATION_RENAME_REMOTE, DomainDirector.ProviderManager.DB.GetFolderByLocalPath(renamed, DBConstants.ORIGIN_SYNC).Operation);
+        }
+
         /// <summary>
         /// Writes a file of 5000 bytes into the drive while the vault has room for 100 more, and
         /// waits until the engine refuses it as out of space.
