@@ -80,18 +80,23 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                 // up threadpool callbacks.
                 if (_mutex.WaitOne(1000))
                 {
-                    if (_pipeLogger != null)
+                    try
                     {
-                        // This reconnects with the stored name and server, so buffered events
-                        // drain once the log server comes back.
-                        if (_pipeLogger.Connect(_pipeLogger.Name, _pipeLogger.Server))
+                        if (_pipeLogger != null)
                         {
-                            _pipeLogger.Flush();
+                            // This reconnects with the stored name and server, so buffered events
+                            // drain once the log server comes back.
+                            if (_pipeLogger.Connect(_pipeLogger.Name, _pipeLogger.Server))
+                            {
+                                _pipeLogger.Flush();
+                            }
                         }
                     }
-                    // If Connect or Flush throws, the catch below swallows the exception and this
-                    // release is skipped.
-                    _mutex.ReleaseMutex();
+                    finally
+                    {
+                        // Released even if Connect or Flush throws; the catch below swallows it.
+                        _mutex.ReleaseMutex();
+                    }
                 }
             }
             catch (Exception)
@@ -574,7 +579,19 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 if (_LogToFile)
                 {
-                    LogEventToFile(eSeverity, component, sText);
+                    // The size check, roll-over and reopen of the shared file run under the mutex
+                    // too, so two threads never close or reopen it at once.
+                    if (_mutex.WaitOne())
+                    {
+                        try
+                        {
+                            LogEventToFile(eSeverity, component, sText);
+                        }
+                        finally
+                        {
+                            _mutex.ReleaseMutex();
+                        }
+                    }
                 }
                 if (_LogToPipe)
                 {
@@ -584,11 +601,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                         // wait for the mutex
                         if (_mutex.WaitOne())
                         {
-                            // write event to pipe
-                            _pipeLogger.LogEvent(eSeverity, component, sText);
-
-                            // release mutex
-                            _mutex.ReleaseMutex();
+                            try
+                            {
+                                // write event to pipe
+                                _pipeLogger.LogEvent(eSeverity, component, sText);
+                            }
+                            finally
+                            {
+                                // release mutex
+                                _mutex.ReleaseMutex();
+                            }
                         }
                     }
                 }
