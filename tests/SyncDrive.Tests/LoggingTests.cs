@@ -37,5 +37,23 @@ namespace SyncDrive.Tests
             Assert.Contains("at the level", text);
             Assert.Contains("above the level", text);
         }
+
+        [Fact]
+        public void ALogPastTheSizeLimitGoesOnInANewFile()
+        {
+            string folder = Path.Combine(TestEnvironment.Root, "roll-over");
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "roll.log");
+
+            using (DefaultLogging logging = new DefaultLogging(path))
+            {
+                for (int i = 0; i < 1100; i++)
+                    logging.LogError(new string('x', 1000));
+                logging.LogError("past the limit");
+            }
+
+            Assert.True(new FileInfo(path).Length < DefaultLogging.MAX_FILE_SIZE + 2000);
+            Assert.Contains("past the limit", File.ReadAllText(Path.Combine(folder, "roll1.log")));
+        }
     }
 }

@@ -448,12 +448,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
         /// </summary>
         internal void RollOver()
         {
-            // This builds "dir\base" + count of files with the same extension + extension.
+            // This builds dir, separator, base + count of files with the same extension + extension.
             // Example: log.txt in a folder holding 3 .txt files becomes log3.txt.
             StringBuilder file = new StringBuilder();
             FileInfo fileInfo = new FileInfo(LogPath);
             file.Append(fileInfo.Directory.FullName);
-            file.Append(@"\");
+            file.Append(Path.DirectorySeparatorChar);
 
             int lastIndex = fileInfo.Name.LastIndexOf(".");
             // A name with no dot, or only a leading dot, leaves LogPath unchanged.
@@ -484,8 +484,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 if (_File != null)
                 {
-                    // On size overflow the writer and file are closed, and the next block reopens
-                    // LogPath in append mode.
+                    // On size overflow the writer and file are closed, LogPath moves on to a new
+                    // numbered file, and the next block opens it in append mode.
                     if (_File.Length > MAX_FILE_SIZE)
                     {
                         fRollOver = true;
@@ -493,6 +493,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                         _Stream.Close();
                         _File.Close();
                         _File = null;
+                        RollOver();
                     }
                 }
             }
@@ -511,8 +512,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                     _Stream = new StreamWriter(_File);
                     if (fRollOver)
                     {
-                        // The "(truncated)" header marks a reopen after the size limit was
-                        // crossed.
+                        // The "(truncated)" header marks the file opened after the size limit
+                        // was crossed.
                         _Stream.WriteLine(DateTime.Now + "\tLogging commencing (truncated)");
                     }
                     else
