@@ -271,9 +271,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         }
 
         /// <summary>
-        /// Moves a plain-text LCID into the encrypted token blob with an empty refresh token, then
-        /// deletes the old value. Only the field in memory is set; it reaches the registry only
-        /// through StoreCredentials.
+        /// Moves a plain-text LCID into the encrypted token blob with an empty refresh token, writes
+        /// that blob to the registry, then deletes the old value.
         /// </summary>
         private string TransferAndClearOldLCIDIfExists()
         {
@@ -286,6 +285,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 {
                     String dummyRefreshToken = "";
                     SetLcidAndRefreshToken(oldLcid, dummyRefreshToken);
+                    _rh.WriteCurrentUserBinary("DBSchema", _tokensLcidAndRefresh);
                     _rh.DeleteLcidStringKey();
                 }
             }
@@ -348,8 +348,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 
         public bool RetrieveCredentials()
         {
-            // Runs before the reads below, and those reads replace the tokens that the migration
-            // set in memory. So a migrated LCID survives only if StoreCredentials ran in between.
+            // Runs before the reads below; the migration has already written the tokens it set, so
+            // the reads bring a migrated LCID back.
             TransferAndClearOldLCIDIfExists();
 
             _loginCredentials = _rh.ReadCurrentUserBinary("defaultLayout");

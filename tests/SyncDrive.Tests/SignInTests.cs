@@ -4,7 +4,10 @@ using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -103,6 +106,23 @@ namespace SyncDrive.Tests
             public override void Send(SendOrPostCallback d, object state)
             {
                 _form.Invoke(d, state);
+            }
+        }
+
+        [Fact]
+        public void APlainTextLcidFromAnEarlierVersionIsKeptForTheSignIn()
+        {
+            // Another account's LCID, as an earlier version stored it.
+            Registry.SetValue(@"HKEY_CURRENT_USER\" + RegistryProvider.SyncDriveRootKey, "LcidString", "earlier-account");
+            AuthManager auth = ApplicationDirector.AuthManager;
+            try
+            {
+                Assert.Equal(LoginStates.MismatchedLCIDs, auth.Authenticate("alice", "secret"));
+            }
+            finally
+            {
+                InfrastructureDirector.PersistenceManager.SetLcidAndRefreshToken(auth.UserAuth.lcid, auth.UserAuth.refresh_token);
+                InfrastructureDirector.PersistenceManager.StoreCredentials();
             }
         }
 
