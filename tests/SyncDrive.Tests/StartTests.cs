@@ -1,4 +1,6 @@
+using System.Xml;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
 using Microsoft.Win32;
 using Xunit;
 
@@ -20,6 +22,18 @@ namespace SyncDrive.Tests
             Assert.True(_program.Activated);
             Assert.StartsWith(_program.Server.BaseUrl, InfrastructureDirector.PersistenceManager.Configuration.GetVaultUri());
             Assert.NotNull(Registry.GetValue(ProgramFixture.RegistryKey, "backupSchema", null));
+        }
+
+        [Fact]
+        public void ConfigXmlWithAnEmptyElementAndACommentIsRead()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<config><urlEndpoints><!-- service --><dvendpoint>/dv</dvendpoint></urlEndpoints><faq/></config>");
+
+            Config config = new Config(ref doc);
+
+            Assert.Equal("", config.Raw["faq"]);
+            Assert.Equal("/dv", ((Config)config.Raw["urlEndpoints"]).Raw["dvendpoint"]);
         }
     }
 }

@@ -47,6 +47,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             // convert our config data into a managable list of strings
             foreach (XmlNode x in nodes)
             {
+                // Comments and text between nested elements hold no setting.
+                if (x.NodeType != XmlNodeType.Element)
+                {
+                    continue;
+                }
+
                 // An element whose first child is not text becomes a nested Config. Mixed content
                 // is therefore treated as nested if it starts with an element.
                 if (x.HasChildNodes && x.FirstChild.NodeType != XmlNodeType.Text)
@@ -57,8 +63,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
                 }
                 else
                 {
-                    // An empty element has no first child, so this access throws.
-                    _data.Add(x.Name, x.FirstChild.Value.ToString());
+                    // An empty element has no first child and gives an empty string.
+                    _data.Add(x.Name, x.HasChildNodes ? x.FirstChild.Value.ToString() : "");
                 }
             }
         }
