@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using System.Xml;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
@@ -22,6 +24,21 @@ namespace SyncDrive.Tests
             Assert.True(_program.Activated);
             Assert.StartsWith(_program.Server.BaseUrl, InfrastructureDirector.PersistenceManager.Configuration.GetVaultUri());
             Assert.NotNull(Registry.GetValue(ProgramFixture.RegistryKey, "backupSchema", null));
+        }
+
+        [Fact]
+        public void TheUpgradeWarningFractionIsReadWithAPointUnderACommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(85, InfrastructureDirector.PersistenceManager.Configuration.GetUpgradeWarningLevelPercentage(), 6);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

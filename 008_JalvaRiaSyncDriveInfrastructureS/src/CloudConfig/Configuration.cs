@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using JalvaRia.Common;
 
@@ -306,7 +307,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         public double GetUpgradeWarningLevelPercentage()
         {
             // The config holds a fraction, and this returns it as a percentage, so 0.85 gives 85.
-            double percentageNumber = 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL]);
+            double percentageNumber = 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL], CultureInfo.InvariantCulture);
             return percentageNumber; 
         }
 
