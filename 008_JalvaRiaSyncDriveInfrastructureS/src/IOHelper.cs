@@ -30,10 +30,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel {
                         break;
                     }
                 case RegistryConfig.ProxyConfigType.AutoDetectProxy: {
-                        // With the default web proxy switched on and WebRequest.DefaultWebProxy
-                        // cleared, the binding has no explicit proxy to use.
+                        // The binding uses the default web proxy, which is set to the system's
+                        // proxy settings, so a proxy is detected as the system finds it.
                         httpBinding.UseDefaultWebProxy = true;
-                        WebRequest.DefaultWebProxy = null;
+                        WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
                         Log.LogInformation("Using proxy auto-detect");
                         break;
                     }

@@ -1,8 +1,12 @@
+using System;
 using System.Globalization;
+using System.Net;
+using System.ServiceModel;
 using System.Threading;
 using System.Xml;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using Microsoft.Win32;
 using Xunit;
 
@@ -51,6 +55,25 @@ namespace SyncDrive.Tests
 
             Assert.Equal("", config.Raw["faq"]);
             Assert.Equal("/dv", ((Config)config.Raw["urlEndpoints"]).Raw["dvendpoint"]);
+        }
+
+        [Fact]
+        public void AutoDetectProxyTakesTheSystemsProxy()
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:3128");
+            try
+            {
+                new RegistryProvider().ProxyType = ProxyConfigType.AutoDetectProxy;
+                WebHttpBinding binding = new WebHttpBinding();
+                IOHelper.ConfigureProxy(ref binding);
+                Assert.Equal(new Uri("http://127.0.0.1:3128/"), WebRequest.DefaultWebProxy.GetProxy(new Uri("http://config.example/")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("http_proxy", null);
+                WebRequest.DefaultWebProxy = proxy;
+            }
         }
     }
 }
