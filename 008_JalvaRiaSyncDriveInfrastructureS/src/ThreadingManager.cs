@@ -61,8 +61,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         /// </summary>
         public void ReleaseMutex() {
             // The field is cleared so a second call does not release again. A Mutex can only be
-            // released by the thread that acquired it.
-            if (null != _appRunningMutex) {
+            // released by the thread that acquired it; it was acquired only if it was created here.
+            if (null != _appRunningMutex && _appRunningMutexCreated) {
                 _appRunningMutex.ReleaseMutex();
                 _appRunningMutex = null;
             }
@@ -81,6 +81,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             // initiallyOwned is true, so when this process creates the named mutex it holds it
             // until ReleaseMutex. mutexCreated is false when the name already exists.
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
+            _appRunningMutexCreated = mutexCreated;
             // Under Mono a named mutex is not shared between processes, so there a running instance
             // is also looked for among the processes before this process takes the owner's path.
             if (mutexCreated && (Environment.OSVersion.Platform != PlatformID.Unix || ProcessesOfThisProgram().Length == 1))
@@ -91,9 +92,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 Process[] processes = ProcessesOfThisProgram();
                 foreach (Process process in processes)
                 {
-                    if ((process.Id != current.Id) && (process.MainModule.FileName == current.MainModule.FileName))
+                    try
                     {
-                        process.Kill();
+                        if ((process.Id != current.Id) && (process.MainModule.FileName == current.MainModule.FileName))
+                        {
+                            process.Kill();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A process whose module cannot be read, such as another user's, is left.
                     }
                 }
                 return false;
@@ -235,6 +243,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         }
 
         Mutex _appRunningMutex = null;
+        bool _appRunningMutexCreated = false;
 
     }
 }

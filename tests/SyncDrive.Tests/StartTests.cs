@@ -75,5 +75,34 @@ namespace SyncDrive.Tests
                 WebRequest.DefaultWebProxy = proxy;
             }
         }
+
+        [Fact]
+        public void ARunningCheckThatFoundTheMutexTakenReleasesNothing()
+        {
+            // The named mutex exists (another instance holds it) while no process runs this program;
+            // the check runs on a thread of its own, which does not hold the mutex.
+            using (Mutex other = new Mutex(false, "Jalvaria.SyncDrive.AppRunningMutex"))
+            {
+                bool running = true;
+                Exception error = null;
+                Thread check = new Thread(() =>
+                {
+                    ThreadingManager threading = new ThreadingManager();
+                    try
+                    {
+                        running = threading.ProcessAlreadyRunning();
+                        threading.ReleaseMutex();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
+                check.Start();
+                check.Join();
+                Assert.Null(error);
+                Assert.False(running);
+            }
+        }
     }
 }
