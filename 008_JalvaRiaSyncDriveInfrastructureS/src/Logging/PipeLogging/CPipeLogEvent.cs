@@ -141,9 +141,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.PipeLogging
                     // Create a BinaryWriter around the memory stream to generate the buffer layout
                     BinaryWriter oWriter = new BinaryWriter(oMemory, Encoding.Unicode);
                     oWriter.Write(_ID);
-                    // The component is written from offset 4. Up to 12 chars end at or before
-                    // offset 28, and any slot bytes not written stay zero.
-                    oWriter.Write(_sComponent.ToCharArray());
+                    // The component is written from offset 4, cut to its 10 chars, so the slot's
+                    // last char stays zero as a terminator.
+                    oWriter.Write(_sComponent.Substring(0, Math.Min(_sComponent.Length, COMPONENT_LENGTH)).ToCharArray());
                     // Offset 28 is where iSeverity lies: ID (4) plus 22 component bytes is 26,
                     // padded up to 4-byte alignment.
                     oWriter.Seek(28, SeekOrigin.Begin);

@@ -210,6 +210,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.PipeLogging
                 {
                     _sName = sName;
                     _sServer = sServer;
+                    // The previous stream, never connected or broken, is released first.
+                    if (_oPipe != null) _oPipe.Dispose();
                     _oPipe = new NamedPipeClientStream(sServer, sName, PipeDirection.Out, PipeOptions.WriteThrough);
                     // The 10 ms timeout keeps logging from blocking when no server is listening.
                     // The timeout is expected and not printed.
