@@ -542,6 +542,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             if (key != null)
             {
                 result = key.GetValue(name, def).ToString();
+                key.Close();
             }
             return result;
         }
@@ -578,6 +579,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
                 int defaultValue = def ? 1 : 0;
                 int value = (int)key.GetValue(name, defaultValue);
                 result = (value == 0) ? false : true;
+                key.Close();
             }
             return result;
         }
@@ -610,6 +612,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             if (key != null)
             {
                 result = (int)key.GetValue(name, def);
+                key.Close();
             }
             return result;
         }
