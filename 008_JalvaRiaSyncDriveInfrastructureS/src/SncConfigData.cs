@@ -173,6 +173,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 {
                     Log.LogError(pe);
                 }
+                else
+                {
+                    throw;
+                }
             }
         }
 
@@ -313,10 +317,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 {
                     StreamReader streamReader = new StreamReader(streamFile);
 
-                    docTarget = XDocument.Load(streamReader);
-
-                    streamReader.Close();
-                    streamFile.Close();
+                    try
+                    {
+                        docTarget = XDocument.Load(streamReader);
+                    }
+                    finally
+                    {
+                        streamReader.Close();
+                        streamFile.Close();
+                    }
                 }
 
                 webClient.Dispose();

@@ -17,6 +17,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         private string _client;
         private int _serverTimeout;
 
+        private WebChannelFactory<ISNCConfigRequest> _factory = null;
         private ISNCConfigRequest _sncconfigChannel = null;
         private sncConfig _sncConfig = null;
 
@@ -53,8 +54,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
             _uri = new Uri(server);
 
-            WebChannelFactory<ISNCConfigRequest> ritcf = new WebChannelFactory<ISNCConfigRequest>(wbinding, _uri);
-            _sncconfigChannel = ritcf.CreateChannel();
+            _factory = new WebChannelFactory<ISNCConfigRequest>(wbinding, _uri);
+            _sncconfigChannel = _factory.CreateChannel();
         }
 
         private void SetSncRequestHeaders(WebOperationContext context)
@@ -87,8 +88,14 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
                     stream returnStream = (null == streamTest) ? _sncconfigChannel.GetSNCConfigCarrier() : streamTest;
                     XmlSerializer ser = new XmlSerializer(typeof(sncConfig));
 
-                    _sncConfig = (sncConfig)ser.Deserialize(returnStream);
-                    returnStream.Close();
+                    try
+                    {
+                        _sncConfig = (sncConfig)ser.Deserialize(returnStream);
+                    }
+                    finally
+                    {
+                        returnStream.Close();
+                    }
                     sncConfigData = new sncConfigData(_sncConfig);
                 }
                 catch (Exception e)
@@ -112,8 +119,14 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
                     stream returnStream = (null == streamTest) ? _sncconfigChannel.GetSNCConfigFiles(_opco.ToLower(), version) : streamTest;
                     XmlSerializer ser = new XmlSerializer(typeof(sncConfig));
 
-                    _sncConfig = (sncConfig)ser.Deserialize(returnStream);
-                    returnStream.Close();
+                    try
+                    {
+                        _sncConfig = (sncConfig)ser.Deserialize(returnStream);
+                    }
+                    finally
+                    {
+                        returnStream.Close();
+                    }
                     sncConfigData = new sncConfigData(_sncConfig);
                 }
                 catch (Exception e)
@@ -127,6 +140,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
         public void Dispose()
         {
+            // Aborting the factory also releases the channel it made.
+            if (_factory != null)
+            {
+                _factory.Abort();
+                _factory = null;
+            }
             _sncconfigChannel = null;
             _sncConfig = null;
         }

@@ -82,7 +82,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
                     string[] splitLine = line.Split(new char[] { '=' });
                     if (2 == splitLine.Length)
                     {
-                        _data.Add(splitLine[0].ToLower(), splitLine[1]);
+                        // A key given twice keeps its last value.
+                        _data[splitLine[0].ToLower()] = splitLine[1];
                     }
                 }
                 if (0 != _data.Count())
@@ -137,10 +138,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
                 {
                     StreamReader streamReader = new StreamReader(streamFile);
 
-                    doc = XDocument.Load(streamReader);
-
-                    streamReader.Close();
-                    streamFile.Close();
+                    try
+                    {
+                        doc = XDocument.Load(streamReader);
+                    }
+                    finally
+                    {
+                        streamReader.Close();
+                        streamFile.Close();
+                    }
                 }
                 webClient.Dispose();
             }
