@@ -198,11 +198,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
             //
             // Fire the update event if it is subscribed
             //
-            if (null != _update)
+            // Read once, so a handler removed after the check cannot leave it null.
+            Update update = _update;
+            if (null != update)
             {
                 // State is passed by reference, so subscribers see the same instance that later
                 // checks update.
-                _update(_state);
+                update(_state);
             }
         }
 
@@ -211,9 +213,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
             //
             // Fire the error event if it is subscribed
             //
-            if (null != _onError)
+            Error onError = _onError;
+            if (null != onError)
             {
-                _onError(errorcode);
+                onError(errorcode);
             }
         }
 
