@@ -1,9 +1,17 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.ServiceModel;
+using System.Threading;
+using System.Xml;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using Microsoft.Win32;
 using Xunit;
 
@@ -45,6 +53,21 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void TheUpgradeWarningFractionIsReadWithAPointUnderACommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(85, InfrastructureDirector.PersistenceManager.Configuration.GetUpgradeWarningLevelPercentage(), 6);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void AfterADriveLetterChangeAFolderAlreadyUnderTheNewLetterStays()
         {
             IDBProvider db = DomainDirector.ProviderManager.DB;
@@ -60,6 +83,66 @@ namespace SyncDrive.Tests
 
             Assert.Equal(path, db.GetFolderByRemotePath("/", (long)Origin.Sync).LocalPath);
             Assert.NotNull(db.GetFolderByLocalPath(folder, (long)Origin.Sync));
+        }
+
+        [Fact]
+        public void ConfigXmlWithAnEmptyElementAndACommentIsRead()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<config><urlEndpoints><!-- service --><dvendpoint>/dv</dvendpoint></urlEndpoints><faq/></config>");
+
+            Config config = new Config(ref doc);
+
+            Assert.Equal("", config.Raw["faq"]);
+            Assert.Equal("/dv", ((Config)config.Raw["urlEndpoints"]).Raw["dvendpoint"]);
+        }
+
+        [Fact]
+        public void AutoDetectProxyTakesTheSystemsProxy()
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:3128");
+            try
+            {
+                new RegistryProvider().ProxyType = ProxyConfigType.AutoDetectProxy;
+                WebHttpBinding binding = new WebHttpBinding();
+                IOHelper.ConfigureProxy(ref binding);
+                Assert.Equal(new Uri("http://127.0.0.1:3128/"), WebRequest.DefaultWebProxy.GetProxy(new Uri("http://config.example/")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("http_proxy", null);
+                WebRequest.DefaultWebProxy = proxy;
+            }
+        }
+
+        [Fact]
+        public void ARunningCheckThatFoundTheMutexTakenReleasesNothing()
+        {
+            // The named mutex exists (another instance holds it) while no process runs this program;
+            // the check runs on a thread of its own, which does not hold the mutex.
+            using (Mutex other = new Mutex(false, "Jalvaria.SyncDrive.AppRunningMutex"))
+            {
+                bool running = true;
+                Exception error = null;
+                Thread check = new Thread(() =>
+                {
+                    ThreadingManager threading = new ThreadingManager();
+                    try
+                    {
+                        running = threading.ProcessAlreadyRunning();
+                        threading.ReleaseMutex();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
+                check.Start();
+                check.Join();
+                Assert.Null(error);
+                Assert.False(running);
+            }
         }
     }
 }

@@ -80,18 +80,23 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                 // up threadpool callbacks.
                 if (_mutex.WaitOne(1000))
                 {
-                    if (_pipeLogger != null)
+                    try
                     {
-                        // This reconnects with the stored name and server, so buffered events
-                        // drain once the log server comes back.
-                        if (_pipeLogger.Connect(_pipeLogger.Name, _pipeLogger.Server))
+                        if (_pipeLogger != null)
                         {
-                            _pipeLogger.Flush();
+                            // This reconnects with the stored name and server, so buffered events
+                            // drain once the log server comes back.
+                            if (_pipeLogger.Connect(_pipeLogger.Name, _pipeLogger.Server))
+                            {
+                                _pipeLogger.Flush();
+                            }
                         }
                     }
-                    // If Connect or Flush throws, the catch below swallows the exception and this
-                    // release is skipped.
-                    _mutex.ReleaseMutex();
+                    finally
+                    {
+                        // Released even if Connect or Flush throws; the catch below swallows it.
+                        _mutex.ReleaseMutex();
+                    }
                 }
             }
             catch (Exception)
@@ -443,12 +448,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
         /// </summary>
         internal void RollOver()
         {
-            // This builds "dir\base" + count of files with the same extension + extension.
+            // This builds dir, separator, base + count of files with the same extension + extension.
             // Example: log.txt in a folder holding 3 .txt files becomes log3.txt.
             StringBuilder file = new StringBuilder();
             FileInfo fileInfo = new FileInfo(LogPath);
             file.Append(fileInfo.Directory.FullName);
-            file.Append(@"\");
+            file.Append(Path.DirectorySeparatorChar);
 
             int lastIndex = fileInfo.Name.LastIndexOf(".");
             // A name with no dot, or only a leading dot, leaves LogPath unchanged.
@@ -479,8 +484,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 if (_File != null)
                 {
-                    // On size overflow the writer and file are closed, and the next block reopens
-                    // LogPath in append mode.
+                    // On size overflow the writer and file are closed, LogPath moves on to a new
+                    // numbered file, and the next block opens it in append mode.
                     if (_File.Length > MAX_FILE_SIZE)
                     {
                         fRollOver = true;
@@ -488,6 +493,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                         _Stream.Close();
                         _File.Close();
                         _File = null;
+                        RollOver();
                     }
                 }
             }
@@ -506,8 +512,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                     _Stream = new StreamWriter(_File);
                     if (fRollOver)
                     {
-                        // The "(truncated)" header marks a reopen after the size limit was
-                        // crossed.
+                        // The "(truncated)" header marks the file opened after the size limit
+                        // was crossed.
                         _Stream.WriteLine(DateTime.Now + "\tLogging commencing (truncated)");
                     }
                     else
@@ -574,7 +580,19 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 if (_LogToFile)
                 {
-                    LogEventToFile(eSeverity, component, sText);
+                    // The size check, roll-over and reopen of the shared file run under the mutex
+                    // too, so two threads never close or reopen it at once.
+                    if (_mutex.WaitOne())
+                    {
+                        try
+                        {
+                            LogEventToFile(eSeverity, component, sText);
+                        }
+                        finally
+                        {
+                            _mutex.ReleaseMutex();
+                        }
+                    }
                 }
                 if (_LogToPipe)
                 {
@@ -584,11 +602,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                         // wait for the mutex
                         if (_mutex.WaitOne())
                         {
-                            // write event to pipe
-                            _pipeLogger.LogEvent(eSeverity, component, sText);
-
-                            // release mutex
-                            _mutex.ReleaseMutex();
+                            try
+                            {
+                                // write event to pipe
+                                _pipeLogger.LogEvent(eSeverity, component, sText);
+                            }
+                            finally
+                            {
+                                // release mutex
+                                _mutex.ReleaseMutex();
+                            }
                         }
                     }
                 }
