@@ -66,7 +66,7 @@ namespace SyncDrive.Tests
         {
             string folder = MusicFolder("wizard");
             Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
-            iTunesWizard wizard = new iTunesWizard { Artists = new Dictionary<string, iTunesWizard.Artist>() };
+            iTunesWizard wizard = new iTunesWizard();
             ManualResetEvent ready = new ManualResetEvent(false);
             wizard.OnStage += (stage, data) => { if (stage == iTunesWizard.Stage.Ready) ready.Set(); };
             wizard.LoadITunes();

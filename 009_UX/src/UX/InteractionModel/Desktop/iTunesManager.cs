@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
@@ -36,7 +35,6 @@ namespace UX.InteractionModel.Desktop
             Text = Application.ProductName;
             ClientSize = new Size(480, 360);
             StartPosition = FormStartPosition.CenterScreen;
-            _wizard.Artists = new Dictionary<string, iTunesWizard.Artist>();
             _wizard.SetBounds(0, 0, 480, 310);
             _wizard.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             _status.SetBounds(10, 322, 290, 30);

@@ -34,7 +34,7 @@ namespace UX.InteractionModel.Desktop
         public delegate void StageHandler(Stage stage, Object data);
         public event StageHandler OnStage;
         
-        public Dictionary<string, Artist> Artists;
+        public Dictionary<string, Artist> Artists = new Dictionary<string, Artist>();
         private BackgroundWorker worker;        // Thread to do iTunes read to allow background inialzation
         public string UnknownArtistText { get; set; }
         public string UnknownAlbumText { get; set; }
