@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CloudService;
@@ -96,6 +97,42 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void AnAlbumListedCheckedChangesOnlyThatAlbum()
+        {
+            string folder = MusicFolder("albums");
+            Write(Path.Combine(folder, "Artist A", "Album 3", "four.mp3"), 500);
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, folder);
+                iTunesWizard.Artist artist = wizard.Artists["Artist A"];
+                artist.Albums[1].SelectionState = CheckState.Checked;
+
+                // Selecting the artist lists its albums, the second one checked.
+                List(wizard, "lstArtist").SelectedItem = "Artist A";
+                Application.DoEvents();
+                wizard.Tally();
+
+                Assert.Equal(CheckState.Unchecked, artist.Albums[0].SelectionState);
+                Assert.Equal(artist.Albums[1].Tracks.Count, wizard.TrackCount);
+            }
+        }
+
+        [Fact]
+        public void TheWholeLibraryCheckedBeforeAnArtistIsSelectedIsTallied()
+        {
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, MusicFolder("all"));
+                long tracks = -1;
+                wizard.OnSize += (size, count) => tracks = count;
+
+                wizard.PrevailingState = CheckState.Checked;
+
+                Assert.True(Tray.WaitFor(() => tracks == 3));
+            }
+        }
+
+        [Fact]
         public void MediaCloudUploadsNoMoreTracksThanTheLimit()
         {
             string folder = MusicFolder("tracklimit");
@@ -133,6 +170,29 @@ namespace SyncDrive.Tests
         {
             return new MediaCloud(DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.VaultExtensions,
                 DomainDirector.ProviderManager.UserAuth, _helper, DomainDirector.WatchedFoldersCollection.BackupRepository.name, Log.Logging);
+        }
+
+        /// <summary>
+        /// The wizard on a shown form with the folder's library loaded and its lists answering
+        /// the user, as iTunesManager has it at Ready.
+        /// </summary>
+        private static iTunesWizard ShownWizard(Form form, string folder)
+        {
+            Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
+            iTunesWizard wizard = new iTunesWizard();
+            form.Controls.Add(wizard);
+            form.Show();
+            bool ready = false;
+            wizard.OnStage += (stage, data) => ready |= stage == iTunesWizard.Stage.Ready;
+            wizard.LoadITunes();
+            Assert.True(Tray.WaitFor(() => ready));
+            wizard.EnableListEvents = true;
+            return wizard;
+        }
+
+        private static CheckedListBox List(iTunesWizard wizard, string name)
+        {
+            return (CheckedListBox)typeof(iTunesWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
         }
 
         /// <summary>

@@ -422,12 +422,13 @@ namespace UX.InteractionModel.Desktop
 
         internal void ProcessAlbumClick(int inex, CheckState value)
         {
-            String albumName = lstAlbum.SelectedItem.ToString();
+            String albumName = lstAlbum.Items[inex].ToString();
 	        Album album = Artists[lstArtist.SelectedItem.ToString()].Albums.Find(delegate(Album lhs) { return (lhs.Name == albumName); });
 
 	        album.SelectionState = value;
-	        // An Indeterminate album keeps its tracks' individual states.
-	        if(value != CheckState.Indeterminate)
+	        // An Indeterminate album keeps its tracks' individual states; the track list shows
+	        // only the selected album's.
+	        if(value != CheckState.Indeterminate && inex == lstAlbum.SelectedIndex)
 	        {
 		        for(int index = 0, count = lstTracks.Items.Count; index < count; index++)
 		        {
@@ -462,16 +463,17 @@ namespace UX.InteractionModel.Desktop
 
         internal void ProcessArtistClick(int inex, CheckState value)
         {
-	        Artist artist = Artists[lstArtist.SelectedItem.ToString()];
+	        Artist artist = Artists[lstArtist.Items[inex].ToString()];
 
 	        // Checked or Unchecked cascades through every album to its tracks; Indeterminate
-	        // changes nothing below.
+	        // changes nothing below. The album list shows only the selected artist's albums.
 	        if(value != CheckState.Indeterminate)
 	        {
-		        for(int index = 0, count = lstAlbum.Items.Count; index < count; index++)
+		        for(int index = 0, count = artist.Albums.Count; index < count; index++)
 		        {
 			        artist.Albums[index].SelectionState = value;
-			        lstAlbum.SetItemCheckState(index,  value);
+			        if(inex == lstArtist.SelectedIndex)
+				        lstAlbum.SetItemCheckState(index,  value);
 		        }
 	        }
 	        SizeChange();
