@@ -133,6 +133,21 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void ALoadThatFailsOnATrackStillEndsReady()
+        {
+            string folder = MusicFolder("failing");
+            using (Form form = new Form())
+            {
+                // A track's file is deleted once the library is listed: reading its size fails.
+                ShownWizard(form, folder, (stage, data) =>
+                {
+                    if (stage == iTunesWizard.Stage.Loading)
+                        File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
+                });
+            }
+        }
+
+        [Fact]
         public void MediaCloudUploadsNoMoreTracksThanTheLimit()
         {
             string folder = MusicFolder("tracklimit");
@@ -174,15 +189,16 @@ namespace SyncDrive.Tests
 
         /// <summary>
         /// The wizard on a shown form with the folder's library loaded and its lists answering
-        /// the user, as iTunesManager has it at Ready.
+        /// the user, as iTunesManager has it at Ready; stages also sees the load's stages.
         /// </summary>
-        private static iTunesWizard ShownWizard(Form form, string folder)
+        private static iTunesWizard ShownWizard(Form form, string folder, iTunesWizard.StageHandler stages = null)
         {
             Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
             iTunesWizard wizard = new iTunesWizard();
             form.Controls.Add(wizard);
             form.Show();
             bool ready = false;
+            wizard.OnStage += stages;
             wizard.OnStage += (stage, data) => ready |= stage == iTunesWizard.Stage.Ready;
             wizard.LoadITunes();
             Assert.True(Tray.WaitFor(() => ready));

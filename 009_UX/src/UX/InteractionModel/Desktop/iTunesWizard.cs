@@ -88,6 +88,7 @@ namespace UX.InteractionModel.Desktop
 
             BackgroundWorker backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.worker_DoWork);
+            backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
             worker = backgroundWorker1;
 
         }
@@ -112,6 +113,19 @@ namespace UX.InteractionModel.Desktop
                 IITTrackCollection tracks = _iTunesApp.LibraryPlaylist.Tracks;
                 LoadTracks(tracks);
                 emitStage(Stage.Ready);
+        }
+
+        /// <summary>
+        /// A load that failed (an iTunes call threw) is logged and still ends in Ready, with the
+        /// tracks read so far.
+        /// </summary>
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                JalvaRia.Common.Log.LogError("Loading the iTunes library failed", e.Error);
+                emitStage(Stage.Ready);
+            }
         }
 
        internal void LoadTracks(IITTrackCollection tracks)
