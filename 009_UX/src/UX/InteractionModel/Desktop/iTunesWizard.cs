@@ -100,7 +100,7 @@ namespace UX.InteractionModel.Desktop
         /// </summary>
         private void app_OnCOMCallsEnabledEvent()
         {
-	        worker.RunWorkerAsync();
+	        LoadITunes();
         }
 
         /// <summary>
