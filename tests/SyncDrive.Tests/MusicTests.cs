@@ -148,6 +148,27 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void TheListsIgnoreTheUserWhileTheLibraryLoadsAgain()
+        {
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, MusicFolder("reload"));
+                ManualResetEvent listed = new ManualResetEvent(false);
+                ManualResetEvent picked = new ManualResetEvent(false);
+                bool ready = false;
+                wizard.OnArtist += artist => { listed.Set(); picked.WaitOne(10000); };
+                wizard.OnStage += (stage, data) => ready |= stage == iTunesWizard.Stage.Ready;
+                wizard.LoadITunes();
+                Assert.True(listed.WaitOne(10000));
+                // The user picks the first artist listed before the load has read its albums.
+                Assert.True(Tray.WaitFor(() => List(wizard, "lstArtist").Items.Count > 0));
+                List(wizard, "lstArtist").SelectedIndex = 0;
+                picked.Set();
+                Assert.True(Tray.WaitFor(() => ready));
+            }
+        }
+
+        [Fact]
         public void MediaCloudUploadsNoMoreTracksThanTheLimit()
         {
             string folder = MusicFolder("tracklimit");

@@ -256,9 +256,11 @@ namespace UX.InteractionModel.Desktop
         public void LoadITunes()
         {
             // RunWorkerAsync throws InvalidOperationException while the worker is busy, so a
-            // reload during a load is ignored.
+            // reload during a load is ignored. The lists stop reacting while the worker fills
+            // Artists; the host turns them on again at Ready.
             if (this.worker.IsBusy != true && IsITunesAvailable == true)
             {
+                this.EnableListEvents = false;
                 this.Artists.Clear();
                 this.lstAlbum.Items.Clear();
                 this.lstArtist.Items.Clear();
@@ -275,7 +277,8 @@ namespace UX.InteractionModel.Desktop
 
         private void lstArtist_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            // EnableListEvents starts false, so the lists don't react until the host turns it on.
+            // EnableListEvents starts false and LoadITunes turns it off, so the lists don't react
+            // until the host turns it on.
             if (EnableListEvents ==false)
 	            return;
 
