@@ -9,6 +9,7 @@ using CloudServer = CloudService.CloudServer;
 using CloudServerOptions = CloudService.CloudServerOptions;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
@@ -198,6 +199,28 @@ namespace SyncDrive.Tests
 
             public void OnCompleted()
             {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The end of an update in the signed-in program.
+    /// </summary>
+    [Collection("Program")]
+    public class ApplicationUpdateInstallerTests
+    {
+        [Fact]
+        public void AnInstallerThatCannotStartLeavesTheProgramRunning()
+        {
+            try
+            {
+                Program.OnApplicationUpdateDownloaded(Path.Combine(TestEnvironment.Root, "missing", "SDAPPUP.exe"), "2.0.0.0");
+                Assert.False(DomainDirector.WatchedFoldersCollection.IsExiting);
+            }
+            finally
+            {
+                DomainDirector.WatchedFoldersCollection.IsExiting = false;
+                Program.ApplicationVisible(true);
             }
         }
     }

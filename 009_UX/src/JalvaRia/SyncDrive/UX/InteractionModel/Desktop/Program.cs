@@ -733,6 +733,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             catch (Exception ex)
             {
                 Log.LogError("Cannot start installer", ex);
+                // Reported as a failed update; the program keeps running.
+                OnApplicationUpdateDownloadError(version, ex);
+                return;
             }
             DismissDownloadProgressDialog();
 
