@@ -62,7 +62,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     }
                     else
                     {
-                        // Reset clears a signal left from an earlier round so new waiters block
+                        // Reset clears a signal left from an earlier sign-in so new waiters block
                         // again.
                         _eventDialogClosed.Reset();
                     }
@@ -106,15 +106,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     _login.Dispose();
                     _login = null;
                     Program.LoginFormInstance = null;
+                }
 
-                    if (null != _eventDialogClosed)
-                    {
-                        _eventDialogClosed.Set();
-                    }
-                    else
-                    {
-                        JalvaRia.Common.Log.LogError("_eventDialogClosed is NULL");
-                    }
+                if (null != _eventDialogClosed)
+                {
+                    _eventDialogClosed.Set();
+                }
+                else
+                {
+                    JalvaRia.Common.Log.LogError("_eventDialogClosed is NULL");
                 }
 
                 return;
