@@ -120,10 +120,13 @@ namespace UX.InteractionModel.Desktop
 
 		private void RecentActivity_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// Cancelling keeps the form alive and still subscribed, so it keeps updating while
-			// hidden.
-			e.Cancel = true;
-			Hide();
+			// Cancelling the user's close keeps the form alive and still subscribed, so it keeps
+			// updating while hidden; an application exit or shutdown closes it.
+			if (e.CloseReason == CloseReason.UserClosing)
+			{
+				e.Cancel = true;
+				Hide();
+			}
 		}
 
 		private void clearList_Click(object sender, EventArgs e)
