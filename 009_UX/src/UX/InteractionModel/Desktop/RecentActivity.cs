@@ -131,7 +131,10 @@ namespace UX.InteractionModel.Desktop
 
 		private void clearList_Click(object sender, EventArgs e)
 		{
+			Control[] items = itemList.Controls.Cast<Control>().ToArray();
 			itemList.Controls.Clear();
+			foreach (Control item in items)
+				item.Dispose();
 			UpdateItemCount();
 		}
 
