@@ -138,9 +138,10 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     {
                         if (0 == RetryCounter)
                         {
-                            // Exec.Initialize returns true when it starts in offline mode. That
-                            // value is passed to every retry and also decides, after the loop,
-                            // whether the UI is started at all.
+                            // Exec.Initialize returns true when another instance is already
+                            // running (an offline start is NetworkAccessManager.StartedOffline).
+                            // That value is passed to every retry and also decides, after the
+                            // loop, whether the UI is started at all.
                             bOfflineMode = Exec.Initialize(Args, new DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
                         }
                         else
@@ -197,8 +198,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     }
                 }
 
-                // Offline mode returns before Application.Run, so no tray UI is started in that
-                // case.
+                // A second instance returns before Application.Run, once Exec.Initialize has
+                // copied its files to the drive or shown the drive.
                 if (bOfflineMode)
                 {
                     return;
