@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CloudService;
@@ -67,7 +68,7 @@ namespace SyncDrive.Tests
         {
             string folder = MusicFolder("wizard");
             Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
-            iTunesWizard wizard = new iTunesWizard { Artists = new Dictionary<string, iTunesWizard.Artist>() };
+            iTunesWizard wizard = new iTunesWizard();
             ManualResetEvent ready = new ManualResetEvent(false);
             wizard.OnStage += (stage, data) => { if (stage == iTunesWizard.Stage.Ready) ready.Set(); };
             wizard.LoadITunes();
@@ -94,6 +95,78 @@ namespace SyncDrive.Tests
             Assert.Null(Stored(folder + "/Artist B/Album 2/three.mp3"));
             Assert.Equal("Library", _program.Server.Store.FindAccountByName("alice").Playlists.Single().Name);
             Assert.NotEqual("", _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library).uid);
+        }
+
+        [Fact]
+        public void AnAlbumListedCheckedChangesOnlyThatAlbum()
+        {
+            string folder = MusicFolder("albums");
+            Write(Path.Combine(folder, "Artist A", "Album 3", "four.mp3"), 500);
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, folder);
+                iTunesWizard.Artist artist = wizard.Artists["Artist A"];
+                artist.Albums[1].SelectionState = CheckState.Checked;
+
+                // Selecting the artist lists its albums, the second one checked.
+                List(wizard, "lstArtist").SelectedItem = "Artist A";
+                Application.DoEvents();
+                wizard.Tally();
+
+                Assert.Equal(CheckState.Unchecked, artist.Albums[0].SelectionState);
+                Assert.Equal(artist.Albums[1].Tracks.Count, wizard.TrackCount);
+            }
+        }
+
+        [Fact]
+        public void TheWholeLibraryCheckedBeforeAnArtistIsSelectedIsTallied()
+        {
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, MusicFolder("all"));
+                long tracks = -1;
+                wizard.OnSize += (size, count) => tracks = count;
+
+                wizard.PrevailingState = CheckState.Checked;
+
+                Assert.True(Tray.WaitFor(() => tracks == 3));
+            }
+        }
+
+        [Fact]
+        public void ALoadThatFailsOnATrackStillEndsReady()
+        {
+            string folder = MusicFolder("failing");
+            using (Form form = new Form())
+            {
+                // A track's file is deleted once the library is listed: reading its size fails.
+                ShownWizard(form, folder, (stage, data) =>
+                {
+                    if (stage == iTunesWizard.Stage.Loading)
+                        File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
+                });
+            }
+        }
+
+        [Fact]
+        public void TheListsIgnoreTheUserWhileTheLibraryLoadsAgain()
+        {
+            using (Form form = new Form())
+            {
+                iTunesWizard wizard = ShownWizard(form, MusicFolder("reload"));
+                ManualResetEvent listed = new ManualResetEvent(false);
+                ManualResetEvent picked = new ManualResetEvent(false);
+                bool ready = false;
+                wizard.OnArtist += artist => { listed.Set(); picked.WaitOne(10000); };
+                wizard.OnStage += (stage, data) => ready |= stage == iTunesWizard.Stage.Ready;
+                wizard.LoadITunes();
+                Assert.True(listed.WaitOne(10000));
+                // The user picks the first artist listed before the load has read its albums.
+                Assert.True(Tray.WaitFor(() => List(wizard, "lstArtist").Items.Count > 0));
+                List(wizard, "lstArtist").SelectedIndex = 0;
+                picked.Set();
+                Assert.True(Tray.WaitFor(() => ready));
+            }
         }
 
         [Fact]
@@ -146,6 +219,30 @@ namespace SyncDrive.Tests
         {
             return new MediaCloud(DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.VaultExtensions,
                 DomainDirector.ProviderManager.UserAuth, _helper, DomainDirector.WatchedFoldersCollection.BackupRepository.name, Log.Logging);
+        }
+
+        /// <summary>
+        /// The wizard on a shown form with the folder's library loaded and its lists answering
+        /// the user, as iTunesManager has it at Ready; stages also sees the load's stages.
+        /// </summary>
+        private static iTunesWizard ShownWizard(Form form, string folder, iTunesWizard.StageHandler stages = null)
+        {
+            Environment.SetEnvironmentVariable("SYNCDRIVE_MUSIC_FOLDER", folder);
+            iTunesWizard wizard = new iTunesWizard();
+            form.Controls.Add(wizard);
+            form.Show();
+            bool ready = false;
+            wizard.OnStage += stages;
+            wizard.OnStage += (stage, data) => ready |= stage == iTunesWizard.Stage.Ready;
+            wizard.LoadITunes();
+            Assert.True(Tray.WaitFor(() => ready));
+            wizard.EnableListEvents = true;
+            return wizard;
+        }
+
+        private static CheckedListBox List(iTunesWizard wizard, string name)
+        {
+            return (CheckedListBox)typeof(iTunesWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
         }
 
         /// <summary>

@@ -120,15 +120,21 @@ namespace UX.InteractionModel.Desktop
 
 		private void RecentActivity_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// Cancelling keeps the form alive and still subscribed, so it keeps updating while
-			// hidden.
-			e.Cancel = true;
-			Hide();
+			// Cancelling the user's close keeps the form alive and still subscribed, so it keeps
+			// updating while hidden; an application exit or shutdown closes it.
+			if (e.CloseReason == CloseReason.UserClosing)
+			{
+				e.Cancel = true;
+				Hide();
+			}
 		}
 
 		private void clearList_Click(object sender, EventArgs e)
 		{
+			Control[] items = itemList.Controls.Cast<Control>().ToArray();
 			itemList.Controls.Clear();
+			foreach (Control item in items)
+				item.Dispose();
 			UpdateItemCount();
 		}
 

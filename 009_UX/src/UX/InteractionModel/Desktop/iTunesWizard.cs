@@ -34,7 +34,7 @@ namespace UX.InteractionModel.Desktop
         public delegate void StageHandler(Stage stage, Object data);
         public event StageHandler OnStage;
         
-        public Dictionary<string, Artist> Artists;
+        public Dictionary<string, Artist> Artists = new Dictionary<string, Artist>();
         private BackgroundWorker worker;        // Thread to do iTunes read to allow background inialzation
         public string UnknownArtistText { get; set; }
         public string UnknownAlbumText { get; set; }
@@ -88,6 +88,7 @@ namespace UX.InteractionModel.Desktop
 
             BackgroundWorker backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.worker_DoWork);
+            backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
             worker = backgroundWorker1;
 
         }
@@ -99,7 +100,7 @@ namespace UX.InteractionModel.Desktop
         /// </summary>
         private void app_OnCOMCallsEnabledEvent()
         {
-	        worker.RunWorkerAsync();
+	        LoadITunes();
         }
 
         /// <summary>
@@ -112,6 +113,19 @@ namespace UX.InteractionModel.Desktop
                 IITTrackCollection tracks = _iTunesApp.LibraryPlaylist.Tracks;
                 LoadTracks(tracks);
                 emitStage(Stage.Ready);
+        }
+
+        /// <summary>
+        /// A load that failed (an iTunes call threw) is logged and still ends in Ready, with the
+        /// tracks read so far.
+        /// </summary>
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                JalvaRia.Common.Log.LogError("Loading the iTunes library failed", e.Error);
+                emitStage(Stage.Ready);
+            }
         }
 
        internal void LoadTracks(IITTrackCollection tracks)
@@ -242,9 +256,11 @@ namespace UX.InteractionModel.Desktop
         public void LoadITunes()
         {
             // RunWorkerAsync throws InvalidOperationException while the worker is busy, so a
-            // reload during a load is ignored.
+            // reload during a load is ignored. The lists stop reacting while the worker fills
+            // Artists; the host turns them on again at Ready.
             if (this.worker.IsBusy != true && IsITunesAvailable == true)
             {
+                this.EnableListEvents = false;
                 this.Artists.Clear();
                 this.lstAlbum.Items.Clear();
                 this.lstArtist.Items.Clear();
@@ -261,7 +277,8 @@ namespace UX.InteractionModel.Desktop
 
         private void lstArtist_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            // EnableListEvents starts false, so the lists don't react until the host turns it on.
+            // EnableListEvents starts false and LoadITunes turns it off, so the lists don't react
+            // until the host turns it on.
             if (EnableListEvents ==false)
 	            return;
 
@@ -422,12 +439,13 @@ namespace UX.InteractionModel.Desktop
 
         internal void ProcessAlbumClick(int inex, CheckState value)
         {
-            String albumName = lstAlbum.SelectedItem.ToString();
+            String albumName = lstAlbum.Items[inex].ToString();
 	        Album album = Artists[lstArtist.SelectedItem.ToString()].Albums.Find(delegate(Album lhs) { return (lhs.Name == albumName); });
 
 	        album.SelectionState = value;
-	        // An Indeterminate album keeps its tracks' individual states.
-	        if(value != CheckState.Indeterminate)
+	        // An Indeterminate album keeps its tracks' individual states; the track list shows
+	        // only the selected album's.
+	        if(value != CheckState.Indeterminate && inex == lstAlbum.SelectedIndex)
 	        {
 		        for(int index = 0, count = lstTracks.Items.Count; index < count; index++)
 		        {
@@ -462,16 +480,17 @@ namespace UX.InteractionModel.Desktop
 
         internal void ProcessArtistClick(int inex, CheckState value)
         {
-	        Artist artist = Artists[lstArtist.SelectedItem.ToString()];
+	        Artist artist = Artists[lstArtist.Items[inex].ToString()];
 
 	        // Checked or Unchecked cascades through every album to its tracks; Indeterminate
-	        // changes nothing below.
+	        // changes nothing below. The album list shows only the selected artist's albums.
 	        if(value != CheckState.Indeterminate)
 	        {
-		        for(int index = 0, count = lstAlbum.Items.Count; index < count; index++)
+		        for(int index = 0, count = artist.Albums.Count; index < count; index++)
 		        {
 			        artist.Albums[index].SelectionState = value;
-			        lstAlbum.SetItemCheckState(index,  value);
+			        if(inex == lstArtist.SelectedIndex)
+				        lstAlbum.SetItemCheckState(index,  value);
 		        }
 	        }
 	        SizeChange();
