@@ -78,19 +78,23 @@ namespace SyncDrive.Tests
             Assert.Equal(2, wizard.TrackCount);
             Assert.Equal(3000UL, wizard.RequiredSize);
 
-            IMediaDiscoveryProgress progress = this;
-            for (int run = 0; run < 2; run++)
+            // As iTunesManager does, so that the engine's music pass does not upload them meanwhile.
+            lock (SyncDriveEngine.MediaUploadLock)
             {
-                MediaDiscoveryEngine discovery = new MediaDiscoveryEngine(_helper, Log.Logging, new IMediaDiscovery[] { new iTunesMediaDiscovery(wizard.Artists) });
-                discovery.Discover(ref progress);
-                discovery.WriteContent();
+                IMediaDiscoveryProgress progress = this;
+                for (int run = 0; run < 2; run++)
+                {
+                    MediaDiscoveryEngine discovery = new MediaDiscoveryEngine(_helper, Log.Logging, new IMediaDiscovery[] { new iTunesMediaDiscovery(wizard.Artists) });
+                    discovery.Discover(ref progress);
+                    discovery.WriteContent();
+                }
+                IPlaylist library = _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library);
+                Assert.Equal(new[] { "one", "two" }, library.Tracks.Where(t => t.SourceId.StartsWith(folder)).Select(t => t.Name).OrderBy(n => n));
+
+                Cloud().Go(this);
+
+                Assert.Equal(new long[] { 3, 3, -1 }, Statuses(folder));
             }
-            IPlaylist library = _helper.GetPlaylist(iTunesMediaDiscovery.Source, iTunesMediaDiscovery.Library);
-            Assert.Equal(new[] { "one", "two" }, library.Tracks.Where(t => t.SourceId.StartsWith(folder)).Select(t => t.Name).OrderBy(n => n));
-
-            Cloud().Go(this);
-
-            Assert.Equal(new long[] { 3, 3, -1 }, Statuses(folder));
             Assert.NotNull(Stored(folder + "/Artist A/Album 1/one.mp3"));
             Assert.Null(Stored(folder + "/Artist B/Album 2/three.mp3"));
             Assert.Equal("Library", _program.Server.Store.FindAccountByName("alice").Playlists.Single().Name);
@@ -172,35 +176,43 @@ namespace SyncDrive.Tests
         [Fact]
         public void MediaCloudUploadsNoMoreTracksThanTheLimit()
         {
-            string folder = MusicFolder("tracklimit");
-            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
-                _helper.AddTrack("test", file, Path.GetFileName(file), "", "", new FileInfo(file), true);
+            // As iTunesManager does, so that the engine's music pass does not upload them meanwhile.
+            lock (SyncDriveEngine.MediaUploadLock)
+            {
+                string folder = MusicFolder("tracklimit");
+                foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
+                    _helper.AddTrack("test", file, Path.GetFileName(file), "", "", new FileInfo(file), true);
 
-            TrackLimit = 1;
-            Cloud().Go(this);
-            Assert.Equal(1, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
+                TrackLimit = 1;
+                Cloud().Go(this);
+                Assert.Equal(1, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
 
-            TrackLimit = -1;
-            Cloud().Go(this);
-            Assert.Equal(3, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
+                TrackLimit = -1;
+                Cloud().Go(this);
+                Assert.Equal(3, Statuses(folder).Count(s => s == DBConstants.SQLDB_STATUS_SYNCED));
+            }
         }
 
         [Fact]
         public void MediaVaultEngineEndsTheBatchOnceTheLimitIsPassedAndKeepsFailuresPending()
         {
-            string folder = MusicFolder("batch");
-            foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
-                _db.AddFileLocal(file, new FileInfo(file).Length, DBConstants.SQLDB_OPERATION_UPLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
-            File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
-            MediaVaultEngine engine = new MediaVaultEngine(_db, DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.UserAuth,
-                DomainDirector.WatchedFoldersCollection.BackupRepository, 500, Log.Logging);
+            // As iTunesManager does, so that the engine's music pass does not upload them meanwhile.
+            lock (SyncDriveEngine.MediaUploadLock)
+            {
+                string folder = MusicFolder("batch");
+                foreach (string file in Directory.GetFiles(folder, "*.mp3", SearchOption.AllDirectories).OrderBy(f => f))
+                    _db.AddFileLocal(file, new FileInfo(file).Length, DBConstants.SQLDB_OPERATION_UPLOAD, DBConstants.ORIGIN_MEDIA_MUSIC);
+                File.Delete(Path.Combine(folder, "Artist B", "Album 2", "three.mp3"));
+                MediaVaultEngine engine = new MediaVaultEngine(_db, DomainDirector.ProviderManager.Vault, DomainDirector.ProviderManager.UserAuth,
+                    DomainDirector.WatchedFoldersCollection.BackupRepository, 500, Log.Logging);
 
-            engine.Go();
-            Assert.Equal(new long[] { 3, 1, 1 }, Statuses(folder));
+                engine.Go();
+                Assert.Equal(new long[] { 3, 1, 1 }, Statuses(folder));
 
-            engine.Go();
-            engine.Go();
-            Assert.Equal(new long[] { 3, 3, 1 }, Statuses(folder));
+                engine.Go();
+                engine.Go();
+                Assert.Equal(new long[] { 3, 3, 1 }, Statuses(folder));
+            }
         }
 
         [Fact]
