@@ -52,10 +52,10 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         {
             // The path is passed as an unmanaged UTF-16 string because of SHCNF_PATHW; the buffer
             // is freed only after the synchronous, flushed notify.
-            IntPtr ppidl = Marshal.StringToHGlobalUni (obj);
+            IntPtr pathPtr = Marshal.StringToHGlobalUni (obj);
             Common.Imports.SHChangeNotify(Common.Imports.HChangeNotifyEventID.SHCNE_ATTRIBUTES,
-                Common.Imports.HChangeNotifyFlags.SHCNF_PATHW|Common.Imports.HChangeNotifyFlags.SHCNF_FLUSH, ppidl, IntPtr.Zero);
-            Marshal.FreeHGlobal(ppidl);
+                Common.Imports.HChangeNotifyFlags.SHCNF_PATHW|Common.Imports.HChangeNotifyFlags.SHCNF_FLUSH, pathPtr, IntPtr.Zero);
+            Marshal.FreeHGlobal(pathPtr);
         }
 
 
