@@ -403,8 +403,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			// driver cannot enforce local disk limits.
 			if (errorcode != 0)
 			{
-				string reason = "MINIFILTER";
-				throw new InitializationException(reason);
+				throw new InitializationException("MINIFILTER");
 			}
 			#endregion
 
@@ -443,8 +442,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 				DomainDirector.MinifilterCommsManager.SetUsage(_productName, usage, out errorcode, out errorstring);
 				if (errorcode != 0)
 				{
-					string reason = "MINIFILTER";
-					throw new InitializationException(reason);
+					throw new InitializationException("MINIFILTER");
 				}
 				#endregion
 			}
@@ -481,8 +479,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 DomainDirector.MinifilterCommsManager.SetUsage(_productName, usage, out errorcode, out errorstring);
                 if (errorcode != 0)
                 {
-                    string reason = "MINIFILTER";
-                    throw new InitializationException(reason);
+                    throw new InitializationException("MINIFILTER");
                 }
             }
 
