@@ -462,7 +462,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             // extension loaded must match that bitness.
             string userNamespaceHandler = executingPath + "\\" + (IntPtr.Size == 4 ? "UX.InteractionModel.ShellExt32.dll" : "UX.InteractionModel.ShellExt64.dll");
 
-            if (!DomainDirector.MappedDriveManager.MapDrive(letter, InfrastructureDirector.DiskManager.DriveFolderUnderAppData, userNamespaceHandler, 0, Exec._productName))
+            if (!DomainDirector.MappedDriveManager.MapDrive(letter, InfrastructureDirector.DiskManager.DriveFolderUnderAppData, userNamespaceHandler, ApplicationConstants.ICON_INDEX, Exec._productName))
             {
                 Log.LogError("Failed to map virtual drive");
                 Log.LogFatal("Application terminated abnormally");
