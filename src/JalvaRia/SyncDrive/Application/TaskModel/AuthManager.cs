@@ -222,7 +222,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel {
 
 			} catch (DVConnectionException dve) {
 
-                // UNAUTHORIZED from the connection layer is reported as a proxy sign-in problem;
+                // ProxyAuthRequired from the connection layer is reported as a proxy sign-in problem;
                 // account failures arrive as DVAuthenticationException instead.
                 if (dve.Code == DVConnectionException.ErrorCode.ProxyAuthRequired) {
                     return LoginStates.ProxyAuthRequired;
