@@ -403,8 +403,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			// driver cannot enforce local disk limits.
 			if (errorcode != 0)
 			{
-				string reason = "MINIFILTER";
-				throw new InitializationException(reason);
+				throw new InitializationException("MINIFILTER");
 			}
 			#endregion
 
@@ -443,8 +442,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 				DomainDirector.MinifilterCommsManager.SetUsage(_productName, usage, out errorcode, out errorstring);
 				if (errorcode != 0)
 				{
-					string reason = "MINIFILTER";
-					throw new InitializationException(reason);
+					throw new InitializationException("MINIFILTER");
 				}
 				#endregion
 			}
@@ -464,7 +462,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             // extension loaded must match that bitness.
             string userNamespaceHandler = executingPath + "\\" + (IntPtr.Size == 4 ? "UX.InteractionModel.ShellExt32.dll" : "UX.InteractionModel.ShellExt64.dll");
 
-            if (!DomainDirector.MappedDriveManager.MapDrive(letter, InfrastructureDirector.DiskManager.DriveFolderUnderAppData, userNamespaceHandler, 0, Exec._productName))
+            if (!DomainDirector.MappedDriveManager.MapDrive(letter, InfrastructureDirector.DiskManager.DriveFolderUnderAppData, userNamespaceHandler, ApplicationConstants.ICON_INDEX, Exec._productName))
             {
                 Log.LogError("Failed to map virtual drive");
                 Log.LogFatal("Application terminated abnormally");
@@ -481,8 +479,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 DomainDirector.MinifilterCommsManager.SetUsage(_productName, usage, out errorcode, out errorstring);
                 if (errorcode != 0)
                 {
-                    string reason = "MINIFILTER";
-                    throw new InitializationException(reason);
+                    throw new InitializationException("MINIFILTER");
                 }
             }
 
