@@ -43,10 +43,10 @@ namespace Infrastructure.RESTModel.DV
 
         protected override void MakeRequest()
         {
-            string requestMessageJson = "client_id={0}&client_secret={1}&grant_type={2}&tenant_id={3}";
+            string requestBodyFormat = "client_id={0}&client_secret={1}&grant_type={2}&tenant_id={3}";
             // The username and password go in as client_id and client_secret, already URL-encoded
             // by the caller.
-            string requestBody = string.Format(requestMessageJson, _username, _password, _configuration.GetGrant(), _configuration.GetTenantId());
+            string requestBody = string.Format(requestBodyFormat, _username, _password, _configuration.GetGrant(), _configuration.GetTenantId());
 
             _stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(requestBody));
 
