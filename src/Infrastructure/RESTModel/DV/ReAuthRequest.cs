@@ -42,9 +42,9 @@ namespace Infrastructure.RESTModel.DV
         {
             // Builds a form-encoded body; the values go in as they are, so they must already be
             // safe for form encoding.
-            string key = string.Format("client_id={0}&grant_type=refresh_token&refresh_token={1}&tenant_id={2}", _lcid, _refreshToken, _tenantid);
+            string requestBody = string.Format("client_id={0}&grant_type=refresh_token&refresh_token={1}&tenant_id={2}", _lcid, _refreshToken, _tenantid);
             // The request body is sent as UTF-8 bytes.
-            _stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(key));
+            _stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(requestBody));
 
             Logging.LogInformation("Auth", "Making re-authentication request...");
             // The reply arrives in a separate stream; _stream still holds the request body
