@@ -112,7 +112,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     _uri = new Uri(_configuration.GetAuthUri());
 
                     _factory = new WebChannelFactory<IAuth>(binding, _uri);
-                    _authChannel = (IAuth)_factory.CreateChannel();
+                    _authChannel = _factory.CreateChannel();
                     if (_authChannel != null)
                     {
                         _baseUrl = _configuration.GetAuthUri();
