@@ -164,9 +164,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             try
             {
                 Log.LogDebug0("AuthenticateUser");
-                string temp1 = Utilities.URLEncode(username);
-                string temp2 = Utilities.URLEncode(password);
-                global::Infrastructure.RESTModel.DV.BaseRequest req = new global::Infrastructure.RESTModel.DV.AuthRequest(temp1, temp2, ref _configuration, ref _authChannel);
+                string encodedUsername = Utilities.URLEncode(username);
+                string encodedPassword = Utilities.URLEncode(password);
+                global::Infrastructure.RESTModel.DV.BaseRequest req = new global::Infrastructure.RESTModel.DV.AuthRequest(encodedUsername, encodedPassword, ref _configuration, ref _authChannel);
 
                 // Headers set on WebOperationContext.Current only apply inside this scope, so they
                 // must be added after it opens and before Execute runs.
