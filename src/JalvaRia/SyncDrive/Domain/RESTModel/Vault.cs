@@ -185,8 +185,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 catch (Exception eX)
                 {
                     Logging.LogError("VaultWCF", "Vault server is unreachable: " + eX.Message);
-                    DVConnectionException dvConnectionException = new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Vault server is unreachable: " + eX.Message, eX);
-                    throw dvConnectionException;
+                    throw new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Vault server is unreachable: " + eX.Message, eX);
                 }
             }
         }
@@ -1853,8 +1852,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     // handler and without capturing a new cookie.
                     Stream stream = _vaultChannel.TESTListUsers(start.ToString(), size.ToString());
                     XmlSerializer newSerializer = new XmlSerializer(typeof(UserCollection));
-                    UserCollection accounts = (UserCollection)newSerializer.Deserialize(stream);
-                    return accounts;
+                    return (UserCollection)newSerializer.Deserialize(stream);
                 }
             }
             catch (Exception eX)
@@ -1897,8 +1895,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     Stream stream = _vaultChannel.TESTCreateUser(accountName, pwd, phone_number, 
                         email, first_name, last_name, notificationmethod);
                     XmlSerializer newSerializer = new XmlSerializer(typeof(VaultUser));
-                    VaultUser user = (VaultUser)newSerializer.Deserialize(stream);
-                    return user;
+                    return (VaultUser)newSerializer.Deserialize(stream);
                 }
             }
             catch (Exception eX)
