@@ -1084,7 +1084,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
             try
             {
-                String mydirname = remoteFilename;
+                String localFilename = remoteFilename;
                 String multipartBoundary;
 
                 // The local path is joined with a separator, so the file name must be given
@@ -1104,17 +1104,17 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 // metadata that refers to bytes already on the server.
                 if (string.IsNullOrEmpty(existingToken))
                 {
-                    reqStream = Utilities.OpenFile(localFilePath + mydirname);
+                    reqStream = Utilities.OpenFile(localFilePath + localFilename);
 
                     //register active stream
                     lock (_activeStreamLock) { _activeStreams.Add(reqStream); }
                 }
 
-                FileInfo f = new FileInfo(localFilePath + mydirname);
+                FileInfo f = new FileInfo(localFilePath + localFilename);
 
                 MultiStream multi;
 
-                multi = PrepareCreateFileRequest(remoteFilepath, remoteFilename, checksum, "", reqStream, multipartBoundary, mydirname, f, content, existingToken);
+                multi = PrepareCreateFileRequest(remoteFilepath, remoteFilename, checksum, "", reqStream, multipartBoundary, localFilename, f, content, existingToken);
 
                 //register active stream
                 lock (_activeStreamLock) { _activeStreams.Add(multi); }
@@ -1410,20 +1410,20 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
             try
             {
-                String mydirname = remoteFilename;
+                String localFilename = remoteFilename;
 
                 if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     localFilePath += Path.DirectorySeparatorChar;
                 }
 
-                FileInfo f = new FileInfo(localFilePath + mydirname);
+                FileInfo f = new FileInfo(localFilePath + localFilename);
 
                 List<ContentToken> listTokens = new List<ContentToken>();
 
                 // 10485760 is 10 MB, the same as _chunkSize; UploadChunks steps through the file
                 // using its own constant rather than this argument.
-                UploadChunks(userUid, localFilePath + mydirname, f.Length, 10485760, callback, ref listTokens);
+                UploadChunks(userUid, localFilePath + localFilename, f.Length, 10485760, callback, ref listTokens);
 
                 string tokenList = BuildTokenList(ref listTokens);
 
