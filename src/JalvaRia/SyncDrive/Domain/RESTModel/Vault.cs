@@ -1178,9 +1178,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             // single chunk of its own length.
             Int64 nextChunk = Math.Min(filesize, _chunkSize);
             List<IIoOperationEntity> operations = callback.Operations;
-            // Despite its name, this flag is true while more chunks remain and becomes false after
+            // This flag is true while more chunks remain and becomes false after
             // the final chunk.
-            bool lastChunk = true;
+            bool moreChunks = true;
             int operationIndex = 0;
 
             callback.Progress(bytesSent, filesize);
@@ -1317,7 +1317,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     if (offset >= filesize)
                     {
                         Logging.LogDebug2("VaultWCF", "Vault.UploadChunks: final chunk");
-                        lastChunk = false;
+                        moreChunks = false;
                     }
                     else
                     {
@@ -1327,7 +1327,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     }
 
                 }
-                while (lastChunk);
+                while (moreChunks);
 
                 fileStream.Close();
                 fileStream.Dispose();
