@@ -1309,10 +1309,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         listTokens.Add(token);
                     }
                     Logging.LogDebug2("VaultWCF", "Vault.UploadChunks: uploaded chunk");
-                    // The step is a fixed 10 MB, which equals _chunkSize, not the chunksize
+                    // The step is _chunkSize (10 MB), not the chunksize
                     // parameter. For example, with a 25 MB file the chunks are 10, 10 and 5 MB and
                     // the loop ends once offset reaches 30 MB.
-                    offset += 10 * 1024 * 1024;
+                    offset += _chunkSize;
 
                     if (offset >= filesize)
                     {
@@ -1421,9 +1421,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
                 List<ContentToken> listTokens = new List<ContentToken>();
 
-                // 10485760 is 10 MB, the same as _chunkSize; UploadChunks steps through the file
+                // UploadChunks steps through the file
                 // using its own constant rather than this argument.
-                UploadChunks(userUid, localFilePath + localFilename, f.Length, 10485760, callback, ref listTokens);
+                UploadChunks(userUid, localFilePath + localFilename, f.Length, _chunkSize, callback, ref listTokens);
 
                 string tokenList = BuildTokenList(ref listTokens);
 
