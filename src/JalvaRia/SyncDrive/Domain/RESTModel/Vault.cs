@@ -185,8 +185,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 catch (Exception eX)
                 {
                     Logging.LogError("VaultWCF", "Vault server is unreachable: " + eX.Message);
-                    DVConnectionException dvConnectionException = new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Vault server is unreachable: " + eX.Message, eX);
-                    throw dvConnectionException;
+                    throw new DVConnectionException(DVConnectionException.ErrorCode.ServerUnreachable, "Vault server is unreachable: " + eX.Message, eX);
                 }
             }
         }
@@ -1085,7 +1084,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
             try
             {
-                String mydirname = remoteFilename;
+                String localFilename = remoteFilename;
                 String multipartBoundary;
 
                 // The local path is joined with a separator, so the file name must be given
@@ -1105,17 +1104,17 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 // metadata that refers to bytes already on the server.
                 if (string.IsNullOrEmpty(existingToken))
                 {
-                    reqStream = Utilities.OpenFile(localFilePath + mydirname);
+                    reqStream = Utilities.OpenFile(localFilePath + localFilename);
 
                     //register active stream
                     lock (_activeStreamLock) { _activeStreams.Add(reqStream); }
                 }
 
-                FileInfo f = new FileInfo(localFilePath + mydirname);
+                FileInfo f = new FileInfo(localFilePath + localFilename);
 
                 MultiStream multi;
 
-                multi = PrepareCreateFileRequest(remoteFilepath, remoteFilename, checksum, "", reqStream, multipartBoundary, mydirname, f, content, existingToken);
+                multi = PrepareCreateFileRequest(remoteFilepath, remoteFilename, checksum, "", reqStream, multipartBoundary, localFilename, f, content, existingToken);
 
                 //register active stream
                 lock (_activeStreamLock) { _activeStreams.Add(multi); }
@@ -1179,9 +1178,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             // single chunk of its own length.
             Int64 nextChunk = Math.Min(filesize, _chunkSize);
             List<IIoOperationEntity> operations = callback.Operations;
-            // Despite its name, this flag is true while more chunks remain and becomes false after
+            // This flag is true while more chunks remain and becomes false after
             // the final chunk.
-            bool lastChunk = true;
+            bool moreChunks = true;
             int operationIndex = 0;
 
             callback.Progress(bytesSent, filesize);
@@ -1310,15 +1309,15 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         listTokens.Add(token);
                     }
                     Logging.LogDebug2("VaultWCF", "Vault.UploadChunks: uploaded chunk");
-                    // The step is a fixed 10 MB, which equals _chunkSize, not the chunksize
+                    // The step is _chunkSize (10 MB), not the chunksize
                     // parameter. For example, with a 25 MB file the chunks are 10, 10 and 5 MB and
                     // the loop ends once offset reaches 30 MB.
-                    offset += 10 * 1024 * 1024;
+                    offset += _chunkSize;
 
                     if (offset >= filesize)
                     {
                         Logging.LogDebug2("VaultWCF", "Vault.UploadChunks: final chunk");
-                        lastChunk = false;
+                        moreChunks = false;
                     }
                     else
                     {
@@ -1328,7 +1327,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     }
 
                 }
-                while (lastChunk);
+                while (moreChunks);
 
                 fileStream.Close();
                 fileStream.Dispose();
@@ -1411,20 +1410,20 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
             try
             {
-                String mydirname = remoteFilename;
+                String localFilename = remoteFilename;
 
                 if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     localFilePath += Path.DirectorySeparatorChar;
                 }
 
-                FileInfo f = new FileInfo(localFilePath + mydirname);
+                FileInfo f = new FileInfo(localFilePath + localFilename);
 
                 List<ContentToken> listTokens = new List<ContentToken>();
 
-                // 10485760 is 10 MB, the same as _chunkSize; UploadChunks steps through the file
+                // UploadChunks steps through the file
                 // using its own constant rather than this argument.
-                UploadChunks(userUid, localFilePath + mydirname, f.Length, 10485760, callback, ref listTokens);
+                UploadChunks(userUid, localFilePath + localFilename, f.Length, _chunkSize, callback, ref listTokens);
 
                 string tokenList = BuildTokenList(ref listTokens);
 
@@ -1853,8 +1852,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     // handler and without capturing a new cookie.
                     Stream stream = _vaultChannel.TESTListUsers(start.ToString(), size.ToString());
                     XmlSerializer newSerializer = new XmlSerializer(typeof(UserCollection));
-                    UserCollection accounts = (UserCollection)newSerializer.Deserialize(stream);
-                    return accounts;
+                    return (UserCollection)newSerializer.Deserialize(stream);
                 }
             }
             catch (Exception eX)
@@ -1897,8 +1895,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     Stream stream = _vaultChannel.TESTCreateUser(accountName, pwd, phone_number, 
                         email, first_name, last_name, notificationmethod);
                     XmlSerializer newSerializer = new XmlSerializer(typeof(VaultUser));
-                    VaultUser user = (VaultUser)newSerializer.Deserialize(stream);
-                    return user;
+                    return (VaultUser)newSerializer.Deserialize(stream);
                 }
             }
             catch (Exception eX)
