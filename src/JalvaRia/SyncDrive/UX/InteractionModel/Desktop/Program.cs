@@ -123,7 +123,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
                 SubscribeToExec();
 
-                bool bOfflineMode = false;
+                bool alreadyRunning = false;
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
@@ -142,11 +142,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             // running (an offline start is NetworkAccessManager.StartedOffline).
                             // That value is passed to every retry and also decides, after the
                             // loop, whether the UI is started at all.
-                            bOfflineMode = Exec.Initialize(Args, new DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
+                            alreadyRunning = Exec.Initialize(Args, new DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
                         }
                         else
                         {
-                            JalvaRia.SyncDrive.Application.TaskModel.Exec.PostConfigurationInitialization(Args, bOfflineMode);
+                            JalvaRia.SyncDrive.Application.TaskModel.Exec.PostConfigurationInitialization(Args, alreadyRunning);
                         }
 
                         break;
@@ -200,7 +200,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
                 // A second instance returns before Application.Run, once Exec.Initialize has
                 // copied its files to the drive or shown the drive.
-                if (bOfflineMode)
+                if (alreadyRunning)
                 {
                     return;
                 }
