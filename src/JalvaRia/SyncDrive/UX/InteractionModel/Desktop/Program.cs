@@ -112,9 +112,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 LocalisedStringTable.CommandLineArgs = Args;
                 RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
 
-                IRegistryProvider rPro = new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig.RegistryProvider();
+                IRegistryProvider registry = new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig.RegistryProvider();
 
-                LocalisedStringTable.SetLanguage(rPro.Language);
+                LocalisedStringTable.SetLanguage(registry.Language);
 
                 if (RequireReboot())
                 {
@@ -207,9 +207,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
                 // The registry reboot flag is cleared before the message is shown, so the next
                 // start does not ask again unless installation is still incomplete.
-                if ((rPro.RequireReboot) || (!Exec.HasInstallationCompleted()))
+                if ((registry.RequireReboot) || (!Exec.HasInstallationCompleted()))
                 {
-                    rPro.RequireReboot = false;
+                    registry.RequireReboot = false;
 
                     MessageBox.Show(LocalisedStringTable.msgRebootToComplete, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
