@@ -163,7 +163,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             if (DomainDirector.NetworkAccessManager.StartedOffline)
                             {
                                 Log.LogError("Error starting in offline mode.", execException);
-                                String msg = String.Format(ConvertErrorIdToString(11), Application.ProductName);
+                                String msg = String.Format(ConvertErrorIdToString((int)InconsistentStateReason.NoMainDbCachedUsage), Application.ProductName);
                                 MessageBox.Show(msg, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return;
                             }
@@ -346,15 +346,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     {
                         return LocalisedStringTable.msgErrorLoadingConfiguration;
                     }
-                case 9:
+                case (int)InconsistentStateReason.InstallationIncomplete:
                     {
                         return LocalisedStringTable.msgRebootToComplete;
                     }
-                case 10:
+                case (int)InconsistentStateReason.NoNetworkDuringConfiguration:
                     {
                         return LocalisedStringTable.NeedNetworkOnFirstRun;
                     }
-                case 11:
+                case (int)InconsistentStateReason.NoMainDbCachedUsage:
                 case 12:
                     {
                         return LocalisedStringTable.ErrorRetrievingOfflineCachedData;
@@ -363,19 +363,19 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     {
                         return LocalisedStringTable.msgConnectionProblem;
                     }
-                case 5:
+                case (int)InconsistentStateReason.VaultServerUnreachable:
                     {
                         return LocalisedStringTable.ErrorConnectVaultServer;
                     }
-                case 6:
+                case (int)InconsistentStateReason.RepositoryAttachmentFailure:
                     {
                         return LocalisedStringTable.ErrorAttachingRepository;
                     }
-                case 7:
+                case (int)InconsistentStateReason.BadPersistenceAccess:
                     {
                         return LocalisedStringTable.ErrorOpeningPersistenceDatabase;
                     }
-                case 14:
+                case (int)InconsistentStateReason.VaultServerOverQuota:
                     {
                         return LocalisedStringTable.OverQuota;
                     }
