@@ -1,6 +1,7 @@
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using System;
@@ -40,7 +41,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             _notifiedOfNetworkLoss = false;
             // Status 4 is shown whenever comms are disabled or paused, the same fallback
             // NotificationForOnRootStatus and logout use.
-            long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : 4;
+            long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : DBConstants.SQLDB_STATUS_PAUSED;
             Program.SettingsFormInstance.StatusIcon = status;
         }
 
@@ -59,7 +60,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         }
         public static void NotificationForOnUserLoggedOut()
         {
-            Program.SettingsFormInstance.StatusIcon = 4;
+            Program.SettingsFormInstance.StatusIcon = DBConstants.SQLDB_STATUS_PAUSED;
             Program.SettingsFormInstance.SystemTray.Text = System.Windows.Forms.Application.ProductName + ": Logged out";
             Program.SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonOffline);
         }
@@ -203,8 +204,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 // Disabled comms, a pause or an inactive session all override the reported status
                 // with 4.
-                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : 4;
-                status = DomainDirector.NetworkAccessManager.DVSessionActive ? status : 4;
+                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : DBConstants.SQLDB_STATUS_PAUSED;
+                status = DomainDirector.NetworkAccessManager.DVSessionActive ? status : DBConstants.SQLDB_STATUS_PAUSED;
 
                 // A lost connection keeps the error icon and tray text until the restore handler
                 // clears the flag.
