@@ -54,10 +54,10 @@ namespace UX.InteractionModel.Desktop
 		{
 			switch (file.Operation)
 			{
-                case 1:
-                    return (file.Status == 2 || file.Status == 3);
-                case 2:
-                    return (file.Status == 2 || file.Status == 3);
+                case DBConstants.SQLDB_OPERATION_UPLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS || file.Status == DBConstants.SQLDB_STATUS_SYNCED);
+                case DBConstants.SQLDB_OPERATION_DOWNLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS || file.Status == DBConstants.SQLDB_STATUS_SYNCED);
 			}
 			return false;
 		}
@@ -91,7 +91,7 @@ namespace UX.InteractionModel.Desktop
 				item.Dock = DockStyle.Top;
 			}
 			item.Status = file.Status;
-			if (item.Status == 2)
+			if (item.Status == DBConstants.SQLDB_STATUS_PROGRESS)
 			{
 				int percentage = item.progressBar1.Value = CalculatePercentage(file.Progress, file.Length);
 				if (percentage == 100)

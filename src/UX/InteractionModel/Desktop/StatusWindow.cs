@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using JalvaRia.SyncDrive.Domain.DataModel;
 
 namespace UX.InteractionModel.Desktop
 {
@@ -39,7 +40,7 @@ namespace UX.InteractionModel.Desktop
                 set
                 {
                     _status = value;
-                    progressBar1.Visible = value == 2;
+                    progressBar1.Visible = value == DBConstants.SQLDB_STATUS_PROGRESS;
                 }
             }
         }
