@@ -69,7 +69,7 @@ namespace UX.InteractionModel.Desktop
 		private int CalculatePercentage(long progress, long size)
 		{
 			if (progress != 0 && size != 0)
-				return (int)(((double)progress / (double)size) * 100);
+				return (int)(((double)progress / size) * 100);
 			else
 				return 0;
 		}
