@@ -437,15 +437,15 @@ namespace UX.InteractionModel.Desktop
 	        }
         }
 
-        internal void ProcessAlbumClick(int inex, CheckState value)
+        internal void ProcessAlbumClick(int albumIndex, CheckState value)
         {
-            String albumName = lstAlbum.Items[inex].ToString();
+            String albumName = lstAlbum.Items[albumIndex].ToString();
 	        Album album = Artists[lstArtist.SelectedItem.ToString()].Albums.Find(delegate(Album lhs) { return (lhs.Name == albumName); });
 
 	        album.SelectionState = value;
 	        // An Indeterminate album keeps its tracks' individual states; the track list shows
 	        // only the selected album's.
-	        if(value != CheckState.Indeterminate && inex == lstAlbum.SelectedIndex)
+	        if(value != CheckState.Indeterminate && albumIndex == lstAlbum.SelectedIndex)
 	        {
 		        for(int index = 0, count = lstTracks.Items.Count; index < count; index++)
 		        {
@@ -478,9 +478,9 @@ namespace UX.InteractionModel.Desktop
         [DllImport("shlwapi.dll")]
         private static extern void StrFormatByteSize64(ulong qdw, StringBuilder builder, uint cchBuf);
 
-        internal void ProcessArtistClick(int inex, CheckState value)
+        internal void ProcessArtistClick(int artistIndex, CheckState value)
         {
-	        Artist artist = Artists[lstArtist.Items[inex].ToString()];
+	        Artist artist = Artists[lstArtist.Items[artistIndex].ToString()];
 
 	        // Checked or Unchecked cascades through every album to its tracks; Indeterminate
 	        // changes nothing below. The album list shows only the selected artist's albums.
@@ -489,7 +489,7 @@ namespace UX.InteractionModel.Desktop
 		        for(int index = 0, count = artist.Albums.Count; index < count; index++)
 		        {
 			        artist.Albums[index].SelectionState = value;
-			        if(inex == lstArtist.SelectedIndex)
+			        if(artistIndex == lstArtist.SelectedIndex)
 				        lstAlbum.SetItemCheckState(index,  value);
 		        }
 	        }
