@@ -41,8 +41,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             _notifiedOfNetworkLoss = false;
             // Status 4 is shown whenever comms are disabled or paused, the same fallback
             // NotificationForOnRootStatus and logout use.
-            long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : DBConstants.SQLDB_STATUS_PAUSED;
-            Program.SettingsFormInstance.StatusIcon = status;
+            Program.SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : DBConstants.SQLDB_STATUS_PAUSED;
         }
 
         public static void NotificationForOnConnectionLost()
@@ -134,8 +133,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             var culture = InfrastructureDirector.PersistenceManager.Registry.Culture;
             if (!string.IsNullOrEmpty(culture))
             {
-                var newCulture = new CultureInfo(culture);
-                Thread.CurrentThread.CurrentUICulture = newCulture;
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             }
             // Sizes are cast to ulong before formatting, so a negative free space or size would
             // wrap to a very large value.
@@ -222,8 +220,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             var culture = InfrastructureDirector.PersistenceManager.Registry.Culture;
             if (!string.IsNullOrEmpty(culture))
             {
-                var newCulture = new CultureInfo(culture);
-                Thread.CurrentThread.CurrentUICulture = newCulture;
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             }
             Program.SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonApplicationUpdateAvailable,"");
         }
