@@ -71,8 +71,7 @@ namespace SyncDrive
                 var curCulture = InfrastructureDirector.PersistenceManager.Registry.Culture;
                 if (!string.IsNullOrEmpty(curCulture))
                 {
-                    CultureInfo ci = new CultureInfo(curCulture);
-                    Thread.CurrentThread.CurrentUICulture = ci;
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(curCulture);
                 }
 
                 if (theEvent.State.Connected)
