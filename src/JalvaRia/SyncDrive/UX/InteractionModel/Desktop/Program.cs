@@ -474,8 +474,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 // A non-zero status is shown only when comms are enabled and syncing is not
                 // paused; otherwise the icon is forced to the disabled root status (4).
-                long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused  ? DomainDirector.MappedDriveManager.RootStatus : RootStatusDisabled;
-                SettingsFormInstance.StatusIcon = status;
+                SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused  ? DomainDirector.MappedDriveManager.RootStatus : RootStatusDisabled;
 
                 SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonLoggedIn);
 
@@ -503,8 +502,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
             if (null != _downloadProgress)
             {
-                string des = String.Format(LocalisedStringTable.UpdateDownloadDescription, Application.ProductName, updateVersion);
-                _downloadProgress.SetDescription(des);
+                _downloadProgress.SetDescription(String.Format(LocalisedStringTable.UpdateDownloadDescription, Application.ProductName, updateVersion));
 
                 _downloadProgress.OnDownloadCancelled += new DownloadProgressForm.DownloadCancelled(OnApplicationUpdateDownloadCancelled);
 
@@ -601,9 +599,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 {
                     if (DomainDirector.NetworkAccessManager.StartedOffline)
                     {
-                        long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus 
+                        SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus 
                             : RootStatusDisabled;
-                        SettingsFormInstance.StatusIcon = status;
 
                         SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonLoggedIn);
 
