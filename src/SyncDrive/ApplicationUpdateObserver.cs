@@ -110,8 +110,7 @@ namespace SyncDrive
         private void HandleNewUpdate()
         {
             var dlg = new UpdateAvailableForm(ref _updateData);
-            DialogResult dlgResult = dlg.ShowDialog();
-            if (dlgResult == DialogResult.OK)
+            if (dlg.ShowDialog() == DialogResult.OK)
             {
                 Program.StartApplicationUpdateDownload(_updateData.Version);
             }
@@ -163,8 +162,7 @@ namespace SyncDrive
                         // the user accepts or cancels.
                         DomainDirector.NetworkAccessManager.TogglePause();
                         var dlg = new UpdateAvailableForm(ref _updateData);
-                        DialogResult dlgResult = dlg.ShowDialog();
-                        if (dlgResult == DialogResult.OK)
+                        if (dlg.ShowDialog() == DialogResult.OK)
                         {
                             Program.StartApplicationUpdateDownload(_updateData.Version);
                         }
