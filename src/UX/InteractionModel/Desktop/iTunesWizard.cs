@@ -110,8 +110,7 @@ namespace UX.InteractionModel.Desktop
         private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
  	        emitStage(Stage.ConnectingToITunes);
-                IITTrackCollection tracks = _iTunesApp.LibraryPlaylist.Tracks;
-                LoadTracks(tracks);
+                LoadTracks(_iTunesApp.LibraryPlaylist.Tracks);
                 emitStage(Stage.Ready);
         }
 
@@ -165,8 +164,7 @@ namespace UX.InteractionModel.Desktop
 			// keeps an empty path.
 			if (track.Kind == ITTrackKind.ITTrackKindFile)
 			{
-				IITFileOrCDTrack trackf = (IITFileOrCDTrack)track;
-				path = trackf.Location;
+				path = ((IITFileOrCDTrack)track).Location;
 			}
 			result = new Track(track.Name, path, track.Size);
             album.Tracks.Add(result);
