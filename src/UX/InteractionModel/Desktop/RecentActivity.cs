@@ -26,8 +26,7 @@ namespace UX.InteractionModel.Desktop
 					// The last 10 entries go through the same handler as live events, so they are
 					// filtered the same way. A later event for one of them updates its row,
 					// because rows are matched by RowId.
-					var modified = _db.GetLastModified(10);
-					foreach (FileEntity file in modified)
+					foreach (FileEntity file in _db.GetLastModified(10))
 						DB_OnFileModified(file);
 					domainDirector.SyncDriveEngineInstance.DB.OnFileModified += new FileModifiedHandler(DB_OnFileModified);
 					break;
