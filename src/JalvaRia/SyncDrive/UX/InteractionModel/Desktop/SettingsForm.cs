@@ -173,11 +173,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         /// <summary>
         /// Shows the pause menu item as "pause" (syncing) or "resume" (paused).
         /// </summary>
-        public void TogglePauseSyncingMenuItem(bool b)
+        public void TogglePauseSyncingMenuItem(bool syncing)
         {
-            if (OnOtherThread(() => TogglePauseSyncingMenuItem(b)))
+            if (OnOtherThread(() => TogglePauseSyncingMenuItem(syncing)))
                 return;
-            _pauseMenuItem.Text = b ? LocalisedStringTable.msgPauseSyncing : LocalisedStringTable.msgResumeSyncing;
+            _pauseMenuItem.Text = syncing ? LocalisedStringTable.msgPauseSyncing : LocalisedStringTable.msgResumeSyncing;
         }
 
         public void ConnectMusic()
