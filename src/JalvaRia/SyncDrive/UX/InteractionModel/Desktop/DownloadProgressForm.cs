@@ -35,9 +35,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) Cancel(); };
         }
 
-        public void SetDescription(string d)
+        public void SetDescription(string description)
         {
-            _description.Text = d;
+            _description.Text = description;
         }
 
         public void UpdateDownloadProgress(object sender, DownloadProgressChangedEventArgs e)
