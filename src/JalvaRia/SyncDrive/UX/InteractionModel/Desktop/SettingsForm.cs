@@ -135,20 +135,20 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
         }
 
-        public void ShowSystemTrayBalloon(balloonType t)
+        public void ShowSystemTrayBalloon(balloonType type)
         {
-            ShowSystemTrayBalloon(t, "");
+            ShowSystemTrayBalloon(type, "");
         }
 
-        public void ShowSystemTrayBalloon(balloonType t, string extraText)
+        public void ShowSystemTrayBalloon(balloonType type, string extraText)
         {
-            if (OnOtherThread(() => ShowSystemTrayBalloon(t, extraText)))
+            if (OnOtherThread(() => ShowSystemTrayBalloon(type, extraText)))
                 return;
             if (!InfrastructureDirector.PersistenceManager.Registry.EnablePopupNotifications)
                 return;
             string text;
             ToolTipIcon icon = ToolTipIcon.Info;
-            switch (t)
+            switch (type)
             {
                 case balloonType.eBalloonLoggedIn: text = LocalisedStringTable.msgLoggedIn; break;
                 case balloonType.eBalloonOffline: text = LocalisedStringTable.OfflineNotification; icon = ToolTipIcon.Warning; break;
