@@ -647,8 +647,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 if (itunesAvailable)
                 {
                     Log.Logging.LogDebug0("Music_M", "Launching UI....");
-                    global::UX.InteractionModel.Desktop.iTunesManager iWizard = new global::UX.InteractionModel.Desktop.iTunesManager(DomainDirector.ProviderManager.Vault.User.usage);
-                    iWizard.Show();
+                    new global::UX.InteractionModel.Desktop.iTunesManager(DomainDirector.ProviderManager.Vault.User.usage).Show();
                 }
             }
         }
