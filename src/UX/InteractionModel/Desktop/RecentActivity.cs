@@ -26,8 +26,7 @@ namespace UX.InteractionModel.Desktop
 					// The last 10 entries go through the same handler as live events, so they are
 					// filtered the same way. A later event for one of them updates its row,
 					// because rows are matched by RowId.
-					var modified = _db.GetLastModified(10);
-					foreach (FileEntity file in modified)
+					foreach (FileEntity file in _db.GetLastModified(10))
 						DB_OnFileModified(file);
 					domainDirector.SyncDriveEngineInstance.DB.OnFileModified += new FileModifiedHandler(DB_OnFileModified);
 					break;
@@ -54,10 +53,10 @@ namespace UX.InteractionModel.Desktop
 		{
 			switch (file.Operation)
 			{
-                case 1:
-                    return (file.Status == 2 || file.Status == 3);
-                case 2:
-                    return (file.Status == 2 || file.Status == 3);
+                case DBConstants.SQLDB_OPERATION_UPLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS || file.Status == DBConstants.SQLDB_STATUS_SYNCED);
+                case DBConstants.SQLDB_OPERATION_DOWNLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS || file.Status == DBConstants.SQLDB_STATUS_SYNCED);
 			}
 			return false;
 		}
@@ -69,7 +68,7 @@ namespace UX.InteractionModel.Desktop
 		private int CalculatePercentage(long progress, long size)
 		{
 			if (progress != 0 && size != 0)
-				return (int)(((double)progress / (double)size) * 100);
+				return (int)(((double)progress / size) * 100);
 			else
 				return 0;
 		}
@@ -91,7 +90,7 @@ namespace UX.InteractionModel.Desktop
 				item.Dock = DockStyle.Top;
 			}
 			item.Status = file.Status;
-			if (item.Status == 2)
+			if (item.Status == DBConstants.SQLDB_STATUS_PROGRESS)
 			{
 				int percentage = item.progressBar1.Value = CalculatePercentage(file.Progress, file.Length);
 				if (percentage == 100)

@@ -1,6 +1,7 @@
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using System;
@@ -40,8 +41,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             _notifiedOfNetworkLoss = false;
             // Status 4 is shown whenever comms are disabled or paused, the same fallback
             // NotificationForOnRootStatus and logout use.
-            long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : 4;
-            Program.SettingsFormInstance.StatusIcon = status;
+            Program.SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus : DBConstants.SQLDB_STATUS_PAUSED;
         }
 
         public static void NotificationForOnConnectionLost()
@@ -59,7 +59,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         }
         public static void NotificationForOnUserLoggedOut()
         {
-            Program.SettingsFormInstance.StatusIcon = 4;
+            Program.SettingsFormInstance.StatusIcon = DBConstants.SQLDB_STATUS_PAUSED;
             Program.SettingsFormInstance.SystemTray.Text = System.Windows.Forms.Application.ProductName + ": Logged out";
             Program.SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonOffline);
         }
@@ -133,8 +133,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             var culture = InfrastructureDirector.PersistenceManager.Registry.Culture;
             if (!string.IsNullOrEmpty(culture))
             {
-                var newCulture = new CultureInfo(culture);
-                Thread.CurrentThread.CurrentUICulture = newCulture;
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             }
             // Sizes are cast to ulong before formatting, so a negative free space or size would
             // wrap to a very large value.
@@ -203,8 +202,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 // Disabled comms, a pause or an inactive session all override the reported status
                 // with 4.
-                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : 4;
-                status = DomainDirector.NetworkAccessManager.DVSessionActive ? status : 4;
+                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : DBConstants.SQLDB_STATUS_PAUSED;
+                status = DomainDirector.NetworkAccessManager.DVSessionActive ? status : DBConstants.SQLDB_STATUS_PAUSED;
 
                 // A lost connection keeps the error icon and tray text until the restore handler
                 // clears the flag.
@@ -221,8 +220,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             var culture = InfrastructureDirector.PersistenceManager.Registry.Culture;
             if (!string.IsNullOrEmpty(culture))
             {
-                var newCulture = new CultureInfo(culture);
-                Thread.CurrentThread.CurrentUICulture = newCulture;
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             }
             Program.SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonApplicationUpdateAvailable,"");
         }

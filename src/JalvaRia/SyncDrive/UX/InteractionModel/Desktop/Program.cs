@@ -112,9 +112,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 LocalisedStringTable.CommandLineArgs = Args;
                 RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
 
-                IRegistryProvider rPro = new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig.RegistryProvider();
+                IRegistryProvider registry = new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig.RegistryProvider();
 
-                LocalisedStringTable.SetLanguage(rPro.Language);
+                LocalisedStringTable.SetLanguage(registry.Language);
 
                 if (RequireReboot())
                 {
@@ -123,7 +123,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
                 SubscribeToExec();
 
-                bool bOfflineMode = false;
+                bool alreadyRunning = false;
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
@@ -142,11 +142,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             // running (an offline start is NetworkAccessManager.StartedOffline).
                             // That value is passed to every retry and also decides, after the
                             // loop, whether the UI is started at all.
-                            bOfflineMode = Exec.Initialize(Args, new DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
+                            alreadyRunning = Exec.Initialize(Args, new DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
                         }
                         else
                         {
-                            JalvaRia.SyncDrive.Application.TaskModel.Exec.PostConfigurationInitialization(Args, bOfflineMode);
+                            JalvaRia.SyncDrive.Application.TaskModel.Exec.PostConfigurationInitialization(Args, alreadyRunning);
                         }
 
                         break;
@@ -163,7 +163,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             if (DomainDirector.NetworkAccessManager.StartedOffline)
                             {
                                 Log.LogError("Error starting in offline mode.", execException);
-                                String msg = String.Format(ConvertErrorIdToString(11), Application.ProductName);
+                                String msg = String.Format(ConvertErrorIdToString((int)InconsistentStateReason.NoMainDbCachedUsage), Application.ProductName);
                                 MessageBox.Show(msg, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return;
                             }
@@ -200,16 +200,16 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
                 // A second instance returns before Application.Run, once Exec.Initialize has
                 // copied its files to the drive or shown the drive.
-                if (bOfflineMode)
+                if (alreadyRunning)
                 {
                     return;
                 }
 
                 // The registry reboot flag is cleared before the message is shown, so the next
                 // start does not ask again unless installation is still incomplete.
-                if ((rPro.RequireReboot) || (!Exec.HasInstallationCompleted()))
+                if ((registry.RequireReboot) || (!Exec.HasInstallationCompleted()))
                 {
-                    rPro.RequireReboot = false;
+                    registry.RequireReboot = false;
 
                     MessageBox.Show(LocalisedStringTable.msgRebootToComplete, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
@@ -346,15 +346,15 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     {
                         return LocalisedStringTable.msgErrorLoadingConfiguration;
                     }
-                case 9:
+                case (int)InconsistentStateReason.InstallationIncomplete:
                     {
                         return LocalisedStringTable.msgRebootToComplete;
                     }
-                case 10:
+                case (int)InconsistentStateReason.NoNetworkDuringConfiguration:
                     {
                         return LocalisedStringTable.NeedNetworkOnFirstRun;
                     }
-                case 11:
+                case (int)InconsistentStateReason.NoMainDbCachedUsage:
                 case 12:
                     {
                         return LocalisedStringTable.ErrorRetrievingOfflineCachedData;
@@ -363,19 +363,19 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                     {
                         return LocalisedStringTable.msgConnectionProblem;
                     }
-                case 5:
+                case (int)InconsistentStateReason.VaultServerUnreachable:
                     {
                         return LocalisedStringTable.ErrorConnectVaultServer;
                     }
-                case 6:
+                case (int)InconsistentStateReason.RepositoryAttachmentFailure:
                     {
                         return LocalisedStringTable.ErrorAttachingRepository;
                     }
-                case 7:
+                case (int)InconsistentStateReason.BadPersistenceAccess:
                     {
                         return LocalisedStringTable.ErrorOpeningPersistenceDatabase;
                     }
-                case 14:
+                case (int)InconsistentStateReason.VaultServerOverQuota:
                     {
                         return LocalisedStringTable.OverQuota;
                     }
@@ -474,8 +474,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 // A non-zero status is shown only when comms are enabled and syncing is not
                 // paused; otherwise the icon is forced to the disabled root status (4).
-                long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused  ? DomainDirector.MappedDriveManager.RootStatus : RootStatusDisabled;
-                SettingsFormInstance.StatusIcon = status;
+                SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused  ? DomainDirector.MappedDriveManager.RootStatus : RootStatusDisabled;
 
                 SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonLoggedIn);
 
@@ -503,8 +502,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
             if (null != _downloadProgress)
             {
-                string des = String.Format(LocalisedStringTable.UpdateDownloadDescription, Application.ProductName, updateVersion);
-                _downloadProgress.SetDescription(des);
+                _downloadProgress.SetDescription(String.Format(LocalisedStringTable.UpdateDownloadDescription, Application.ProductName, updateVersion));
 
                 _downloadProgress.OnDownloadCancelled += new DownloadProgressForm.DownloadCancelled(OnApplicationUpdateDownloadCancelled);
 
@@ -601,9 +599,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 {
                     if (DomainDirector.NetworkAccessManager.StartedOffline)
                     {
-                        long status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus 
+                        SettingsFormInstance.StatusIcon = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? DomainDirector.MappedDriveManager.RootStatus 
                             : RootStatusDisabled;
-                        SettingsFormInstance.StatusIcon = status;
 
                         SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBalloonLoggedIn);
 
@@ -650,8 +647,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 if (itunesAvailable)
                 {
                     Log.Logging.LogDebug0("Music_M", "Launching UI....");
-                    global::UX.InteractionModel.Desktop.iTunesManager iWizard = new global::UX.InteractionModel.Desktop.iTunesManager(DomainDirector.ProviderManager.Vault.User.usage);
-                    iWizard.Show();
+                    new global::UX.InteractionModel.Desktop.iTunesManager(DomainDirector.ProviderManager.Vault.User.usage).Show();
                 }
             }
         }

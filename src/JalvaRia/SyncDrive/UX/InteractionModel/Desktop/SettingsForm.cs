@@ -135,20 +135,20 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
         }
 
-        public void ShowSystemTrayBalloon(balloonType t)
+        public void ShowSystemTrayBalloon(balloonType type)
         {
-            ShowSystemTrayBalloon(t, "");
+            ShowSystemTrayBalloon(type, "");
         }
 
-        public void ShowSystemTrayBalloon(balloonType t, string extraText)
+        public void ShowSystemTrayBalloon(balloonType type, string extraText)
         {
-            if (OnOtherThread(() => ShowSystemTrayBalloon(t, extraText)))
+            if (OnOtherThread(() => ShowSystemTrayBalloon(type, extraText)))
                 return;
             if (!InfrastructureDirector.PersistenceManager.Registry.EnablePopupNotifications)
                 return;
             string text;
             ToolTipIcon icon = ToolTipIcon.Info;
-            switch (t)
+            switch (type)
             {
                 case balloonType.eBalloonLoggedIn: text = LocalisedStringTable.msgLoggedIn; break;
                 case balloonType.eBalloonOffline: text = LocalisedStringTable.OfflineNotification; icon = ToolTipIcon.Warning; break;
@@ -173,11 +173,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         /// <summary>
         /// Shows the pause menu item as "pause" (syncing) or "resume" (paused).
         /// </summary>
-        public void TogglePauseSyncingMenuItem(bool b)
+        public void TogglePauseSyncingMenuItem(bool syncing)
         {
-            if (OnOtherThread(() => TogglePauseSyncingMenuItem(b)))
+            if (OnOtherThread(() => TogglePauseSyncingMenuItem(syncing)))
                 return;
-            _pauseMenuItem.Text = b ? LocalisedStringTable.msgPauseSyncing : LocalisedStringTable.msgResumeSyncing;
+            _pauseMenuItem.Text = syncing ? LocalisedStringTable.msgPauseSyncing : LocalisedStringTable.msgResumeSyncing;
         }
 
         public void ConnectMusic()
