@@ -33,7 +33,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             // -1 from GetFolderRowId means no record exists for this path.
             if (parentId == -1)
             {
-                parentId = Db.QuickPathInsert(folder.FullName, DataModelUtilities.GenerateRemotePathOptionallyWithRoot(folder.FullName, true), parent, 1, 1, 2);
+                parentId = Db.QuickPathInsert(folder.FullName, DataModelUtilities.GenerateRemotePathOptionallyWithRoot(folder.FullName, true), parent, SyncDriveConstants.OPERATION_BACKUP_UPLOAD, SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.DEVICE_ID_WINDOWS);
                 added = true;
             }
 
@@ -47,7 +47,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             {
                 try
                 {
-                    Db.QuickFileInsert(parent, file.Name, file.Name, 1, 1, 2, file.Length);
+                    Db.QuickFileInsert(parent, file.Name, file.Name, SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_UPLOAD, SyncDriveConstants.DEVICE_ID_WINDOWS, file.Length);
                 }
                 catch (Exception e)
                 {
@@ -60,7 +60,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
         {
             // Folder type 2 is the backup folder type, matching the last argument of the quick
             // inserts.
-            return Db.GetFolderByLocalPath(path, 2) != null;
+            return Db.GetFolderByLocalPath(path, SyncDriveConstants.DEVICE_ID_WINDOWS) != null;
         }
 
         #endregion
