@@ -34,22 +34,22 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 
         private FileEntity GetNextFile(long status, long operation) 
         {
-            return Db.GetNextFile(status, operation, 2);
+            return Db.GetNextFile(status, operation, SyncDriveConstants.DEVICE_ID_WINDOWS);
         }
 
         private FolderEntity GetNextFolder(long status, long operation)
         {
-            return Db.GetNextFolder(status, operation, 2, 0);
+            return Db.GetNextFolder(status, operation, SyncDriveConstants.DEVICE_ID_WINDOWS, 0);
         }
 
         internal void Rename()
         {
             // Each loop re-queries until the database returns null, so Rename must change the
             // row's state or the loop never ends.
-            for(FileEntity file = GetNextFile(1, 5); file != null; file = GetNextFile(1, 5))
+            for(FileEntity file = GetNextFile(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_RENAMEONLY); file != null; file = GetNextFile(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_RENAMEONLY))
                 Rename(file);
 
-            for(FolderEntity folder = GetNextFolder(1, 5); folder != null; folder = GetNextFolder(1, 5))
+            for(FolderEntity folder = GetNextFolder(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_RENAMEONLY); folder != null; folder = GetNextFolder(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_RENAMEONLY))
                 Rename(folder);
         }
 
@@ -59,11 +59,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
             // the callback reports the vault full; remaining rows stay pending. Each file is tried
             // once per pass, since a failed upload leaves its row pending.
             List<FileEntity> files = new List<FileEntity>();
-            Db.GetFilesForProcessing(ref files, 1, 1, 2);
+            Db.GetFilesForProcessing(ref files, SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_UPLOAD, SyncDriveConstants.DEVICE_ID_WINDOWS);
             for (int i = 0; i < files.Count && !UsageCallback.IsVaultStorageLimitReached; i++)
                 Upload(files[i]);
 
-            for(FolderEntity folder = GetNextFolder(1, 1); folder != null && !UsageCallback.IsVaultStorageLimitReached; folder = GetNextFolder(1, 1))
+            for(FolderEntity folder = GetNextFolder(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_UPLOAD); folder != null && !UsageCallback.IsVaultStorageLimitReached; folder = GetNextFolder(SyncDriveConstants.STATUS_BACKUP_WAITING, SyncDriveConstants.OPERATION_BACKUP_UPLOAD))
                 Upload(folder);
         }
     }
