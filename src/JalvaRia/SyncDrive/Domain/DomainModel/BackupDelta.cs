@@ -62,14 +62,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         internal bool BackupDataAvailable()
         {
             // True when any file or folder is counted under status 3 with 2.
-            return _db.GetFileCount(3, 2) > 0 ||
-                _db.GetFolderCount(3, 2) > 0;
+            return _db.GetFileCount(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_BACKUP) > 0 ||
+                _db.GetFolderCount(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_BACKUP) > 0;
         }
 
         internal bool ProcessDatabase()
         {
             bool result = false;
-            List<FileEntity> items = _db.GetFiles(3, 2);
+            List<FileEntity> items = _db.GetFiles(DBConstants.SQLDB_STATUS_SYNCED, DBConstants.ORIGIN_BACKUP);
             foreach(FileEntity fileEntity in items)
             {
                 // Keeps processing every file even after one reports deleted; the result is true
@@ -94,7 +94,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if(deleted)
             {
                 // Resets the entry to status 1 so it is picked up again.
-                _db.UpdateStatus(fileEntity, 1);
+                _db.UpdateStatus(fileEntity, DBConstants.SQLDB_STATUS_PENDING);
             }
             return deleted;
         }
