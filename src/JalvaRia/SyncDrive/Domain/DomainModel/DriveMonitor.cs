@@ -425,7 +425,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             }
                         }
                     }
-                    else if (fileEntity.Operation == 3L &&
+                    else if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DELETE_REMOTE &&
                         fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                     {
                         _db.Remove(fileEntity);
@@ -531,7 +531,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                         if (fileEntity.Status == DataModelUtilities.DBStatusReady || fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                         {
-                            if (fileEntity.Operation == 2L)
+                            if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DOWNLOAD)
                                 return;
                         }
 
@@ -548,7 +548,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             // disk and the length in db inconsistent, looping calculation of quota
                             // in other words, quota is reducing before even upload finish of op showQuota
                             if (fileEntity.Status == DataModelUtilities.DBStatusStandBy &&
-                                fileEntity.Operation == 3L)
+                                fileEntity.Operation == DBConstants.SQLDB_OPERATION_DELETE_REMOTE)
                             {
                                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, fileEntity.Length);
                             }
@@ -635,7 +635,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         return;
                     }
 
-                    if (fileEntity.Operation == 2L &&
+                    if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DOWNLOAD &&
                         fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                     {
                         return;
