@@ -46,7 +46,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             string remote = _syncDriveLetter + ":" + Path.DirectorySeparatorChar + file.Name;
             // Only files without a database entry are installed; an existing entry means skip,
             // even if the file was deleted from the drive.
-            if (_db.GetFileLocal(remote, 1) == null)
+            if (_db.GetFileLocal(remote, DBConstants.ORIGIN_SYNC) == null)
             {
                 // Recorded before copying, so a copy failure still leaves the entry and the file
                 // is not retried.
