@@ -5,6 +5,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
 
     using JalvaRia.Common;
     using JalvaRia.Common.Media;
+    using JalvaRia.SyncDrive.Domain.DataModel;
     using JalvaRia.SyncDrive.Domain.RESTModel;
 
     using global::Domain.DataModel.Media;
@@ -114,7 +115,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
         {
             // Status 3 means the parent file is already done, so no upload; otherwise the track is
             // reloaded by Id so the caller sees the state written by the uploader.
-            if (track.ParentFile.Status != 3)
+            if (track.ParentFile.Status != DBConstants.SQLDB_STATUS_SYNCED)
             {
                 MediaUploader uploader = new MediaUploader(
                     _vault, 
@@ -150,7 +151,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
             // Playlists are created with type "music" and empty remaining fields.
             VaultExtensionPlaylist newPlaylist = _extensions.CreatePlaylist(_vault.User.uid, playlist.Name, "music", String.Empty, String.Empty);
             playlist.uid = newPlaylist.uid;
-            playlist.Status = 3;
+            playlist.Status = DBConstants.SQLDB_STATUS_SYNCED;
             // The playlist already exists online at this point; if the database update fails it is
             // not recorded as created locally, and the exception stops this track.
             if (!_db.UpdatePlaylistStatus(playlist))
