@@ -18,7 +18,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             _db = db;
             _maximumBytes = maximumBytes;
-            _origin = 10;
+            _origin = DBConstants.ORIGIN_MEDIA_MUSIC;
         }
         public override void UpdateFileExplorer(string file)
         {
@@ -26,14 +26,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public void Go()
         {
             // Takes the pending (status 1) files of the music origin (10).
-            List<FileEntity> collection = _db.GetFiles(1, 10);
+            List<FileEntity> collection = _db.GetFiles(DBConstants.SQLDB_STATUS_PENDING, DBConstants.ORIGIN_MEDIA_MUSIC);
             long bytes = 0;
             foreach(FileEntity file in collection)
             {
                 try
                 {
                     FileInfo infoLocal = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
-                    file.Parent.Status = 3;
+                    file.Parent.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     Upload(file, ref infoLocal);
                     // The file that pushes the total over the limit is still uploaded; the batch
                     // stops only afterwards.

@@ -16,7 +16,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Media
             :base(vault, auth, repo, logging)
         {
             _db = db;
-            _origin = 10;
+            _origin = DBConstants.ORIGIN_MEDIA_MUSIC;
         }
         public override void UpdateFileExplorer(string file)
         {
