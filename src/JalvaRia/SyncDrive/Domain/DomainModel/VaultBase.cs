@@ -203,7 +203,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 switch (_origin)
                 {
-                    case 1:
+                    case DBConstants.ORIGIN_SYNC:
                         int i = local.IndexOf(':');
                         if (i > 0)
                         {
@@ -211,8 +211,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         }
                         local = local.Replace("\\", "/");
                         break;
-                    case 2:
-                    case 10:
+                    case DBConstants.ORIGIN_BACKUP:
+                    case DBConstants.ORIGIN_MEDIA_MUSIC:
                         local = "/" + local.Replace(':', '\\');
                         break;
                 }
@@ -314,7 +314,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (!ShouldUploadFile(file))
             {
-                _db.UpdateStatus(file, 3);
+                _db.UpdateStatus(file, DBConstants.SQLDB_STATUS_SYNCED);
                 return;
             }
             // Nothing is written when the usage level would be exceeded, so the file keeps its
@@ -327,7 +327,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 string filepathLocal = Path.Combine(file.Parent.LocalPath, file.Local);
                 // Status 2 marks the file as uploading before any network work starts.
-                _db.UpdateStatus(file, 2);
+                _db.UpdateStatus(file, DBConstants.SQLDB_STATUS_PROGRESS);
                 UpdateFileExplorer(filepathLocal);
                 string checksumFile = Utilities.CalculateChecksum(filepathLocal);
                 string checksumChallenge = CheckForExistingFile(filepathLocal, checksumFile);
@@ -355,7 +355,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                                         true, "", checksumFile, checksumChallenge);
                     file.Remote = filesCollection.files[0].name;
                     file.Hash = filesCollection.files[0].checksum;
-                    file.Status = 3;
+                    file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     file.Error = 0;
                     file.RemoteUpdate = filesCollection.files[0].versionCreated;
                     _db.UpdateFolderRemotePathCascade(file.Parent, filesCollection.files[0].parentPath);
@@ -391,7 +391,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                        
                         file.Remote = filesCollection.files[0].name;
                         file.Hash = filesCollection.files[0].checksum;
-                        file.Status = 3;
+                        file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                         file.Error = 0;
                         file.RemoteUpdate = filesCollection.files[0].versionCreated;
                         _db.UpdateFolderRemotePathCascade(file.Parent, filesCollection.files[0].parentPath);
@@ -405,7 +405,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         // skip it meanwhile.
                         _db.AddPendingUpload(file.RowId, job.uid);
                         file.Remote = file.Local;
-                        file.Status = 5;
+                        file.Status = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
                         file.Error = 0;
                         _db.Update(file, new[] { "remote", "status", "error" });
 
@@ -414,9 +414,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
 
                 // A file the Job branch left pending assembly (5) stays so until its job is done.
-                if (file.Status != 5)
+                if (file.Status != DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY)
                 {
-                    file.Status = 3;
+                    file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     file.Error = 0;
                     _db.Update(file, new[] {"status", "error"});
                 }
@@ -443,7 +443,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     )
                 {
                     _logging.LogError("VaultNoSpaceException detected", e);
-                    file.Status = -1;
+                    file.Status = DBConstants.SQLDB_STATUS_ERROR;
                     file.Additional1 = "VaultNoSpaceException";
                     file.Error = -1;
                     _db.Update(file, new string[] {"additional1", "status", "error"});
@@ -459,7 +459,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     // Server errors and gone or missing resources drop the queued IO entries for
                     // this file and set status 1.
                     _db.RemoveIOs(file.RowId, file.Operation);
-                    file.Status = 1;
+                    file.Status = DBConstants.SQLDB_STATUS_PENDING;
                     file.Error = -1;
                     _db.Update(file, new string[] {"status", "error"});
                 }
@@ -467,13 +467,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogError("Upload of '" + file.Parent.LocalPath + (file.Parent.LocalPath.EndsWith(@"\") ? "" : @"\") + file.Local + "' failed since the file is reported as GONE/NOT FOUND: " + e);
                     _db.RemoveIOs(file.RowId, file.Operation);
-                    file.Status = 1;
+                    file.Status = DBConstants.SQLDB_STATUS_PENDING;
                     file.Error = -1;
                     _db.Update(file, new string[] { "status", "error" });
                 }
                 else
                 {
-                    file.Status = 1;
+                    file.Status = DBConstants.SQLDB_STATUS_PENDING;
                     file.Error = -1;
                     _db.Update(file, new string[] { "status", "error" });
 
