@@ -90,7 +90,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         return;
                     }
 
-                    folder.Status = 2;
+                    folder.Status = DBConstants.SQLDB_STATUS_PROGRESS;
                     Db.SetFolderStatus(folder);
                     UpdateFileExplorer(folder.LocalPath, true);
 
@@ -101,7 +101,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                     if (newFolder == null)
                     {
-                        folder.Status = -1;
+                        folder.Status = DBConstants.SQLDB_STATUS_ERROR;
                         Db.UpdateFolderStatus(folder);
                         UpdateFileExplorer(folder.LocalPath, true);
                     }
@@ -110,7 +110,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         folder.Operation = 0;
                         folder.RemoteUpdate = newFolder.versionCreated;
                         Db.Update(folder, "operation", "remoteupdate");
-                        folder.Status = 3;
+                        folder.Status = DBConstants.SQLDB_STATUS_SYNCED;
                         Db.SetFolderStatus(folder);
                         UpdateFileExplorer(folder.LocalPath, true);
                     }
@@ -231,7 +231,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (!ShouldUploadFile(file))
             {
-                Db.UpdateStatus(file, 3);
+                Db.UpdateStatus(file, DBConstants.SQLDB_STATUS_SYNCED);
                 return;
             }
 
@@ -244,7 +244,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             try
             {
                 var filePath = Path.Combine(file.Parent.LocalPath, file.Local);
-                Db.UpdateStatus(file, 2);
+                Db.UpdateStatus(file, DBConstants.SQLDB_STATUS_PROGRESS);
                 UpdateFileExplorer(filePath);
 
                 var checksum = Utilities.CalculateChecksum(filePath);
@@ -269,7 +269,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                     file.Remote = files.files[0].name;
                     file.Hash = files.files[0].checksum;
-                    file.Status = 3;
+                    file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     file.RemoteUpdate = files.files[0].versionCreated;
 
                     // We have to check and update the remote path here if needed.
@@ -297,7 +297,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         Log.LogInformation("Uploaded: " + filePath + " to " + remotePath);
                         file.Remote = files.files[0].name;
                         file.Hash = files.files[0].checksum;
-                        file.Status = 3;
+                        file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                         file.RemoteUpdate = files.files[0].versionCreated;
 
                         // We have to check and update the remote path here if needed.
@@ -310,7 +310,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                         file.Remote = file.Local;
                         Db.Update(file, "remote");
-                        Db.UpdateStatus(file, 5);
+                        Db.UpdateStatus(file, DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY);
                     }
                 }
 
@@ -318,8 +318,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(file.Local, (GetDelta(file, ref delta) ? -delta : -file.Length));
 
                 // A file the Job branch left pending assembly (5) stays so until its job is done.
-                if (file.Status != 5)
-                    Db.UpdateStatus(file, 3);
+                if (file.Status != DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY)
+                    Db.UpdateStatus(file, DBConstants.SQLDB_STATUS_SYNCED);
 
                 if (filePath != null)
                     UpdateFileExplorer(filePath);
@@ -337,7 +337,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     // let user know repository (cloud drive) is at capacity
                     Log.LogError(@"VaultNoSpaceException detected: ", exception);
-                    file.Status = -1;
+                    file.Status = DBConstants.SQLDB_STATUS_ERROR;
                     file.Additional1 = "VaultNoSpaceException";
                     Db.Update(file, "additional1", "status");
                     if (OnOutOfSpaceDetected != null)
@@ -345,7 +345,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
                 else
                 {
-                    Db.UpdateStatus(file, 1);
+                    Db.UpdateStatus(file, DBConstants.SQLDB_STATUS_PENDING);
                     Log.LogInformation(@"Upload failed: " + exception);
                 }
             }
@@ -380,12 +380,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 Log.LogInformation("Renaming " + folder.Additional1 + " to " + folder.RemotePath);
                 try
                 {
-                    folder.Status = 2;
+                    folder.Status = DBConstants.SQLDB_STATUS_PROGRESS;
                     Db.UpdateFolderStatus(folder);
 
                     var theFolder = Vault.RenameFolder(Auth.lcid, Repository, folder.Additional1, folder.RemotePath);
 
-                    folder.Status = 3;
+                    folder.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     folder.Additional1 = "";
                     folder.Operation = 0;
                     folder.RemoteUpdate = theFolder.versionCreated;
@@ -394,7 +394,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogDebug0("Failed to rename " + folder.Additional1 + " to " + folder.RemotePath);
                     // The rename stays recorded, and the folder is shown in error as a file is.
-                    folder.Status = -1;
+                    folder.Status = DBConstants.SQLDB_STATUS_ERROR;
                 }
                 if (!Db.UpdateFromRename(folder, "status", "additional1", "operation", "remoteupdate"))
                 {
@@ -409,23 +409,23 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (file.Parent.RemotePath.Length > 0 && file.Remote.Length > 0 && file.Additional1.Length > 0)
             {
-                file.Status = -1;
+                file.Status = DBConstants.SQLDB_STATUS_ERROR;
                 try
                 {
-                    file.Status = 2;
+                    file.Status = DBConstants.SQLDB_STATUS_PROGRESS;
                     Db.Update(file, "status");
                     UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                     Log.LogInformation("Renaming " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote);
 
                     var remoteFile = Vault.RenameFile(Auth.lcid, Repository, file.Parent.RemotePath, file.Additional1, file.Remote);
-                    file.Status = 3;
+                    file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     Log.LogInformation("Renamed " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote);
                     file.RemoteUpdate = remoteFile.versionCreated;
                 }
                 catch (Exception exception)
                 {
                     Log.LogError("Failed to rename " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote, exception);
-                    file.Status = -1;
+                    file.Status = DBConstants.SQLDB_STATUS_ERROR;
                     Db.Update(file, "status");
                     UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                 }
