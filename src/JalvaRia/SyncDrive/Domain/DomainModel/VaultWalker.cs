@@ -69,7 +69,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 // The watermark only advances after a complete, uninterrupted walk. A capped or
                 // interrupted pass keeps the old value, so the next Go call walks the same changes
                 // again.
-                if (_pendingFileCount > 65536)
+                if (_pendingFileCount > DomainConstants.MaxPendingFiles)
                 {
                     common.Log.LogDebug0("DeltaSyncDB.Go: AllFilesProcessed = false");
                     AllFilesProcessed = false;
@@ -105,7 +105,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void ApplyToDB(rest.VaultFolder parent, rest.VaultFile[] files)
         {
             // Protezione di 64k file
-            if (_pendingFileCount > 65536)
+            if (_pendingFileCount > DomainConstants.MaxPendingFiles)
                 return;
 
             if (files != null)
@@ -115,7 +115,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     // The cap check repeats inside the loop, so a single large folder stops as
                     // soon as the count passes 65536. Even after that, the deletion marking below
                     // still runs for this folder.
-                    if (_pendingFileCount > 65536)
+                    if (_pendingFileCount > DomainConstants.MaxPendingFiles)
                         return;
                     if (file != null)
                         ProcessFile(file);
