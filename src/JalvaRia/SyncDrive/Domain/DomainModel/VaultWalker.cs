@@ -123,7 +123,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             MarkFoldersForDeletion(parent);
             MarkFilesForDeletion(parent);
-            common.FolderEntity folder = _db.GetFolderByRemotePath(storage.DataModelUtilities.GetFolderPath(parent.name, parent.parentPath), 1);
+            common.FolderEntity folder = _db.GetFolderByRemotePath(storage.DataModelUtilities.GetFolderPath(parent.name, parent.parentPath), storage.DBConstants.ORIGIN_SYNC);
             if (folder != null)
             {
                 folder.RemoteUpdate = parent.versionCreated;
@@ -139,18 +139,18 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         internal void MarkFoldersForDeletion(rest.VaultFolder folder)
         {
             string folderPath = storage.DataModelUtilities.GetFolderPath(folder.name, folder.parentPath);
-            common.FolderEntity tfolder = _db.GetFolderByRemotePath(folderPath, 1);
+            common.FolderEntity tfolder = _db.GetFolderByRemotePath(folderPath, storage.DBConstants.ORIGIN_SYNC);
 
             if (tfolder != null)
             {
 
                 if (folder.deleted)
                 {
-                    _db.MarkFolderForDeleteFromRemotePath(tfolder.RemotePath, 1);
+                    _db.MarkFolderForDeleteFromRemotePath(tfolder.RemotePath, storage.DBConstants.ORIGIN_SYNC);
                     return;
                 }
 
-                Dictionary<string, common.FolderEntity> dbFolders = _db.GetFoldersRemote(tfolder.RemotePath, 1);
+                Dictionary<string, common.FolderEntity> dbFolders = _db.GetFoldersRemote(tfolder.RemotePath, storage.DBConstants.ORIGIN_SYNC);
                 if (folder.folders != null)
                 {
                     foreach (rest.VaultFolder f in folder.folders)
@@ -170,7 +170,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     common.FolderEntity sf = dbFolders[keypair.Key];
                     if ((long)enums.SyncStatus.Created != sf.Status && (long)enums.SyncStatus.Pending != sf.Status)
-                        _db.MarkFolderForDeleteFromRemotePath(keypair.Key, 1);
+                        _db.MarkFolderForDeleteFromRemotePath(keypair.Key, storage.DBConstants.ORIGIN_SYNC);
                 }
             }
         }
@@ -187,7 +187,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             common.FileEntity localFile;
 
             folderPath = storage.DataModelUtilities.GetFolderPath(folder.name, folder.parentPath);
-            files = _db.GetFilesRemote(folderPath, 1);
+            files = _db.GetFilesRemote(folderPath, storage.DBConstants.ORIGIN_SYNC);
             if (files != null)
             {
                 deletedFilesCanBeDeleted = new Dictionary<string, common.FileEntity>();
@@ -219,7 +219,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 foreach (var keypair in deletedFilesCanBeDeleted)
                 {
 
-                    localFile = _db.GetFileLocal(keypair.Value.Parent.RemotePath, keypair.Value.Remote, 1);
+                    localFile = _db.GetFileLocal(keypair.Value.Parent.RemotePath, keypair.Value.Remote, storage.DBConstants.ORIGIN_SYNC);
 
                     if (localFile != null)
                     {
@@ -288,10 +288,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (f.deleted)
                 return;
 
-            common.FileEntity file = _db.GetFileRemote(f.parentPath, f.name, 1);
+            common.FileEntity file = _db.GetFileRemote(f.parentPath, f.name, storage.DBConstants.ORIGIN_SYNC);
             if (file == null)
             {
-                common.FileEntity lfile = _db.GetFileLocal(f.parentPath, f.name, 1);
+                common.FileEntity lfile = _db.GetFileLocal(f.parentPath, f.name, storage.DBConstants.ORIGIN_SYNC);
                 if (lfile != null)
                 {
                     if (lfile.Operation == (long)enums.SyncOperation.Upload)
@@ -313,7 +313,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 // Only the rows are created here, not the directories on disk.
                 GenerateRemoteFolders(f.parentPath, false);
 
-                file = _db.AddFileRemote(f, (long)enums.SyncOperation.Download, 1);
+                file = _db.AddFileRemote(f, (long)enums.SyncOperation.Download, storage.DBConstants.ORIGIN_SYNC);
                 if (file != null)
                 {
                     file.Hash = f.checksum;
@@ -390,7 +390,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 for (int i = folder.folders.Length, z = 0; z < i; z++)
                 {
-                    common.FolderEntity afolder = _db.GetFolderByRemotePath(GetPath(folder.folders[z].parentPath, folder.folders[z].name), 1);
+                    common.FolderEntity afolder = _db.GetFolderByRemotePath(GetPath(folder.folders[z].parentPath, folder.folders[z].name), storage.DBConstants.ORIGIN_SYNC);
                     if (afolder == null || afolder.RemoteUpdate < folder.folders[z].versionCreated)
                     {
                         rest.VaultFolder f = _vault.GetFolder(_userUid, _repo, GetPath(remotePath, folder.folders[z].name), "", "");
@@ -444,7 +444,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 inDelta = !f.deleted;
                 if (inDelta)
                 {
-                    common.FolderEntity local = _db.GetFolderByRemotePath(storage.DataModelUtilities.GetFolderPath(f.name, f.parentPath), 1);
+                    common.FolderEntity local = _db.GetFolderByRemotePath(storage.DataModelUtilities.GetFolderPath(f.name, f.parentPath), storage.DBConstants.ORIGIN_SYNC);
                     // A local folder without a remoteupdate value is always treated as in delta.
                     if (local != null && _db.FolderContainsKey(local, "remoteupdate"))
                         inDelta = local.RemoteUpdate <= f.versionCreated;
@@ -473,7 +473,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             bool isFileRenamed = false;
 
-            common.FolderEntity theFileParentLocalFolder = _db.GetFolderByRemotePath(theFile.parentPath, 1);
+            common.FolderEntity theFileParentLocalFolder = _db.GetFolderByRemotePath(theFile.parentPath, storage.DBConstants.ORIGIN_SYNC);
             if (theFileParentLocalFolder != null)
             {
                 common.FileEntity theLocalFileEntity = _db.GetMatchingRenamedFileLocal(theFileParentLocalFolder.RowId, theFile.name, theFile.checksum);
