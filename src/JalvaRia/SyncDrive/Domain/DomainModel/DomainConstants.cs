@@ -27,8 +27,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public const string VAULT_NO_SPACE_EXCEPTION_STR = "VaultNoSpaceException";
 
         /// <summary>
-        /// Maximum path length in characters; MapDrive sizes its QueryDosDevice buffer with its own
-        /// literal 512 rather than this constant.
+        /// Maximum path length in characters; MapDrive sizes its QueryDosDevice buffer with it.
         /// </summary>
         public const int MaxPathLength = 512;
     }

@@ -231,8 +231,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogDebug1("Before QueryDosDevice");
                     StringBuilder sb = new StringBuilder();
-                    sb.Capacity = 512;
-                    if (Imports.QueryDosDevice(userDriveLetter + @":", sb, 512) > 0)
+                    sb.Capacity = DomainConstants.MaxPathLength;
+                    if (Imports.QueryDosDevice(userDriveLetter + @":", sb, DomainConstants.MaxPathLength) > 0)
                     {
                         // A letter already mapped to our folder is reused. The first character of
                         // the folder is skipped so the match ignores the drive letter's case and
