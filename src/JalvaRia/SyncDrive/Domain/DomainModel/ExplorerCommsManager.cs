@@ -162,7 +162,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             // Holds the byte count returned by Read. Zero means the shell extension closed its
             // end.
-            Int32 charLen;
+            Int32 bytesRead;
             do
             {
                 StringBuilder sb = new StringBuilder();
@@ -171,16 +171,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 // PipeFactory reports it complete.
                 do
                 {
-                    charLen = _pipeStream.Read(buffer, 0, buffer.Length);
+                    bytesRead = _pipeStream.Read(buffer, 0, buffer.Length);
 
-                    if (charLen == 0)
+                    if (bytesRead == 0)
                     {
                         IsConnectionFinished = true;
                     }
                     else
                     {
                         Int32 charsTransferred;
-                        charsTransferred = decoder.GetChars(buffer, 0, charLen, charBuffer, 0);
+                        charsTransferred = decoder.GetChars(buffer, 0, bytesRead, charBuffer, 0);
 
                         sb.Append(charBuffer, 0, charsTransferred);
                     }
@@ -208,7 +208,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                 }
             }
-            while (charLen != 0 && !IsConnectionFinished);
+            while (bytesRead != 0 && !IsConnectionFinished);
         }
 
 
