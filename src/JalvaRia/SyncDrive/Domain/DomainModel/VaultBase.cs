@@ -256,14 +256,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             challengeFileStream.Close();
             challengeFileStream.Dispose();
             SHA256 sha256 = new SHA256Managed();
-            byte[] cRC32Hash = sha256.ComputeHash(bytes, 0, (int)theChallenge.length);
+            byte[] rangeHash = sha256.ComputeHash(bytes, 0, (int)theChallenge.length);
             UTF8Encoding utf8 = new UTF8Encoding();
             byte[] tok = utf8.GetBytes(theChallenge.token);
             // Order matters: token bytes come first, then the 32-byte range hash, and the server
             // expects exactly that layout.
-            byte[] shaToken = new byte[cRC32Hash.Length + tok.Length];
+            byte[] shaToken = new byte[rangeHash.Length + tok.Length];
             Buffer.BlockCopy(tok, 0, shaToken, 0, tok.Length);
-            Buffer.BlockCopy(cRC32Hash, 0, shaToken, tok.Length, cRC32Hash.Length);
+            Buffer.BlockCopy(rangeHash, 0, shaToken, tok.Length, rangeHash.Length);
             string response = CalculateChecksum(shaToken, shaToken.Length);
             string responseTemplate = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><contentChallengeResponses xmlns=\"http://dv.jalvaria.com/ns/1.0\" xmlns:a=\"http://alternate.jalvaria.com/ns/1.0\" xmlns:dvi=\"http://internal.dv.jalvaria.com/ns/1.0\"><contentChallengeResponse response=\"{0}\" token=\"{1}\"/></contentChallengeResponses>";
             string responseObject = String.Format(responseTemplate, response, theChallenge.token);
