@@ -281,17 +281,17 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogInformation("Uploading (chunked): " + filePath + " to " + remotePath);
 
-                    var thing = Vault.CreateFileChunked(Auth.lcid, Repository, file.Local, remotePath, file.Parent.LocalPath, true, "", checksum, new AsyncUpload(Db, file));
-                    if (thing == null)
+                    var uploadResult = Vault.CreateFileChunked(Auth.lcid, Repository, file.Local, remotePath, file.Parent.LocalPath, true, "", checksum, new AsyncUpload(Db, file));
+                    if (uploadResult == null)
                     {
                         Log.LogInformation("_vault.CreateFileChunked returned empty collection for: " + file.Parent.LocalPath + "\\" + file.Local + " - it will be removed from the db");
                         Db.Remove(file);
                         return;
                     }
 
-                    if (thing.GetType() == typeof(FilesCollection))
+                    if (uploadResult.GetType() == typeof(FilesCollection))
                     {
-                        files = (FilesCollection)thing;
+                        files = (FilesCollection)uploadResult;
                         if (files.files != null && files.files.Length != 1)
                             throw new Exception("Files collection from upload is malformed");
                         Log.LogInformation("Uploaded: " + filePath + " to " + remotePath);
@@ -304,9 +304,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         Db.UpdateFolderRemotePathCascade(file.Parent, files.files[0].parentPath);
                         Db.Update(file, "remote", "hash", "status", "remoteupdate");
                     }
-                    else if (thing.GetType() == typeof(Job))
+                    else if (uploadResult.GetType() == typeof(Job))
                     {
-                        Db.AddPendingUpload(file.RowId, ((Job)thing).uid);
+                        Db.AddPendingUpload(file.RowId, ((Job)uploadResult).uid);
 
                         file.Remote = file.Local;
                         Db.Update(file, "remote");
