@@ -366,21 +366,21 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     _logging.LogInformation("Uploading (chunked): " + filepathLocal + " to " + remotePath);
 
-                    object r = _vault.CreateFileChunked(_auth.lcid, _workingRepository.name, file.Local, remotePath,
+                    object uploadResult = _vault.CreateFileChunked(_auth.lcid, _workingRepository.name, file.Local, remotePath,
                                                         file.Parent.LocalPath, true, "", checksumFile,
                                                         new AsyncUpload(_db, file));
                     // A null result from the chunked call removes the file row from the database
                     // instead of marking it uploaded.
-                    if (r == null)
+                    if (uploadResult == null)
                     {
                         _logging.LogInformation("_vault.CreateFileChunked returned empty collection for " + file.Parent.LocalPath + "\\" + file.Local + " - it will be removed from the db");
                         this._db.Remove(file);
                         return;
                     }
 
-                    if (r.GetType() == typeof (FilesCollection))
+                    if (uploadResult.GetType() == typeof (FilesCollection))
                     {
-                        filesCollection = (FilesCollection) r;
+                        filesCollection = (FilesCollection) uploadResult;
 
                         // A collection holding more or fewer than one entry is rejected; a null
                         // files array is not caught here and fails on indexing below.
@@ -397,9 +397,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         _db.UpdateFolderRemotePathCascade(file.Parent, filesCollection.files[0].parentPath);
                         _db.Update(file, new[] {"remote", "hash", "status", "error", "remoteupdate"});
                     }
-                    else if (r.GetType() == typeof (Job))
+                    else if (uploadResult.GetType() == typeof (Job))
                     {
-                        Job job = (Job) r;
+                        Job job = (Job) uploadResult;
                         // A Job result means the chunked upload finishes in the background; the
                         // job uid is stored against the row, which also makes ShouldUploadFile
                         // skip it meanwhile.
