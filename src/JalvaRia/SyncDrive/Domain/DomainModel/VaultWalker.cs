@@ -388,12 +388,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (folder.folders != null)
             {
-                for (int i = folder.folders.Length, z = 0; z < i; z++)
+                for (int length = folder.folders.Length, index = 0; index < length; index++)
                 {
-                    common.FolderEntity afolder = _db.GetFolderByRemotePath(GetPath(folder.folders[z].parentPath, folder.folders[z].name), storage.DBConstants.ORIGIN_SYNC);
-                    if (afolder == null || afolder.RemoteUpdate < folder.folders[z].versionCreated)
+                    common.FolderEntity afolder = _db.GetFolderByRemotePath(GetPath(folder.folders[index].parentPath, folder.folders[index].name), storage.DBConstants.ORIGIN_SYNC);
+                    if (afolder == null || afolder.RemoteUpdate < folder.folders[index].versionCreated)
                     {
-                        rest.VaultFolder f = _vault.GetFolder(_userUid, _repo, GetPath(remotePath, folder.folders[z].name), "", "");
+                        rest.VaultFolder f = _vault.GetFolder(_userUid, _repo, GetPath(remotePath, folder.folders[index].name), "", "");
                         if (FolderInDelta(f))
                         {
                             f.Tag = folder;
@@ -402,11 +402,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             // to null when the folder is out of the delta. MarkFoldersForDeletion
                             // skips null entries, so a nulled subfolder does not keep its database
                             // row from deletion.
-                            folder.folders[z] = f;
+                            folder.folders[index] = f;
                         }
                         else
                         {
-                            folder.folders[z] = null;
+                            folder.folders[index] = null;
                         }
                     }
                 }
@@ -424,12 +424,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             else
             {
-                for (int i = filesLength, z = 0; z < i; z++)
+                for (int length = filesLength, index = 0; index < length; index++)
                 {
                     // Files dropped from the delta are nulled in place, so ApplyToDB and
                     // MarkFilesForDeletion both skip them.
-                    if (!FileInDelta(folder.files[z]))
-                        folder.files[z] = null;
+                    if (!FileInDelta(folder.files[index]))
+                        folder.files[index] = null;
                 }
             }
 
