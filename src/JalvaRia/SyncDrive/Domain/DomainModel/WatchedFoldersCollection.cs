@@ -30,7 +30,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 // removes on other threads cannot interleave.
                 lock (_folderListLockObj)
                 {
-                    _folderList.ForEach(engine => engine.IsExiting = value);
+                    _folderList.ForEach(folder => folder.IsExiting = value);
                 }
             }
         }
