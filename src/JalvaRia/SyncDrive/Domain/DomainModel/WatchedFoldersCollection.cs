@@ -231,29 +231,29 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 if (_queueReconcilliation.Count != 0)
                 {
-                    WatchedFolder _folder;
+                    WatchedFolder folder;
                     lock (_queueReconcilliation)
                     {
-                        _folder = _queueReconcilliation.Dequeue();
+                        folder = _queueReconcilliation.Dequeue();
                     }
-                    if (_folder != null)
+                    if (folder != null)
                     {
-                        _folder.RunDriveWalker();
+                        folder.RunDriveWalker();
                         // Only a completed walk triggers sync processing; an incomplete one is
                         // examined below for the removed-backup case.
-                        if (_folder.Completed)
+                        if (folder.Completed)
                         {
                             DomainDirector.SyncDriveEngine.StartProcessing();
                         }
                         else
                         {
                             //dequeued a removed watched folder, clean up the backups it was hosting
-                            if (_folder.Removed && _folder.DBOrigin == (long)Origin.Backup)
+                            if (folder.Removed && folder.DBOrigin == (long)Origin.Backup)
                             {
                                 // A removed backup folder has its stored backups deleted, then the
                                 // drive's root status is recomputed from the remaining files.
                                 BackupHelper backupHelper = new BackupHelper(DomainDirector.ProviderManager.DB, null, null, null);
-                                backupHelper.ExplicitRemove(_folder.Path);
+                                backupHelper.ExplicitRemove(folder.Path);
                                 DomainDirector.MappedDriveManager._db_OnRootStatus(DomainDirector.ProviderManager.DB.GetPrevailingFileStatus());
                             }
                         }
@@ -353,23 +353,23 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 return;
             }
 
-            WatchedFolder _folder = new WatchedFolder(watcher.Path, (uint)Origin.Backup, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Queue);
-            _folder.OnParentDeleted += new WatchedFolder.ParentDeletedHandler(f_OnParentDeleted);
+            WatchedFolder folder = new WatchedFolder(watcher.Path, (uint)Origin.Backup, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Queue);
+            folder.OnParentDeleted += new WatchedFolder.ParentDeletedHandler(f_OnParentDeleted);
 
-            _folderList.Add(_folder);
+            _folderList.Add(folder);
 
             // Every consumed watcher is queued, but the worker runs only once
             // ReconcileWatchedFolders signals it.
             lock (_queueReconcilliation)
             {
-                _queueReconcilliation.Enqueue(_folder);
+                _queueReconcilliation.Enqueue(folder);
             }
 
             // ConsumeWatchers passes false, so folders loaded in bulk wait for
             // StartWatchingFolders.
             if (start)
             {
-                _folder.Start();
+                folder.Start();
             }
         }
 
@@ -386,16 +386,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             lock (_folderListLockObj)
             {
                 // Find the WatchedFolder
-                WatchedFolder _folder = _folderList.Find(
+                WatchedFolder deletedFolder = _folderList.Find(
                     delegate(WatchedFolder folder) {
                         return (folder.Path == path);
                     });
 
-                if (_folder != null)
+                if (deletedFolder != null)
                 {
                     Log.LogDebug0("Stopping WatchedFolder and removing from DB :" + path);
-                    _folder.Stop();
-                    _folderList.Remove(_folder);
+                    deletedFolder.Stop();
+                    _folderList.Remove(deletedFolder);
                     DomainDirector.ProviderManager.DB.RemoveWatcher(path);
                     Log.LogDebug0("WatchedFolderhas been stopped and removed DB :" + path);
                 }
