@@ -455,8 +455,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (DomainDirector.ProviderManager.DB != null)
             {
-                List<WatcherEntity> wtchrs = DomainDirector.ProviderManager.DB.GetWatchers();
-                return wtchrs;
+                return DomainDirector.ProviderManager.DB.GetWatchers();
             }
             // null, not an empty list, when there is no DB.
             return null;
