@@ -554,12 +554,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             }
                             Log.LogDebug0("File: " + e.FullPath + ", FileEntity Length: " + fileEntity.Length + ", FileInfo Length: " + fileInfo.Length + ".");
                             // The change in size is stored in Additional1 and applied to the
-                            // total. Example: recorded 1000, now 1500, so tmp = 500 is added.
-                            long tmp = fileInfo.Length - fileEntity.Length;
+                            // total. Example: recorded 1000, now 1500, so delta = 500 is added.
+                            long delta = fileInfo.Length - fileEntity.Length;
                             fileEntity.Length = fileInfo.Length;
-                            fileEntity.Additional1 = tmp.ToString();
+                            fileEntity.Additional1 = delta.ToString();
                             _db.Update(fileEntity, new string[] { "length", "additional1" });
-                            DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, tmp);
+                            DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, delta);
                         }
                     
                         if (_db.FileChanged(e.FullPath, _folder.DBOrigin))
