@@ -85,8 +85,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (!Directory.Exists(path))
             {
-                String msg = "DriveMonitor.Start: Path does not exist - " + Path;
-                Log.LogDebug0(msg);
+                Log.LogDebug0("DriveMonitor.Start: Path does not exist - " + Path);
                 // When the directory does not exist, no watcher is created and Stop only logs.
                 return;
             }
