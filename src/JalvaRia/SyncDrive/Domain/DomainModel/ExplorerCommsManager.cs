@@ -201,10 +201,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     string message = sb.ToString();
 
                     JavaScriptSerializer jss = new JavaScriptSerializer();
-                    PipeMessage pipeMessage;
-                    pipeMessage = jss.Deserialize<PipeMessage>(message);
-                    
-                    _nestedIncomingMessageObservable.Next(pipeMessage);
+                    _nestedIncomingMessageObservable.Next(jss.Deserialize<PipeMessage>(message));
 
                 }
             }
