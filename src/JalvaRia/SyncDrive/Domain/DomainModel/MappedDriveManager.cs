@@ -46,7 +46,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     // Usage.allowed of zero yields Infinity or NaN, not an exception, because
                     // float division is used.
-                    percentage = ((float)DomainDirector.MinifilterCommsManager.Usage.total / (float)DomainDirector.MinifilterCommsManager.Usage.allowed) * 100;
+                    percentage = ((float)DomainDirector.MinifilterCommsManager.Usage.total / DomainDirector.MinifilterCommsManager.Usage.allowed) * 100;
                 }
                 return percentage;
             }
