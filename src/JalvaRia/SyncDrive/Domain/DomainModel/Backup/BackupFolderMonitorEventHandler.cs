@@ -68,7 +68,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 		/// Attributes can only be read while the path exists, so for a deleted path the database
 		/// record decides what it was.
 		/// </summary>
-		internal DiskObjectType IsDirectory(string path) 
+		internal DiskObjectType GetDiskObjectType(string path) 
 		{
 			try
 			{
@@ -312,7 +312,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel.Backup
 			{
 				// The item is already gone, so the disk check falls back to the database to tell a
 				// folder from a file.
-				switch (this.IsDirectory(_args.FullPath))
+				switch (this.GetDiskObjectType(_args.FullPath))
 				{
 					case DiskObjectType.eDirectory:
 						this.DeleteFolder(new System.IO.DirectoryInfo(_args.FullPath));
