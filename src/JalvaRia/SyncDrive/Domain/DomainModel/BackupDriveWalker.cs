@@ -13,11 +13,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
     /// </summary>
     public class BackupDriveWalker : DriveWalker
     {
-        private const long FolderTypeBackup = 2;
+        private const long FolderTypeBackup = DBConstants.ORIGIN_BACKUP;
         private const long OperationNone = 0;
         private const long OperationDelete = DBConstants.SQLDB_OPERATION_DELETE_REMOTE;
-        private const long StatusPending = 1;
-        private const long StatusSynced = 3;
+        private const long StatusPending = DBConstants.SQLDB_STATUS_PENDING;
+        private const long StatusSynced = DBConstants.SQLDB_STATUS_SYNCED;
 
         public BackupDriveWalker(String path, int maxFilesPerSync, IDBProvider db)
             : base(path, maxFilesPerSync, db)
