@@ -398,8 +398,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
 
             // Swaps only the drive letter, e.g. "E:\docs" becomes "F:\docs" for drive F.
-            int letter = localpath.IndexOf(':') - 1;
-            folder.LocalPath = localpath.Substring(0, letter) + DriveLetter + localpath.Substring(letter + 1);
+            int letterIndex = localpath.IndexOf(':') - 1;
+            folder.LocalPath = localpath.Substring(0, letterIndex) + DriveLetter + localpath.Substring(letterIndex + 1);
 
             // If another row already exists at the new path, this duplicate row is deleted instead
             // of updated; a row already under the new letter finds itself and stays. Children are
