@@ -85,8 +85,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (!Directory.Exists(path))
             {
-                String msg = "DriveMonitor.Start: Path does not exist - " + Path;
-                Log.LogDebug0(msg);
+                Log.LogDebug0("DriveMonitor.Start: Path does not exist - " + Path);
                 // When the directory does not exist, no watcher is created and Stop only logs.
                 return;
             }
@@ -425,7 +424,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             }
                         }
                     }
-                    else if (fileEntity.Operation == 3L &&
+                    else if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DELETE_REMOTE &&
                         fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                     {
                         _db.Remove(fileEntity);
@@ -531,7 +530,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                         if (fileEntity.Status == DataModelUtilities.DBStatusReady || fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                         {
-                            if (fileEntity.Operation == 2L)
+                            if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DOWNLOAD)
                                 return;
                         }
 
@@ -548,18 +547,18 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             // disk and the length in db inconsistent, looping calculation of quota
                             // in other words, quota is reducing before even upload finish of op showQuota
                             if (fileEntity.Status == DataModelUtilities.DBStatusStandBy &&
-                                fileEntity.Operation == 3L)
+                                fileEntity.Operation == DBConstants.SQLDB_OPERATION_DELETE_REMOTE)
                             {
                                 DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, fileEntity.Length);
                             }
                             Log.LogDebug0("File: " + e.FullPath + ", FileEntity Length: " + fileEntity.Length + ", FileInfo Length: " + fileInfo.Length + ".");
                             // The change in size is stored in Additional1 and applied to the
-                            // total. Example: recorded 1000, now 1500, so tmp = 500 is added.
-                            long tmp = fileInfo.Length - fileEntity.Length;
+                            // total. Example: recorded 1000, now 1500, so delta = 500 is added.
+                            long delta = fileInfo.Length - fileEntity.Length;
                             fileEntity.Length = fileInfo.Length;
-                            fileEntity.Additional1 = tmp.ToString();
+                            fileEntity.Additional1 = delta.ToString();
                             _db.Update(fileEntity, new string[] { "length", "additional1" });
-                            DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, tmp);
+                            DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(e.FullPath, delta);
                         }
                     
                         if (_db.FileChanged(e.FullPath, _folder.DBOrigin))
@@ -635,7 +634,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         return;
                     }
 
-                    if (fileEntity.Operation == 2L &&
+                    if (fileEntity.Operation == DBConstants.SQLDB_OPERATION_DOWNLOAD &&
                         fileEntity.Status == DataModelUtilities.DBStatusStandBy)
                     {
                         return;

@@ -46,7 +46,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     // Usage.allowed of zero yields Infinity or NaN, not an exception, because
                     // float division is used.
-                    percentage = ((float)DomainDirector.MinifilterCommsManager.Usage.total / (float)DomainDirector.MinifilterCommsManager.Usage.allowed) * 100;
+                    percentage = ((float)DomainDirector.MinifilterCommsManager.Usage.total / DomainDirector.MinifilterCommsManager.Usage.allowed) * 100;
                 }
                 return percentage;
             }
@@ -231,8 +231,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogDebug1("Before QueryDosDevice");
                     StringBuilder sb = new StringBuilder();
-                    sb.Capacity = 512;
-                    if (Imports.QueryDosDevice(userDriveLetter + @":", sb, 512) > 0)
+                    sb.Capacity = DomainConstants.MaxPathLength;
+                    if (Imports.QueryDosDevice(userDriveLetter + @":", sb, DomainConstants.MaxPathLength) > 0)
                     {
                         // A letter already mapped to our folder is reused. The first character of
                         // the folder is skipped so the match ignores the drive letter's case and
@@ -398,8 +398,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
 
             // Swaps only the drive letter, e.g. "E:\docs" becomes "F:\docs" for drive F.
-            int letter = localpath.IndexOf(':') - 1;
-            folder.LocalPath = localpath.Substring(0, letter) + DriveLetter + localpath.Substring(letter + 1);
+            int letterIndex = localpath.IndexOf(':') - 1;
+            folder.LocalPath = localpath.Substring(0, letterIndex) + DriveLetter + localpath.Substring(letterIndex + 1);
 
             // If another row already exists at the new path, this duplicate row is deleted instead
             // of updated; a row already under the new letter finds itself and stays. Children are
