@@ -113,15 +113,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 				_links = null;
 			else
 			{				
-				DBLink dd;
+				DBLink dbLink;
 				_links = new List<LinkEntity>();
 
 				foreach (var link in links)
 				{
-					dd = new DBLink(link);
-					dd.Parent = RowId;
-					dd.ParentType = 1;
-					_links.Add(dd);
+					dbLink = new DBLink(link);
+					dbLink.Parent = RowId;
+					dbLink.ParentType = 1;
+					_links.Add(dbLink);
 				}
             }
 		}
