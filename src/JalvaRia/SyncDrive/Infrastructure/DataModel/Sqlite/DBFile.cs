@@ -1,4 +1,5 @@
 using JalvaRia.Common;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using System;
 using System.Collections.Generic;
@@ -120,7 +121,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 				{
 					dbLink = new DBLink(link);
 					dbLink.Parent = RowId;
-					dbLink.ParentType = 1;
+					dbLink.ParentType = DBConstants.LINK_PARENT_FILE;
 					_links.Add(dbLink);
 				}
             }
