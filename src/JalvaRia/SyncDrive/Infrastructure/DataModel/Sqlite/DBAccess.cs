@@ -808,10 +808,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 // When the folder is already a pending remote rename, the old remote name stays in
                 // Additional1. Otherwise Additional1 is filled only if it is empty, and if it is
                 // not, the descendants keep their own Additional1.
-                bool bResult = parent.Status != ((long)Folder.StatusCode.Pending);
-                bool bResult2 = parent.Operation != ((long)Folder.OperationCode.RenameRemote);
+                bool notPending = parent.Status != ((long)Folder.StatusCode.Pending);
+                bool notRenameRemote = parent.Operation != ((long)Folder.OperationCode.RenameRemote);
 
-                if (bResult && bResult2)
+                if (notPending && notRenameRemote)
                 {
                     // Additional1 holds the remote path as it was before the rename, so the rename
                     // target can be found later.
