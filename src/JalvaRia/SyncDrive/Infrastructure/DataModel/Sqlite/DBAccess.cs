@@ -4943,13 +4943,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             return result;
         }
 
-        internal long DeleteByOrigin(string table, string originRow ,long origin)
+        internal long DeleteByOrigin(string table, string originField ,long origin)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("DELETE FROM ");
             sb.Append(table);
             sb.Append(" WHERE ");
-            sb.Append(originRow);
+            sb.Append(originField);
             sb.Append(" = ");
             sb.Append(origin);
 
