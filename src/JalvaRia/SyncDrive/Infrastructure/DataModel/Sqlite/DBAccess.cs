@@ -4423,8 +4423,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             try
             {
-                var uper = GetFile(parent) as DBFile;
-                if (uper != null)
+                var file = GetFile(parent) as DBFile;
+                if (file != null)
                 {
                     if (_connection != null)
                     {
@@ -4441,9 +4441,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                         if (ExecuteCommand(sb.ToString()) == 1)
                         {
-                            uper.Status = (long)File.StatusCode.Synced;
+                            file.Status = (long)File.StatusCode.Synced;
 
-                            bool retVal = Update(uper as FileEntity,
+                            bool retVal = Update(file as FileEntity,
                                 new string[] { "status" });
 
                             trans.Commit();
