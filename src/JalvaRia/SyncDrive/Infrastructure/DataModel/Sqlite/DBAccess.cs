@@ -4443,7 +4443,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         {
                             file.Status = (long)File.StatusCode.Synced;
 
-                            bool retVal = Update(file as FileEntity,
+                            bool retVal = Update(file,
                                 new string[] { "status" });
 
                             trans.Commit();
