@@ -2879,8 +2879,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     {
                         // For remote paths, "/" or an empty path becomes a single root row. Otherwise
                         // every prefix of the path is created down to the leaf.
-                        string[] res = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (res.Length == 0)
+                        string[] segments = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (segments.Length == 0)
                         {
                             // root
                             folder = new DBFolder();
