@@ -785,7 +785,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 // Status 1 is sent after both commit and rollback.
                 if (OnRootStatus != null)
                 {
-                    OnRootStatus(1);
+                    OnRootStatus((long)Folder.StatusCode.Pending);
                 }
             }
             return result;
@@ -864,7 +864,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     trans = null;
 
                     if (OnRootStatus != null)
-                        OnRootStatus(1);
+                        OnRootStatus((long)Folder.StatusCode.Pending);
                 }
             }
             return result;
