@@ -584,8 +584,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 {
                     SQLiteCommand command = newSQLiteCommand(sql);
                     command.Parameters.AddRange(parameters);
-                    int result = command.ExecuteNonQuery();
-                    return result;
+                    return command.ExecuteNonQuery();
                 }
                 catch (System.Exception oops)
                 {
@@ -1400,9 +1399,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append("remote");
                 sb.Append(" = @remote");
 
-                string sql = sb.ToString();
-
-                returnResult = ExecuteCommand(sql, new SQLiteParameter("@remote", remoteName)) >= 0;
+                returnResult = ExecuteCommand(sb.ToString(), new SQLiteParameter("@remote", remoteName)) >= 0;
             }
             return returnResult;
         }
@@ -1558,8 +1555,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (ExecuteCommand((folder as DBFolder).Update(fields, parentQuery.ToString())) > 0)
             {
 
-                var parentFolder = GetFolderByRow(folder.Parent);
-                UpdateFolderStatus(parentFolder);
+                UpdateFolderStatus(GetFolderByRow(folder.Parent));
                 DataModelUtilities.UpdateExplorerObject(folder.LocalPath);
                 return true;
             }
@@ -3632,8 +3628,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             sb.Append(" =");
             sb.Append(rowId);
 
-            string sql = sb.ToString();
-            SQLiteCommand command = newSQLiteCommand(sql);
+            SQLiteCommand command = newSQLiteCommand(sb.ToString());
             command.Prepare();
             SQLiteDataReader reader = command.ExecuteReader();
             if (reader.HasRows)
@@ -3829,8 +3824,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append("data");
                 sb.Append(" = @data  ");
 
-                int result = ExecuteCommand(sb.ToString(), new SQLiteParameter("@data", data));
-                if (result > 0)
+                if (ExecuteCommand(sb.ToString(), new SQLiteParameter("@data", data)) > 0)
                     System.Diagnostics.Trace.WriteLine("Exiting DBAccess.RemoveTodo - ExecuteCommand > 0");
                 else
                     System.Diagnostics.Trace.WriteLine("Exiting DBAccess.RemoveTodo - ExecuteCommand = 0");
@@ -3929,8 +3923,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    SqliteWatcher w = new SqliteWatcher(reader);
-                    result.Add(w);
+                    result.Add(new SqliteWatcher(reader));
                 }
             }
             return result;
@@ -4042,9 +4035,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    DBFolder folder = new DBFolder(reader);
-
-                    Folders.Add(folder);
+                    Folders.Add(new DBFolder(reader));
                 }
             }
         }
@@ -4082,9 +4073,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    DBFolder folder = new DBFolder(reader);
-
-                    Folders.Add(folder);
+                    Folders.Add(new DBFolder(reader));
                 }
             }
         }
