@@ -584,8 +584,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 {
                     SQLiteCommand command = newSQLiteCommand(sql);
                     command.Parameters.AddRange(parameters);
-                    int result = command.ExecuteNonQuery();
-                    return result;
+                    return command.ExecuteNonQuery();
                 }
                 catch (System.Exception oops)
                 {
@@ -785,7 +784,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 // Status 1 is sent after both commit and rollback.
                 if (OnRootStatus != null)
                 {
-                    OnRootStatus(1);
+                    OnRootStatus((long)Folder.StatusCode.Pending);
                 }
             }
             return result;
@@ -808,10 +807,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 // When the folder is already a pending remote rename, the old remote name stays in
                 // Additional1. Otherwise Additional1 is filled only if it is empty, and if it is
                 // not, the descendants keep their own Additional1.
-                bool bResult = parent.Status != ((long)Folder.StatusCode.Pending);
-                bool bResult2 = parent.Operation != ((long)Folder.OperationCode.RenameRemote);
+                bool notPending = parent.Status != ((long)Folder.StatusCode.Pending);
+                bool notRenameRemote = parent.Operation != ((long)Folder.OperationCode.RenameRemote);
 
-                if (bResult && bResult2)
+                if (notPending && notRenameRemote)
                 {
                     // Additional1 holds the remote path as it was before the rename, so the rename
                     // target can be found later.
@@ -864,7 +863,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     trans = null;
 
                     if (OnRootStatus != null)
-                        OnRootStatus(1);
+                        OnRootStatus((long)Folder.StatusCode.Pending);
                 }
             }
             return result;
@@ -1400,9 +1399,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append("remote");
                 sb.Append(" = @remote");
 
-                string sql = sb.ToString();
-
-                returnResult = ExecuteCommand(sql, new SQLiteParameter("@remote", remoteName)) >= 0;
+                returnResult = ExecuteCommand(sb.ToString(), new SQLiteParameter("@remote", remoteName)) >= 0;
             }
             return returnResult;
         }
@@ -1558,8 +1555,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (ExecuteCommand((folder as DBFolder).Update(fields, parentQuery.ToString())) > 0)
             {
 
-                var parentFolder = GetFolderByRow(folder.Parent);
-                UpdateFolderStatus(parentFolder);
+                UpdateFolderStatus(GetFolderByRow(folder.Parent));
                 DataModelUtilities.UpdateExplorerObject(folder.LocalPath);
                 return true;
             }
@@ -2879,8 +2875,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     {
                         // For remote paths, "/" or an empty path becomes a single root row. Otherwise
                         // every prefix of the path is created down to the leaf.
-                        string[] res = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (res.Length == 0)
+                        string[] segments = path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (segments.Length == 0)
                         {
                             // root
                             folder = new DBFolder();
@@ -3632,8 +3628,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             sb.Append(" =");
             sb.Append(rowId);
 
-            string sql = sb.ToString();
-            SQLiteCommand command = newSQLiteCommand(sql);
+            SQLiteCommand command = newSQLiteCommand(sb.ToString());
             command.Prepare();
             SQLiteDataReader reader = command.ExecuteReader();
             if (reader.HasRows)
@@ -3829,8 +3824,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 sb.Append("data");
                 sb.Append(" = @data  ");
 
-                int result = ExecuteCommand(sb.ToString(), new SQLiteParameter("@data", data));
-                if (result > 0)
+                if (ExecuteCommand(sb.ToString(), new SQLiteParameter("@data", data)) > 0)
                     System.Diagnostics.Trace.WriteLine("Exiting DBAccess.RemoveTodo - ExecuteCommand > 0");
                 else
                     System.Diagnostics.Trace.WriteLine("Exiting DBAccess.RemoveTodo - ExecuteCommand = 0");
@@ -3929,8 +3923,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    SqliteWatcher w = new SqliteWatcher(reader);
-                    result.Add(w);
+                    result.Add(new SqliteWatcher(reader));
                 }
             }
             return result;
@@ -4042,9 +4035,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    DBFolder folder = new DBFolder(reader);
-
-                    Folders.Add(folder);
+                    Folders.Add(new DBFolder(reader));
                 }
             }
         }
@@ -4082,9 +4073,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    DBFolder folder = new DBFolder(reader);
-
-                    Folders.Add(folder);
+                    Folders.Add(new DBFolder(reader));
                 }
             }
         }
@@ -4423,8 +4412,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             try
             {
-                var uper = GetFile(parent) as DBFile;
-                if (uper != null)
+                var file = GetFile(parent) as DBFile;
+                if (file != null)
                 {
                     if (_connection != null)
                     {
@@ -4441,9 +4430,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                         if (ExecuteCommand(sb.ToString()) == 1)
                         {
-                            uper.Status = (long)File.StatusCode.Synced;
+                            file.Status = (long)File.StatusCode.Synced;
 
-                            bool retVal = Update(uper as FileEntity,
+                            bool retVal = Update(file,
                                 new string[] { "status" });
 
                             trans.Commit();
@@ -4943,13 +4932,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             return result;
         }
 
-        internal long DeleteByOrigin(string table, string originRow ,long origin)
+        internal long DeleteByOrigin(string table, string originField ,long origin)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("DELETE FROM ");
             sb.Append(table);
             sb.Append(" WHERE ");
-            sb.Append(originRow);
+            sb.Append(originField);
             sb.Append(" = ");
             sb.Append(origin);
 

@@ -1,4 +1,5 @@
 using JalvaRia.Common;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using System;
 using System.Collections.Generic;
@@ -113,15 +114,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 				_links = null;
 			else
 			{				
-				DBLink dd;
+				DBLink dbLink;
 				_links = new List<LinkEntity>();
 
 				foreach (var link in links)
 				{
-					dd = new DBLink(link);
-					dd.Parent = RowId;
-					dd.ParentType = 1;
-					_links.Add(dd);
+					dbLink = new DBLink(link);
+					dbLink.Parent = RowId;
+					dbLink.ParentType = DBConstants.LINK_PARENT_FILE;
+					_links.Add(dbLink);
 				}
             }
 		}
