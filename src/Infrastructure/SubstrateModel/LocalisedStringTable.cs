@@ -57,9 +57,9 @@ namespace Infrastructure.SubstrateModel
             if (CommandLineArgs != null && CommandLineArgs.Length >= 3)
             {
                 //check for '{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}' - unique identifier
-                if (((string)CommandLineArgs[0]).ToString() == "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}")
+                if (CommandLineArgs[0].ToString() == "{3B885327-4AD6-4FFB-9EB2-4DD702C89E83}")
                 {
-                    langSet = OverrideLanguage(((string)CommandLineArgs[1]).ToString(), ((string)CommandLineArgs[2]).ToString());
+                    langSet = OverrideLanguage(CommandLineArgs[1].ToString(), CommandLineArgs[2].ToString());
                 }
             }
 
