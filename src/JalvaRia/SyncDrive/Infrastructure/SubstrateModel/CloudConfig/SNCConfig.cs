@@ -147,7 +147,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         /// and the Value access throws; that is rethrown as SncConfigException with the given
         /// message and the original exception as the inner exception.
         /// </summary>
-        private string LoadRequiredParameter(ref XElement theElement, string node, string element, string errrorMessage)
+        private string LoadRequiredParameter(ref XElement theElement, string node, string element, string errorMessage)
         {
             string value = null;
             try
@@ -156,7 +156,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             }
             catch (Exception ex)
             {
-                throw new SncConfigException(errrorMessage, ex);
+                throw new SncConfigException(errorMessage, ex);
             }
 
             return value;
@@ -167,7 +167,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         /// Single-level form of the required lookup, with the same rule: a missing element throws
         /// SncConfigException.
         /// </summary>
-        private string LoadRequiredParameter(ref XElement theElement, string element, string errrorMessage)
+        private string LoadRequiredParameter(ref XElement theElement, string element, string errorMessage)
         {
             string value = null;
             
@@ -177,7 +177,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             }
             catch (Exception ex)
             {
-                throw new SncConfigException(errrorMessage, ex);
+                throw new SncConfigException(errorMessage, ex);
             }
 
             return value;
