@@ -7,6 +7,7 @@ using JalvaRia.Common;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using System.Linq.Expressions;
 using System.Runtime.Serialization;
+using Infrastructure.SubstrateModel.CloudConfig;
 
 namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
 {
@@ -275,16 +276,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
                 _detailsConfig.registration = LoadParameter(ref el, KEY_URL_NODE, KEY_USER_NOT_REG_URL, _detailsCarrier.serviceURL);
                 // Values are stored as strings and parsed by their users. For example, the default
                 // "0.85" is a fraction, 85 percent.
-                _detailsConfig.upgradeStoragePercentage = LoadParameter(ref el, KEY_UPGRADE_WARNING_LEVEL, "0.85");
-                _detailsConfig.modempollperiod = LoadParameter(ref el, KEY_MODEM_POLL_PERIOD, "3000");
-                _detailsConfig.popupWarningIntervalMinutes = LoadParameter(ref el, KEY_POPUP_WARNING_INTERVAL_MINUTES, "10");
-                _detailsConfig.updateCheckPeriodMinutes = LoadParameter(ref el, KEY_UPDATE_CHECK_PERIOD_MINUTES, "360");
-                _detailsConfig.vaultpollingperiodseconds = LoadParameter(ref el, KEY_VAULT_POLLING_PERIOD_SECONDS, "15");
-                _detailsConfig.processingretryperiodsecond = LoadParameter(ref el, KEY_PROCESSING_RETRY_PERIOD_SECONDS, "180");
-                _detailsConfig.updateappfromsncconfig = LoadParameter(ref el, KEY_UPDATE_APP_FROM_SNC_CONFIG, "true");
-                _detailsConfig.granttype = LoadParameter(ref el, KEY_GRANT_TYPE, "http://purl.oclc.org/webdata/auth/sso");
+                _detailsConfig.upgradeStoragePercentage = LoadParameter(ref el, KEY_UPGRADE_WARNING_LEVEL, ConfigDefaults.DEFAULT_UPGRADE_STORAGE_PERCENTAGE);
+                _detailsConfig.modempollperiod = LoadParameter(ref el, KEY_MODEM_POLL_PERIOD, ConfigDefaults.DEFAULT_MODEM_POLL_PERIOD);
+                _detailsConfig.popupWarningIntervalMinutes = LoadParameter(ref el, KEY_POPUP_WARNING_INTERVAL_MINUTES, ConfigDefaults.DEFAULT_POPUP_WARNING_INTERVAL_MINUTES);
+                _detailsConfig.updateCheckPeriodMinutes = LoadParameter(ref el, KEY_UPDATE_CHECK_PERIOD_MINUTES, ConfigDefaults.DEFAULT_UPDATE_CHECK_PERIOD_MINUTES);
+                _detailsConfig.vaultpollingperiodseconds = LoadParameter(ref el, KEY_VAULT_POLLING_PERIOD_SECONDS, ConfigDefaults.DEFAULT_VAULT_POLLING_PERIOD_SECONDS);
+                _detailsConfig.processingretryperiodsecond = LoadParameter(ref el, KEY_PROCESSING_RETRY_PERIOD_SECONDS, ConfigDefaults.DEFAULT_PROCESSING_RETRY_PERIOD_SECONDS);
+                _detailsConfig.updateappfromsncconfig = LoadParameter(ref el, KEY_UPDATE_APP_FROM_SNC_CONFIG, ConfigDefaults.DEFAULT_KEY_UPDATE_APP_FROM_SNC_CONFIG);
+                _detailsConfig.granttype = LoadParameter(ref el, KEY_GRANT_TYPE, ConfigDefaults.DEFAULT_GRANT_TYPE);
                 // A comma-separated list; the default gives three periods: 3000, 5000 and 10000.
-                _detailsConfig.fallbacksettings = LoadParameter(ref el, KEY_FALLBACK_SETTINGS, "3000,5000,10000");
+                _detailsConfig.fallbacksettings = LoadParameter(ref el, KEY_FALLBACK_SETTINGS, ConfigDefaults.DEFAULT_FALLBACK_SETTINGS);
                 // The mobile and FAQ links fall back to the carrier's helpURL, and the web page
                 // link falls back to serviceURL.
                 _detailsConfig.androidURL = LoadParameter(ref el, KEY_URL_NODE, KEY_ANDROID_URL, _detailsCarrier.helpURL);
@@ -295,17 +296,17 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
                 Boolean isTrue;
                 // TryParse sets isTrue to false for any text that is not "true" or "false". So a
                 // present but unparsable value gives false, even though the default is true.
-                Boolean.TryParse(LoadParameter(ref el, KEY_DEPLOY_LOCAL_HELP, "true"), out isTrue);
+                Boolean.TryParse(LoadParameter(ref el, KEY_DEPLOY_LOCAL_HELP, ConfigDefaults.DEFAULT_DEPLOY_LOCAL_HELP), out isTrue);
                 _detailsConfig.deployLocalHelp = isTrue;
-                Boolean.TryParse(LoadParameter(ref el, KEY_DASHBOARD, "false"), out isTrue);
+                Boolean.TryParse(LoadParameter(ref el, KEY_DASHBOARD, ConfigDefaults.DEFAULT_DASHBOARD), out isTrue);
                 _detailsConfig.Dashboard = isTrue;
                 long upload = 0;
                 // A missing or unparsable limit leaves upload at 0.
-                Int64.TryParse(LoadParameter(ref el, KEY_MEDIA_UPLOAD_LIMIT, 0.ToString()), out upload);
+                Int64.TryParse(LoadParameter(ref el, KEY_MEDIA_UPLOAD_LIMIT, ConfigDefaults.DEFAULT_MEDIA_UPLOAD_LIMIT.ToString()), out upload);
                 _detailsConfig.mediaUploadLimit = upload;
                 // Kept as a single comma-separated string of twelve numbers; splitting it is left
                 // to the consumer.
-                _detailsConfig.IdleTimeBackoff = LoadParameter(ref el, KEY_POLLING_BACKOFF, "15,60,30,180,45,360,60,600,120,1200,600,1800");
+                _detailsConfig.IdleTimeBackoff = LoadParameter(ref el, KEY_POLLING_BACKOFF, ConfigDefaults.DEFAULT_POLLING_BACKOFF);
             }
 
         }
