@@ -58,14 +58,14 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         {
             Log.LogDebug0("Entering Configuration");
 
-            string PostCodeTenantURI = sncConfig.CarrierDetails.serviceURL;
-            _values.Add(SNCConfig.KEY_SERVICE_URL, PostCodeTenantURI);
+            string serviceUrl = sncConfig.CarrierDetails.serviceURL;
+            _values.Add(SNCConfig.KEY_SERVICE_URL, serviceUrl);
             _values.Add(KEY_SCOPE_SERVICE, sncConfig.CarrierDetails.service);
             _values.Add(SNCConfig.KEY_HELP_URL, sncConfig.CarrierDetails.helpURL);
             _values.Add(SNCConfig.KEY_REGISTRATION_URL, sncConfig.CarrierDetails.registrationURL);
             _values.Add(SNCConfig.KEY_TANDC_URL, sncConfig.CarrierDetails.tandcURL);
-            _values.Add(KEY_AUTH_URI, PostCodeTenantURI + sncConfig.ConfigDetails.atpendpoint);
-            _values.Add(KEY_VAULT_URI, PostCodeTenantURI + sncConfig.ConfigDetails.dvendpoint);
+            _values.Add(KEY_AUTH_URI, serviceUrl + sncConfig.ConfigDetails.atpendpoint);
+            _values.Add(KEY_VAULT_URI, serviceUrl + sncConfig.ConfigDetails.dvendpoint);
             _values.Add(SNCConfig.KEY_SERVICE_WEB_PAGE, sncConfig.ConfigDetails.webpageURL);
             _values.Add(SNCConfig.KEY_UPGRADE_URL, sncConfig.ConfigDetails.upgradeURL);
             _values.Add(SNCConfig.KEY_FORGOTTEN_PASSWORD_URL, sncConfig.ConfigDetails.forgottenpassword);
