@@ -118,9 +118,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             // stands in for the version.
             string version = Assembly.GetEntryAssembly() == null ? "??" : Assembly.GetEntryAssembly().GetName().Version.ToString(); ;
 
-             string userAgount = string.Format("{0}/{1} ({2}_{3}; Desktop) Windows/Win7", sncConfig.Client , version, 
+             string userAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) Windows/Win7", sncConfig.Client , version, 
                 tenantId.ToLower(), tenantId.ToUpper());
-            _values.Add(KEY_USERAGENT, userAgount);
+            _values.Add(KEY_USERAGENT, userAgent);
 
              string clientAgent = "Windows/" + OSDetails.GetOSPlatformIdentifier();
             _values.Add(KEY_CLIENT_IDENTIFIER, clientAgent);
