@@ -307,8 +307,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         public double GetUpgradeWarningLevelPercentage()
         {
             // The config holds a fraction, and this returns it as a percentage, so 0.85 gives 85.
-            double percentageNumber = 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL], CultureInfo.InvariantCulture);
-            return percentageNumber; 
+            return 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL], CultureInfo.InvariantCulture);
         }
 
         public string GetUpgradeURL()
@@ -333,32 +332,27 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
 
         public int GetModemPollPeriod()
         {
-            int polPeriod = Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
-            return polPeriod;
+            return Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
         }
 
         public int GetPopupWarningIntervalMinutes()
         {
-            int timeInMins = Convert.ToInt32(_values[SNCConfig.KEY_POPUP_WARNING_INTERVAL_MINUTES]);
-            return timeInMins;
+            return Convert.ToInt32(_values[SNCConfig.KEY_POPUP_WARNING_INTERVAL_MINUTES]);
         }
 
         public int GetUpdateCheckPeriodMinutes()
         {
-            int timeInMins = Convert.ToInt32(_values[SNCConfig.KEY_UPDATE_CHECK_PERIOD_MINUTES]);
-            return timeInMins;
+            return Convert.ToInt32(_values[SNCConfig.KEY_UPDATE_CHECK_PERIOD_MINUTES]);
         }
 
         public int GetVaultPollingPeriodSeconds()
         {
-            int sec = Convert.ToInt32(_values[SNCConfig.KEY_VAULT_POLLING_PERIOD_SECONDS]);
-            return sec;
+            return Convert.ToInt32(_values[SNCConfig.KEY_VAULT_POLLING_PERIOD_SECONDS]);
         }
 
         public int GetProcessingRetryPeriodInSeconds()
         {
-            int sec = Convert.ToInt32(_values[SNCConfig.KEY_PROCESSING_RETRY_PERIOD_SECONDS]);
-            return sec;
+            return Convert.ToInt32(_values[SNCConfig.KEY_PROCESSING_RETRY_PERIOD_SECONDS]);
         }
 
         public Boolean UpdateAppFromSncConfig()
