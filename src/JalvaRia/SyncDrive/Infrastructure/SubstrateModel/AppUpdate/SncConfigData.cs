@@ -15,7 +15,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         {
             get
             {
-                return Convert.ToInt32(_rawData.version); ;
+                return Convert.ToInt32(_rawData.version);
             }
         }
 

@@ -116,7 +116,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             _values.Add(KEY_TENANT_ID, tenantId);
             // The entry assembly can be null, for example when called from unmanaged code, so "??"
             // stands in for the version.
-            string version = Assembly.GetEntryAssembly() == null ? "??" : Assembly.GetEntryAssembly().GetName().Version.ToString(); ;
+            string version = Assembly.GetEntryAssembly() == null ? "??" : Assembly.GetEntryAssembly().GetName().Version.ToString();
 
              string userAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) Windows/Win7", sncConfig.Client , version, 
                 tenantId.ToLower(), tenantId.ToUpper());
