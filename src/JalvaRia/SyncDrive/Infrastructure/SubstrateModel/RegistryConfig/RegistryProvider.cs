@@ -42,7 +42,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             get
             {
                 return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "MaxFilesPerSync",
-                    1024);
+                    RegistrySettings.DEFAULT_MAX_FILES_PER_SYNC);
             }
         }
 
@@ -54,7 +54,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             get
             {
                 return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "defaultServerTimeout",
-                    180000);
+                    RegistrySettings.DEFAULT_SERVER_TIMEOUT);
             }
             internal set
             {
@@ -197,7 +197,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         {
             get
             {
-                return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyType", 1);
+                return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyType", RegistrySettings.DEFAULT_PROXY_TYPE);
             }
             set
             {
@@ -222,7 +222,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         {
             get
             {
-                return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyPort", 8080);
+                return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyPort", RegistrySettings.DEFAULT_PROXY_PORT);
             }
             set
             {
@@ -450,7 +450,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             get
             {
                 return this.getInt(Registry.CurrentUser, SyncDriveRootKey, "PollInterval",
-                 30);
+                 RegistrySettings.DEFAULT_POLL_INTERVAL);
             }
         }
 
@@ -492,7 +492,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
                 _logToPipe = this.getBool(Registry.CurrentUser, SyncDriveRootKey,
                     "LogToPipe", true);
                 _logLevel = this.getInt(Registry.CurrentUser, SyncDriveRootKey, "LogLevel",
-                    0);
+                    RegistrySettings.DEFAULT_LOG_LEVEL);
 
                 this.setBool(Registry.CurrentUser, SyncDriveRootKey, "LogToFile",
                     _logToFile);
