@@ -453,7 +453,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                         String decoded = new UTF8Encoding().GetString(data);
                         // The split is limited to 2 parts, so the password may contain spaces. The
                         // user name must not contain one.
-                        String[] pieces = decoded.Split(new char[] { ' ' }, 2);
+                        String[] pieces = decoded.Split(new char[] { CredentialsSeparator }, 2);
 
                         if (pieces != null && pieces.Length == 2)
                         {
