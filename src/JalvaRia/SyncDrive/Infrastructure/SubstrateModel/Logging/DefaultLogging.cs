@@ -284,8 +284,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                     var frame = currentExecution.GetFrame(index);
 
                     // write method info 
-                    var strings = ParseFrame(frame);
-                    stack.Append(strings);
+                    stack.Append(ParseFrame(frame));
                 }
             }
 
@@ -533,8 +532,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                 {
                     if (_mutex.WaitOne())
                     {
-                        var s = DateTime.Now + "\t" + eSeverity + "\t" + component + "\t" + sText;
-                        _Stream.WriteLine(s);
+                        _Stream.WriteLine(DateTime.Now + "\t" + eSeverity + "\t" + component + "\t" + sText);
                         // Flushing after every line keeps the file current if the process dies, at
                         // the cost of one write per entry.
                         _Stream.Flush();
