@@ -460,8 +460,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 string fileName = fileInfo.Name.Substring(0, lastIndex);
                 file.Append(fileName);
-                var fileCount = fileInfo.Directory.GetFiles("*" + fileInfo.Extension);
-                file.Append(fileCount.Length);
+                file.Append(fileInfo.Directory.GetFiles("*" + fileInfo.Extension).Length);
                 file.Append(fileInfo.Extension);
                 LogPath = file.ToString();
             }
