@@ -220,8 +220,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                 Log.LogDebug0("Setting Culture to: " + culture);
                 // Only the UI culture changes; the formatting culture is left as it is. An unknown
                 // culture name throws.
-                System.Globalization.CultureInfo newCulture = new System.Globalization.CultureInfo(culture);
-                Thread.CurrentThread.CurrentUICulture = newCulture;
+                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(culture);
             }
             else
             {

@@ -149,8 +149,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
             String path = typeof(USBModemHandler).Assembly.Location;
             //chop off the name of the program assembly 
             int l_index = path.LastIndexOf(Path.DirectorySeparatorChar);
-            String subPath = path.Substring(0, l_index);
-            return subPath;
+            return path.Substring(0, l_index);
         }
 
         /// <summary>
