@@ -58,14 +58,14 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         {
             Log.LogDebug0("Entering Configuration");
 
-            string PostCodeTenantURI = sncConfig.CarrierDetails.serviceURL;
-            _values.Add(SNCConfig.KEY_SERVICE_URL, PostCodeTenantURI);
+            string serviceUrl = sncConfig.CarrierDetails.serviceURL;
+            _values.Add(SNCConfig.KEY_SERVICE_URL, serviceUrl);
             _values.Add(KEY_SCOPE_SERVICE, sncConfig.CarrierDetails.service);
             _values.Add(SNCConfig.KEY_HELP_URL, sncConfig.CarrierDetails.helpURL);
             _values.Add(SNCConfig.KEY_REGISTRATION_URL, sncConfig.CarrierDetails.registrationURL);
             _values.Add(SNCConfig.KEY_TANDC_URL, sncConfig.CarrierDetails.tandcURL);
-            _values.Add(KEY_AUTH_URI, PostCodeTenantURI + sncConfig.ConfigDetails.atpendpoint);
-            _values.Add(KEY_VAULT_URI, PostCodeTenantURI + sncConfig.ConfigDetails.dvendpoint);
+            _values.Add(KEY_AUTH_URI, serviceUrl + sncConfig.ConfigDetails.atpendpoint);
+            _values.Add(KEY_VAULT_URI, serviceUrl + sncConfig.ConfigDetails.dvendpoint);
             _values.Add(SNCConfig.KEY_SERVICE_WEB_PAGE, sncConfig.ConfigDetails.webpageURL);
             _values.Add(SNCConfig.KEY_UPGRADE_URL, sncConfig.ConfigDetails.upgradeURL);
             _values.Add(SNCConfig.KEY_FORGOTTEN_PASSWORD_URL, sncConfig.ConfigDetails.forgottenpassword);
@@ -116,11 +116,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             _values.Add(KEY_TENANT_ID, tenantId);
             // The entry assembly can be null, for example when called from unmanaged code, so "??"
             // stands in for the version.
-            string version = Assembly.GetEntryAssembly() == null ? "??" : Assembly.GetEntryAssembly().GetName().Version.ToString(); ;
+            string version = Assembly.GetEntryAssembly() == null ? "??" : Assembly.GetEntryAssembly().GetName().Version.ToString();
 
-             string userAgount = string.Format("{0}/{1} ({2}_{3}; Desktop) Windows/Win7", sncConfig.Client , version, 
+             string userAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) Windows/Win7", sncConfig.Client , version, 
                 tenantId.ToLower(), tenantId.ToUpper());
-            _values.Add(KEY_USERAGENT, userAgount);
+            _values.Add(KEY_USERAGENT, userAgent);
 
              string clientAgent = "Windows/" + OSDetails.GetOSPlatformIdentifier();
             _values.Add(KEY_CLIENT_IDENTIFIER, clientAgent);
@@ -307,8 +307,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         public double GetUpgradeWarningLevelPercentage()
         {
             // The config holds a fraction, and this returns it as a percentage, so 0.85 gives 85.
-            double percentageNumber = 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL], CultureInfo.InvariantCulture);
-            return percentageNumber; 
+            return 100 * Convert.ToDouble(_values[SNCConfig.KEY_UPGRADE_WARNING_LEVEL], CultureInfo.InvariantCulture);
         }
 
         public string GetUpgradeURL()
@@ -333,32 +332,27 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
 
         public int GetModemPollPeriod()
         {
-            int polPeriod = Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
-            return polPeriod;
+            return Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
         }
 
         public int GetPopupWarningIntervalMinutes()
         {
-            int timeInMins = Convert.ToInt32(_values[SNCConfig.KEY_POPUP_WARNING_INTERVAL_MINUTES]);
-            return timeInMins;
+            return Convert.ToInt32(_values[SNCConfig.KEY_POPUP_WARNING_INTERVAL_MINUTES]);
         }
 
         public int GetUpdateCheckPeriodMinutes()
         {
-            int timeInMins = Convert.ToInt32(_values[SNCConfig.KEY_UPDATE_CHECK_PERIOD_MINUTES]);
-            return timeInMins;
+            return Convert.ToInt32(_values[SNCConfig.KEY_UPDATE_CHECK_PERIOD_MINUTES]);
         }
 
         public int GetVaultPollingPeriodSeconds()
         {
-            int sec = Convert.ToInt32(_values[SNCConfig.KEY_VAULT_POLLING_PERIOD_SECONDS]);
-            return sec;
+            return Convert.ToInt32(_values[SNCConfig.KEY_VAULT_POLLING_PERIOD_SECONDS]);
         }
 
         public int GetProcessingRetryPeriodInSeconds()
         {
-            int sec = Convert.ToInt32(_values[SNCConfig.KEY_PROCESSING_RETRY_PERIOD_SECONDS]);
-            return sec;
+            return Convert.ToInt32(_values[SNCConfig.KEY_PROCESSING_RETRY_PERIOD_SECONDS]);
         }
 
         public Boolean UpdateAppFromSncConfig()
