@@ -18,7 +18,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         public enum ErrorCode : int
         {
             /// <summary>
-            /// No values are given explicitly, so the members run 0 through 6 in declaration order.
+            /// No values are given explicitly, so the members run 0 through 7 in declaration order.
             /// Inserting or reordering members changes the number of every member after it, which
             /// matters wherever codes are stored or compared as integers.
             /// </summary>

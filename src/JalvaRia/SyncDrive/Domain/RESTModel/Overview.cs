@@ -607,9 +607,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         /// </summary>
         uint ChunkSize { get; }
         /// <summary>
-        /// A file whose size is compared against this threshold may go through CreateFileChunked
-        /// instead of CreateFile. The shown code does not fix which side of the threshold selects
-        /// which.
+        /// A file larger than this threshold goes through CreateFileChunked instead of CreateFile.
         /// </summary>
         uint ChunkThreshold { get; }
 
