@@ -35,7 +35,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         /// </summary>
         private const uint _chunkSize = 10 * 1024 * 1024;
         /// <summary>
-        /// 1 MB, exposed through ChunkThreshold; the shown code does not use it.
+        /// 1 MB, exposed through ChunkThreshold; the engines compare file sizes with it, Vault
+        /// itself does not.
         /// </summary>
         private const uint _chunkThreshold = 1024 * 1024;
 
