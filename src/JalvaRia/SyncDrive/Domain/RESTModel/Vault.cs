@@ -1179,8 +1179,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             // single chunk of its own length.
             Int64 nextChunk = Math.Min(filesize, _chunkSize);
             List<IIoOperationEntity> operations = callback.Operations;
-            // This flag is true while more chunks remain and becomes false after
-            // the final chunk.
+            // True while more chunks remain; false after the final chunk.
             bool moreChunks = true;
             int operationIndex = 0;
 
@@ -1310,9 +1309,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                         listTokens.Add(token);
                     }
                     Logging.LogDebug2("VaultWCF", "Vault.UploadChunks: uploaded chunk");
-                    // The step is _chunkSize (10 MB), not the chunksize
-                    // parameter. For example, with a 25 MB file the chunks are 10, 10 and 5 MB and
-                    // the loop ends once offset reaches 30 MB.
+                    // The step is _chunkSize (10 MB), not the chunksize parameter. For example,
+                    // with a 25 MB file the chunks are 10, 10 and 5 MB and the loop ends once
+                    // offset reaches 30 MB.
                     offset += _chunkSize;
 
                     if (offset >= filesize)
@@ -1422,8 +1421,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
                 List<ContentToken> listTokens = new List<ContentToken>();
 
-                // UploadChunks steps through the file
-                // using its own constant rather than this argument.
+                // UploadChunks steps through the file by _chunkSize whatever this argument says.
                 UploadChunks(userUid, localFilePath + localFilename, f.Length, _chunkSize, callback, ref listTokens);
 
                 string tokenList = BuildTokenList(ref listTokens);
